@@ -1,0 +1,765 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
+
+namespace SelectOR
+{
+    public sealed partial class Schematic
+    {
+        private sealed partial class brk
+        {
+            internal List<PointF> phy(int e)
+            {
+                RouteGraph.Edge lead = g.Edges[e];
+                List<(double mine, PointF joinPoint)> cands = new List<(double, PointF)>();
+                foreach (Track t in pdk.Tracks)
+                {
+                    // Only flat tracks whose edges phx relates to this one are tested for
+                    // crossings.
+                    if (!t.Flat || !phx(e, t.Edge)) continue;
+                    RouteGraph.Edge oe = g.Edges[t.Edge];
+                    for (int i = 1; i < lead.X.Length; i++)
+                        for (int j = 1; j < oe.X.Length; j++)
+                        {
+                            double r = lead.X[i] - lead.X[i - 1], s = lead.Y[i] - lead.Y[i - 1];
+
+                            double u = oe.X[j] - oe.X[j - 1], v = oe.Y[j] - oe.Y[j - 1];
+
+                            // The cross product of the two segment directions. Near zero means the
+                            // segments are parallel or collinear, so they have no single crossing
+                            // point and are skipped.
+                            double den = r * v - s * u;
+                            if (Math.Abs(den) < 1e-9) continue;
+
+                            // w and oo are the fractions along the lead segment and the other
+                            // segment where the two lines meet. A crossing counts only when both
+                            // fractions lie in [0, 1], so touching at an endpoint still counts.
+                            double w = ((oe.X[j - 1] - lead.X[i - 1]) * v - (oe.Y[j - 1] - lead.Y[i - 1]) * u) / den;
+                            double oo = (s * (oe.X[j - 1] - lead.X[i - 1]) - r * (oe.Y[j - 1] - lead.Y[i - 1])) / den;
+                            if (w < 0 || w > 1 || oo < 0 || oo > 1) continue;
+
+                            // Converts the fraction into a distance along the edge by
+                            // interpolating its cumulative lengths. For example, Cum[i-1]=100,
+                            // Cum[i]=160 and w=0.25 give 115.
+                            double mine = lead.Cum[i - 1] + w * (lead.Cum[i] - lead.Cum[i - 1]);
+                            double theirs = oe.Cum[j - 1] + oo * (oe.Cum[j] - oe.Cum[j - 1]);
+                            // A crossing whose distance along the other edge has no drawn point is
+                            // dropped.
+                            if (!pdk.MapOff(t.Edge, theirs, out PointF jp)) continue;
+                            PointF[] pts = t.Pts;
+                            float tot = 0f;
+                            for (int k = 1; k < pts.Length; k++) tot += Dist(pts[k - 1], pts[k]);
+                            // On a drawn track longer than 132 units, a join point within 44 units
+                            // of either end is pulled in to 44 units from that end. Because 132 is
+                            // three times 44, the two pulled-in positions never meet. For example,
+                            // with tot=140 they land at 44 and 96. Shorter tracks keep the raw
+                            // point.
+                            if (tot > 132f)
+                            {
+                                if (Dist(jp, pts[0]) < 44f) jp = AlongPts(pts, 44f);
+                                else if (Dist(jp, pts[pts.Length - 1]) < 44f) jp = AlongPts(pts, tot - 44f);
+                            }
+                            cands.Add((mine, jp));
+                        }
+                }
+                // Join points are returned in order of distance along the lead edge, not in the
+                // order the tracks were visited.
+                return cands.OrderBy(c => c.mine).Select(c => c.joinPoint).ToList();
+            }
+
+            /// <summary>
+            /// Scores how badly a candidate polyline clashes with the existing segments. A crossing
+            /// away from both ends (more than 1.5 units) costs 1, or 0.15 when phx relates the two
+            /// edges. Running collinear with a segment instead costs 3.
+            /// </summary>
+            internal double phz(List<PointF> pts, int e)
+            {
+                PointF a = pts[0], b = pts[pts.Count - 1];
+
+                double pen = 0;
+                // The total is never negative, and 0 means no clash.
+                for (int i = 1; i < pts.Count; i++)
+                {
+                    foreach (var sg in segs)
+                    {
+                        if (Cut(pts[i - 1], pts[i], sg.A, sg.B, out PointF x) &&
+                            Dist(x, a) > 1.5f && Dist(x, b) > 1.5f)
+                            pen += phx(e, sg.Edge) ? 0.15 : 1;
+                        else if (Collinear(pts[i - 1], pts[i], sg.A, sg.B) > 4f) pen += 3;
+                    }
+                }
+                return pen;
+            }
+
+            internal int pia(int k) => rowOf.ContainsKey(k) ? 0 : 1;
+
+            internal double pib(int n) => pfn(n).Item1;
+
+            internal double pic(int n) => pfn(n).Item2;
+
+            internal int pie(int n)
+            {
+                // -1 when there is no geo or the node has no order.
+                return geo != null && geo.OrderOf.TryGetValue(n, out int o) ? o : -1;
+            }
+
+            internal bool pif(Switch w) => sciss.Straight.ContainsKey(w.Node);
+
+            internal int pig(int a, int b)
+            {
+                foreach (int e in g.EdgesAt(a))
+                {
+                    RouteGraph.Edge ge = g.Edges[e];
+                    // Matches the edge in either orientation. Returns -1 when a and b are not
+                    // joined.
+                    if (ge.A == a && ge.B == b || ge.B == a && ge.A == b) return e;
+                }
+                return -1;
+            }
+
+            internal bool pih(Track t) => sciss.Diagonals.Contains(t.Edge);
+
+            internal bool pii((double p, string c) pl) => pdk.Mine(pl.c);
+        }
+
+        private sealed class brl
+        {
+            public double bestA;
+
+            internal bool pij((double d, double dz, double p) o) => ekv(o.p, bestA) < 0.3839724354387525;
+        }
+
+        private sealed class brm
+        {
+            public (double d, double dz, double p) b;
+
+            /// <summary>
+            /// Returns -1 when po is not before b.p, otherwise the distance back to it.
+            /// </summary>
+            internal double pik(double po) => po < b.p ? b.p - po : -1;
+        }
+
+        private sealed class brn
+        {
+            public (double d, double dz, double p) b;
+
+            /// <summary>
+            /// Returns -1 when po is not after b.p, otherwise the distance past it.
+            /// </summary>
+            internal double pil(double po) => po > b.p ? po - b.p : -1;
+        }
+
+        private sealed class bro
+        {
+            public (double, double, double, int, double) a;
+
+            public (double, double, double, int, double) bb;
+
+            public Schematic.btd pim;
+
+            internal double pin(double po) => a.Item3 + po;
+
+            /// <summary>
+            /// The distance from po to the far end of the edge, plus bb's base distance.
+            /// </summary>
+            internal double pio(double po) => bb.Item3 + pim.E.Len - po;
+        }
+
+        private sealed class brp
+        {
+            public (double, double, double, int, double) a;
+
+            public Schematic.btd pip;
+
+            /// <summary>
+            /// The offset is measured from whichever end hasA selects, then added to a's base
+            /// distance.
+            /// </summary>
+            internal double piq(double po) => a.Item3 + (pip.hasA ? po : pip.E.Len - po);
+        }
+
+        private sealed class brq
+        {
+            public HashSet<int> keep;
+
+            public Schematic.brk pir;
+
+            public Func<int, bool> pis;
+
+            internal bool pit(int k) => !keep.Contains(k);
+        }
+
+        private sealed class brr
+        {
+            public int e;
+
+            public Schematic.brq piu;
+
+            internal bool piv((double, double, double) p) => piu.pir.per(e, p);
+        }
+
+        private sealed class brs
+        {
+            public double mu;
+
+            public double mv;
+
+            /// <summary>
+            /// True when the point lies outside the box 40 across and 15 down around (mu, mv).
+            /// </summary>
+            internal bool piw((double, double) p) =>
+                                        Math.Abs(p.Item1 - mu) > 40 || Math.Abs(p.Item2 - mv) > 15;
+        }
+
+        private sealed class bru
+        {
+            public List<int> cb;
+
+            public Schematic.brk pix;
+
+            internal bool piy(int x) => cb.Any((int y) => pix.pfy(x, y));
+        }
+
+        private sealed class brw
+        {
+            public (double, double, double) c;
+
+            public brw() { }
+
+            internal bool pjb((double, double, double) o) =>
+                                  Schematic.ekv(o.Item3, c.Item3) < 0.3839724354387525;
+        }
+
+        private sealed class brx
+        {
+            public int e;
+
+            public Schematic.brk pjc;
+
+            internal bool pjd((double, double, double) p) => pjc.pgg(e, p.Item3);
+        }
+
+        private sealed class bsa
+        {
+            public int b;
+
+            public Schematic.brk pjg;
+
+            internal bool pjh(int x) => pjg.chains[b].Any((int y) => pjg.pfy(x, y));
+        }
+
+        private sealed class bsc
+        {
+            public int c;
+
+            public Schematic.brk pjk;
+
+            public Func<int, bool> pjl;
+
+            internal bool pjm(int m) => pjk.pgm(m, c);
+
+            internal bool pjn((double, List<int>) l) => l.Item1 < pjk.cv[c];
+        }
+
+        private sealed class bsd
+        {
+            public int c;
+
+            internal bool pjo((double, List<int>) l) => l.Item2.Contains(c);
+        }
+
+        private sealed class bse
+        {
+            public int c;
+
+            public Schematic.brk pjp;
+
+            internal bool pjq(int m) => m != c && pjp.pgm(m, c);
+        }
+
+        private sealed class bsf
+        {
+            public int n;
+
+            public Schematic.brk pjr;
+
+            internal bool pjt(int e) =>
+                                        !pjr.internalEdge.Contains(e) && pjr.rowOf.ContainsKey(e) &&
+                                        (pjr.pfq(pjr.g.Edges[e].A) == n || pjr.pfq(pjr.g.Edges[e].B) == n);
+        }
+
+        private sealed class bsg
+        {
+            public int n0;
+
+            public Schematic.brk pju;
+
+            internal int pjv(int e) => pju.phk(e, n0);
+        }
+
+        private sealed class bsh
+        {
+            public int n;
+
+            public Schematic.brk pjw;
+
+            internal bool pjx(int e) => pjw.peq(e, pjw.g.Edges[e].A == n ? 0.0 : pjw.g.Edges[e].Len);
+        }
+
+        private sealed class bsi
+        {
+            public double ub;
+
+            public double pad;
+
+            public double ua;
+
+            public Schematic.bsg pjy;
+
+            /// <summary>
+            /// True when no plain row track (excluding scissors parallels and diagonals) on row r
+            /// overlaps the interval from ua-pad to ub+pad in X.
+            /// </summary>
+            internal bool pjz(int r) =>
+                                        !pjy.pju.rowOf.Any(kv => kv.Value == r && pjy.pju.T.ContainsKey(kv.Key) &&
+                                                                 !pjy.pju.sciss.Parallels.Contains(kv.Key) &&
+                                                                 !pjy.pju.sciss.Diagonals.Contains(kv.Key) &&
+                                                                 pjy.pju.T[kv.Key].Item1.Min(p => p.Item1) < ub + pad &&
+                                                                 pjy.pju.T[kv.Key].Item1.Max(p => p.Item1) > ua - pad);
+
+            internal (int row, bool paths) pka(int r) => (r, pjz(r));
+        }
+
+        private sealed class bsn
+        {
+            public int e;
+
+            public Schematic.brk pke;
+
+            internal (List<PointF> pts, double len) pkf((List<PointF> pts, double len) c) =>
+                                        (c.pts, c.len + 10 * pke.phz(c.pts, e));
+        }
+
+        private sealed class bso
+        {
+            public KeyValuePair<int, (double, double)> kv;
+
+            internal bool pkg(KeyValuePair<int, int> q) => q.Value == kv.Key;
+        }
+
+        private sealed class bsp
+        {
+            public int n;
+
+            public Schematic.brk pkh;
+
+            /// <summary>
+            /// True when edge f is drawn and its drawn range reaches node n within 0.5.
+            /// </summary>
+            internal bool pki(int f) =>
+                                        pkh.pdk._byEdge.ContainsKey(f) && pkh.pdk._offRange.TryGetValue(f, out var r) &&
+                                        (pkh.g.Edges[f].A == n ? r.Item1 <= .5 : r.Item2 >= pkh.g.Edges[f].Len - .5);
+        }
+
+        private sealed class bsq
+        {
+            public Dictionary<int, Switch> scs;
+
+            public Func<int, Switch> pkj;
+
+            internal Switch pkk(int n) => scs[n];
+        }
+
+        private sealed class bsr
+        {
+            public float my;
+
+            /// <summary>
+            /// Y values within 0.5 of my count as neither above nor below.
+            /// </summary>
+            internal bool pkl(Switch w) => w.At.Y < this.my - 0.5f;
+
+            internal bool pkm(Switch w) => w.At.Y > this.my + 0.5f;
+        }
+
+        private sealed class bst
+        {
+            public PointF cp;
+
+            internal bool pkn(PointF c) => Schematic.Dist(c, this.cp) < 6f;
+        }
+
+        private sealed class bsu
+        {
+            public PointF cp;
+
+            internal bool pko(PointF c) => Schematic.Dist(c, this.cp) < 6f;
+        }
+
+        private sealed class bsv
+        {
+            public (double, uint, uint, bool) m;
+
+            internal bool pkp((double d, uint di, uint other, bool bend) o) => o.di == m.Item3;
+
+            internal bool pkq((double p, uint r, string c) pn) => pn.r == m.Item2;
+        }
+
+        private sealed class bsw
+        {
+            public (double, uint, uint, bool) other;
+
+            public Schematic.bsv pkr;
+
+            internal double pks((double p, string c) pl) => Math.Abs(pl.p - (pkr.m.Item1 + other.Item1) / 2);
+        }
+
+        private sealed class bsx
+        {
+            public RoomMapGeo.Sig sg;
+
+            public int face;
+
+            public PointF p;
+
+            public int se;
+
+            public double soff;
+
+            public int sface;
+
+            public Schematic.brk pkt;
+
+            /// <summary>
+            /// Matches a signal with the same face that sits within 8 in X and 2 in Y, so
+            /// near-duplicates are found.
+            /// </summary>
+            internal bool pku(Schematic.Signal o) =>
+                                        o.Face == face && Math.Abs(o.At.X - p.X) < 8f &&
+                                        Math.Abs(o.At.Y - p.Y) < 2f;
+
+            internal int pkv()
+            {
+                // With no heading the side cannot be judged, so 0 is returned.
+                if (double.IsNaN(sg.Hdg)) return 0;
+                (double px, double py) = pkt.g.PointAt(se, soff);
+                double sx = px, sy = py;
+                (double px, double py) pt = pkt.g.Proj(sg.PostLat, sg.PostLon);
+                double gx = pt.px, gy = pt.py;
+                double dist = Math.Sqrt((gx - sx) * (gx - sx) + (gy - sy) * (gy - sy));
+                // A 2D cross product of the heading direction with the post offset. Its sign tells
+                // which side of the track the post stands on.
+                double side = Math.Cos(sg.Hdg) * (gy - sy) - Math.Sin(sg.Hdg) * (gx - sx);
+                // Posts that sit almost on the track, are 25 or more away, or lie nearly in line
+                // with the heading give 0 rather than a side.
+                if (dist <= .4 || dist >= 25 || Math.Abs(side) <= .3) return 0;
+                return side > 0 ? sface : -sface;
+            }
+        }
+
+        private sealed class bsy
+        {
+            public string nm;
+
+            public PointF p;
+
+            public bool right;
+
+            internal bool pkw(Exit x) =>
+                                        x.Station == this.nm && Math.Abs((double)this.p.Y - (double)x.At.Y) < 1 &&
+                                        x.Right == this.right;
+        }
+
+        private sealed class bta
+        {
+            public int e;
+
+            public Schematic.brk pkx;
+
+            internal bool pky((double, double, double) p) => pkx.per(e, p);
+
+            internal bool pkz((double, double, double) q) => pkx.per(e, q);
+        }
+
+        private sealed class btb
+        {
+            public int e;
+
+            public Schematic.brk pla;
+
+            internal bool plb((double, double, double) p) => pla.per(e, p);
+
+            internal bool plc((double, double, double) q) => pla.per(e, q);
+        }
+
+        private sealed class btc
+        {
+            public int e;
+
+            public Schematic.brk pld;
+
+            internal bool ple((double, double, double) p) => pld.per(e, p);
+
+            internal bool plf((double, double, double) q) => pld.per(e, q);
+        }
+
+        private sealed class btd
+        {
+            public List<double> others;
+
+            public RouteGraph.Edge E;
+
+            public bool hasA;
+
+            public bool exE;
+
+            public (double, double) exR;
+
+            public Schematic.btc plg;
+
+            public btd() { }
+
+            internal double plh(double lim, Func<double, double> dpOf)
+            {
+                foreach (double o in others)
+                {
+                    double dp = dpOf(o);
+                    // Each other position at or beyond this one caps the limit at half the gap,
+                    // but never below 150. For example, a gap of 400 gives 200 and a gap of 200
+                    // gives 150. A negative gap means the position lies on the other side and is
+                    // ignored.
+                    if (dp >= 0) lim = Math.Min(lim, Math.Max(150, dp / 2));
+                }
+                return lim;
+            }
+
+            internal bool pli((double d, double pre, double pos, double p, double off) q)
+            {
+                // A candidate past the position p is allowed only when the edge has an ex range
+                // and the offset falls within it, with 10 units of slack on each side.
+                if (q.pos > q.p && !(exE && q.off >= exR.Item1 - 10 && q.off <= exR.Item2 + 10)) return false;
+                if (Math.Abs(q.pre) > plg.pld.vMaxB) return false;
+                // When there is no clip table or no entry for this edge, every offset passes.
+                // Otherwise the offset must lie inside the clip range, give or take 0.01.
+                return plg.pld.pdk._clip == null || !plg.pld.pdk._clip.TryGetValue(plg.e, out var c) ||
+                       q.off >= c.Item1 - .01 && q.off <= c.Item2 + .01;
+            }
+        }
+
+        private sealed class btf
+        {
+            public RouteGraph g;
+
+            public Schematic pll;
+
+            internal PointF? plm(int n)
+            {
+                foreach (int e in g.EdgesAt(n))
+                {
+                    if (!pll._byEdge.TryGetValue(e, out var t) || t.Pts == null || t.Pts.Length < 2 ||
+                        !pll._offRange.TryGetValue(e, out var r)) continue;
+                    RouteGraph.Edge ge = g.Edges[e];
+                    // An end counts only when the drawn range reaches within 0.5 of that node.
+                    if (ge.A == n && r.Item1 <= .5) return t.Pts[0];
+                    if (ge.B == n && r.Item2 >= ge.Len - .5) return t.Pts[t.Pts.Length - 1];
+                }
+                // null when no drawn edge at n reaches the node.
+                return null;
+            }
+
+            internal PointF[] pln(int e, int n)
+            {
+                Track t = pll._byEdge[e];
+                // The points are reversed when needed so they always start at node n.
+                return g.Edges[e].A != n ? t.Pts.Reverse().ToArray() : t.Pts;
+            }
+
+            internal int plo(int e, int n)
+            {
+                if (!pll._byEdge.ContainsKey(e)) return 0;
+                PointF[] pts = pln(e, n);
+                PointF q = Along(pts, Math.Min(10, Length(pts)));
+                float dx = q.X - pts[0].X;
+                // Gives the horizontal direction in which the track leaves node n, sampled at most
+                // 10 units in. A shift under 0.5 counts as vertical and returns 0.
+                return Math.Abs(dx) < .5f ? 0 : Math.Sign(dx);
+            }
+
+            internal int plp(int e, int n) { return g.Edges[e].A != n ? g.Edges[e].A : g.Edges[e].B; }
+
+            internal PointF[] plq(int e, int startNode, PointF[] pts) =>
+                                        g.Edges[e].A != startNode ? pts.Reverse().ToArray() : pts;
+        }
+
+        private sealed class btg
+        {
+            public Switch sw;
+
+            public Schematic.btf plr;
+
+            internal bool pls(int e) => e != sw.LegEdge[0] && e != sw.LegEdge[1];
+        }
+
+        private sealed class bth
+        {
+            public int t;
+
+            public int dt;
+
+            public Schematic.btg plt;
+
+            internal bool plu(int e) => e != t;
+
+            /// <summary>
+            /// Builds a quarter arc of 11 points from 'from' to height 'row', curving towards dt,
+            /// then a straight run to farX. At i=0 the point equals 'from'. At i=10 it is the
+            /// centre's X at height 'row'.
+            /// </summary>
+            internal PointF[] plv(PointF from, float row, float farX)
+            {
+                float h = from.Y - row;
+                var pts = new List<PointF>();
+                PointF c = new PointF(from.X + dt * h, from.Y);
+
+                for (int i = 0; i <= 10; i++)
+                {
+                    double a = -Math.PI / 2 * i / 10;
+                    pts.Add(new PointF((float)(c.X - dt * h * Math.Cos(a)), c.Y + (float)(h * Math.Sin(a))));
+                }
+                pts.Add(new PointF(farX, row));
+                return pts.ToArray();
+            }
+        }
+
+        private sealed class bti
+        {
+            public int cx;
+
+            public Schematic.bth plw;
+
+            internal bool plx(int e) => e != cx;
+        }
+
+        private sealed class btj
+        {
+            public int kk;
+
+            public Schematic.bti ply;
+
+            internal bool plz(int e) =>
+                                        ply.plw.plt.plr.pll._byEdge.ContainsKey(e) &&
+                                        ply.plw.plt.plr.plo(e, kk) == ply.plw.dt;
+
+            internal bool pma(int e) =>
+                                        ply.plw.plt.plr.pll._byEdge.ContainsKey(e) &&
+                                        ply.plw.plt.plr.plo(e, kk) == -ply.plw.dt;
+        }
+
+        private sealed class btm
+        {
+            public float dx;
+
+            public float dy;
+
+            internal PointF pmd(PointF q) => new PointF(q.X + this.dx, q.Y + this.dy);
+
+            internal PointF[] pme(PointF[] a) => a?.Select(this.pmd).ToArray();
+        }
+
+        private sealed partial class bto
+        {
+            public List<(double x, double z)> gsp;
+
+            public double[] gcum;
+
+            public Dictionary<(int, int), List<int>> ggrid;
+
+            public List<(Schematic.BandDef b, List<(double x, double z)> pts,
+                         List<List<(double x, double z)>> freeChains, Schematic attach, double d0, double a0)> P;
+
+            public HashSet<(int, int, int, int)> conn;
+
+            public int N;
+
+            public RouteGraph g;
+
+            public double bestLen;
+
+            public List<int> chain;
+
+            public string start;
+
+            public List<int> order;
+
+            public Dictionary<int, int> parent;
+
+            public List<int> placed;
+
+            public List<System.Drawing.PointF> linkEnds;
+
+            public Schematic r;
+
+            public Func<int, bool> pmf;
+
+            public Func<int, float> pmg;
+
+            public Func<Exit, bool> pmh;
+
+            internal double pmi((double x, double z) q) =>
+                                        Schematic.PolyNearest(this.gsp, this.gcum, this.ggrid, q.x, q.z, true, true).Item2;
+
+            internal string pmj(int i) => this.P[i].Item1.Label.Split(' ')[0];
+
+            internal void pmk()
+            {
+                // conn is rebuilt from scratch each call. Each entry is (band u, its end node,
+                // band v, the node reached).
+                conn.Clear();
+                // Which band ends sit on which graph node.
+                HashSet<int> road = new HashSet<int>(P.SelectMany(q => q.Item4._byEdge.Keys));
+                var ends = P.Select(q => new HashSet<int>(Ends(q.Item4).Keys)).ToList();
+                var nodeNS = new Dictionary<int, List<int>>();
+                for (int v = 0; v < N; v++) foreach (int n in ends[v])
+                    {
+                        if (!nodeNS.TryGetValue(n, out var l1)) nodeNS[n] = l1 = new List<int>();
+                        l1.Add(v);
+                    }
+                for (int u = 0; u < N; u++) foreach (int n0 in ends[u])
+                    {
+                        // Search from each end on its own, never past 3 km.
+                        var d = new Dictionary<int, double> { [n0] = 0 };
+                        var pq = new PriorityQueue<int, double>(); pq.Enqueue(n0, 0);
+                        while (pq.TryDequeue(out int n, out double dn))
+                        {
+                            // Queue entries left over from an earlier, longer distance are
+                            // skipped, because a node may be queued more than once.
+                            if (dn > d[n] + 1e-9) continue;
+                            // Only pairs with v > u are recorded, so each pair of bands is stored
+                            // once and a band never pairs with itself.
+                            if (nodeNS.TryGetValue(n, out var cs)) foreach (int v in cs) if (v > u) conn.Add((u, n0, v, n));
+                            // The search stops at another band's end, so a link is never reported
+                            // through an intermediate band. The start node n0 is still expanded.
+                            if (n != n0 && nodeNS.ContainsKey(n)) continue; // connects here; do not walk past
+                            foreach (int e in g.EdgesAt(n))
+                            {
+                                // Edges drawn inside any band are never walked, so links run only
+                                // over track between bands.
+                                if (road.Contains(e)) continue;
+                                var ge = g.Edges[e]; int o = ge.A == n ? ge.B : ge.A;
+                                // An edge end with a negative node index has nothing beyond it.
+                                if (o < 0) continue;
+                                double nd = dn + ge.Len;
+                                // Paths over 3000 are cut off, so bands farther apart than that
+                                // get no link.
+                                if (nd > 3000) continue;
+                                if (!d.TryGetValue(o, out double old) || nd < old) { d[o] = nd; pq.Enqueue(o, nd); }
+                            }
+                        }
+                    }
+            }
+        }
+    }
+}
