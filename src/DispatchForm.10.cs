@@ -5,8 +5,8 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SchematicCircuits;
-using static Schematic;
+using static SelectOR.SchematicCircuits;
+using static SelectOR.Schematic;
 
 namespace SelectOR
 {

@@ -1,4 +1,3 @@
-using SchematicData;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -5,9 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Orts.Formats.Msts;
-using Orts.Settings;
-using Trayectos;
+using static SelectOR.Trayectos;
 
 namespace SelectOR
 {

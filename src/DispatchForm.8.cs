@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Windows.Forms;
-using Orts.Formats.Msts;
 
 namespace SelectOR
 {

@@ -4,9 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
-using Orts.Common.Info;
-using Orts.Formats.Msts;
-using Orts.Formats.OR;
 using static SelectOR.RoomMapGeo;
 using static SelectOR.SchematicDraw;
 

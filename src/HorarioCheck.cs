@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Orts.Formats.Msts;
 
 namespace SelectOR;
 

@@ -1,4 +1,3 @@
-using Orts.Common;
 
 using System;
 

@@ -27,7 +27,7 @@ namespace SelectOR
                         if (i < n && (d[i] == '-' || d[i] == '+')) i++;
                         while (i < n && char.IsDigit(d[i])) i++;
                     }
-                    return float.Parse(d.AsSpan(s, i - s), NumberStyles.Float, CultureInfo.InvariantCulture);
+                    return float.Parse(d.Substring(s, i - s), NumberStyles.Float, CultureInfo.InvariantCulture);
                 }
                 bool Flag() { Ws(); return d[i++] == '1'; }
 

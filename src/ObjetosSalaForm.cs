@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Orts.Formats.Msts;
 
 namespace SelectOR
 {

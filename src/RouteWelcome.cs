@@ -1,4 +1,3 @@
-using Orts.Common;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Orts.Formats.Msts;
 
 namespace SelectOR
 {

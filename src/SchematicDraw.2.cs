@@ -3,7 +3,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
-using Orts.Formats.Msts;
 
 namespace SelectOR;
 

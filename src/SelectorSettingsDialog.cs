@@ -9,8 +9,7 @@ using System.Text.Json;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Joy;
-using Orts.Menu;
+using static SelectOR.Joy;
 
 namespace SelectOR
 {
