@@ -24,7 +24,7 @@ namespace SelectOR
                 // A signal faces +1 when its heading points the same way as the edge, judged by
                 // the dot product of the heading with a chord 3 m either side of it, clamped to
                 // the edge ends.
-                var dir = System.Math.Cos(s.Hdg) * (p1.x - p0.x) + System.Math.Sin(s.Hdg) * (p1.y - p0.y) >= 0 ? 1 : -1;
+                var dir = System.Math.Cos(s.Hdg) * (p1.X - p0.X) + System.Math.Sin(s.Hdg) * (p1.Y - p0.Y) >= 0 ? 1 : -1;
                 if (!d.TryGetValue(s.Edge, out var l))
                 {
                     d[s.Edge] = l = new System.Collections.Generic.List<(double, int, int)>();
