@@ -403,7 +403,7 @@ public sealed partial class DispatchForm : Form
     {
         try
         {
-            var (j, err) = await Supa.RpcAsync("room_objects_get", new { p_room = ObjectsRoute });
+            var (j, err) = await Supa.RpcAsync("room_objects_get", new { p_route = ObjectsRoute });
             // IsDisposed is checked after the await because the form may have closed while the
             // request was in flight.
             if (err != null || j == null || IsDisposed) return;
@@ -418,7 +418,7 @@ public sealed partial class DispatchForm : Form
     {
         try
         {
-            var (j, err) = await Supa.RpcAsync("room_alerts_get", new { p_room = ObjectsRoute });
+            var (j, err) = await Supa.RpcAsync("room_alerts_get", new { p_route = ObjectsRoute });
             if (err != null || j == null || IsDisposed) return;
             var list = ObjetosSalaForm.ParseAlerts(j);
             // Primera recepción es el estado existente: nunca suena, y no quedan marcadas como nuevas.
