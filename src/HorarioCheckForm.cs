@@ -75,7 +75,7 @@ namespace SelectOR
             _list.MeasureItem += MeasureRow;
             _list.DrawItem += DrawRow;
             _list.SelectedIndexChanged += (s, e) => Selected();
-            Native.UseDarkScrollBars(_list);
+            try { Native.UseDarkScrollBars(_list); } catch { }   // solo Windows
             var left = new Panel { Dock = DockStyle.Left, Width = Theme.Px(640), BackColor = Theme.Bg,
                 Padding = new Padding(Theme.Px(14), Theme.Px(10), Theme.Px(6), Theme.Px(6)) };
             var card = new Card { Dock = DockStyle.Fill, Fill = Theme.Surface2, BorderColor = Theme.Border,

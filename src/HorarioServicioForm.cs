@@ -285,7 +285,7 @@ namespace SelectOR
             };
             _list.DrawItem += DrawRow;
             _list.KeyDown += (s, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Delete) RemoveSelected(); };
-            Native.UseDarkScrollBars(_list);
+            try { Native.UseDarkScrollBars(_list); } catch { }   // solo Windows
 
             // debajo de la lista: añadir una parada de la lista de sitios, o quitar lo elegido
             var addBar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = Theme.Px(42), ColumnCount = 3, BackColor = left.BackColor, Padding = new Padding(0, Theme.Px(6), 0, 0) };
