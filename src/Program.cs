@@ -5,8 +5,14 @@ namespace SelectOR
         [STAThread]
         static void Main()
         {
+            var prefs = AppPrefs.Load();
+            I18n.Lang = I18n.Resolve(prefs.UiLanguage);
+            HudScale.Set(prefs.HudScalePct);
+            if (!string.IsNullOrEmpty(prefs.BackendUrl) && !string.IsNullOrEmpty(prefs.User))
+                Task.Run(() => Supa.SignInAsync(prefs)).GetAwaiter().GetResult();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainMenuForm(prefs));
         }
     }
 }

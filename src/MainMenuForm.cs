@@ -1,0 +1,170 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+
+namespace SelectOR
+{
+    /// <summary>The main window: the routes of the content folder, the welcome card while none is
+    /// chosen, the chosen route's map, and one entry for each job.</summary>
+    public sealed class MainMenuForm : Form
+    {
+        readonly AppPrefs _prefs;
+        readonly ListBox _routes;
+        readonly FlowLayoutPanel _entries;
+        readonly Panel _main;
+        readonly RouteWelcome _welcome;
+
+        /// <summary>Folder of the chosen route, or null.</summary>
+        public string RouteDir => _routes.SelectedItem is string r ? Path.Combine(RoutesDir, r) : null;
+        string RoutesDir => Path.Combine(_prefs.ContentDir ?? "", "ROUTES");
+
+        public MainMenuForm(AppPrefs prefs)
+        {
+            _prefs = prefs;
+            Text = "SelectOR";
+            BackColor = Theme.Bg;
+            ForeColor = Theme.Text;
+            ClientSize = new Size(Theme.Px(1180), Theme.Px(740));
+            StartPosition = FormStartPosition.CenterScreen;
+
+            var side = new Panel { Dock = DockStyle.Left, Width = Theme.Px(280), BackColor = Theme.BgSidebar, Padding = new Padding(Theme.Px(12)) };
+            _routes = new ListBox
+            {
+                Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Theme.BgSidebar, ForeColor = Theme.Text,
+                Font = Theme.Font(10.5f), IntegralHeight = false, ItemHeight = Theme.Px(26),
+            };
+            _entries = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, Theme.Px(8), 0, 0) };
+            var title = new Label { Dock = DockStyle.Top, Height = Theme.Px(36), Text = I18n.T("Rutas"), Font = Theme.Font(13, FontStyle.Bold), ForeColor = Theme.Text };
+            side.Controls.Add(_routes);
+            side.Controls.Add(_entries);
+            side.Controls.Add(title);
+
+            _main = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
+            _welcome = new RouteWelcome { Dock = DockStyle.Fill };
+            _welcome.LinkClicked += OpenLink;
+            _main.Controls.Add(_welcome);
+            Controls.Add(_main);
+            Controls.Add(side);
+
+            _routes.SelectedIndexChanged += (s, e) => RouteChosen();
+            LoadRoutes();
+        }
+
+        /// <summary>The route folders (those holding a .trk) of the content folder.</summary>
+        public IReadOnlyList<string> Routes => _routes.Items.Cast<string>().ToList();
+
+        void LoadRoutes()
+        {
+            _routes.Items.Clear();
+            try
+            {
+                if (Directory.Exists(RoutesDir))
+                    foreach (var d in Directory.GetDirectories(RoutesDir).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
+                        if (Directory.GetFiles(d, "*.trk").Length > 0) _routes.Items.Add(Path.GetFileName(d));
+            }
+            catch { }
+            _welcome.Sub = _routes.Items.Count == 0
+                ? string.Format(I18n.T("No hay rutas en {0}."), RoutesDir)
+                : string.Format(I18n.T("{0} rutas instaladas."), _routes.Items.Count);
+            _welcome.Invalidate();
+        }
+
+        void RouteChosen()
+        {
+            _welcome.Visible = RouteDir == null;
+        }
+
+        /// <summary>Adds a job's entry under the route list.</summary>
+        RoundButton AddEntry(string text, Action click)
+        {
+            var b = DialogKit.Secondary(I18n.T(text), 250);
+            b.Margin = new Padding(0, 0, 0, Theme.Px(6));
+            b.Click += (s, e) => click();
+            _entries.Controls.Add(b);
+            return b;
+        }
+
+        void OpenLink(string url)
+        {
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch
+            {
+                try { Process.Start("xdg-open", url); } catch { }
+            }
+        }
+
+        // ---------- statics the other windows use ----------
+
+        static string Norm(string s)
+        {
+            var f = (s ?? "").Trim().Normalize(NormalizationForm.FormD);
+            var sb = new StringBuilder();
+            foreach (char c in f)
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
+                    sb.Append(char.IsWhiteSpace(c) ? ' ' : char.ToLowerInvariant(c));
+            return string.Join(" ", sb.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>Whether two place names name the same place: without regard to case, accents
+        /// and spacing; not exact, one may also be the start of the other at a word boundary
+        /// ("Madrid" and "Madrid-Atocha").</summary>
+        public static bool SamePlace(string a, string b, bool exact = true)
+        {
+            string x = Norm(a), y = Norm(b);
+            if (x.Length == 0 || y.Length == 0) return false;
+            if (x == y) return true;
+            if (exact) return false;
+            if (x.Length > y.Length) (x, y) = (y, x);
+            return y.StartsWith(x, StringComparison.Ordinal) && !char.IsLetterOrDigit(y[x.Length]);
+        }
+
+        /// <summary>Decodes an encoded polyline (precision 1e-5 degrees) into its points.</summary>
+        public static List<(double Lat, double Lon)> DecodePolyline(string s)
+        {
+            var pts = new List<(double Lat, double Lon)>();
+            if (string.IsNullOrEmpty(s)) return pts;
+            int i = 0, lat = 0, lon = 0;
+            int Next()
+            {
+                int r = 0, sh = 0, b;
+                do
+                {
+                    if (i >= s.Length) throw new FormatException();
+                    b = s[i++] - 63; r |= (b & 0x1f) << sh; sh += 5;
+                } while (b >= 0x20);
+                return (r & 1) != 0 ? ~(r >> 1) : r >> 1;
+            }
+            try
+            {
+                while (i < s.Length) { lat += Next(); lon += Next(); pts.Add((lat * 1e-5, lon * 1e-5)); }
+            }
+            catch (FormatException) { }
+            return pts;
+        }
+
+        /// <summary>The freight site a named siding belongs to (its name without the track
+        /// number), or null when it is unnamed or belongs to a station already shown.</summary>
+        public static string FreightName(string siding, HashSet<string> stationNames)
+        {
+            var n = (siding ?? "").Trim();
+            int k = n.Length;
+            while (k > 0 && (char.IsDigit(n[k - 1]) || n[k - 1] == ' ' || n[k - 1] == '-' || n[k - 1] == '.')) k--;
+            n = n.Substring(0, k).Trim();
+            foreach (var w in new[] { "vía", "via", "vias", "vías" })
+                if (n.EndsWith(" " + w, StringComparison.OrdinalIgnoreCase)) n = n.Substring(0, n.Length - w.Length - 1).Trim();
+            if (n.Length < 2 || Norm(n) == "via" || Norm(n) == "vias") return null;
+            if (stationNames != null && stationNames.Any(st => SamePlace(st, n, false))) return null;
+            return n;
+        }
+
+        /// <summary>Spanish label of a room service code.</summary>
+        public static string SalaServiceName(string code) => code switch
+        {
+            "larga" => "Larga distancia",
+            "media" => "Media distancia",
+            "mercancias" => "Mercancías",
+            "cercanias" => "Cercanías",
+            _ => code,
+        };
+    }
+}
