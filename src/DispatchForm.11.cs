@@ -7,7 +7,6 @@ public sealed partial class DispatchForm
 {
     // ===== Notas del puesto de mando (solo administradores) =====
     // Un texto o una flecha sobre una vista del puesto: la ven todos los que abren esa misma vista.
-    List<Note> _notes = new();
     void DrawNotes(Graphics g, Rectangle area)
     {
         var vista = NoteView;

@@ -148,10 +148,6 @@ namespace SelectOR
         Label _objBtn;
         public Func<bool> FoldGet;
         public Action<bool> FoldSet;
-        Panel _side, _foldStrip;
-        Label _foldBtn, _sideCap;
-        int _sideW;
-        bool _folded, _foldLoaded;
         bool _btHooked;
         System.Windows.Forms.Timer _smoothTimer;
         public Func<string, Task<Bitmap>> ConsistStrip;
