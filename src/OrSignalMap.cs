@@ -71,11 +71,11 @@ namespace SelectOR
                                 ?? Activator.CreateInstance(tSigCfg, new object[] { cfgPath });
 
                 // Simulator MÍNIMO sin llamar a su ctor: sólo lo que el código de señales lee.
-                object sim = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(tSim);
+                object sim = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(tSim);
                 SetAny(sim, "RoutePath", routeDir);
                 SetAny(sim, "TDB", tdb);                                    // → TrackDB
                 SetAny(sim, "TSectionDat", tsec);
-                object sig = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(tSignals);
+                object sig = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(tSignals);
                 // This runs before any pipeline method, so methods that add to the instance lists
                 // or dictionaries do not meet a null field.
                 InitCollections(sig, tSignals);
@@ -236,7 +236,7 @@ namespace SelectOR
                     return c2.Invoke(new object[] { (Func<bool>)(() => false) });
             }
             // 3) Si no: objeto sin inicializar.
-            return System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+            return System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
         }
 
         private static object Get(object o, String n)

@@ -147,6 +147,14 @@ public sealed class RoomMapGeo
         }
     }
 
+    /// <summary>Cabeza de la señal en el estado de señales (2 bytes por cabeza): la primera NORMAL de su poste.</summary>
+    public int SignalEntryOf(Sig s)
+    {
+        if (s?.Heads == null || s.Heads.Length == 0) return 0;
+        foreach (int h in s.Heads) if (h >= 0 && h < Heads.Count && Heads[h].Normal) return h;
+        return s.Heads[0];
+    }
+
     static int EdgeBetween(RouteGraph g, int a, int b)
     {
         foreach (int e in g.EdgesAt(a))

@@ -43,7 +43,7 @@ public sealed partial class RouteGraph
     readonly Dictionary<int, Junc> _junc = new();
     readonly HashSet<int> _ends = new();
     double _lat0, _lon0, _kx = M, _ky = M;
-    const double M = 6378137 * Math.PI / 180;           // metros por grado
+    const double M = 6370997 * Math.PI / 180;           // metros por grado (la esfera de OrGeo)
 
     public List<int> EdgesAt(int node) => _at.TryGetValue(node, out var l) ? l : new List<int>();
     public bool IsDeadEnd(int node) => _ends.Contains(node);
@@ -228,7 +228,4 @@ public sealed partial class RouteGraph
         }
         return pts;
     }
-
-    /// <summary>El grafo de la ruta de la carpeta routeDir (su .tdb y tsection.dat).</summary>
-    public static RouteGraph Load(string routeDir) => throw new NotImplementedException();
 }

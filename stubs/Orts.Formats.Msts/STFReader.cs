@@ -140,7 +140,8 @@ namespace Orts.Formats.Msts
                 if (quoted) cur.Quoted.Add(cur.Items.Count);
                 cur.Items.Add(tok);
             }
-            if (stack.Count > 0 || skipDepth > 0) throw new STFException(FileName, line, "falta ')' al final del archivo");
+            if (stack.Count > 0) throw new STFException(FileName, cur.Line, $"falta ')' de {cur.Name}");
+            if (skipDepth > 0) throw new STFException(FileName, line, "falta ')' al final del archivo");
         }
 
         static bool IsComment(string t) => t.Equals("comment", StringComparison.OrdinalIgnoreCase) || t.Equals("skip", StringComparison.OrdinalIgnoreCase)

@@ -1,5 +1,5 @@
 // Stands for Open Rails' tsection.dat reader (Orts.Formats.Msts.TrackSectionsFile): the size and
-// curve of every track section, keyed by section index.
+// curve of every track section, keyed by section index, and the track shapes (tunnel or not).
 using System.Collections.Generic;
 
 namespace Orts.Formats.Msts
@@ -7,6 +7,7 @@ namespace Orts.Formats.Msts
     public class TrackSectionsFile
     {
         public readonly Dictionary<uint, TrackSection> TrackSections = new Dictionary<uint, TrackSection>();
+        public readonly Dictionary<uint, TrackShape> TrackShapes = new Dictionary<uint, TrackShape>();
 
         public TrackSectionsFile(string path)
         {
@@ -19,8 +20,14 @@ namespace Orts.Formats.Msts
                     if (b["SectionCurve"] is STFBlock c) { s.Curved = true; s.Radius = c.Float(0); s.Angle = c.Float(1); }
                     TrackSections[s.SectionIndex] = s;
                 }
+            foreach (var list in r.Root.All("TrackShapes"))
+                foreach (var b in list.All("TrackShape"))
+                    TrackShapes[b.UInt(0)] = new TrackShape { ShapeIndex = b.UInt(0), FileName = b.Value("FileName"), TunnelShape = b["TunnelShape"] != null };
         }
     }
+
+    /// <summary>A track shape (.s of a piece of track); TunnelShape: it is a tunnel.</summary>
+    public class TrackShape { public uint ShapeIndex; public string FileName; public bool TunnelShape; }
 
     /// <summary>A section: straight of Length metres, or a curve of Radius metres through Angle degrees
     /// (positive: turning right).</summary>
