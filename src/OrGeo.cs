@@ -43,7 +43,8 @@ public static class OrGeo
         return false;
     }
 
-    /// <summary>Punto del mundo de (lat, lon); false si no es una posición válida.</summary>
+    /// <summary>Punto del mundo de (lat, lon); false si no es una posición válida. El mundo es uno
+    /// para todas las rutas: routeDir no cambia el resultado.</summary>
     public static bool TryWorld(string routeDir, double lat, double lon, out double wx, out double wz)
     {
         wx = wz = double.NaN;

@@ -182,7 +182,7 @@ public sealed partial class RouteGraph
     /// Tramos recorridos desde el punto (lat, lon) del nodo vector tn: se salta from metros y se
     /// recorren len metros más, hacia B si dir es 1 y hacia A si no, pasando las agujas por la
     /// posición que dé switchPos. A &gt; B en un tramo: recorrido hacia atrás. null si el punto no
-    /// cae sobre la vía.
+    /// cae sobre la vía. count (el dato de vagones del simulador) no cambia el recorrido.
     /// </summary>
     public IEnumerable<(int E, double A, double B)> PathPieces(int tn, double lat, double lon, int dir, int count,
         double from, double len, Func<int, int> switchPos)
