@@ -43,7 +43,7 @@ public sealed partial class RouteGraph
     readonly Dictionary<int, Junc> _junc = new();
     readonly HashSet<int> _ends = new();
     double _lat0, _lon0, _kx = M, _ky = M;
-    const double M = 6378137 * Math.PI / 180;           // metros por grado
+    const double M = 6370997 * Math.PI / 180;           // metros por grado (la esfera de OrGeo)
 
     public List<int> EdgesAt(int node) => _at.TryGetValue(node, out var l) ? l : new List<int>();
     public bool IsDeadEnd(int node) => _ends.Contains(node);
@@ -182,7 +182,7 @@ public sealed partial class RouteGraph
     /// Tramos recorridos desde el punto (lat, lon) del nodo vector tn: se salta from metros y se
     /// recorren len metros más, hacia B si dir es 1 y hacia A si no, pasando las agujas por la
     /// posición que dé switchPos. A &gt; B en un tramo: recorrido hacia atrás. null si el punto no
-    /// cae sobre la vía.
+    /// cae sobre la vía. count (el dato de vagones del simulador) no cambia el recorrido.
     /// </summary>
     public IEnumerable<(int E, double A, double B)> PathPieces(int tn, double lat, double lon, int dir, int count,
         double from, double len, Func<int, int> switchPos)
@@ -228,7 +228,4 @@ public sealed partial class RouteGraph
         }
         return pts;
     }
-
-    /// <summary>El grafo de la ruta de la carpeta routeDir (su .tdb y tsection.dat).</summary>
-    public static RouteGraph Load(string routeDir) => throw new NotImplementedException();
 }
