@@ -110,7 +110,7 @@ namespace SelectOR
                 return pnn(q[0]) + "→" + pnn(q[q.Count - 1]);
             }
         }
-        private sealed partial class buh
+        private sealed partial class RouteLayout
         {
             public RouteGraph g;
             public List<Zone> Z;
@@ -282,14 +282,9 @@ namespace SelectOR
             internal bool ppo(int k) => !Z[k].Line;
             internal int ppp(int k) => S[k].Tracks.Count;
             internal System.Collections.Generic.IEnumerable<int> ppq(int k) => S[k].DrawnEdges;
-            internal string ppr(int k) => Z[k].Name;
-            internal int pps(int k) => S[k].Tracks.Count;
             internal System.Collections.Generic.IEnumerable<System.ValueTuple<double, double>> ppt(int k) => Z[k].Anchors ?? new System.Collections.Generic.List<(double, double)>();
             internal System.Collections.Generic.IEnumerable<string> ppu(int k) => Z[k].Members ?? new System.Collections.Generic.List<string> { Z[k].Name };
             internal System.Collections.Generic.IEnumerable<Schematic.Signal> ppv(int k) => S[k].Signals;
-            internal System.Collections.Generic.IEnumerable<int> ppw(int k) => S[k].DrawnEdges;
-            internal string ppx(int k) => Z[k].Name;
-            internal string ppy(int k) => Z[k].Name;
             internal bool ppz(int i, int j)
             {
                 return conn.Any<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == i && c.Item3 == j || c.Item1 == j && c.Item3 == i; });
@@ -314,10 +309,6 @@ namespace SelectOR
             internal bool pqe(int j)
             {
                 return !order.Contains(j);
-            }
-            internal string pqf(int i)
-            {
-                return S[i].Station;
             }
             internal string pqg(int i)
             {
@@ -356,7 +347,7 @@ namespace SelectOR
                 // Candidate box shifted by (dx, dy) and grown by 40 on each side, so even a slight
                 // overlap with a placed block counts as a collision.
                 System.Drawing.RectangleF rt = System.Drawing.RectangleF.Inflate(new System.Drawing.RectangleF(b.X + dx, b.Y + dy, b.Width, b.Height), 40f, 40f);
-                return placed.Any<int>((int o) => { return Overlap(S[o].Bounds, rt) > 0.5f; });
+                return OverlapsPlaced(rt);
             }
             internal (float x, float y) pqm(double u)
             {

@@ -255,6 +255,54 @@ namespace SelectOR
                 }
             }
             return sp.Count >= 2 ? sp : null;
+
+            // Dijkstra por la banda desde s sin entrar en los nudos de block: distancia y previo (nudo, arista).
+            (Dictionary<long, double>, Dictionary<long, (long, int)>) FarFrom(Dictionary<long, List<(int Edge, long Other)>> a, long s, HashSet<long> block)
+            {
+                var dist = new Dictionary<long, double> { [s] = 0 };
+                var prev = new Dictionary<long, (long, int)>();
+                var pq = new PriorityQueue<long, double>(); pq.Enqueue(s, 0);
+                while (pq.TryDequeue(out long n, out double d))
+                {
+                    if (d > dist[n] + 1e-9 || !a.TryGetValue(n, out var l)) continue;
+                    foreach (var (e, o) in l)
+                    {
+                        if (block != null && block.Contains(o)) continue;
+                        double nd = d + g.Edges[e].Len;
+                        if (dist.TryGetValue(o, out double old) && nd >= old) continue;
+                        dist[o] = nd; prev[o] = (n, e); pq.Enqueue(o, nd);
+                    }
+                }
+                return (dist, prev);
+            }
+            // el nudo más lejano desde from, con los previos para volver a él
+            (long, Dictionary<long, (long, int)>) EndOf(RouteGraph gg, Dictionary<long, List<(int Edge, long Other)>> a, long from)
+            {
+                var (dist, prev) = FarFrom(a, from, null);
+                return (dist.OrderByDescending(kv => kv.Value).First().Key, prev);
+            }
+            // aristas (con su sentido A→B) del camino desde el origen de prev hasta t
+            static List<(int, bool)> PathTo(RouteGraph gg, Dictionary<long, (long, int)> prev, long t)
+            {
+                var path = new List<(int, bool)>();
+                for (long n = t; prev.TryGetValue(n, out var p); n = p.Item1)
+                    path.Add((p.Item2, gg.Pack(p.Item2, true) == p.Item1));
+                path.Reverse();
+                return path;
+            }
+            // el nudo alcanzado que más se adelanta más allá de from, en el sentido de away a from
+            static long Beyond(Dictionary<long, (double, double)> xy, Dictionary<long, double> dist, long from, long away)
+            {
+                var (fx, fy) = xy[from]; var (ax, ay) = xy[away];
+                double dx = fx - ax, dy = fy - ay, best = 0; long pick = from;
+                foreach (var n in dist.Keys)
+                {
+                    if (!xy.TryGetValue(n, out var q)) continue;
+                    double ahead = (q.Item1 - fx) * dx + (q.Item2 - fy) * dy;
+                    if (ahead > best) { best = ahead; pick = n; }
+                }
+                return pick;
+            }
         }
 
         public static Schematic BuildToward(RouteGraph g, RoomMapGeo geo, Zone z, double wx, double wy,
@@ -359,8 +407,8 @@ namespace SelectOR
             if (!_byEdge.ContainsKey(e) || !_offRange.TryGetValue(e, out var r)) return false;
             // An edge drawn across its whole length is covered everywhere. An edge drawn only in
             // part is covered only at least 25 units inside its drawn span.
-            if (r.span0 <= 0.5 && r.span1 >= _g.Edges[e].Len - 0.5) return true;
-            return off >= r.span0 + 25 && off <= r.span1 - 25;
+            if (r.f <= 0.5 && r.t >= _g.Edges[e].Len - 0.5) return true;
+            return off >= r.f + 25 && off <= r.t - 25;
         }
 
         public bool PathUV(int e, double off, out double u, out double v)

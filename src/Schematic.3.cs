@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace SelectOR;
 
 public sealed partial class Schematic
@@ -10,10 +8,11 @@ public sealed partial class Schematic
     {
         //name, x, y
         var st = Stations(g);
-        var zones = st.Select(t => new Zone { Name = t.name }).ToList();
+        var zones = st.Select(t => new Zone { Name = t.Name }).ToList();
 
         // estimación de zona y nombre, para determinar la estación en base a la vía marcada
-        var named = st.Select(t => Build(g, null, t.name))
+        // una estación cuyo esquema falla no impide las demás
+        var named = st.Select(new CoverContext { g = g, st = st }.TryBuild)
             .Where(x => x != null)
             .ToList();
 
@@ -156,6 +155,8 @@ public sealed partial class Schematic
                 // Uses the absolute least-squares slope; a cluster whose points all share one x
                 // makes vz zero and the slope NaN or infinite.
                 double slope = Math.Abs(cov / vz);
+                // posición a lo largo de la recta ajustada (pendiente slope); vertical si no hay pendiente
+                double F((double x, double y) p) => double.IsNaN(slope) || double.IsInfinity(slope) ? p.y : (p.x + slope * p.y) / Math.Sqrt(1 + slope * slope);
                 // eix: la reordenació de la xarxa amb F(x) donde la recta A---pts[k]
                 var sorted = pts.OrderBy(p => (F(p) - F(A)) * (F(p) - F(A)) + (p.x - A.x) * (p.x - A.x)).ToList();
                 // pendent (recta A--- pts[k] )

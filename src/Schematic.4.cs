@@ -53,7 +53,7 @@ namespace SelectOR
             if (_parts != null) { var par = PartOf(e, off); return par != null && par.MapOff(e, off, out p); }
             if (!_byEdge.TryGetValue(e, out var tr)) return false;
             // Without a recorded drawn range the whole edge length is used, from 0 to Len.
-            var rg = _offRange.TryGetValue(e, out var r) ? r : (0.0, _g.Edges[e].Len);
+            var rg = _offRange.TryGetValue(e, out var r) ? r : (f: 0.0, t: _g.Edges[e].Len);
             if (tr.Linear)
             {
                 // A 0.5 tolerance on each side accepts offsets just outside the range, then the
@@ -111,6 +111,12 @@ namespace SelectOR
         internal string Apex()
         {
             var g = _g;
+            var f = new btf { g = g, pll = this };
+            int Sense(int e, int n) => f.plo(e, n);
+            int Opposite(int e, int n) => f.plp(e, n);
+            PointF? NodePos(int n) => f.plm(n);
+            PointF[] PathFrom(int e, int n) => f.pln(e, n);
+            PointF[] Fit(int e, int n, PointF[] pts) => f.plq(e, n, pts);
             foreach (var sw in Switches)
             {
                 int n = sw.Node;
@@ -122,6 +128,8 @@ namespace SelectOR
                 if (!_byEdge.ContainsKey(t) || !_byEdge.ContainsKey(sw.LegEdge[0]) || !_byEdge.ContainsKey(sw.LegEdge[1])) continue;
                 var dt = Sense(t, n);
                 if (dt == 0) continue;
+                var bend = new bth { t = t, dt = dt, plt = new btg { sw = sw, plr = f } };
+                PointF[] Bend(PointF from, float row, float farX) => bend.plv(from, row, farX);
                 int postOut = Sense(sw.LegEdge[0], n) == dt ? sw.LegEdge[0]
                     : Sense(sw.LegEdge[1], n) == dt ? sw.LegEdge[1] : -1;
                 if (postOut < 0) continue;
@@ -251,7 +259,7 @@ namespace SelectOR
         {
             // Walking from the far end uses a reversed copy, so the track's own points stay
             // untouched.
-            var pts = fromStart ? t.Pts : t.Pts.Reverse().ToArray();
+            var pts = fromStart ? t.Pts : Enumerable.Reverse(t.Pts).ToArray();
             var outp = new List<PointF> { pts[0] };
             float left = len;
             for (int i = 1; i < pts.Length && left > 0; i++)
@@ -274,7 +282,7 @@ namespace SelectOR
         (double f, float px)[] ArcTable(Track tr)
         {
             if (_arc.TryGetValue(tr.Edge, out var t)) return t;
-            var rg = _offRange.TryGetValue(tr.Edge, out var r) ? r : (0.0, _g.Edges[tr.Edge].Len);
+            var rg = _offRange.TryGetValue(tr.Edge, out var r) ? r : (f: 0.0, t: _g.Edges[tr.Edge].Len);
             var cum = new List<(double, float)> { (rg.f, 0f) };
             float mono = 0;
             // Samples every 5 units from f + 5 up to t − 2, then adds both range ends exactly.

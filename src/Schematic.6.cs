@@ -28,10 +28,11 @@ public sealed partial class Schematic
    log?.Invoke($"tramo {e} (andén de {dest}): a {stBand[dest].Label}");
   }
   var allE=bands.SelectMany(b=>b.Edges).Distinct().ToList();
-  List<int>? gsp=BandSpine(g,allE);
+  var gsp=BandSpine(g,allE,out _);
   // With no spine over all edges, no route diagram is built.
   if (gsp==null) return null;
   var (gcum,ggrid)=PolyIndex(gsp);
+  var cl=new bto{gsp=gsp,gcum=gcum,ggrid=ggrid,g=g,start=start};
   var P=new List<(BandDef B,List<(double,double)> pl,List<List<(double,double)>> sp,Schematic r,double len,double mid)>();
   foreach (var b in bands)
   {
@@ -252,5 +253,15 @@ public sealed partial class Schematic
   rl.Bounds=bs;
   if (log!=null) log($"empalmes: {conn.Count} · dibujados {rl.Links.Count}");
   return rl;
+
+  // el estado de las funciones locales vive en cl (bto)
+  double alongSpine((double,double) q)=>cl.pmi(q);
+  string bandName(int i)=>cl.pmj(i);
+  void connect(){cl.P=P;cl.N=N;cl.conn=conn;cl.pmk();}
+  bool adjacent(int i,int j){cl.conn=conn;return cl.pml(i,j);}
+  List<(int,int)> endPairs(int i,int j)=>cl.pmm(i,j);
+  void mid(List<int> path,double acc){cl.P=P;cl.N=N;cl.chain=chain;cl.bestLen=bestLen;cl.pmn(path,acc);chain=cl.chain;bestLen=cl.bestLen;}
+  string branchName(int i){cl.parent=parent;return cl.pmq(i);}
+  bool blocks(int i,float dx,float dy,float margin=50f){cl.placed=placed;return cl.pmr(i,dx,dy,margin);}
  }
 }

@@ -21,7 +21,7 @@ namespace SelectOR
 
             internal int LineIndex((PointF[], int) t) => t.Item2;
 
-            internal float LineLength((PointF[], int) t) => PathLength(t.Item1);
+            internal float LineLength((PointF[], int) t) => Length(t.Item1);
 
             internal IEnumerable<(Schematic, Signal)> SignalsOf(Schematic p) => p.Signals.Select(q => (p, q));
 
@@ -166,8 +166,8 @@ namespace SelectOR
             public HashSet<int> internalEdge;
             public Dictionary<int, List<int>> chainOf;
             public Dictionary<int, bool> weakC;
-            public List<List<(double, double)>> cpts;
-            public List<List<(double, double)>> cptsR;
+            public List<List<(double u, double x)>> cpts;
+            public List<List<(double u, double x)>> cptsR;
             public List<List<int>> chains;
             public Dictionary<(int, int), int> rel;
             public Dictionary<(int, int), int> forced;
@@ -181,7 +181,7 @@ namespace SelectOR
             public Dictionary<(int, int), int> xrow;
             public Dictionary<int, (double, double)> groupAt;
             public Dictionary<int, List<(float, float)>> occ;
-            public List<(PointF, PointF, int)> segs;
+            public List<(PointF A, PointF B, int Edge)> segs;
             public Dictionary<(int, int), bool> realX;
             public RoomMapGeo geo;
             public Func<(double, string), bool> platformTestA;
@@ -214,11 +214,7 @@ namespace SelectOR
 
             internal double PointU((double, double) p) => schematic.U(p.Item1, p.Item2);
 
-            internal double PointUAlt((double, double) p) => schematic.U(p.Item1, p.Item2);
-
             internal double PointV((double, double) p) => schematic.V(p.Item1, p.Item2);
-
-            internal double PointVAlt((double, double) p) => schematic.V(p.Item1, p.Item2);
 
             /// <summary>
             /// When a sub-path is active, the last local cross offset replaces the point's own V,
@@ -549,7 +545,7 @@ namespace SelectOR
             {
                 var pts = T[e].Item1;
                 double span = pts.Max(p => p.Item1) - pts.Min(p => p.Item1);
-                if (g.Edges[e].Platforms.Any(MinePlatformB) && span > 30d)
+                if (g.Edges[e].Platforms.Any(MinePlatformA) && span > 30d)
                     return true;
                 if (schematic._line && span > 5d)
                     return true;
@@ -567,7 +563,7 @@ namespace SelectOR
                 // left out unless it carries one of this station's platforms or is part of a
                 // scissors.
                 if (openA && openB && span < 250d && rise >= 10d && rise >= 0.25 * span
-                    && !edge.Platforms.Any(MinePlatformC)
+                    && !edge.Platforms.Any(MinePlatformA)
                     && !sciss.Diagonals.Contains(e)
                     && !sciss.Parallels.Contains(e)
                     && CrossesOther(e))
@@ -576,10 +572,6 @@ namespace SelectOR
                 // less.
                 return span > 8d || !(openA && openB);
             }
-
-            internal bool MinePlatformB((double, string) pl) => schematic.Mine(pl.Item2);
-
-            internal bool MinePlatformC((double, string) pl) => schematic.Mine(pl.Item2);
 
             internal (double, double) USpan(int e) =>
                 (T[e].Item1.Min(p => p.Item1), T[e].Item1.Max(p => p.Item1));
@@ -612,9 +604,7 @@ namespace SelectOR
             /// <summary>
             /// The predicate is created on first use and then reused.
             /// </summary>
-            internal bool HasMinePlatform(int e) => g.Edges[e].Platforms.Any(mineTest ??= MinePlatformD);
-
-            internal bool MinePlatformD((double, string) pl) => schematic.Mine(pl.Item2);
+            internal bool HasMinePlatform(int e) => g.Edges[e].Platforms.Any(mineTest ??= MinePlatformA);
         }
     }
 }

@@ -9,13 +9,13 @@ namespace SelectOR
 {
     public sealed partial class Schematic
     {
-        private sealed partial class brk
+        private sealed partial class LayoutContext
         {
             internal List<PointF> phy(int e)
             {
                 RouteGraph.Edge lead = g.Edges[e];
                 List<(double mine, PointF joinPoint)> cands = new List<(double, PointF)>();
-                foreach (Track t in pdk.Tracks)
+                foreach (Track t in schematic.Tracks)
                 {
                     // Only flat tracks whose edges phx relates to this one are tested for
                     // crossings.
@@ -48,7 +48,7 @@ namespace SelectOR
                             double theirs = oe.Cum[j - 1] + oo * (oe.Cum[j] - oe.Cum[j - 1]);
                             // A crossing whose distance along the other edge has no drawn point is
                             // dropped.
-                            if (!pdk.MapOff(t.Edge, theirs, out PointF jp)) continue;
+                            if (!schematic.MapOff(t.Edge, theirs, out PointF jp)) continue;
                             PointF[] pts = t.Pts;
                             float tot = 0f;
                             for (int k = 1; k < pts.Length; k++) tot += Dist(pts[k - 1], pts[k]);
@@ -96,9 +96,9 @@ namespace SelectOR
 
             internal int pia(int k) => rowOf.ContainsKey(k) ? 0 : 1;
 
-            internal double pib(int n) => pfn(n).Item1;
+            internal double pib(int n) => NodeUV(n).Item1;
 
-            internal double pic(int n) => pfn(n).Item2;
+            internal double pic(int n) => NodeUV(n).Item2;
 
             internal int pie(int n)
             {
@@ -121,8 +121,6 @@ namespace SelectOR
             }
 
             internal bool pih(Track t) => sciss.Diagonals.Contains(t.Edge);
-
-            internal bool pii((double p, string c) pl) => pdk.Mine(pl.c);
         }
 
         private sealed class brl
@@ -185,7 +183,7 @@ namespace SelectOR
         {
             public HashSet<int> keep;
 
-            public Schematic.brk pir;
+            public Schematic.LayoutContext pir;
 
             public Func<int, bool> pis;
 
@@ -198,7 +196,7 @@ namespace SelectOR
 
             public Schematic.brq piu;
 
-            internal bool piv((double, double, double) p) => piu.pir.per(e, p);
+            internal bool piv((double, double, double) p) => piu.pir.KeepsPoint(e, p);
         }
 
         private sealed class brs
@@ -218,9 +216,9 @@ namespace SelectOR
         {
             public List<int> cb;
 
-            public Schematic.brk pix;
+            public Schematic.LayoutContext pix;
 
-            internal bool piy(int x) => cb.Any((int y) => pix.pfy(x, y));
+            internal bool piy(int x) => cb.Any((int y) => pix.Overlaps(x, y));
         }
 
         private sealed class brw
@@ -237,7 +235,7 @@ namespace SelectOR
         {
             public int e;
 
-            public Schematic.brk pjc;
+            public Schematic.LayoutContext pjc;
 
             internal bool pjd((double, double, double) p) => pjc.pgg(e, p.Item3);
         }
@@ -246,16 +244,16 @@ namespace SelectOR
         {
             public int b;
 
-            public Schematic.brk pjg;
+            public Schematic.LayoutContext pjg;
 
-            internal bool pjh(int x) => pjg.chains[b].Any((int y) => pjg.pfy(x, y));
+            internal bool pjh(int x) => pjg.chains[b].Any((int y) => pjg.Overlaps(x, y));
         }
 
         private sealed class bsc
         {
             public int c;
 
-            public Schematic.brk pjk;
+            public Schematic.LayoutContext pjk;
 
             public Func<int, bool> pjl;
 
@@ -275,7 +273,7 @@ namespace SelectOR
         {
             public int c;
 
-            public Schematic.brk pjp;
+            public Schematic.LayoutContext pjp;
 
             internal bool pjq(int m) => m != c && pjp.pgm(m, c);
         }
@@ -284,18 +282,18 @@ namespace SelectOR
         {
             public int n;
 
-            public Schematic.brk pjr;
+            public Schematic.LayoutContext pjr;
 
             internal bool pjt(int e) =>
                                         !pjr.internalEdge.Contains(e) && pjr.rowOf.ContainsKey(e) &&
-                                        (pjr.pfq(pjr.g.Edges[e].A) == n || pjr.pfq(pjr.g.Edges[e].B) == n);
+                                        (pjr.GroupOf(pjr.g.Edges[e].A) == n || pjr.GroupOf(pjr.g.Edges[e].B) == n);
         }
 
         private sealed class bsg
         {
             public int n0;
 
-            public Schematic.brk pju;
+            public Schematic.LayoutContext pju;
 
             internal int pjv(int e) => pju.phk(e, n0);
         }
@@ -304,9 +302,9 @@ namespace SelectOR
         {
             public int n;
 
-            public Schematic.brk pjw;
+            public Schematic.LayoutContext pjw;
 
-            internal bool pjx(int e) => pjw.peq(e, pjw.g.Edges[e].A == n ? 0.0 : pjw.g.Edges[e].Len);
+            internal bool pjx(int e) => pjw.ParallelInBand(e, pjw.g.Edges[e].A == n ? 0.0 : pjw.g.Edges[e].Len);
         }
 
         private sealed class bsi
@@ -337,7 +335,7 @@ namespace SelectOR
         {
             public int e;
 
-            public Schematic.brk pke;
+            public Schematic.LayoutContext pke;
 
             internal (List<PointF> pts, double len) pkf((List<PointF> pts, double len) c) =>
                                         (c.pts, c.len + 10 * pke.phz(c.pts, e));
@@ -354,13 +352,13 @@ namespace SelectOR
         {
             public int n;
 
-            public Schematic.brk pkh;
+            public Schematic.LayoutContext pkh;
 
             /// <summary>
             /// True when edge f is drawn and its drawn range reaches node n within 0.5.
             /// </summary>
             internal bool pki(int f) =>
-                                        pkh.pdk._byEdge.ContainsKey(f) && pkh.pdk._offRange.TryGetValue(f, out var r) &&
+                                        pkh.schematic._byEdge.ContainsKey(f) && pkh.schematic._offRange.TryGetValue(f, out var r) &&
                                         (pkh.g.Edges[f].A == n ? r.Item1 <= .5 : r.Item2 >= pkh.g.Edges[f].Len - .5);
         }
 
@@ -431,7 +429,7 @@ namespace SelectOR
 
             public int sface;
 
-            public Schematic.brk pkt;
+            public Schematic.LayoutContext pkt;
 
             /// <summary>
             /// Matches a signal with the same face that sits within 8 in X and 2 in Y, so
@@ -477,33 +475,33 @@ namespace SelectOR
         {
             public int e;
 
-            public Schematic.brk pkx;
+            public Schematic.LayoutContext pkx;
 
-            internal bool pky((double, double, double) p) => pkx.per(e, p);
+            internal bool pky((double, double, double) p) => pkx.KeepsPoint(e, p);
 
-            internal bool pkz((double, double, double) q) => pkx.per(e, q);
+            internal bool pkz((double, double, double) q) => pkx.KeepsPoint(e, q);
         }
 
         private sealed class btb
         {
             public int e;
 
-            public Schematic.brk pla;
+            public Schematic.LayoutContext pla;
 
-            internal bool plb((double, double, double) p) => pla.per(e, p);
+            internal bool plb((double, double, double) p) => pla.KeepsPoint(e, p);
 
-            internal bool plc((double, double, double) q) => pla.per(e, q);
+            internal bool plc((double, double, double) q) => pla.KeepsPoint(e, q);
         }
 
         private sealed class btc
         {
             public int e;
 
-            public Schematic.brk pld;
+            public Schematic.LayoutContext pld;
 
-            internal bool ple((double, double, double) p) => pld.per(e, p);
+            internal bool ple((double, double, double) p) => pld.KeepsPoint(e, p);
 
-            internal bool plf((double, double, double) q) => pld.per(e, q);
+            internal bool plf((double, double, double) q) => pld.KeepsPoint(e, q);
         }
 
         private sealed class btd
@@ -544,7 +542,7 @@ namespace SelectOR
                 if (Math.Abs(q.pre) > plg.pld.vMaxB) return false;
                 // When there is no clip table or no entry for this edge, every offset passes.
                 // Otherwise the offset must lie inside the clip range, give or take 0.01.
-                return plg.pld.pdk._clip == null || !plg.pld.pdk._clip.TryGetValue(plg.e, out var c) ||
+                return plg.pld.schematic._clip == null || !plg.pld.schematic._clip.TryGetValue(plg.e, out var c) ||
                        q.off >= c.Item1 - .01 && q.off <= c.Item2 + .01;
             }
         }
@@ -574,7 +572,7 @@ namespace SelectOR
             {
                 Track t = pll._byEdge[e];
                 // The points are reversed when needed so they always start at node n.
-                return g.Edges[e].A != n ? t.Pts.Reverse().ToArray() : t.Pts;
+                return g.Edges[e].A != n ? Enumerable.Reverse(t.Pts).ToArray() : t.Pts;
             }
 
             internal int plo(int e, int n)
@@ -591,7 +589,7 @@ namespace SelectOR
             internal int plp(int e, int n) { return g.Edges[e].A != n ? g.Edges[e].A : g.Edges[e].B; }
 
             internal PointF[] plq(int e, int startNode, PointF[] pts) =>
-                                        g.Edges[e].A != startNode ? pts.Reverse().ToArray() : pts;
+                                        g.Edges[e].A != startNode ? Enumerable.Reverse(pts).ToArray() : pts;
         }
 
         private sealed class btg
@@ -678,7 +676,7 @@ namespace SelectOR
             public Dictionary<(int, int), List<int>> ggrid;
 
             public List<(Schematic.BandDef b, List<(double x, double z)> pts,
-                         List<List<(double x, double z)>> freeChains, Schematic attach, double d0, double a0)> P;
+                         List<List<(double x, double z)>> freeChains, Schematic s, double cw, double a0)> P;
 
             public HashSet<(int, int, int, int)> conn;
 

@@ -29,7 +29,7 @@ public sealed partial class Schematic
     private double _spLastLocal;
     private (double S, double T)? _want;
     private Dictionary<int, (double A, double B)> _clip;
-    private List<(double S, double T)> _knots;
+    private List<(double u, double o)> _knots;
     private const double MinGap = 12d;
     private List<(double S, double T)> _anchors;
     private bool _line;
@@ -155,10 +155,10 @@ public sealed partial class Schematic
     /// count is at least 1, so the division is defined. Sorting uses the current culture for
     /// display order.
     /// </summary>
-    public static List<(string, double, double, int)> Stations(RouteGraph g)
+    public static List<(string Name, double X, double Y, int N)> Stations(RouteGraph g)
     {
         var acc = new Dictionary<string, (double, double, int)>(StringComparer.Ordinal);
-        if (g?.Edges == null) return new List<(string, double, double, int)>();
+        if (g?.Edges == null) return new List<(string Name, double X, double Y, int N)>();
         for (int i = 0; i < g.Edges.Length; i++)
         {
             foreach (var (at, name) in g.Edges[i].Platforms)

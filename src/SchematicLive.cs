@@ -11,10 +11,10 @@ namespace SelectOR
         public readonly System.Collections.Generic.HashSet<int> Flash = new System.Collections.Generic.HashSet<int>();
         /// <summary>
         /// Occupied, Route, Cancelling and Queued are keyed by edge, each holding offset ranges on
-        /// that edge; Route ranges also mark whether they belong to this station.
+        /// that edge; Route ranges also mark whether they are a call-on route.
         /// </summary>
         public readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double a, double b)>> Occupied = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double, double)>>();
-        public readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double a, double b, bool mine)>> Route = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double, double, bool)>>();
+        public readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double From, double To, bool CallOn)>> Route = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double, double, bool)>>();
         public readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double a, double b)>> Cancelling = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double, double)>>();
         public readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double a, double b)>> Queued = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double, double)>>();
         public readonly System.Collections.Generic.HashSet<int> Discord = new System.Collections.Generic.HashSet<int>();
@@ -31,7 +31,7 @@ namespace SelectOR
         /// <summary>
         /// LevelClosed may be null, unlike the readonly collections above.
         /// </summary>
-        public System.Collections.Generic.HashSet<int> LevelClosed;
+        public System.Func<PasosNivel.Cr, bool> LevelClosed;
         public SchematicLive() {}
     }
 

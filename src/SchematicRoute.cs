@@ -6,7 +6,7 @@ namespace SelectOR
 {
     public sealed partial class Schematic
     {
-        private sealed partial class brk
+        private sealed partial class LayoutContext
         {
             /// <summary>
             /// Weighted median of the segment midpoints' second coordinate, each weighted by its
@@ -34,7 +34,7 @@ namespace SelectOR
                 (double X, double Y) pt = g.PointAt(e, off);
                 double x = pt.X;
                 double y = pt.Y;
-                return per(e, (x, y, off));
+                return KeepsPoint(e, (x, y, off));
             }
             internal List<(double u, double x)> pgh(List<int> ch) => ch.SelectMany(e => pgi(e)).OrderBy(pt => pt.u).ToList();
 
@@ -45,7 +45,7 @@ namespace SelectOR
             /// cross-extent exceeds 70% of its summed along-extent. The result is memoized in
             /// weakC.
             /// </summary>
-            internal bool pgj(int c) { if (weakC.TryGetValue(c, out bool v)) { return v; } v = false; if (cpts[c].Count > 0 && cptsR[c].Count < 0.20 * cpts[c].Count) { double sL = 0, sB = 0; foreach (int e in chains[c]) { var ed = g.Edges[e]; sL += Math.Abs(pdk.U(ed.X[^1], ed.Y[^1]) - pdk.U(ed.X[0], ed.Y[0])); sB += Math.Abs(pdk.V(ed.X[^1], ed.Y[^1]) - pdk.V(ed.X[0], ed.Y[0])); } v = sB > 0.7 * sL; } weakC[c] = v; return v; }
+            internal bool pgj(int c) { if (weakC.TryGetValue(c, out bool v)) { return v; } v = false; if (cpts[c].Count > 0 && cptsR[c].Count < 0.20 * cpts[c].Count) { double sL = 0, sB = 0; foreach (int e in chains[c]) { var ed = g.Edges[e]; sL += Math.Abs(schematic.U(ed.X[^1], ed.Y[^1]) - schematic.U(ed.X[0], ed.Y[0])); sB += Math.Abs(schematic.V(ed.X[^1], ed.Y[^1]) - schematic.V(ed.X[0], ed.Y[0])); } v = sB > 0.7 * sL; } weakC[c] = v; return v; }
 
             /// <summary>
             /// Interpolates chain c's lateral value at station u from cptsR. Returns null outside
@@ -155,13 +155,13 @@ namespace SelectOR
                     {
                         // The side is taken only where the path projection is defined on both
                         // sides of the sample point, 3 units before and after it.
-                        if (!pdk.PathUV(e, s - 3, out double u0, out _) || !pdk.PathUV(e, s + 3, out double u1, out _)) { continue; }
+                        if (!schematic.PathUV(e, s - 3, out double u0, out _) || !schematic.PathUV(e, s + 3, out double u1, out _)) { continue; }
                         // Samples whose 6-unit chord advances less than 1 in station are skipped,
                         // since the direction is unclear there. Samples whose mid-station lies
                         // outside [lo, hi] are skipped as well.
                         if (Math.Abs(u1 - u0) < 1 || (u0 + u1) / 2 < lo || (u0 + u1) / 2 > hi) { continue; }
                         var (px, py) = g.PointAt(e, s);
-                        double us = pdk.U(px, py);
+                        double us = schematic.U(px, py);
                         if (us < loU - SpCell || us > hiU + SpCell) { continue; }
                         var (x0, y0) = g.PointAt(e, s - 3);
                         var (x1, y1) = g.PointAt(e, s + 3);
@@ -192,7 +192,7 @@ namespace SelectOR
                     }
                 }
                 string dbg = Environment.GetEnvironmentVariable("SELECTOR_ESQ_DEBUG");
-                if (!string.IsNullOrEmpty(dbg) && pdk.Station.Contains(dbg))
+                if (!string.IsNullOrEmpty(dbg) && schematic.Station.Contains(dbg))
                 {
                     Console.WriteLine($"  lado local {a} [{string.Join(",", chains[a])}] / {b} [{string.Join(",", chains[b])}]: izq {left} dcha {right}");
                 }
@@ -259,7 +259,7 @@ namespace SelectOR
                     {
                         int loc = pgt(a, b, lo, hi);
                         string dbg = Environment.GetEnvironmentVariable("SELECTOR_ESQ_DEBUG");
-                        if (!string.IsNullOrEmpty(dbg) && pdk.Station.Contains(dbg))
+                        if (!string.IsNullOrEmpty(dbg) && schematic.Station.Contains(dbg))
                         {
                             int w = 0, x = 0;
                             for (double u = lo; u <= hi; u += 8)
@@ -350,8 +350,7 @@ namespace SelectOR
             }
             // ¿tiene la cadena algún andén de la estación?
             internal bool phd(int c) => chains[c].Any(x => phe(x));
-            internal bool phe(int x) => g.Edges[x].Platforms.Any(phf);
-            internal bool phf((double, string) pl) => pdk.Mine(pl.Item2);
+            internal bool phe(int x) => g.Edges[x].Platforms.Any(MinePlatformA);
 
             // expande los índices de cadena de un nivel a sus tramos
             internal (double cota, List<int> ch) phg((double cota, List<int> ch) l) => (l.cota, l.ch.SelectMany(i => chains[i]).ToList());
@@ -374,8 +373,8 @@ namespace SelectOR
             internal int phk(int e, int n) => g.Edges[e].A == n ? g.Edges[e].B : g.Edges[e].A;
             internal bool phl(int q) => !nrow.ContainsKey(q);
             internal void phm(int q, double u) { var o = ns[q]; ns[q] = (u, o.Item2, o.Item3, o.Item4, o.Item5); }
-            internal double phn(int q) => pfn(q).Item1;
-            internal double pho(int q) => pfn(q).Item1;
+            internal double phn(int q) => NodeUV(q).Item1;
+            internal double pho(int q) => NodeUV(q).Item1;
             // a qué fila se une el tramo `e` por cada uno de sus extremos
             internal (double u, int row, char k, int n) php(int e, int side)
             {
@@ -387,7 +386,7 @@ namespace SelectOR
                 if (xrow.TryGetValue((e, side), out int rr)) { return (q.u, rr, 'x', n); }
                 if (!o16 && n >= 0)
                 {
-                    int gr = pfq(n);
+                    int gr = GroupOf(n);
                     if (groupAt.TryGetValue(gr, out var gc))
                     {
                         return (gc.Item1, nrow[gr], 'g', gr);
@@ -397,11 +396,11 @@ namespace SelectOR
                         // At a dead end the edge keeps its own row if it has one. Otherwise the
                         // row nearest its end value is used.
                         int i = rowOf.TryGetValue(e, out var vv) ? vv : phi(q.x);
-                        return (pfn(n).Item1, i, 'e', n);
+                        return (NodeUV(n).Item1, i, 'e', n);
                     }
                     if (nrow.TryGetValue(gr, out var ww))
                     {
-                        return (pfn(gr).Item1, ww, 'j', gr);
+                        return (NodeUV(gr).Item1, ww, 'j', gr);
                     }
                 }
                 int v = rowOf.TryGetValue(e, out var yy) ? yy : -1;
@@ -411,7 +410,7 @@ namespace SelectOR
                     bool divide = side == 0 ? oB : oA;
                     // An unassigned edge marked at this end borrows the row of its far node's
                     // group, unless its far end is marked too.
-                    if (!divide && m >= 0 && nrow.TryGetValue(pfq(m), out int r1)) { v = r1; }
+                    if (!divide && m >= 0 && nrow.TryGetValue(GroupOf(m), out int r1)) { v = r1; }
                 }
                 if (v < 0) { v = phi(q.x); }
                 return (q.u, v, o16 ? 'x' : 'o', n);
@@ -443,7 +442,7 @@ namespace SelectOR
                 return d == double.MaxValue ? double.NaN : d;
             }
             // ¿cae la estación dentro del tramo mostrado?
-            internal bool phs(double u) => u >= pdk._u0 - 1.0 && u <= pdk._u1 + 1.0;
+            internal bool phs(double u) => u >= schematic._u0 - 1.0 && u <= schematic._u1 + 1.0;
             // holgura para la punta de `e` cuando otro tramo del mismo nudo sigue más allá hacia el mismo lado
             internal double pht(int e, int side)
             {

@@ -106,7 +106,7 @@ public sealed partial class Schematic
 			if (placed.Any(o => !pqj(i, o) && SelectOR.Schematic.Overlap(S[o].Bounds, RectangleF.Inflate(r, px, py)) > .5f)) return true;
 			int bi = pqi(i);
 			if (bi <= 0)
-				return placed.Any(o => SelectOR.Schematic.Overlap(S[o].Bounds, RectangleF.Inflate(r, px, py)) > .5f);
+				return OverlapsPlaced(RectangleF.Inflate(r, px, py));
 			// Blocks are built once, on the first check for a station in a block, and reused after
 			// that.
 			if (blocks == null) BuildBlocks();
@@ -173,32 +173,13 @@ public sealed partial class Schematic
 		/// <summary>Stations not yet placed.</summary>
 		internal bool Unplaced(int i) { return !placedSet.Contains(i); }
 
-		internal RectangleF BoundsAt(int o) { return S[o].Bounds; }
-		internal string StationName(int i) { return S[i].Station; }
-		internal string StationAt(int o) { return S[o].Station; }
 		internal Schematic SchematicAt(int i) { return S[i]; }
-
-		/// <summary>World position of a port: its point on its edge, or else the end of the first edge at its node.</summary>
-		internal (double, double) TipPosition(Port p)
-		{
-			if (p.Edge >= 0) return g.PointAt(p.Edge, p.Off);
-			foreach (int e in g.EdgesAt(p.Node))
-			{
-				var ed = g.Edges[e];
-				// An edge's polyline starts at A, so its first point is used when the port's node
-				// is A and its last point otherwise.
-				var (x, y) = ed.A == p.Node ? (ed.X[0], ed.Y[0]) : (ed.X[^1], ed.Y[^1]);
-				return (x, y);
-			}
-			// A port with no edge and no edges at its node falls back to the origin.
-			return (0, 0);
-		}
 
 		/// <summary>Name of the station nearest the port's position. Unless the zone is a line, the station
 		/// itself is left out.</summary>
 		internal string NearestStation(Port p, int not)
 		{
-			var (x, y) = TipPosition(p);
+			var (x, y) = pqo(p);
 			return stl.Where(t => Z[not].Line || t.Item1 != S[not].Station)
 				.OrderBy(t => (t.Item2 - x) * (t.Item2 - x) + (t.Item3 - y) * (t.Item3 - y)).Select(t => t.Item1).FirstOrDefault();
 		}
