@@ -300,6 +300,17 @@ namespace SelectOR
         }
 
         /// <summary>
+        /// Los itinerarios posibles desde la señal que está en (e, off) mirando en el sentido dir, hasta la
+        /// siguiente señal del mismo sentido o el final de la vía, a lo sumo maxM metros.
+        /// </summary>
+        public static System.Collections.Generic.List<ItinOption> Options(RouteGraph g, System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double off, int dir, int obj)>> sbe, int e, double off, int dir, double maxM)
+        {
+            var a = new ItinSearch { g = g, sbe = sbe, res = new System.Collections.Generic.List<ItinOption>(), maxM = maxM };
+            ExploreItinerary(e, off, dir, 0, new System.Collections.Generic.List<(int nd, int pos)>(), new System.Collections.Generic.List<(int e, double a, double b)>(), 0, ref a);
+            return a.res;
+        }
+
+        /// <summary>
         /// Depth-first search from a signal listing every route to the next signal facing the same
         /// way, each with the switch positions it needs.
         /// </summary>
