@@ -12,7 +12,8 @@ public sealed partial class Schematic
 
         // estimación de zona y nombre, para determinar la estación en base a la vía marcada
         // una estación cuyo esquema falla no impide las demás
-        var named = st.Select(new CoverContext { g = g, st = st }.TryBuild)
+        var cc = new CoverContext { g = g, st = st };
+        var named = st.Select(cc.TryBuild)
             .Where(x => x != null)
             .ToList();
 
@@ -101,7 +102,10 @@ public sealed partial class Schematic
             // 40-unit step) are dropped and get no zone.
             if (pts.Count < 4) continue;
             List<List<(double x, double y)>> chunks = [];
-            FromHere(pts, 0);
+            // tramos de unos 3 km a lo largo de su eje, partidos en dos si una línea no los cubre
+            var split = new SplitState { chunks = chunks };
+            (cc.whole, cc.uncAt) = (whole, uncAt);
+            cc.Split(pts, 0, ref split);
             foreach (var chunk in chunks)
             {
                 string Name((double X, double Y) p)
@@ -109,8 +113,8 @@ public sealed partial class Schematic
                     // nueva estación si coincide con alguna existente en posición
                     var z = named.FirstOrDefault(b => b.Covers(uncAt[p].E, uncAt[p].Off));
                     // An endpoint covered by a station diagram takes that station's name,
-                    // otherwise a fallback line name.
-                    return z != null ? z.Station : $"Línea {Streets(p)}";
+                    // otherwise the name of the nearest station.
+                    return z != null ? z.Station : cc.NearestStation(p);
                 }
                 var ep1 = chunk[0];
                 var ep2 = chunk[^1];

@@ -133,18 +133,22 @@ public sealed partial class Schematic
         var all = Tracks.SelectMany(t => t.Pts).ToList();
         Bounds = RectangleF.FromLTRB(all.Min(q => q.X), all.Min(q => q.Y), all.Max(q => q.X), all.Max(q => q.Y));
         foreach (var p in Platforms) Bounds = RectangleF.Union(Bounds, RectangleF.Inflate(p.Bar, 0, 3));
-        // salidas: las puntas cortadas y las que llegan a un nudo del que sale vía no dibujada
+        // salidas: las puntas cortadas y las que llegan a un nudo del que sale vía no dibujada; hacia la
+        // estación que hay más allá (en la misma arista, si la tiene tras el corte)
         float mid = Bounds.Left + Bounds.Width / 2;
         foreach (var t in Tracks)
             for (int s = 0; s < 2; s++)
             {
                 var ed = g.Edges[t.Edge];
                 int n = s == 0 ? ed.A : ed.B;
-                bool open = t.EndKind[s] == 'x' || n >= 0 && t.EndKind[s] != 'e'
-                    && g.EdgesAt(n).Any(f => !_byEdge.ContainsKey(f) && !c.internalEdge.Contains(f) && !g.IsDeadEnd(c.phk(f, n)));
+                var (f, to) = _offRange[t.Edge];
+                string beyond = t.EndKind[s] != 'x' ? null : ed.Platforms.Where(c.ForeignPlatform).Where(q => s == 0 ? q.Off < f : q.Off > to)
+                    .OrderBy(q => Math.Abs(q.Off - (s == 0 ? f : to))).Select(q => q.Station).FirstOrDefault();
+                bool open = t.EndKind[s] == 'x' && (beyond != null || n >= 0 && !g.IsDeadEnd(n)) || n >= 0 && t.EndKind[s] != 'e' && t.EndKind[s] != 'x'
+                    && g.EdgesAt(n).Any(e => !_byEdge.ContainsKey(e) && !c.internalEdge.Contains(e) && !g.IsDeadEnd(c.phk(e, n)));
                 if (!open) continue;
                 var p = s == 0 ? t.Pts[0] : t.Pts[^1];
-                var x = new bsy { nm = NextStation(t.Edge, s), p = p, right = p.X >= mid };
+                var x = new bsy { nm = beyond ?? NextStation(t.Edge, s), p = p, right = p.X >= mid };
                 if (!Exits.Any(x.pkw)) Exits.Add(new Exit { At = p, Edge = t.Edge, Node = n, Station = x.nm, Right = x.right });
             }
     }

@@ -78,7 +78,8 @@ public sealed partial class Schematic
         c.myDist = mine.Count == 0 ? null : mine.Count == 1 ? mine[0]
             : mine.SelectMany(d => d).GroupBy(kv => kv.Key).ToDictionary(q => q.Key, q => q.Min(kv => kv.Value));
         c.otherDist = sd.Where(_bandSt == null ? c.OtherStation : c.OutOfBandStation).Select(kv => kv.Value).ToList();
-        // las gargantas: las agujas a menos de 600 m de los andenes que no quedan más cerca de otra estación
+        // las gargantas: las agujas a menos de 600 m de los andenes que no quedan más cerca de otra estación;
+        // la zona sigue 60 m más allá de la última
         if (c.myDist != null)
             foreach (var kv in c.myDist)
             {
