@@ -9,6 +9,7 @@ public sealed partial class Schematic
     void Furnish(LayoutContext c)
     {
         var g = _g;
+        if (Tracks.Count == 0) return;
         var tip = new btf { g = g, pll = this };
         // agujas sueltas (las de un escape van en su grupo)
         foreach (int n in c.ns.Keys)
