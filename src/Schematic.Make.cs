@@ -156,7 +156,13 @@ public sealed partial class Schematic
         foreach (var gr in c.group.GroupBy(kv => kv.Value, kv => kv.Key))
             c.groupAt[gr.Key] = (gr.Average(n => c.NodeUV(n).Item1), gr.Average(n => c.NodeUV(n).Item2));
         foreach (int e in c.T.Keys) if (c.IsGroupInternal(e)) c.internalEdge.Add(e);
-        // fuera: lo que KeepEdge descarta y, en una estación, las gargantas ajenas sin andén propio
+        // fuera: lo que KeepEdge descarta, salvo los enlaces entre dos agujas (van de fila a fila, sin fila
+        // propia) y, en una estación, las gargantas ajenas sin andén propio
+        bool Joins(int e)
+        {
+            var ed = g.Edges[e];
+            return !c.T[e].Item2 && !c.T[e].Item3 && ed.A >= 0 && ed.B >= 0 && g.EdgesAt(ed.A).Count >= 3 && g.EdgesAt(ed.B).Count >= 3;
+        }
         bool Foreign(int e)
         {
             var ed = g.Edges[e];
@@ -164,7 +170,7 @@ public sealed partial class Schematic
             return (a || b) && !c.HasMinePlatform(e) && (a || c.T[e].Item2 || ed.A < 0 || g.IsDeadEnd(ed.A))
                 && (b || c.T[e].Item3 || ed.B < 0 || g.IsDeadEnd(ed.B));
         }
-        foreach (int e in c.T.Keys.Where(e => !c.internalEdge.Contains(e) && (!c.KeepEdge(e) || Foreign(e))).ToList()) c.T.Remove(e);
+        foreach (int e in c.T.Keys.Where(e => !c.internalEdge.Contains(e) && (!c.KeepEdge(e) && !Joins(e) || Foreign(e))).ToList()) c.T.Remove(e);
         foreach (int n in c.divergeOf.Keys.ToList()) if (!c.T.ContainsKey(c.divergeOf[n])) c.divergeOf.Remove(n);
         if (IsBand && c.T.Count > 0)
         {
@@ -177,7 +183,7 @@ public sealed partial class Schematic
     void Chain(LayoutContext c)
     {
         var g = _g;
-        foreach (int e in c.T.Keys) if (!c.internalEdge.Contains(e)) c.chainOf[e] = new List<int> { e };
+        foreach (int e in c.T.Keys.Where(c.KeepExternal).ToList()) c.chainOf[e] = new List<int> { e };
         foreach (int n in c.ns.Keys)
         {
             if (c.group.ContainsKey(n)) continue;
@@ -255,14 +261,15 @@ public sealed partial class Schematic
         }
     }
 
-    /// <summary>Abscisas: entre dos sucesos consecutivos (nudos, puntas de traza) el hueco crece con Gx.</summary>
+    /// <summary>Abscisas: entre dos sucesos consecutivos (nudos, puntas de traza) a más de Gap el hueco crece con
+    /// Gx; los que distan menos van juntos.</summary>
     void SetKnots(LayoutContext c)
     {
         var us = c.T.Values.SelectMany(t => new[] { t.Item1[0].Item1, t.Item1[^1].Item1 })
             .Concat(c.ns.Where(kv => c.NodeInView(kv.Key) || c.myDist == null).Select(kv => kv.Value.Item1)).OrderBy(u => u).ToList();
         _knots = new List<(double u, double o)>();
         foreach (double u in us)
-            if (_knots.Count == 0 || u - _knots[^1].u > 0.5) _knots.Add((u, _knots.Count == 0 ? 0 : _knots[^1].o + Gx(u - _knots[^1].u)));
+            if (_knots.Count == 0 || u - _knots[^1].u > Gap) _knots.Add((u, _knots.Count == 0 ? 0 : _knots[^1].o + Gx(u - _knots[^1].u)));
         if (_knots.Count < 2) _knots = null;
     }
 

@@ -27,8 +27,8 @@ public sealed partial class Schematic
         }
         L.N = L.S.Count;
         if (L.N == 0) return null;
-        // lo que dibujan varias zonas: primero las estaciones y, entre iguales, la que más dibuja; las demás se
-        // quedan con el lado más largo de lo que les sobra, o sin la arista
+        // lo que dibujan varias zonas: primero las estaciones y, entre iguales, la que más dibuja; cada una de las
+        // demás se queda con el trozo más largo de lo que le dejan las anteriores, o sin la arista
         var claims = new Dictionary<int, List<(int, double, double)>>();
         for (int i = 0; i < L.N; i++)
             foreach (int e in L.S[i].DrawnEdges)
@@ -37,13 +37,17 @@ public sealed partial class Schematic
         L.clip = Enumerable.Range(0, L.N).Select(_ => new Dictionary<int, (double, double)>()).ToList();
         foreach (var kv in claims.Where(kv => kv.Value.Count > 1))
         {
-            var (w, wa, wb) = kv.Value.OrderBy(L.pph).ThenByDescending(t => t.Item3 - t.Item2).First();
-            foreach (var (i, a, b) in kv.Value)
+            var kept = new List<(double, double)>();
+            foreach (var (i, a, b) in kv.Value.OrderBy(L.pph).ThenByDescending(t => t.Item3 - t.Item2))
             {
-                if (i == w || Math.Min(b, wb) - Math.Max(a, wa) <= 1) continue;
-                var rest = wa - a >= b - wb ? (a, Math.Min(b, wa)) : (Math.Max(a, wb), b);
-                if (rest.Item2 - rest.Item1 > 1) L.clip[i][kv.Key] = rest;
-                else (L.preSkip.TryGetValue(i, out var sk) ? sk : L.preSkip[i] = new()).Add(kv.Key);
+                var left = new List<(double, double)> { (a, b) };
+                foreach (var (ka, kb) in kept)
+                    left = left.SelectMany(p => p.Item2 <= ka + 1 || p.Item1 >= kb - 1 ? new[] { p } : new[] { (p.Item1, ka), (kb, p.Item2) })
+                        .Where(p => p.Item2 - p.Item1 > 1).ToList();
+                if (left.Count == 0) { (L.preSkip.TryGetValue(i, out var sk) ? sk : L.preSkip[i] = new()).Add(kv.Key); continue; }
+                var best = left.OrderByDescending(p => p.Item2 - p.Item1).First();
+                if (best != (a, b)) L.clip[i][kv.Key] = best;
+                kept.Add(best);
             }
         }
         L.skip = Enumerable.Range(0, L.N).Select(L.ppg).ToList();
@@ -76,14 +80,17 @@ public sealed partial class Schematic
             for (int i = 0; i < L.N; i++) L.GV[i] = PolyNearest(gsp, cum, grid, L.S[i]._cx, L.S[i]._cy, true, true).s;
         }
         else for (int i = 0; i < L.N; i++) L.GV[i] = L.S[i]._cx;
-        // la línea principal: desde la zona de partida hasta la más alejada por el eje a la que se llega
+        // la línea principal: desde la zona de partida, hacia la más alejada por el eje a la que se llega, de
+        // cada zona a la siguiente empalmada más cercana en ese sentido
         int i0 = L.S.FindIndex(L.pqc);
         if (i0 < 0) i0 = Enumerable.Range(0, L.N).OrderBy(i => L.GV[i]).First();
-        var prev = new Dictionary<int, int> { [i0] = -1 };
-        var q = new Queue<int>(new[] { i0 });
-        while (q.Count > 0) { int a = q.Dequeue(); foreach (int b in L.adjL[a]) if (!prev.ContainsKey(b)) { prev[b] = a; q.Enqueue(b); } }
-        var chain = new List<int>();
-        for (int a = prev.Keys.OrderByDescending(k => Math.Abs(L.GV[k] - L.GV[i0])).First(); a >= 0; a = prev[a]) chain.Insert(0, a);
+        var seen = new HashSet<int> { i0 };
+        var q = new Queue<int>(seen);
+        while (q.Count > 0) foreach (int b in L.adjL[q.Dequeue()]) if (seen.Add(b)) q.Enqueue(b);
+        int sgn = Math.Sign(L.GV[seen.OrderByDescending(k => Math.Abs(L.GV[k] - L.GV[i0])).First()] - L.GV[i0]);
+        var chain = new List<int> { i0 };
+        for (int a = i0, b; (b = L.adjL[a].Where(j => !chain.Contains(j) && sgn * (L.GV[j] - L.GV[a]) > -1).OrderBy(j => sgn * (L.GV[j] - L.GV[a])).FirstOrDefault(-1)) >= 0; a = b)
+            chain.Add(b);
         L.isChain = new HashSet<int>(chain);
         L.order.AddRange(chain);
         for (int k = 1; k < chain.Count; k++) L.parent[chain[k]] = chain[k - 1];

@@ -69,10 +69,10 @@ public class SchematicTests
         var log = new List<string>();
         var zs = Schematic.Zones(G).Append(new Schematic.Zone { Name = "Cerrada" }).ToList();
         var r = Schematic.RouteZones(G, Geo, "Ruta", zs, log.Add, "Alameda", false);
-        Assert.Equal(new[] { "Alameda", "Bosque", "Línea Alameda – Bosque" }, r.Parts.Select(p => p.Station));
+        Assert.Equal(new[] { "Alameda", "Línea Alameda – Bosque", "Bosque" }, r.Parts.Select(p => p.Station));
         Assert.Contains("Cerrada: sin esquema", log);
-        // Bosque, a la derecha de Alameda, sin pisarla, y un hilo de una a otra
-        Assert.True(r.Parts[1].Bounds.Left > r.Parts[0].Bounds.Right);
-        Assert.NotEmpty(r.Links);
+        // la línea principal de izquierda a derecha, sin pisarse, con hilos entre ellas
+        Assert.True(r.Parts[0].Bounds.Right < r.Parts[1].Bounds.Left && r.Parts[1].Bounds.Right < r.Parts[2].Bounds.Left);
+        Assert.True(r.Links.Count >= 2);
     }
 }
