@@ -94,7 +94,8 @@ public sealed partial class Schematic
         }
         foreach (var cr in c.geo?.LevelCrossings ?? new List<PasosNivel.Cr>())
             if (cr != null && _byEdge.ContainsKey(cr.Edge) && MapOff(cr.Edge, cr.Off, out var at)) LevelXs.Add(new LevelX { Cr = cr, At = at });
-        // andenes: entre cada marca y la que enlaza, con el nombre de la estación más cercana a su centro
+        // andenes: entre cada marca y la que enlaza (si ésta está en otra vía, hasta la punta hacia la que sigue),
+        // con el nombre de la estación más cercana a su centro
         foreach (var t in Tracks)
         {
             var ed = g.Edges[t.Edge];
@@ -103,14 +104,14 @@ public sealed partial class Schematic
             foreach (var mk in ed.PlatformMarks)
             {
                 var v = new bsv { m = mk };
-                if (!ed.PlatformMarks.Any(v.pkp)) continue;
-                var o = ed.PlatformMarks.First(v.pkp);
-                if (o.Off < mk.Off || o.Off == mk.Off && o.Id < mk.Id) continue;
+                bool pair = ed.PlatformMarks.Any(v.pkp);
+                var o = pair ? ed.PlatformMarks.First(v.pkp) : mk.ToEnd ? (Off: ed.Len, mk.Id, mk.Link, false) : (Off: 0d, mk.Id, mk.Link, true);
+                if (pair && (o.Off < mk.Off || o.Off == mk.Off && o.Id < mk.Id)) continue;
                 var near = new bsw { pkr = v, other = o };
                 string st = ed.Platforms.OrderBy(near.pks).Select(q => q.Station).FirstOrDefault();
                 string label = ed.PlatformNames.Where(v.pkq).Select(q => q.Label).FirstOrDefault()
                     ?? ed.PlatformNames.Where(q => q.Id == o.Id).Select(q => q.Label).FirstOrDefault();
-                spans.Add((mk.Off, o.Off, st, label));
+                spans.Add((Math.Min(mk.Off, o.Off), Math.Max(mk.Off, o.Off), st, label));
             }
             // sin marcas: alrededor de los puntos de andén de cada estación
             foreach (var grp in ed.Platforms.Where(q => !spans.Any(s => s.st == q.Station)).GroupBy(q => q.Station))
