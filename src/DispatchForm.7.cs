@@ -42,7 +42,7 @@ namespace SelectOR
                                 // The zone's position is the mean of its anchors; the squared
                                 // distances are compared because the square root does not change
                                 // the order.
-                                var (qx, qz) = (z.Anchors.Average(p => p.wx), z.Anchors.Average(p => p.wz));
+                                var (qx, qz) = (z.Anchors.Average(p => p.X), z.Anchors.Average(p => p.Y));
                                 var d1 = (c1.Mx - qx) * (c1.Mx - qx) + (c1.My - qz) * (c1.My - qz);
                                 var d2 = (c2.Mx - qx) * (c2.Mx - qx) + (c2.My - qz) * (c2.My - qz);
                                 // Ties go to the first-named station.
@@ -53,7 +53,7 @@ namespace SelectOR
                 }
                 // Sin dueño aún: la estación más cercana de las que la reclaman.
                 if (sd == null && BandsOn && BandOfZone(z.Name) > 0 && z.Anchors != null && z.Anchors.Count > 0) {
-                    var (mx, my) = (z.Anchors.Average(p => p.wx), z.Anchors.Average(p => p.wz));
+                    var (mx, my) = (z.Anchors.Average(p => p.X), z.Anchors.Average(p => p.Y));
                     // Looks up centers[h] directly, so every claiming station must have a center
                     // entry or this throws; with no claimant the zone stays ownerless.
                     sd = stations.Where(h => Fms(h, z.Name)).OrderBy(h => (mx - centers[h].Mx) * (mx - centers[h].Mx) + (my - centers[h].My) * (my - centers[h].My)).FirstOrDefault();
