@@ -75,7 +75,7 @@ public sealed class HorarioSalaForm : Form
         var check = DialogKit.Secondary(Tr("Comprobar horario"), 170);
         _max = new NumericUpDown { Minimum = 0, Maximum = 99, Value = 8, Width = Theme.Px(60), BackColor = Theme.Surface2, ForeColor = Theme.Text, Margin = new Padding(0, Theme.Px(8), 0, 0) };
         add.Click += (s, e) => Edit(null);
-        edit.Click += (s, e) => Edit(Sel);
+        edit.Click += (s, e) => { if (Sel != null) Edit(Sel); };
         rec.Click += (s, e) => Route(Sel);
         check.Click += async (s, e) => await CheckAll();
         foreach (Control c in new Control[] { add, edit, rec, check }) { c.Margin = new Padding(0, 0, Theme.Px(8), 0); bar.Controls.Add(c); }
