@@ -24,7 +24,7 @@ namespace SelectOR
                 // A signal faces +1 when its heading points the same way as the edge, judged by
                 // the dot product of the heading with a chord 3 m either side of it, clamped to
                 // the edge ends.
-                var dir = System.Math.Cos(s.Hdg) * (p1.x - p0.x) + System.Math.Sin(s.Hdg) * (p1.y - p0.y) >= 0 ? 1 : -1;
+                var dir = System.Math.Cos(s.Hdg) * (p1.X - p0.X) + System.Math.Sin(s.Hdg) * (p1.Y - p0.Y) >= 0 ? 1 : -1;
                 if (!d.TryGetValue(s.Edge, out var l))
                 {
                     d[s.Edge] = l = new System.Collections.Generic.List<(double, int, int)>();
@@ -297,6 +297,17 @@ namespace SelectOR
             public bool Mine;
             public System.Collections.Generic.List<(int nd, int pos)> Switches = new System.Collections.Generic.List<(int nd, int pos)>();
             public System.Collections.Generic.List<(int e, double a, double b)> Pieces = new System.Collections.Generic.List<(int e, double a, double b)>();
+        }
+
+        /// <summary>
+        /// Los itinerarios posibles desde la señal que está en (e, off) mirando en el sentido dir, hasta la
+        /// siguiente señal del mismo sentido o el final de la vía, a lo sumo maxM metros.
+        /// </summary>
+        public static System.Collections.Generic.List<ItinOption> Options(RouteGraph g, System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<(double off, int dir, int obj)>> sbe, int e, double off, int dir, double maxM)
+        {
+            var a = new ItinSearch { g = g, sbe = sbe, res = new System.Collections.Generic.List<ItinOption>(), maxM = maxM };
+            ExploreItinerary(e, off, dir, 0, new System.Collections.Generic.List<(int nd, int pos)>(), new System.Collections.Generic.List<(int e, double a, double b)>(), 0, ref a);
+            return a.res;
         }
 
         /// <summary>
