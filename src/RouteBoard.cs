@@ -33,7 +33,7 @@ namespace SelectOR
         public readonly HashSet<int> ScissorNodes = new HashSet<int>();
         public readonly List<Sg> Signals = new List<Sg>();
         public readonly List<Plat> Platforms = new List<Plat>();
-        public readonly List<(string, PointF, RectangleF)> Stations = new List<(string, PointF, RectangleF)>();
+        public readonly List<(string Name, PointF At, RectangleF Box)> Stations = new List<(string, PointF, RectangleF)>();
         public readonly List<(string, PointF)> Freight = new List<(string, PointF)>();
         /// Topes de fin de vía
         public readonly List<PointF> Buffers = new List<PointF>();
@@ -1154,6 +1154,7 @@ namespace SelectOR
             public string Station;
             public string Label;
             public PointF[][] Legs = new PointF[2][];
+            public float X, Y;   // en pantalla, del último dibujo
         }
 
         public sealed class Sg
@@ -1161,6 +1162,8 @@ namespace SelectOR
             public RoomMapGeo.Sig S;
             public PointF At;
             public PointF Dir;
+            public float X, Y;   // foco en pantalla, del último dibujo
+            public PointF P => new PointF(X, Y);
             internal Func<PointF?> SideFn;
             private PointF? _sv;
             private PointF _def;

@@ -4,10 +4,10 @@ namespace SelectOR
     public sealed class SchematicLive
     {
         /// <summary>
-        /// One entry per train with its drawn body outline; the lists are cleared and refilled by
+        /// One entry per train: label, subtitle, drawn path, own train, room AI; the lists are cleared and refilled by
         /// the owner and are never replaced, since they are readonly.
         /// </summary>
-        public readonly System.Collections.Generic.List<(string name, string block, System.Drawing.PointF[] body, bool red, bool end)> Trains = new System.Collections.Generic.List<(string, string, System.Drawing.PointF[], bool, bool)>();
+        public readonly System.Collections.Generic.List<(string name, string sub, System.Drawing.PointF[] path, bool own, bool room)> Trains = new System.Collections.Generic.List<(string, string, System.Drawing.PointF[], bool, bool)>();
         public readonly System.Collections.Generic.HashSet<int> Flash = new System.Collections.Generic.HashSet<int>();
         /// <summary>
         /// Occupied, Route, Cancelling and Queued are keyed by edge, each holding offset ranges on
