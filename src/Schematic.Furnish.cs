@@ -9,6 +9,7 @@ public sealed partial class Schematic
     void Furnish(LayoutContext c)
     {
         var g = _g;
+        if (Tracks.Count == 0) return;
         var tip = new btf { g = g, pll = this };
         // agujas sueltas (las de un escape van en su grupo)
         foreach (int n in c.ns.Keys)
@@ -93,7 +94,8 @@ public sealed partial class Schematic
         }
         foreach (var cr in c.geo?.LevelCrossings ?? new List<PasosNivel.Cr>())
             if (cr != null && _byEdge.ContainsKey(cr.Edge) && MapOff(cr.Edge, cr.Off, out var at)) LevelXs.Add(new LevelX { Cr = cr, At = at });
-        // andenes: entre cada marca y la que enlaza, con el nombre de la estación más cercana a su centro
+        // andenes: entre cada marca y la que enlaza (si ésta está en otra vía, hasta la punta hacia la que sigue),
+        // con el nombre de la estación más cercana a su centro
         foreach (var t in Tracks)
         {
             var ed = g.Edges[t.Edge];
@@ -102,14 +104,14 @@ public sealed partial class Schematic
             foreach (var mk in ed.PlatformMarks)
             {
                 var v = new bsv { m = mk };
-                if (!ed.PlatformMarks.Any(v.pkp)) continue;
-                var o = ed.PlatformMarks.First(v.pkp);
-                if (o.Off < mk.Off || o.Off == mk.Off && o.Id < mk.Id) continue;
+                bool pair = ed.PlatformMarks.Any(v.pkp);
+                var o = pair ? ed.PlatformMarks.First(v.pkp) : mk.ToEnd ? (Off: ed.Len, mk.Id, mk.Link, false) : (Off: 0d, mk.Id, mk.Link, true);
+                if (pair && (o.Off < mk.Off || o.Off == mk.Off && o.Id < mk.Id)) continue;
                 var near = new bsw { pkr = v, other = o };
                 string st = ed.Platforms.OrderBy(near.pks).Select(q => q.Station).FirstOrDefault();
                 string label = ed.PlatformNames.Where(v.pkq).Select(q => q.Label).FirstOrDefault()
                     ?? ed.PlatformNames.Where(q => q.Id == o.Id).Select(q => q.Label).FirstOrDefault();
-                spans.Add((mk.Off, o.Off, st, label));
+                spans.Add((Math.Min(mk.Off, o.Off), Math.Max(mk.Off, o.Off), st, label));
             }
             // sin marcas: alrededor de los puntos de andén de cada estación
             foreach (var grp in ed.Platforms.Where(q => !spans.Any(s => s.st == q.Station)).GroupBy(q => q.Station))
@@ -133,18 +135,22 @@ public sealed partial class Schematic
         var all = Tracks.SelectMany(t => t.Pts).ToList();
         Bounds = RectangleF.FromLTRB(all.Min(q => q.X), all.Min(q => q.Y), all.Max(q => q.X), all.Max(q => q.Y));
         foreach (var p in Platforms) Bounds = RectangleF.Union(Bounds, RectangleF.Inflate(p.Bar, 0, 3));
-        // salidas: las puntas cortadas y las que llegan a un nudo del que sale vía no dibujada
+        // salidas: las puntas cortadas y las que llegan a un nudo del que sale vía no dibujada; hacia la
+        // estación que hay más allá (en la misma arista, si la tiene tras el corte)
         float mid = Bounds.Left + Bounds.Width / 2;
         foreach (var t in Tracks)
             for (int s = 0; s < 2; s++)
             {
                 var ed = g.Edges[t.Edge];
                 int n = s == 0 ? ed.A : ed.B;
-                bool open = t.EndKind[s] == 'x' || n >= 0 && t.EndKind[s] != 'e'
-                    && g.EdgesAt(n).Any(f => !_byEdge.ContainsKey(f) && !c.internalEdge.Contains(f) && !g.IsDeadEnd(c.phk(f, n)));
+                var (f, to) = _offRange[t.Edge];
+                string beyond = t.EndKind[s] != 'x' ? null : ed.Platforms.Where(c.ForeignPlatform).Where(q => s == 0 ? q.Off < f : q.Off > to)
+                    .OrderBy(q => Math.Abs(q.Off - (s == 0 ? f : to))).Select(q => q.Station).FirstOrDefault();
+                bool open = t.EndKind[s] == 'x' && (beyond != null || n >= 0 && !g.IsDeadEnd(n)) || n >= 0 && t.EndKind[s] != 'e' && t.EndKind[s] != 'x'
+                    && g.EdgesAt(n).Any(e => !_byEdge.ContainsKey(e) && !c.internalEdge.Contains(e) && !g.IsDeadEnd(c.phk(e, n)));
                 if (!open) continue;
                 var p = s == 0 ? t.Pts[0] : t.Pts[^1];
-                var x = new bsy { nm = NextStation(t.Edge, s), p = p, right = p.X >= mid };
+                var x = new bsy { nm = beyond ?? NextStation(t.Edge, s), p = p, right = p.X >= mid };
                 if (!Exits.Any(x.pkw)) Exits.Add(new Exit { At = p, Edge = t.Edge, Node = n, Station = x.nm, Right = x.right });
             }
     }
