@@ -53,6 +53,15 @@ public class TeleEditorTests
     }
 
     [Fact]
+    public void FormListsTheSignsWithAPreview()
+    {
+        using var f = new TeleEditorForm(Train(), "TESTTREN");
+        IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        Assert.Equal(new[] { "MADRID" }, All(f).OfType<ListBox>().Single().Items.Cast<string>());
+        Assert.Contains(All(f).OfType<PictureBox>(), p => p.Image != null);
+    }
+
+    [Fact]
     public void BadNamesAreRefused()
     {
         var folders = Train();
