@@ -128,12 +128,13 @@ namespace SelectOR
       foreach (Match m in Regex.Matches(args ?? "", "\"([^\"]+)\""))
       {
         var p = m.Groups[1].Value;
-        var k = p.IndexOf(@"\ROUTES\", StringComparison.OrdinalIgnoreCase);
+        var q = p.Replace('/', '\\');   // también con / (las rutas que arma Drive fuera de Windows)
+        var k = q.IndexOf(@"\ROUTES\", StringComparison.OrdinalIgnoreCase);
         if (k >= 0)
         {
           // 8 is the length of "\ROUTES\". For "D:\OR\ROUTES\Foo\PATHS\x.pat" this cuts at the
           // backslash after "Foo". With nothing after the name, the whole path is the route.
-          var end = p.IndexOf('\\', k + 8);
+          var end = q.IndexOf('\\', k + 8);
           return end > 0 ? p.Substring(0, end) : p;
         }
       }
