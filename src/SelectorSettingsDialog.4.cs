@@ -20,7 +20,7 @@ namespace SelectOR
             _chkGfx = new ThemeCheck { Text = I18n.T("Mejorar los gráficos de Open Rails con ReShade"), Checked = _prefs.GfxEnabled,
                 AutoSize = false, Location = new Point(0, Theme.Px(6)), Font = Theme.Font(10f, FontStyle.Bold) };
             _chkGfx.Size = new Size(TextRenderer.MeasureText(_chkGfx.Text, _chkGfx.Font).Width + Theme.Px(40), Theme.Px(28));
-            _chkGfx.CheckedChanged += delegate { Save(); UpdateGfxState(); RenderPreview(); };
+            _chkGfx.CheckedChanged += delegate { _prefs.GfxEnabled = _chkGfx.Checked; Save(); UpdateGfxState(); RenderPreview(); };
             var ver = new Label { Text = "ReShade 6.8.0 · " + I18n.T("incluido en SelectOR"), AutoSize = true, ForeColor = Theme.Subtle, BackColor = Theme.Bg,
                 Font = Theme.Font(8.5f), Anchor = AnchorStyles.Right | AnchorStyles.Top };
             top.Controls.Add(_chkGfx); top.Controls.Add(ver);
@@ -57,7 +57,7 @@ namespace SelectOR
                 WrapContents = false, Padding = new Padding(0, Theme.Px(6), 0, 0) };
             // Preset buttons keep the order of ReShadeFiles.Presets, and "custom" always comes
             // last. The key is stored in each button's Tag, so MarkPreset can find the active one.
-            foreach (var pr in ReShadeFiles.Presets.Select(x => (Key: x.Item1, Label: x.Item2)).Append(("custom", "Personalizado")))
+            foreach (var pr in ReShadeFiles.Presets.Select(x => (Key: x.Item1, Label: x.Item2)).Append((Key: "custom", Label: "Personalizado")))
             {
                 // Copies the key into a local so each click handler holds its own preset key.
                 var key = pr.Key;
@@ -132,6 +132,21 @@ namespace SelectOR
             LoadPreviewImage();
             LoadGfx();
             return p;
+
+            // Un deslizador por ajuste: escribe el suyo al moverlo y deja el preajuste en "custom".
+            void AddSlider(string label, double min, double max, Func<double> get, Action<double> set, bool signed)
+            {
+                var s = new GfxSlider { Label = I18n.T(label), Min = min, Max = max, Signed = signed, Dock = DockStyle.Top, Height = Theme.Px(50) };
+                s.Value = get();
+                s.ValueChanged += delegate
+                {
+                    set(s.Value);
+                    if (_gfxLoading) return;
+                    _prefs.GfxPreset = "custom"; Save(); MarkPreset(); SchedulePreview();
+                };
+                _sliders.Add((s, get, v => s.Set(v)));
+                left.Controls.Add(s);
+            }
         }
 
         void LoadGfx()

@@ -282,6 +282,7 @@ namespace SelectOR
         private sealed class ClimaAdminList : Control
         {
             public sealed class Row { public string Name, Group; public long Bytes; public int State; public bool Same; public string CloudSha; }
+            public static class State { public const int Ok = 0, Pending = 1, Removed = 2; }
             public List<Row> Rows = new List<Row>();
             public Row Selected => (_sel >= 0 && _sel < Rows.Count) ? Rows[_sel] : null;
             int _sel = -1, _top;
@@ -424,7 +425,7 @@ namespace SelectOR
             public RowsView() { SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true); BackColor = Theme.Bg; }
 
             int RowH => Theme.Px(48);
-            readonly List<(Rectangle chip, Row row, int idx)> _hits = new List<(Rectangle, Row, int)>();
+            readonly List<(Rectangle R, Row Row, int Chip)> _hits = new List<(Rectangle, Row, int)>();
             int _hover = -1;                        // row the pointer is over, -1 none
             public event System.Action<Row, int> ChipClick;
         }

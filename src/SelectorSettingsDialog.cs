@@ -25,7 +25,6 @@ namespace SelectOR
         Panel _climaAdminBox, _climaAdminStrip;
         Label _lblClimaAdminSum;
         ClimaFiles.Manifest _climaPub;
-        List<ClimaFiles.Item> _climaDraft;
         bool _climaBusy, _climaLoaded;
         IWin32Window _climaOwner;
         Panel BuildClimaPage()
@@ -43,6 +42,7 @@ namespace SelectOR
             _chkClima.Size = new Size(TextRenderer.MeasureText(_chkClima.Text, _chkClima.Font).Width + Theme.Px(40), Theme.Px(28));
             _chkClima.CheckedChanged += delegate
             {
+                _prefs.ClimaEnabled = _chkClima.Checked; Save();
                 _climaGroups.Enabled2 = _chkClima.Checked;
                 ClimaRefresh();
             };
@@ -107,7 +107,7 @@ namespace SelectOR
             var btnFolder = AdminButton("Añadir carpeta…"); btnFolder.Click += delegate { ClimaAddFiles(true); };
             var btnUpdates = AdminButton("Comprobar actualizaciones de Open Rails…"); btnUpdates.Click += delegate { ClimaCheckUpdates(); };
             var btnRevert = AdminButton("Deshacer cambios"); btnRevert.Click += delegate { _climaDraft = _climaPub == null ? new List<ClimaFiles.Item>() : _climaPub.files.ToList(); ClimaRefresh(); };
-            var btnDefaults = AdminButton("Restaurar clima original…"); btnDefaults.Click += async delegate { if (MessageBox.Show(this, I18n.T("Esto deja el clima tal y como lo trae Open Rails (20 nombres, ninguno de más). Si publicas, se quitan todos los añadidos. ¿Seguro?"), "SelectOR", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; await ClimaAddPaths(ClimaFiles.Defaults.Select(f => Path.Combine(Updater.BundledClimaDir, f.name)).Where(File.Exists)); };
+            var btnDefaults = AdminButton("Restaurar clima original…"); btnDefaults.Click += async delegate { if (MessageBox.Show(this, I18n.T("Esto deja el clima tal y como lo trae Open Rails (20 nombres, ninguno de más). Si publicas, se quitan todos los añadidos. ¿Seguro?"), "SelectOR", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; await ClimaAddPaths(ClimaFiles.Defaults.Select(f => Path.Combine(Updater.BundledClimaDir, f.name)).Where(File.Exists).ToList()); };
             _btnClimaPublish = AdminButton("Publicar", primary: true);
             _btnClimaPublish.Click += async delegate { _climaBusy = true; ClimaRefresh(); await ClimaPublish(); _climaBusy = false; ClimaRefresh(); };
             _lblClimaAdmin = new Label { Dock = DockStyle.Bottom, Height = Theme.Px(40), ForeColor = Theme.Subtle, BackColor = Theme.Bg, Font = Theme.Font(8.75f), Padding = new Padding(0, Theme.Px(6), 0, 0) };
@@ -217,7 +217,7 @@ namespace SelectOR
             var paths = new List<string>();
             if (folder)
             {
-                using var fbd = new FolderBrowserDialog { Description = I18n.T("Carpeta con las imágenes del clima (con los nombres de las de Content de Open Rails)"), UseDescriptionForTitle = true };
+                using var fbd = new FolderBrowserDialog { Description = I18n.T("Carpeta con las imágenes del clima (con los nombres de las de Content de Open Rails)") };
                 if (fbd.ShowDialog(ClimaOwner) != DialogResult.OK) return;
                 paths.AddRange(Directory.GetFiles(fbd.SelectedPath).Where(p => ClimaFiles.CanonicalName(Path.GetFileName(p)) != null));
             }
