@@ -4,11 +4,12 @@ namespace SelectOR.Tests;
 [Collection("Drive")]   // CyzyLamps and Drive keep their state in one place
 public sealed class DriveTests : IDisposable
 {
-    readonly string _tmp = Path.Combine(Path.GetTempPath(), "drive-" + Guid.NewGuid().ToString("N"));
+    readonly string _tmp = Path.Combine(Path.GetTempPath(), "selector-drive");   // one path: one lamp cache
     readonly string _route;
 
     public DriveTests()
     {
+        if (Directory.Exists(_tmp)) Directory.Delete(_tmp, true);
         var content = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "Content");
         foreach (var f in Directory.GetFiles(content, "*", SearchOption.AllDirectories))
         {
@@ -54,12 +55,15 @@ public sealed class DriveTests : IDisposable
     }
 
     [Fact]
-    public async Task StandInSimulatorReportsItsTrainToTheMapLinkAndAnswersThrow()
+    public async Task DriveLaunchesTheStandInWithLampsAndMapLinkUntilItExits()
     {
-        var run = Drive.RunAsync(_route, new AppPrefs { OrDir = AppDomain.CurrentDomain.BaseDirectory });
+        var orDir = CyzyDir();   // the stand-in's build output, in a CYZYRails folder: the lamps are in place only while it runs
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RunActivity.exe"), Path.Combine(orDir, "RunActivity.exe"));
+        var run = Drive.RunAsync(_route, new AppPrefs { OrDir = orDir });
         for (int i = 0; i < 150 && (Drive.Link?.Trains.Count ?? 0) == 0; i++) await Task.Delay(100);
         var link = Drive.Link;
         var con = Directory.GetFiles(Path.Combine(_tmp, "Content", "TRAINS", "CONSISTS"), "*.con").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).First();
+        Assert.True(File.Exists(LampFile));
         Assert.Equal(Path.GetFileNameWithoutExtension(con).Replace(' ', '_'), Assert.Single(link.Trains).name);
         Assert.NotEmpty(link.States);
         var res = new TaskCompletionSource<string>();
@@ -70,5 +74,6 @@ public sealed class DriveTests : IDisposable
         link.Dispose();   // the stand-in ends when the link closes
         Assert.Equal(0, await run);
         Assert.Null(Drive.Link);
+        Assert.False(File.Exists(LampFile));
     }
 }
