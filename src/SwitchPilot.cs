@@ -291,7 +291,7 @@ public sealed class SwitchPilot : IDisposable
         if (body.StartsWith("SELECTOR SIGS ", StringComparison.Ordinal))
         {
             var st = DecodeStates(body[14..].Trim());
-            if (st != null) { SigStates = st; SigStatesAt = DateTime.UtcNow; }
+            if (st != null) { SigStates = st; SigBlocks = [.. st.Where((b, i) => i % 2 == 1)]; SigStatesAt = DateTime.UtcNow; }
             return;
         }
 
@@ -700,6 +700,20 @@ public sealed class SwitchPilot : IDisposable
     }
     public void ItinDel(int origin) { if (Ready) Send($"ITIN DEL {origin}"); }
     public void ItinFirst(int origin) { if (Ready) Send($"ITIN FIRST {origin}"); }
+    /// <summary>Orden sobre el itinerario de la señal origin: "front" lo pasa el primero de la cola, "cancel" lo anula o lo quita de ella.</summary>
+    public void ItinCmd(string verb, int origin, int dest, int a, int b, int c)
+    {
+        if (verb == "front") ItinFirst(origin);
+        else if (verb == "cancel") ItinDel(origin);
+    }
+    /// <summary>Por qué la señal obj está en parada («tren»: texto), o null si el servidor no lo dice.</summary>
+    public string SignalWhy(int obj) => SigWhy.TryGetValue(obj, out var w) ? (string.IsNullOrEmpty(w.Train) ? "" : "«" + w.Train + "»: ") + Lang(w.Text) : null;
+    /// <summary>Estado de dibujo de cada cabeza (el segundo byte de cada par de SELECTOR SIGS), o null sin SIGS.</summary>
+    public byte[] SigBlocks { get; private set; }
+    /// <summary>Dónde empieza la aguja de orden n en States: un byte por aguja, en el orden del .tdb.</summary>
+    public int SwitchOffset(int n) => n;
+    /// <summary>Bytes de States que dicen la posición de la aguja n: 1 si el servidor la ha mandado, 0 si no.</summary>
+    public int SwitchAuth(int n) => States != null && n >= 0 && n < States.Length ? 1 : 0;
 
     /// <summary>States: 4-byte length followed by gzip data.</summary>
     static byte[] DecodeStates(string b64)
@@ -717,7 +731,7 @@ public sealed class SwitchPilot : IDisposable
             // Trims to the announced length only when it is positive and shorter than what was
             // inflated; otherwise the whole output is returned. For example, a header of 100 over
             // 128 inflated bytes gives 100 bytes, and a header of 0 gives all 128.
-            return len > 0 && len < raw.Length ? raw[..len] : raw;
+            return len > 0 && len < raw.Length ? raw.Take(len).ToArray() : raw;
         }
         catch { return null; }
     }
@@ -734,7 +748,7 @@ public sealed class SwitchPilot : IDisposable
             var key = Key(tx, tz, id); now.Add(key);
             // Distances are rounded and sent with the invariant culture, so the server always gets
             // plain integers. A negative held value is sent as 0.
-            Send(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"WANT {key} {pos} {Math.Round(d)} {Math.Round(Math.Max(0, held))}"));
+            Send(FormattableString.Invariant($"WANT {key} {pos} {Math.Round(d)} {Math.Round(Math.Max(0, held))}"));
         }
         var pass = new HashSet<string>(passed.Select(p => Key(p.tx, p.tz, p.id)));
         List<string> stale;
