@@ -334,7 +334,7 @@ namespace SelectOR.Room
                 case "CH": if (a.Length > 2) c.Channels = a[2] == "*" ? null : new HashSet<string>(a[2] == "-" ? new string[0] : a[2].Split(',')); return;
                 case "LISTEN": c.Listen = true; Who(); return;
                 case "ON":
-                    if (_gmuted.Contains(c.Name)) { Send(c, "RADIO ERR muted Te han silenciado · You have been muted"); return; }
+                    if (_gmuted.Contains(c.Name)) { Send(c, "RADIO ERR muted " + Esc("Te han silenciado · You have been muted")); return; }
                     c.Talk = a.Length > 2 ? a[2] : "*";
                     Send(c, "RADIO OK");
                     Relay(c, c.Talk, $"RADIO START {c.Name} {(c.Jefe ? "j" : "-")} {c.Talk}");
@@ -343,7 +343,7 @@ namespace SelectOR.Room
                 case "OFF": if (c.Talk != null) { Relay(c, c.Talk, "RADIO END " + c.Name); c.Talk = null; } return;
                 case "MUTE": if (a.Length > 3) { if (a[3] == "1") c.Muted.Add(a[2]); else c.Muted.Remove(a[2]); } return;
                 case "GMUTE":
-                    if (a.Length < 5 || !c.Jefe) { Send(c, "RADIO ERR nojefe Solo los jefes de circulación · Chiefs only"); return; }
+                    if (a.Length < 5 || !c.Jefe) { Send(c, "RADIO ERR nojefe " + Esc("Solo los jefes de circulación · Chiefs only")); return; }
                     if (a[4] == "1") _gmuted.Add(a[3]); else _gmuted.Remove(a[3]);
                     var t = ByName(a[3]);
                     if (a[4] == "1" && t?.Talk != null) { Relay(t, t.Talk, "RADIO END " + t.Name); t.Talk = null; All("RADIO CUT " + t.Name); }
