@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SelectOR
 {
@@ -13,6 +14,11 @@ namespace SelectOR
         readonly FlowLayoutPanel _entries;
         readonly Panel _main;
         readonly RouteWelcome _welcome;
+        readonly RouteLiveMap _map;
+        RoundButton _drive;
+        // the chosen route's graph and map, built once per route in the background
+        Task<(RouteGraph G, RouteMapData Data)> _loaded;
+        string _loadedFor;
 
         /// <summary>Folder of the chosen route, or null.</summary>
         public string RouteDir => _routes.SelectedItem is string r ? Path.Combine(RoutesDir, r) : null;
@@ -43,10 +49,17 @@ namespace SelectOR
             _welcome = new RouteWelcome { Dock = DockStyle.Fill };
             _welcome.LinkClicked += OpenLink;
             _main.Controls.Add(_welcome);
+            _map = new RouteLiveMap { Dock = DockStyle.Fill, Visible = false, EmptyText = I18n.T("Leyendo la ruta…") };
+            _main.Controls.Add(_map);
             Controls.Add(_main);
             Controls.Add(side);
 
             _routes.SelectedIndexChanged += (s, e) => RouteChosen();
+            _drive = AddEntry("Conducir", DriveRoute);
+            AddEntry("Teleindicadores", OpenSigns);
+            Action<string> said = t => { if (IsHandleCreated) BeginInvoke(new Action(() => _map.Status = t)); };
+            Drive.Status += said;
+            Disposed += (s, e) => Drive.Status -= said;
             LoadRoutes();
         }
 
@@ -69,9 +82,83 @@ namespace SelectOR
             _welcome.Invalidate();
         }
 
-        void RouteChosen()
+        async void RouteChosen()
         {
-            _welcome.Visible = RouteDir == null;
+            var dir = RouteDir;
+            _welcome.Visible = dir == null;
+            _map.Visible = dir != null;
+            if (dir == null) return;
+            _map.SetData(null);
+            try
+            {
+                var (_, data) = await Loaded();
+                if (RouteDir == dir) { _map.SetData(data); _map.EmptyText = data == null ? I18n.T("No se ha podido leer la ruta") : ""; }
+            }
+            catch (Exception ex) { _map.EmptyText = I18n.T("No se ha podido leer la ruta") + ": " + ex.Message; }
+        }
+
+        /// <summary>The chosen route's graph and map data.</summary>
+        Task<(RouteGraph G, RouteMapData Data)> Loaded()
+        {
+            var dir = RouteDir;
+            if (_loaded == null || _loadedFor != dir)
+            {
+                _loadedFor = dir;
+                _loaded = Task.Run(() => { var g = RouteGraph.Load(dir); return (g, g == null ? null : MapOf(g)); });
+            }
+            return _loaded;
+        }
+
+        /// <summary>The route's basemap: every track edge and the stations, in latitude/longitude.</summary>
+        public static RouteMapData MapOf(RouteGraph g)
+        {
+            var lat = new List<double[]>(); var lon = new List<double[]>();
+            foreach (var e in g.Edges)
+            {
+                var a = new double[e.X.Length]; var b = new double[e.X.Length];
+                for (int k = 0; k < a.Length; k++) (a[k], b[k]) = g.Unproj(e.X[k], e.Y[k]);
+                lat.Add(a); lon.Add(b);
+            }
+            var st = Schematic.Stations(g).Select(s => { var (la, lo) = g.Unproj(s.X, s.Y); return (s.Name, la, lo, s.N); }).ToList();
+            return RouteMapData.Build(lat, lon, st);
+        }
+
+        async void DriveRoute()
+        {
+            if (RouteDir == null || Drive.Running) return;
+            _drive.Enabled = false;
+            try { await Drive.RunAsync(RouteDir, _prefs); _map.Status = ""; }
+            catch (Exception ex) { ThemedBox.Show(this, ex.Message, I18n.T("Conducir"), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+            finally { _drive.Enabled = true; }
+        }
+
+        /// <summary>The trains (consists) of the content folder with the folders of their vehicles.</summary>
+        public List<(string Name, List<string> Folders)> Trains()
+        {
+            var list = new List<(string, List<string>)>();
+            var trains = Path.Combine(_prefs.ContentDir ?? "", "TRAINS");
+            var dir = Path.Combine(trains, "CONSISTS");
+            if (!Directory.Exists(dir)) return list;
+            foreach (var con in Directory.GetFiles(dir, "*.con").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            {
+                var folders = Regex.Matches(ConsistDoc.ReadText(con), @"(?:Engine|Wagon)Data\s*\(\s*(?:""[^""]*""|\S+)\s+(?:""([^""]*)""|(\S+))\s*\)", RegexOptions.IgnoreCase)
+                    .Cast<Match>().Select(m => Path.Combine(trains, "TRAINSET", m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value))
+                    .Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                if (folders.Count > 0) list.Add((Path.GetFileNameWithoutExtension(con), folders));
+            }
+            return list;
+        }
+
+        void OpenSigns()
+        {
+            var trains = Trains();
+            if (trains.Count == 0) { ThemedBox.Show(this, I18n.T("No hay trenes en TRAINS\\CONSISTS."), I18n.T("Teleindicadores")); return; }
+            using var pick = new FormDialog(I18n.T("Teleindicadores"), I18n.T("Abrir"), 420, "🚆", I18n.T("Elige el tren"));
+            pick.AddCombo("tren", I18n.T("Tren"), trains.Select(t => t.Name), 0);
+            if (pick.ShowDialog(this) != DialogResult.OK || pick.Index("tren") < 0) return;
+            var t = trains[pick.Index("tren")];
+            using var f = new TeleEditorForm(t.Folders, t.Name);
+            f.ShowDialog(this);
         }
 
         /// <summary>Adds a job's entry under the route list.</summary>

@@ -12,6 +12,7 @@ namespace SelectOR
                 Task.Run(() => Supa.SignInAsync(prefs)).GetAwaiter().GetResult();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Application.ApplicationExit += (s, e) => Drive.Cleanup();
             Application.Run(new MainMenuForm(prefs));
         }
     }
