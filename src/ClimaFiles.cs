@@ -122,7 +122,7 @@ public static class ClimaFiles
     public static async Task<(Item, string)> UploadAsync(string name, byte[] data)
     {
         var it = new Item { name = name, sha = Sha(data), size = data.Length };
-        var (_, err) = await Supa.RpcAsync("clima_file_upload", new { p_name = name, p_sha = it.sha, p_data = Convert.ToBase64String(data) });
+        var (_, err) = await Supa.RpcAsync("clima_file_upload", new { p_name = name, p_data = Convert.ToBase64String(data) });
         if (err != null) return (null, err);
         try { Directory.CreateDirectory(CacheDir); File.WriteAllBytes(CacheFile(it), data); } catch { }
         return (it, null);
@@ -144,12 +144,14 @@ public static class ClimaFiles
         catch (Exception e) { return f.name + ": " + e.Message; }
     }
 
-    /// <summary>Publica el manifiesto y lo deja en caché. Devuelve el error o null.</summary>
-    public static async Task<string> PublishAsync(Manifest m)
+    /// <summary>Publica estas imágenes y nubes; el servidor le pone número y fecha. Devuelve (el publicado, null) o (null, error).</summary>
+    public static async Task<(Manifest, string)> PublishAsync(List<Item> files, List<Cloud> clouds)
     {
-        var (_, err) = await Supa.RpcAsync("clima_manifest_publish", new { p_manifest = JsonSerializer.SerializeToElement(m, _json) });
-        if (err == null) Keep(m);
-        return err;
+        var (json, err) = await Supa.RpcAsync("clima_manifest_publish",
+            new { p_files = JsonSerializer.SerializeToElement(files, _json), p_clouds = JsonSerializer.SerializeToElement(clouds, _json) });
+        var m = err == null ? Parse(json, JsonValueKind.Object) : null;
+        if (m != null) Keep(m);
+        return (m, err ?? (m == null ? I18n.T("El servidor no ha devuelto el clima publicado.") : null));
     }
 
     static void Keep(Manifest m)

@@ -54,12 +54,7 @@ public sealed partial class SelectorSettingsDialog : Form
     async Task ClimaPublish()
     {
         if (!Supa.IsSuperadmin || !Updater.HasSigningKey) return;
-        var m = new ClimaFiles.Manifest
-        {
-            ver = (_climaPub?.ver ?? 0) + 1, date = DateTime.UtcNow.ToString("o"),
-            files = _climaDraft.ToList(), clouds = _climaDraftClouds.ToList(),
-        };
-        var err = await ClimaFiles.PublishAsync(m);
+        var (m, err) = await ClimaFiles.PublishAsync(_climaDraft.ToList(), _climaDraftClouds.ToList());
         if (err != null) { ThemedBox.Show(ClimaOwner, err, "SelectOR", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         _climaPub = m;
     }
