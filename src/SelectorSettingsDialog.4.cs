@@ -145,7 +145,7 @@ namespace SelectOR
                     _prefs.GfxPreset = "custom"; Save(); MarkPreset(); SchedulePreview();
                 };
                 _sliders.Add((s, get, v => s.Set(v)));
-                left.Controls.Add(s);
+                left.Controls.Add(s); s.BringToFront();
             }
         }
 
