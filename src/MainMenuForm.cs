@@ -57,6 +57,13 @@ namespace SelectOR
             _routes.SelectedIndexChanged += (s, e) => RouteChosen();
             _drive = AddEntry("Conducir", DriveRoute);
             AddEntry("Teleindicadores", OpenSigns);
+            AddEntry("Ajustes", () => { using var d = new SelectorSettingsDialog(_prefs, "general"); d.ShowDialog(this); });
+            // the controllers page reads the combined control of the train that Conducir drives
+            SelectorSettingsDialog.CabNow = () =>
+            {
+                var eng = Trains().Select(t => t.Folders).FirstOrDefault()?.SelectMany(f => Directory.GetFiles(f, "*.eng")).FirstOrDefault();
+                return eng == null ? null : JoyCab.Parse(eng);
+            };
             Action<string> said = t => { if (IsHandleCreated) BeginInvoke(new Action(() => _map.Status = t)); };
             Drive.Status += said;
             Disposed += (s, e) => Drive.Status -= said;

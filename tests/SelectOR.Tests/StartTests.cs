@@ -1,6 +1,9 @@
 using System.Net.Sockets;
 using System.Text;
 
+// libgdiplus under Mono is not safe to draw from several threads at once: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SelectOR.Tests;
 
 public static class TestData
