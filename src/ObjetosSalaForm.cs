@@ -202,7 +202,7 @@ namespace SelectOR
 
             side.Controls.Add(_list);
             side.Controls.Add(buttons);
-            var inner = new[]
+            var inner = new Control[]
                 {
                     _count,
                     Spacer(8, ref side),
