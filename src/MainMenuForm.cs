@@ -57,6 +57,11 @@ namespace SelectOR
             _routes.SelectedIndexChanged += (s, e) => RouteChosen();
             _drive = AddEntry("Conducir", DriveRoute);
             AddEntry("Teleindicadores", OpenSigns);
+            AddEntry("Objetos de la sala", () =>
+            {
+                if (RouteDir == null) return;
+                new ObjetosSalaForm(RouteDir, RouteIds.IdOf(RouteDir), async () => (await Loaded()).Data).Show(this);
+            });
             AddEntry("Ajustes", () => { using var d = new SelectorSettingsDialog(_prefs, "general"); d.ShowDialog(this); });
             // the controllers page reads the combined control of the train that Conducir drives
             SelectorSettingsDialog.CabNow = () =>
