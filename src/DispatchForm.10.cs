@@ -316,7 +316,7 @@ namespace SelectOR
         /// <summary>Color del aviso por clave (el primero de la paleta si viene algo raro).</summary>
         static Color NoteColor(string k)
         {
-            var c = NoteColors.FirstOrDefault(x => x.K == k).C;
+            var c = NoteColors.FirstOrDefault(x => x.Cod == k).C;
             // An unknown key finds default(Color), so the first colour in the palette is used
             // instead.
             return c != default ? c : NoteColors[0].C;

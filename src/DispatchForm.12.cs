@@ -45,7 +45,7 @@ public sealed partial class DispatchForm : Form
         public RectangleF Hit;
     }
 
-    static readonly (string Id, string Name, Color Color)[] NoteColors =
+    static readonly (string Cod, string Nombre, Color C)[] NoteColors =
     {
         ("y", "Amarillo", Color.FromArgb(255, 213, 79)),
         ("w", "Blanco", Color.FromArgb(240, 242, 245)),
@@ -63,13 +63,6 @@ public sealed partial class DispatchForm : Form
     };
 
     static bool _showTunnels = true;
-
-    void AddToggle(string text, Func<bool> get, Action<bool> set, ToolStrip menu)
-    {
-        var it = new ToolStripMenuItem(text) { Checked = get(), CheckOnClick = true };
-        it.CheckedChanged += (_, _) => { set(it.Checked); _canvas.Invalidate(); };
-        menu.Items.Add(it);
-    }
 
     // Pinta los túneles dibujados en el editor como caja: fondo gris transparente
     // + 2 líneas paralelas con guiones.
@@ -95,6 +88,10 @@ public sealed partial class DispatchForm : Form
         // Board labels are hidden below 35% zoom, where they would overlap.
         bool labels = board ? _bZoom >= 0.35f : true;
         var taken = new List<RectangleF>();
+        var tp = new TunnelPainter { w = w, g = g, fill = fill, casing = casing, labels = labels, portal = portal, lf = lf, taken = taken, lbg = lbg, lb = lb };
+        void DrawTunnel(PointF[] sp) => tp.DrawTunnel(sp);
+        void DrawPortal(PointF a, PointF b, PointF outDir) => tp.DrawPortal(a, b, outDir);
+        void DrawTunnelLabel(PointF mid, PointF n, float off) => tp.DrawLabel(mid, n, off);
         var items = new List<(int Ti, PointF[] Pts, RectangleF Bb)>();
         for (int i = 0; i < _tunnels.Count; i++)
         {
@@ -242,23 +239,7 @@ public sealed partial class DispatchForm : Form
         return r;
     }
 
-    static float SegmentDistance(PointF a, PointF b, Point p)
-    {
-        float dx = b.X - a.X, dy = b.Y - a.Y;
-        float len2 = dx * dx + dy * dy;
-        // For a degenerate segment shorter than about 0.1 px, t is 0 and the point-to-a distance
-        // is returned. Otherwise t is clamped to 0..1 so the nearest point stays on the segment.
-        float t = len2 <= 0.01f ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / len2));
-        float ex = a.X + t * dx - p.X;
-        float ey = a.Y + t * dy - p.Y;
-        return (float)Math.Sqrt(ex * ex + ey * ey);
-    }
-
     static float PointDistance(PointF a, Point b) => (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
-
-    static float PointDistance2(PointF a, Point b) => (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
-
-    static float PointDistance3(PointF a, Point b) => (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
     /// <summary>
     /// A missing or non-numeric property gives NaN, so callers must test with float.IsNaN.
@@ -436,12 +417,4 @@ public sealed partial class DispatchForm : Form
         catch { }
         finally { _alertBusy = false; }
     }
-
-    PointF BoardToScreen(PointF q) => new(_bOrigin.X + q.X * _bZoom, _bOrigin.Y + q.Y * _bZoom);
-
-    /// <summary>
-    /// Moving the caret to the end before setting the style makes the colour and font apply only to
-    /// the appended text.
-    /// </summary>
-    static void AppendStyled(RichTextBox box, string s, Color c, FontStyle st = FontStyle.Regular, float size = 9f) { box.SelectionStart = box.TextLength; box.SelectionLength = 0; box.SelectionColor = c; box.SelectionFont = Theme.Font(size, st); box.AppendText(s); }
 }

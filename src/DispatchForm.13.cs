@@ -235,7 +235,7 @@ namespace SelectOR
 
             internal (RouteBoard.Sg, float) BoardSignalDistance(RouteBoard.Sg q)
             {
-                return (q, DispatchForm.HitDistance(form.Bp(q.At), p));
+                return (q, DispatchForm.PointDistance(form.Bp(q.At), p));
             }
 
             internal bool IsBoardSignalNear((RouteBoard.Sg, float) x)
@@ -259,7 +259,7 @@ namespace SelectOR
 
             internal (Schematic.Signal, float) SchematicSignalDistance(Schematic.Signal q)
             {
-                return (q, DispatchForm.HitDistance(ToScreen(q.At), p));
+                return (q, DispatchForm.PointDistance(ToScreen(q.At), p));
             }
 
             internal bool IsSchematicSignalNear((Schematic.Signal, float) x)
@@ -387,7 +387,7 @@ namespace SelectOR
 
             internal (Schematic.Signal, float) SignalDistance(Schematic.Signal q)
             {
-                return (q, DispatchForm.SchematicHitDistance(ToScreen(q.At), p));
+                return (q, DispatchForm.PointDistance(ToScreen(q.At), p));
             }
 
             internal bool IsSignalNear((Schematic.Signal, float) x)
@@ -541,7 +541,7 @@ namespace SelectOR
 
             internal (RouteBoard.Sg, float) SignalDistance(RouteBoard.Sg q)
             {
-                return (q, DispatchForm.BoardHitDistance(form.Bp(q.At), p));
+                return (q, DispatchForm.PointDistance(form.Bp(q.At), p));
             }
 
             internal bool IsSignalNear((RouteBoard.Sg, float) x)
@@ -553,7 +553,7 @@ namespace SelectOR
             {
                 // Scissor nodes are left out because they are handled as a group; the plain switch
                 // radius is a fixed 7 themed pixels.
-                return !form._board.ScissorNodes.Contains(q.Node) && DispatchForm.BoardHitDistance(form.Bp(q.At), p) < Theme.Px(7);
+                return !form._board.ScissorNodes.Contains(q.Node) && DispatchForm.PointDistance(form.Bp(q.At), p) < Theme.Px(7);
             }
 
             internal bool IsMySwitch(RouteBoard.Sw w)
@@ -568,7 +568,7 @@ namespace SelectOR
 
             internal (RouteBoard.Sw, float) SwitchDistance(RouteBoard.Sw q)
             {
-                return (q, DispatchForm.BoardHitDistance(form.Bp(q.At), p));
+                return (q, DispatchForm.PointDistance(form.Bp(q.At), p));
             }
 
             internal bool IsSwitchNear((RouteBoard.Sw, float) x)

@@ -178,7 +178,7 @@ namespace SelectOR
                 });
             }
             // Las notas, los avisos y los túneles se miran en cada vuelta.
-            NotesTick(allowSave: false);
+            NotesTick();
             AlertsTick();
             TunnelsTick();
             // Room objects are reloaded at most every 15 seconds, and never while a load is still
@@ -186,7 +186,7 @@ namespace SelectOR
             if (!_objBusy && DateTime.UtcNow >= _objNext)
             {
                 _objBusy = true; _objNext = DateTime.UtcNow.AddSeconds(15);
-                _ = LoadRoomObjs();
+                _ = LoadRoomObjectsAsync();
             }
         }
 
@@ -376,7 +376,7 @@ namespace SelectOR
                 for (int i = 0; i < edges.Length; i++)
                     foreach ((double at, float val) in edges[i].MilePosts)
                     {
-                        var pp = ToScreen(_board.At(i, at));
+                        var pp = Bp(_board.At(i, at));
                         if (!view.Contains(pp)) continue;
                         // Uno solo por sitio: el que cae junto a otro ya puesto no se rotula.
                         if (placed.Any(s => Math.Abs(s.X - pp.X) < gap && Math.Abs(s.Y - pp.Y) < gap * 0.4f)) continue;
@@ -391,7 +391,7 @@ namespace SelectOR
                     }
             }
             if (_showObjs && _roomObjs.Count > 0)
-                DrawObjects(g, view, o => { var (x, y) = _board.G.Proj(o.Lat, o.Lon); return ToScreen(_board.W(x, y)); }, _bZoom >= 0.45f);
+                DrawObjects(g, view, o => { var (x, y) = _board.G.Proj(o.Lat, o.Lon); return Bp(_board.W(x, y)); }, _bZoom >= 0.45f);
         }
 
         /// Lo mismo sobre el diagrama de una dependencia.

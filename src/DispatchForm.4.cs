@@ -112,8 +112,7 @@ public sealed partial class DispatchForm : Form
         var foot = new Panel { Dock = DockStyle.Bottom, Height = Theme.Px(30), BackColor = _chatPanel.BackColor,
                                Padding = new Padding(0, Theme.Px(4), 0, 0) };
         _chatInput = new TextBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.FixedSingle,
-            BackColor = Theme.Surface2, ForeColor = Theme.Text, Font = Theme.Font(9.5f), MaxLength = 300,
-            PlaceholderText = Tr("Escribe a la sala e Intro…"), Enabled = false };
+            BackColor = Theme.Surface2, ForeColor = Theme.Text, Font = Theme.Font(9.5f), MaxLength = 300, Enabled = false };
         _chatInput.KeyDown += (_, e) =>
         {
             if (e.KeyCode != Keys.Enter) return;

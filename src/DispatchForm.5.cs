@@ -10,7 +10,7 @@ public sealed partial class DispatchForm : Form {
     readonly Dictionary<int, DateTime> _flash = new Dictionary<int, DateTime>(); // chivatazo visible por señal
     readonly HashSet<string> _unread   = new HashSet<string>(StringComparer.Ordinal);
     readonly HashSet<string> _listable = new HashSet<string>(StringComparer.Ordinal);
-    readonly List<(RectangleF B, int Idx)> _bHits = new List<(RectangleF, int)>(); // botonera del mapa combinado
+    readonly List<(RectangleF Rect, int I)> _bHits = new List<(RectangleF, int)>(); // botonera del mapa combinado
     public string ObjectsRoute = "MIREREX_V22N_RE";      // ruta de los conjuntos de la sala
     List<(int Band, double Limit)> _zoneLimits = new List<(int, double)>(); // jefes declarados (de cada banda)
     readonly List<(string Z, PointF[] Poly, float Limit)> _zoneHits = new List<(string, PointF[], float)>();
@@ -35,7 +35,7 @@ public sealed partial class DispatchForm : Form {
     readonly Dictionary<long, DateTime> _alertNew = new Dictionary<long, DateTime>(); // borde verde al llegar
     readonly List<(RectangleF Box, RectangleF Chk, RectangleF Arc, ObjetosSalaForm.RoomAlert A)> _alertHit =
         new List<(RectangleF, RectangleF, RectangleF, ObjetosSalaForm.RoomAlert)>();
-    readonly List<(RoomMapGeo.Sig S, SchematicCircuits.ItinOption O)> _recent =
+    readonly List<(RoomMapGeo.Sig orig, SchematicCircuits.ItinOption opt)> _recent =
         new List<(RoomMapGeo.Sig, SchematicCircuits.ItinOption)>(); // rutas recién abiertas (6 últimas)
     readonly List<(Rectangle R, RoomMapGeo.Sig S, SchematicCircuits.ItinOption O)> _recentHit =
         new List<(Rectangle, RoomMapGeo.Sig, SchematicCircuits.ItinOption)>();
@@ -324,6 +324,7 @@ public sealed partial class DispatchForm : Form {
       catch (Exception ex) { _status.Text = Tr("No se ha podido leer la ruta: ") + ex.Message; return; }
       if (_g == null) { _status.Text = Tr("No se ha podido leer la ruta."); return; }
       _sbe = SchematicCircuits.SignalsByEdge(_g, _geo); _stations = Schematic.Stations(_g);
+      BuildDeps();                                             // cada zona de línea, con la estación que la lleva
       // The route bounding box starts from inverted extremes so the first edge point sets it; with
       // no edge points it stays inverted.
       float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;

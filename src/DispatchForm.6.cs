@@ -253,7 +253,7 @@ public sealed partial class DispatchForm : Form
         };
         // Path walking uses the live switch positions so the train body follows the points as they
         // lie.
-        Func<int, int> pilotScore = n => live.SwitchPos(n);
+        Func<int, int> pilotScore = n => geo.OrderOf.TryGetValue(n, out int o) ? live.SwitchPos(o) : 0;
         _trainSeen.Clear();
         foreach (var (name, tileX, tileZ, x, z, kmh, isP) in pilot.Trains)
         {

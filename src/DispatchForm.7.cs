@@ -19,7 +19,7 @@ namespace SelectOR
             var stations = new HashSet<string>(_zones.Where(z => !z.Line).Select(z => z.Name), StringComparer.Ordinal);
             var centers = new Dictionary<string, (double Mx, double My)>(StringComparer.Ordinal);
             if (_stations != null)
-                foreach (var m in _stations) centers.TryAdd(m.Name, (m.Mx, m.My));
+                foreach (var m in _stations) centers.TryAdd(m.Name, (m.X, m.Y));
             foreach (var z in _zones.Where(z => z.Line)) {
                 // «Junto a X»: de la estación X, si la reclama.
                 string sd = null;
@@ -184,7 +184,7 @@ namespace SelectOR
                 var pts = path.Select(q => Board ? Bp(q) : new PointF(_origin.X + q.X * _zoom, _origin.Y + q.Y * _zoom)).ToArray();
                 // A single-point path is measured as a degenerate segment; otherwise the distance
                 // is the minimum over all consecutive segments.
-                float d = pts.Length == 1 ? SegDist(pts[0], pts[0], p) : Enumerable.Range(0, pts.Length - 1).Min(i => SegDist(pts[i], pts[i + 1], p));
+                float d = (float)(pts.Length == 1 ? SegDist(p, pts[0], pts[0]) : Enumerable.Range(0, pts.Length - 1).Min(i => SegDist(p, pts[i], pts[i + 1])));
                 var mid = pts[pts.Length / 2];
                 // A click in the label box above the path midpoint (±55 px across, 6–32 px above)
                 // counts as 4 px away, so it beats any hit farther than that.
@@ -286,7 +286,7 @@ namespace SelectOR
             if (_alertBusy || DateTime.UtcNow < _alertNext) return;
             _alertBusy = true;
             _alertNext = DateTime.UtcNow.AddSeconds(15);
-            PollAlerts();
+            _ = LoadRoomAlertsAsync();
         }
         // Campanada de tres notas; la grave la repite tras una pausa.
         private static void IncidentSound(bool grave) {

@@ -76,7 +76,7 @@ namespace SelectOR
         {
             // A header counts as manual only if it has zones and every one of them is in manual;
             // an empty zone list is never manual.
-            return h != null && h.Zones.Count > 0 && h.Zones.All(dnr);
+            return h != null && h.Zones.Count > 0 && h.Zones.All(IsManualZone);
         }
 
         void UpdateViewBtn()

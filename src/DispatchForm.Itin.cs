@@ -109,7 +109,7 @@ namespace SelectOR
         {
             // In the overview without a board no repeat buttons are shown.
             if (Overview && !Board) return new List<(Sig orig, SchematicCircuits.ItinOption opt)>();
-            return _recent.Where(r => MySig(r.orig.Obj) && dnt(r.orig.Obj)).Take(5).ToList();
+            return _recent.Where(r => MySig(r.orig.Obj) && HasSignal(r.orig.Obj)).Take(5).ToList();
         }
         // Clic en un botón de repetir: aplica esa mora exacta.
         private bool RecentClick(Point p)

@@ -87,7 +87,7 @@ namespace SelectOR
         RoomMapGeo _geo;
         List<Schematic.Zone> _zones;                               // sidings and the rest
         Dictionary<int, List<(double x, int node, int edge)>> _sbe;     // xTile → track boundaries
-        List<(string name, double x, double y, int dir)> _stations = new List<(string, double, double, int)>();   // board label anchors
+        List<(string Name, double X, double Y, int N)> _stations = new List<(string, double, double, int)>();   // board label anchors
         RectangleF _routeBox;                                      // screen rect of the open route schematic, for clicks
         SchematicHeader _sel;      // selected signal header
         Schematic _cur;            // the zone being shown
@@ -122,12 +122,12 @@ namespace SelectOR
         RectangleF _alertShowAll;
         static byte[] _incSound, _incSoundGrave;
         Label _manualBtn, _viewBtn;
-        (RoomMapGeo.Sig, List<SchematicCircuits.ItinOption>)? _pick;
+        (RoomMapGeo.Sig orig, List<SchematicCircuits.ItinOption> opts)? _pick;
         string _itinMsg;
         bool _itinMsgOk;
         DateTime _itinMsgUntil;
         SchematicCircuits.ItinOption _pickVariant;
-        (int, SchematicCircuits.ItinOption, DateTime)? _pending;
+        (int Origin, SchematicCircuits.ItinOption Opt, DateTime Until)? _pending;
         Label _jefeLbl, _jefeBtn, _jefesBtn;
         bool _chiefAllowed, _chiefAdmin, _taking;
         string _ticket;
