@@ -179,11 +179,11 @@ namespace SelectOR
             if (i == 0) return string.Format(Tr("El más corto ({0})"), len);
             // Switch positions of the shortest path, keyed by node, as the reference for the other
             // variants.
-            var first = all[0].Switches.ToDictionary(w => w.Node, w => w.Want);
+            var first = all[0].Switches.ToDictionary(w => w.nd, w => w.pos);
             // A switch counts as different if the shortest path does not use it or sets it the
             // other way; switches without a number are shown as "#node".
-            var tag = v.Switches.Where(w => !first.TryGetValue(w.Node, out var ww) || ww != w.Want)
-                .Select(w => { var n = SwNumber(w.Node); return n > 0 ? n.ToString() : "#" + w.Node; })
+            var tag = v.Switches.Where(w => !first.TryGetValue(w.nd, out var ww) || ww != w.pos)
+                .Select(w => { var n = SwNumber(w.nd); return n > 0 ? n.ToString() : "#" + w.nd; })
                 .Distinct().ToList();
             if (tag.Count > 0) return string.Format(tag.Count == 1 ? Tr("Por la otra rama de la aguja {0} ({1})") : Tr("Por la otra rama de las agujas {0} ({1})"), string.Join(", ", tag), len);
             return string.Format(Tr("Otro camino ({0})"), len);

@@ -295,7 +295,7 @@ namespace SelectOR
             public double EndOff;
             public double Len;
             public bool Mine;
-            public System.Collections.Generic.List<(int Node, int Want)> Switches = new System.Collections.Generic.List<(int Node, int Want)>();
+            public System.Collections.Generic.List<(int nd, int pos)> Switches = new System.Collections.Generic.List<(int nd, int pos)>();
             public System.Collections.Generic.List<(int e, double a, double b)> Pieces = new System.Collections.Generic.List<(int e, double a, double b)>();
         }
 

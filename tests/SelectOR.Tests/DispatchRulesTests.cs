@@ -1,0 +1,79 @@
+using System.Reflection;
+using SelectOR.Room;
+
+namespace SelectOR.Tests;
+
+/// <summary>The rules the dispatch room rests on, through DispatchForm itself on the test route and the room server stand-in.</summary>
+public sealed class DispatchRulesTests : IDisposable
+{
+    const string Line = "Línea Alameda – Bosque";
+    readonly RoomServer _room = new RoomServer(0, RouteDataTests.Route).Start();
+    readonly DispatchForm _f;
+
+    public DispatchRulesTests()
+    {
+        _f = new DispatchForm(RouteDataTests.Route, "127.0.0.1", _room.Port, "ana", RouteGraph.Load)
+        {
+            ChiefMe = () => Task.FromResult((true, false)),
+            IssueTicket = () => Task.FromResult((new string('a', 64), (string)null)),
+        };
+        _f.Show();
+        Until(() => Pilot?.Ready == true && Get<RouteBoard>("_board") != null);
+    }
+
+    public void Dispose() { _f.Dispose(); _room.Dispose(); }
+
+    SwitchPilot Pilot => Get<SwitchPilot>("_pilot");
+    T Get<T>(string field) => (T)typeof(DispatchForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_f);
+    object Call(string method, params object[] a) => typeof(DispatchForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(_f, a);
+    static void Until(Func<bool> ok)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (!ok()) { Assert.True(DateTime.UtcNow < end, "timed out"); Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    [Fact]
+    public void LineZoneGoesWithItsNearestStationAndListsOnlyAsItsHead()
+    {
+        Assert.Equal("Bosque", Call("DepOf", Line));
+        Assert.Equal(new[] { "Bosque", Line }, Call("DepZones", "Bosque"));
+        Assert.Equal(new[] { "Alameda" }, Call("DepZones", "Alameda"));
+        var zones = Get<List<Schematic.Zone>>("_zones");
+        var list = Get<ListBox>("_list").Items.Cast<string>().Skip(1);
+        Assert.Equal(new[] { "Alameda", "Bosque" }, list);
+        // without dependencies the line zone heads its own, after the stations
+        Get<Dictionary<string, string>>("_depOf").Clear();
+        Assert.Equal(new[] { "Alameda", "Bosque", Line }, Call("Ours", zones.AsEnumerable().Reverse()));
+    }
+
+    [Fact]
+    public void TakingTheDependencyTakesItsLineAndABlockGoesToItsIndex()
+    {
+        Call("Select", "Bosque");
+        var head = Get<SchematicHeader>("_sel");
+        Assert.Equal(new[] { "Bosque", Line }, head.Zones);
+        ((Task)Call("HeaderToggle", head, false)).Wait(0);
+        Until(() => Pilot.JefeOfZone("Bosque") == "ana" && Pilot.JefeOfZone(Line) == "ana");
+        Until(() => Get<System.Collections.IList>("_bvias") != null && Pilot.Blocks != null);
+        var vias = Get<List<(Trayectos.Trayecto, Trayectos.Via, Trayectos.Item)>>("_bvias");
+        int i = vias.FindLastIndex(v => v.Item1.Zones.Contains(Line) || v.Item1.Zones.Contains("Bosque"));
+        Call("PostBlock", vias[i].Item1, vias[i].Item2, 'B');
+        Until(() => Pilot.Blocks[i] == "B0j");
+        Assert.All(Pilot.Blocks.Where((b, k) => k != i), b => Assert.Equal("00-", b));
+    }
+
+    [Fact]
+    public void KickRepliesSayWhyInWords()
+    {
+        string Said() => Get<string>("_itinMsg");
+        Call("RetireLoose", 3);
+        Until(() => Said() != null);
+        Assert.Equal(I18n.T("Necesitas tener el mando de alguna dependencia."), Said());
+        Call("Select", "Alameda");
+        ((Task)Call("HeaderToggle", Get<SchematicHeader>("_sel"), false)).Wait(0);
+        Until(() => Pilot.JefeOfZone("Alameda") == "ana");
+        var err = (Task<string>)Call("KickWait", "ana", (Action)(() => Pilot.JefeKick("ana", "pruebas")));
+        Until(() => err.IsCompleted);
+        Assert.Equal(I18n.T("No puedes desconectarte a ti mismo."), err.Result);
+    }
+}
