@@ -60,7 +60,7 @@ public sealed class RoomTests : IDisposable
         int Pos(SwitchPilot p) => p.States.Skip(p.SwitchOffset(0)).Take(p.SwitchAuth(0)).Single();
         Assert.Equal(0, Pos(bea));
         ana.JefeThrowNode(2, 1);
-        Until(() => Pos(bea) == 1);
+        Until(() => Pos(bea) == 1 && Pos(ana) == 1);
         string err = null;
         bea.MapError += e => err = e;
         bea.JefeThrowNode(2, 0);
