@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace SelectOR;
 
 public sealed partial class Schematic
@@ -10,10 +8,12 @@ public sealed partial class Schematic
     {
         //name, x, y
         var st = Stations(g);
-        var zones = st.Select(t => new Zone { Name = t.name }).ToList();
+        var zones = st.Select(t => new Zone { Name = t.Name }).ToList();
 
         // estimación de zona y nombre, para determinar la estación en base a la vía marcada
-        var named = st.Select(t => Build(g, null, t.name))
+        // una estación cuyo esquema falla no impide las demás
+        var cc = new CoverContext { g = g, st = st };
+        var named = st.Select(cc.TryBuild)
             .Where(x => x != null)
             .ToList();
 
@@ -102,7 +102,10 @@ public sealed partial class Schematic
             // 40-unit step) are dropped and get no zone.
             if (pts.Count < 4) continue;
             List<List<(double x, double y)>> chunks = [];
-            FromHere(pts, 0);
+            // tramos de unos 3 km a lo largo de su eje, partidos en dos si una línea no los cubre
+            var split = new SplitState { chunks = chunks };
+            (cc.whole, cc.uncAt) = (whole, uncAt);
+            cc.Split(pts, 0, ref split);
             foreach (var chunk in chunks)
             {
                 string Name((double X, double Y) p)
@@ -110,8 +113,8 @@ public sealed partial class Schematic
                     // nueva estación si coincide con alguna existente en posición
                     var z = named.FirstOrDefault(b => b.Covers(uncAt[p].E, uncAt[p].Off));
                     // An endpoint covered by a station diagram takes that station's name,
-                    // otherwise a fallback line name.
-                    return z != null ? z.Station : $"Línea {Streets(p)}";
+                    // otherwise the name of the nearest station.
+                    return z != null ? z.Station : cc.NearestStation(p);
                 }
                 var ep1 = chunk[0];
                 var ep2 = chunk[^1];
@@ -156,6 +159,8 @@ public sealed partial class Schematic
                 // Uses the absolute least-squares slope; a cluster whose points all share one x
                 // makes vz zero and the slope NaN or infinite.
                 double slope = Math.Abs(cov / vz);
+                // posición a lo largo de la recta ajustada (pendiente slope); vertical si no hay pendiente
+                double F((double x, double y) p) => double.IsNaN(slope) || double.IsInfinity(slope) ? p.y : (p.x + slope * p.y) / Math.Sqrt(1 + slope * slope);
                 // eix: la reordenació de la xarxa amb F(x) donde la recta A---pts[k]
                 var sorted = pts.OrderBy(p => (F(p) - F(A)) * (F(p) - F(A)) + (p.x - A.x) * (p.x - A.x)).ToList();
                 // pendent (recta A--- pts[k] )
