@@ -1108,17 +1108,17 @@ namespace SelectOR
                     img = Img(tx, tz, 128, false, distance, seen);
                 if (img == null) continue;
 
-                float across = Math.Max(1, width), along = (float)Math.Max(1, Math.Sqrt((wse.X - wnw.X) * (wse.X - wnw.X) + (wse.Y - wnw.Y) * (wse.Y - wnw.Y)));
+                float across = Math.Max(1, width), along = (float)Math.Max(1, Math.Sqrt((wsw.X - wnw.X) * (wsw.X - wnw.X) + (wsw.Y - wnw.Y) * (wsw.Y - wnw.Y)));
                 // Each edge is pushed out by 0.8 px in both directions so that neighbouring tiles
                 // overlap slightly. TileFlipXY wrapping keeps the stretched border from sampling
                 // outside the image, which avoids thin seams between tiles.
                 float ex = (wne.X - wnw.X) / across * 0.8f, ey = (wne.Y - wnw.Y) / across * 0.8f;
-                float sx = (wse.X - wnw.X) / along * 0.8f, sy = (wse.Y - wnw.Y) / along * 0.8f;
+                float sx = (wsw.X - wnw.X) / along * 0.8f, sy = (wsw.Y - wnw.Y) / along * 0.8f;
                 var destination = new[]
                 {
                     new PointF(wnw.X - ex - sx, wnw.Y - ey - sy),
                     new PointF(wne.X + ex - sx, wne.Y + ey - sy),
-                    new PointF(wse.X - ex + sx, wse.Y - ey + sy),
+                    new PointF(wsw.X - ex + sx, wsw.Y - ey + sy),
                 };
                 try
                 {

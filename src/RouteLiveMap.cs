@@ -6,8 +6,8 @@ namespace SelectOR;
 /// Mapa de la ruta que se arrastra y se acerca con la rueda: las vías de un RouteMapData (el nivel
 /// de detalle que toca a la escala), los nombres de las estaciones y los de mercancías. Debajo
 /// puede ir una capa (Underlay) y encima la de quien lo usa (Overlay), las dos con la función
-/// lat/lon → pantalla. La base se guarda en un mapa de bits y solo se rehace al mover la vista o
-/// con RedrawLayer.
+/// lat/lon → pantalla. La capa de debajo se pinta cada vez; la base se guarda en un mapa de bits y
+/// solo se rehace al mover la vista o con RedrawLayer.
 /// </summary>
 public class RouteLiveMap : Control
 {
@@ -78,7 +78,7 @@ public class RouteLiveMap : Control
         RedrawLayer();
     }
 
-    /// <summary>Rehace la base (capa de debajo, vías, nombres) en el próximo pintado.</summary>
+    /// <summary>Rehace la base (vías, nombres) en el próximo pintado.</summary>
     public void RedrawLayer() { _layer?.Dispose(); _layer = null; Invalidate(); }
 
     protected override void OnResize(EventArgs e)
@@ -131,6 +131,8 @@ public class RouteLiveMap : Control
             return;
         }
         if (_layer == null || _layer.Size != ClientSize) { _layer?.Dispose(); _layer = new Bitmap(Width, Height); using (var lg = Graphics.FromImage(_layer)) DrawBase(lg); }
+        g.Clear(BackColor);
+        try { Underlay?.Invoke(g, ScreenOf); } catch { }
         g.DrawImageUnscaled(_layer, 0, 0);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         try { Overlay?.Invoke(g, ScreenOf); } catch { }
@@ -147,9 +149,8 @@ public class RouteLiveMap : Control
 
     void DrawBase(Graphics g)
     {
-        g.Clear(BackColor);
+        g.Clear(Color.Transparent);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        try { Underlay?.Invoke(g, ScreenOf); } catch { }
         var d = Data;
         double s = PxPerM, hw = Width / 2.0, hh = Height / 2.0;
         // Vista en metros, para dejar fuera los tramos que no se ven.

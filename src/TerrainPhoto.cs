@@ -94,13 +94,14 @@ public static class TerrainPhoto
             if (Tracks.TryGetValue(dir, out var l)) return l;
             Tracks[dir] = l = new List<(double, double, double, double)>();
             var tdb = Directory.GetFiles(dir, "*.tdb").FirstOrDefault();
-            if (tdb != null)
-                foreach (var n in new TrackDatabaseFile(tdb).TrackDB.TrackNodes)
-                {
-                    var s = n?.TrVectorNode?.TrVectorSections;
-                    for (int i = 1; i < (s?.Length ?? 0); i++)
-                        l.Add((s[i - 1].TileX * 2048d + s[i - 1].X, s[i - 1].TileZ * 2048d + s[i - 1].Z, s[i].TileX * 2048d + s[i].X, s[i].TileZ * 2048d + s[i].Z));
-                }
+            var nodes = tdb == null ? new TrackNode[0] : new TrackDatabaseFile(tdb).TrackDB.TrackNodes;
+            foreach (var n in nodes.Where(n => n?.TrVectorNode != null))
+            {   // el comienzo de cada sección y, al final, el nodo al que llega
+                var p = n.TrVectorNode.TrVectorSections.Select(v => (X: v.TileX * 2048d + v.X, Z: v.TileZ * 2048d + v.Z)).ToList();
+                if (n.TrPins.Length > 1 && n.TrPins[1].Link > 0 && n.TrPins[1].Link < nodes.Length && nodes[n.TrPins[1].Link]?.UiD is UiD u)
+                    p.Add((u.TileX * 2048d + u.X, u.TileZ * 2048d + u.Z));
+                for (int i = 1; i < p.Count; i++) l.Add((p[i - 1].X, p[i - 1].Z, p[i].X, p[i].Z));
+            }
             return l;
         }
     }
