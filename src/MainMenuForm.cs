@@ -57,6 +57,7 @@ namespace SelectOR
             _routes.SelectedIndexChanged += (s, e) => RouteChosen();
             _drive = AddEntry("Conducir", DriveRoute);
             AddEntry("Teleindicadores", OpenSigns);
+            AddEntry("Sala de despacho", OpenRoom);
             AddEntry("Objetos de la sala", () =>
             {
                 if (RouteDir == null) return;
@@ -142,6 +143,23 @@ namespace SelectOR
             try { await Drive.RunAsync(RouteDir, _prefs); _map.Status = ""; }
             catch (Exception ex) { ThemedBox.Show(this, ex.Message, I18n.T("Conducir"), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             finally { _drive.Enabled = true; }
+        }
+
+        /// <summary>The dispatch room of the chosen route, on the room server of the settings.</summary>
+        void OpenRoom()
+        {
+            if (RouteDir == null) return;
+            string dir = RouteDir, route = RouteIds.IdOf(dir);
+            var f = new DispatchForm(dir, _prefs.RoomHost, _prefs.RoomPort, (_prefs.User ?? Environment.UserName).Replace(' ', '_'), RouteGraph.Load)
+            {
+                ChiefMe = DispatchForm.SupaChiefMe, IssueTicket = DispatchForm.SupaTicket,
+                ChiefsList = DispatchForm.SupaChiefs, ChiefSet = DispatchForm.SupaChiefSet,
+                MineOnlyGet = () => _prefs.MineOnly, MineOnlySet = v => { _prefs.MineOnly = v; _prefs.Save(); },
+                FoldGet = () => _prefs.Fold, FoldSet = v => { _prefs.Fold = v; _prefs.Save(); },
+                ObjectsRoute = route,
+            };
+            f.OpenObjects = () => new ObjetosSalaForm(dir, route, async () => (await Loaded()).Data).Show(f);
+            f.Show(this);
         }
 
         /// <summary>The trains (consists) of the content folder with the folders of their vehicles.</summary>
