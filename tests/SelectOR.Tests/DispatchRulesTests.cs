@@ -12,6 +12,7 @@ public sealed class DispatchRulesTests : IDisposable
 
     public DispatchRulesTests()
     {
+        Supa.SignInAsync(new AppPrefs()).Wait();   // signed out: the room's backend reads are refused at once
         WindowsFormsSynchronizationContext.AutoInstall = true;   // the form's awaits come back to this thread, which Until pumps
         _f = new DispatchForm(RouteDataTests.Route, "127.0.0.1", _room.Port, "ana", RouteGraph.Load)
         {
