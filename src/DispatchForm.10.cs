@@ -199,15 +199,6 @@ namespace SelectOR
             catch { return (null, null); }
         }
 
-        internal static bool LooksLikeId(string s)
-        {
-            s = (s ?? "").Trim().ToLowerInvariant();
-            if (Guid.TryParse(s, out _)) return true;
-            // Besides a real GUID, any string of 8 to 35 lower-case hex digits and dashes is
-            // accepted, such as a shortened id.
-            return s.Length >= 8 && s.Length <= 35 && s.All(ch => (ch >= '0' && ch <= '9') || (ch >= 'a' && ch <= 'f') || ch == '-');
-        }
-
         static bool IsAdmin => Supa.IsLoggedIn && Supa.IsSuperadmin;   // administradores de la cuenta (admin-panel)
 
         void BuildMineBtn(Panel side)
@@ -325,7 +316,7 @@ namespace SelectOR
         /// <summary>Color del aviso por clave (el primero de la paleta si viene algo raro).</summary>
         static Color NoteColor(string k)
         {
-            var c = NoteColors.FirstOrDefault(x => x.K == k).C;
+            var c = NoteColors.FirstOrDefault(x => x.Cod == k).C;
             // An unknown key finds default(Color), so the first colour in the palette is used
             // instead.
             return c != default ? c : NoteColors[0].C;
