@@ -59,7 +59,7 @@ public class SchematicTests
             [EdgeOf(5)] = new() { (380, 1, 1) }, [EdgeOf(6)] = new() { (300, 1, 2) },
         };
         var o = SchematicCircuits.Options(G, sbe, EdgeOf(5), 380, 1, 3000);
-        Assert.Equal(new[] { (2, 0, 320.0), (-1, 1, 164.0) }, o.Select(x => (x.Dest, x.Switches.Single().pos, Math.Round(x.Len))));
+        Assert.Equal(new[] { (2, 0, 320.0), (-1, 1, 258.0) }, o.Select(x => (x.Dest, x.Switches.Single().pos, Math.Round(x.Len))));
         Assert.Equal((2, 0), o[0].Switches[0]);
     }
 

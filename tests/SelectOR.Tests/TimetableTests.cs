@@ -5,16 +5,16 @@ using SelectOR.Backend;
 
 namespace SelectOR.Tests;
 
-// Ruta de prueba: vía 5 (andén de Alameda) hasta la aguja; recto la vía 6 (andén de Bosque, tope), desviada la 7
-// (apartadero corto: la línea Alameda – Bosque es de vía única).
+// data/ViaUnica: la ruta de prueba con un apartadero más corto, para que la línea Alameda – Bosque sea de vía única:
+// vía 5 (andén de Alameda) hasta la aguja; recto la vía 6 (andén de Bosque, tope), desviada la 7.
 [Collection("Supa")]
 public class TimetableTests
 {
-    static readonly RouteGraph G = RouteGraph.Load(RouteDataTests.Route);
+    static readonly RouteGraph G = RouteGraph.Load(Path.Combine(AppContext.BaseDirectory, "data", "ViaUnica"));
     static IEnumerable<int> Vecs(HorarioSalaForm.RoutePlan p) => p.Parts.Select(x => G.Edges[x.Edge].Vec);
 
-    static HorarioSalaForm.Service Svc(string name, string from, string to, string first, int every = 0, string last = null) =>
-        new() { Name = name, Kind = "media", Origin = from, Destination = to, Consist = "TESTTREN", First = first, Last = last ?? first, Every = every };
+    static HorarioSalaForm.Service Svc(string name, string from, string to, string first) =>
+        new() { Name = name, Kind = "media", Origin = from, Destination = to, Consist = "Regional", First = first, Last = first };
 
     static HorarioCheck.Result Run(int max, params HorarioSalaForm.Service[] s) =>
         HorarioCheck.Run(new HorarioCheck.Input { G = G, Services = s.ToList(), Max = max, ConsistVmax = c => 25 });
@@ -57,28 +57,33 @@ public class TimetableTests
     }
 
     [Fact]
-    public async Task ServiceSavedByTheEditorComesBackFromTheBackend()
+    public void ServiceSavedByTheEditorComesBackFromTheBackend()
     {
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         var store = Path.Combine(Path.GetTempPath(), "hor-" + Guid.NewGuid().ToString("N") + ".json");
         using var server = new BackendServer(port, store, new List<Account> { new Account { id = "1", username = "u", password = "p" } }).Start();
-        Assert.Null(await Supa.SignInAsync(new AppPrefs { BackendUrl = $"http://127.0.0.1:{port}", User = "u", Password = "p" }));
-        var places = new List<HorarioServicioForm.Place> { new() { Name = "Alameda" }, new() { Name = "Bosque" } };
-        using var f = new HorarioServicioForm(null, places, new List<string> { "TESTTREN" }, G, null, Supa.RpcAsync, "TESTRUTA", RouteDataTests.Route);
-        T Get<T>(string n) => (T)typeof(HorarioServicioForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-        Get<RoundedInput>("_name").Box.Text = "R2";
-        Get<RoundedInput>("_first").Box.Text = "07:30";
-        Get<RoundedInput>("_last").Box.Text = "21:30";
-        Get<RoundedInput>("_every").Box.Text = "60";
-        // lo que sigue a cada espera vuelve a este hilo, el del formulario, como en la ventana
-        var q = new System.Collections.Concurrent.BlockingCollection<Action>();
-        SynchronizationContext.SetSynchronizationContext(new Loop(q));
+        // todo en este hilo, el del formulario: lo que sigue a cada espera vuelve a él, como en la ventana
+        var (q, ctx) = (new System.Collections.Concurrent.BlockingCollection<Action>(), SynchronizationContext.Current);
+        var loop = new Loop(q);
+        SynchronizationContext.SetSynchronizationContext(loop);
         T Pump<T>(T t) where T : Task { while (!t.IsCompleted) if (q.TryTake(out var a, 20)) a(); return t; }
-        Pump((Task)typeof(HorarioServicioForm).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null));
-        Assert.True(f.SavedId > 0);
-        var s = Assert.Single(HorarioSalaForm.Parse(Pump(Supa.RpcAsync("room_ai_services_list", new { p_route = "TESTRUTA" })).Result.Json));
-        Assert.Equal((f.SavedId, "R2", "Alameda", "Bosque", "07:30", 60, "todas", "ida"), (s.Id, s.Name, s.Origin, s.Destination, s.First, s.Every, s.Stops, s.Trip));
-        File.Delete(store);
+        try
+        {
+            Assert.Null(Pump(Supa.SignInAsync(new AppPrefs { BackendUrl = $"http://127.0.0.1:{port}", User = "u", Password = "p" })).Result);
+            var places = new List<HorarioServicioForm.Place> { new() { Name = "Alameda" }, new() { Name = "Bosque" } };
+            using var f = new HorarioServicioForm(null, places, new List<string> { "Regional" }, null, null, Supa.RpcAsync, "TESTRUTA", RouteDataTests.Route);
+            T Get<T>(string n) => (T)typeof(HorarioServicioForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+            Get<RoundedInput>("_name").Box.Text = "R2";
+            Get<RoundedInput>("_first").Box.Text = "07:30";
+            Get<RoundedInput>("_last").Box.Text = "21:30";
+            Get<RoundedInput>("_every").Box.Text = "60";
+            SynchronizationContext.SetSynchronizationContext(loop);   // el formulario pone el suyo al crearse
+            Pump((Task)typeof(HorarioServicioForm).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null));
+            Assert.True(f.SavedId > 0);
+            var s = Assert.Single(HorarioSalaForm.Parse(Pump(Supa.RpcAsync("room_ai_services_list", new { p_route = "TESTRUTA" })).Result.Json));
+            Assert.Equal((f.SavedId, "R2", "Alameda", "Bosque", "07:30", 60, "todas", "ida"), (s.Id, s.Name, s.Origin, s.Destination, s.First, s.Every, s.Stops, s.Trip));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(ctx); File.Delete(store); }
     }
 
     sealed class Loop(System.Collections.Concurrent.BlockingCollection<Action> q) : SynchronizationContext
