@@ -58,6 +58,12 @@ namespace SelectOR
             _drive = AddEntry("Conducir", DriveRoute);
             AddEntry("Teleindicadores", OpenSigns);
             AddEntry("Sala de despacho", OpenRoom);
+            AddEntry("Horario de la sala", async () =>
+            {
+                if (RouteDir == null) return;
+                string dir = RouteDir; var (g, data) = await Loaded();
+                if (g != null) new HorarioSalaForm(dir, RouteIds.IdOf(dir), g, data).Show(this);
+            });
             AddEntry("Objetos de la sala", () =>
             {
                 if (RouteDir == null) return;
