@@ -928,7 +928,7 @@ public static class HorarioCheck
         return $"{sec / 3600} h {sec / 60 % 60:00} min";
     }
 
-    static string Norm(string s)
+    internal static string Norm(string s)
     {
         // Splits accented letters into base letter and mark, then drops the marks and lowercases.
         // Names then match without regard to accents or case.

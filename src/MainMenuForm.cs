@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace SelectOR
@@ -218,15 +216,9 @@ namespace SelectOR
 
         // ---------- statics the other windows use ----------
 
-        static string Norm(string s)
-        {
-            var f = (s ?? "").Trim().Normalize(NormalizationForm.FormD);
-            var sb = new StringBuilder();
-            foreach (char c in f)
-                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
-                    sb.Append(char.IsWhiteSpace(c) ? ' ' : char.ToLowerInvariant(c));
-            return string.Join(" ", sb.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-        }
+        // without regard to accents and case (as the timetable check compares), spacing folded
+        static string Norm(string s) =>
+            string.Join(" ", HorarioCheck.Norm(s).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
 
         /// <summary>Whether two place names name the same place: without regard to case, accents
         /// and spacing; not exact, one may also be the start of the other at a word boundary

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using SelectOR.Backend;
 
@@ -17,12 +15,10 @@ public sealed class ObjectsTests : IDisposable
 
     public ObjectsTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         _server = new BackendServer(port, _store, new List<Account> { new Account { id = "11111111-0000-0000-0000-000000000001", username = "jefe", password = "a", superadmin = true } }).Start();
         Assert.Null(Supa.SignInAsync(new AppPrefs { BackendUrl = $"http://127.0.0.1:{port}", User = "jefe", Password = "a" }).Result);
-        // the route map as the start builds it: each edge of the graph, back to lat/lon
-        var segs = G.Edges.Select(e => e.X.Select((x, i) => G.Unproj(x, e.Y[i])).ToArray()).ToList();
-        var map = RouteMapData.Build(segs.Select(s => s.Select(p => p.Lat).ToArray()).ToList(), segs.Select(s => s.Select(p => p.Lon).ToArray()).ToList(), new List<(string, double, double, int)>());
+        var map = MainMenuForm.MapOf(G);   // the route map as the start builds it
         _form = new ObjetosSalaForm(RouteDataTests.Route, "TESTRUTA", () => Task.FromResult(map));
         // Replies arrive already finished, so the form goes on on this thread: Mono's WinForms context posts to
         // the first thread that made one, which in a test run may be another test's.

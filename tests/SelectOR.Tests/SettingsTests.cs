@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using SelectOR.Backend;
 
@@ -78,7 +76,7 @@ public sealed class SettingsTests
     [Fact]
     public async Task PublishedWeatherComesBackThroughTheBackend()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         string tmp = Path.Combine(Path.GetTempPath(), "clima-" + Guid.NewGuid().ToString("N")), bundled = Path.Combine(tmp, "clima");
         Directory.CreateDirectory(bundled);
         File.WriteAllBytes(Path.Combine(bundled, "Raindrop.png"), new byte[] { 1, 2, 3 });

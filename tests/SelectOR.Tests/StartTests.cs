@@ -10,6 +10,12 @@ public static class TestData
 {
     public static string Dir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
     public static string Content => Path.Combine(Dir, "Content");
+    public static int FreePort()
+    {
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0); l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
+    }
 }
 
 public class I18nTests

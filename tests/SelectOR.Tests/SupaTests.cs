@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using SelectOR.Backend;
 
 namespace SelectOR.Tests;
@@ -13,7 +11,7 @@ public sealed class SupaTests : IDisposable
 
     public SupaTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         _url = $"http://127.0.0.1:{port}";
         _server = new BackendServer(port, _store, new List<Account>
         {

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using SelectOR.Backend;
 
@@ -59,7 +57,7 @@ public class TimetableTests
     [Fact]
     public void ServiceSavedByTheEditorComesBackFromTheBackend()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         var store = Path.Combine(Path.GetTempPath(), "hor-" + Guid.NewGuid().ToString("N") + ".json");
         using var server = new BackendServer(port, store, new List<Account> { new Account { id = "1", username = "u", password = "p" } }).Start();
         // todo en este hilo, el del formulario: lo que sigue a cada espera vuelve a él, como en la ventana
