@@ -78,4 +78,18 @@ public sealed class DispatchRulesTests : IDisposable
         Until(() => err.IsCompleted);
         Assert.Equal(I18n.T("No puedes desconectarte a ti mismo."), err.Result);
     }
+
+    [Fact]
+    public void ItineraryFromMySignalToTheSidingThrowsItsSwitch()
+    {
+        Call("Select", "Alameda");
+        ((Task)Call("HeaderToggle", Get<SchematicHeader>("_sel"), false)).Wait(0);
+        Until(() => Pilot.JefeOfZone("Alameda") == "ana");
+        var sig = Get<RoomMapGeo>("_geo").Signals.Single(s => s.Obj == 0);
+        Call("StartPick", sig);
+        var siding = Get<(RoomMapGeo.Sig, List<SchematicCircuits.ItinOption>)?>("_pick").Value.Item2.Single(o => o.Switches.SequenceEqual(new[] { (2, 1) }));
+        Call("SetItin", sig, siding);
+        Until(() => Pilot.ItinFrom(0)?.State == "set");
+        Assert.Equal(1, Pilot.States[Pilot.SwitchOffset(0)]);
+    }
 }
