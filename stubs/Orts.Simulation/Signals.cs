@@ -14,8 +14,6 @@ namespace Orts.Simulation
     public class Simulator
     {
         public string RoutePath;
-        public TrackDatabaseFile TDB;
-        public object TSectionDat;
     }
 }
 
@@ -34,16 +32,11 @@ namespace Orts.Simulation.Signalling
         public int thisRef;
         public SignalObjectType Type = SignalObjectType.Signal;
         public int TrackNode;
-        public uint WorldObject;  // UiD of the world Signal object the heads stand on; 0 = none
         public List<SignalHead> SignalHeads = new List<SignalHead>();
     }
 
     public class Signals
     {
-        public Simulator Simulator;
-        public TrackDB trackDB;
-        public object tsectiondat;
-        public TrackDatabaseFile tdbfile;
         public int foundSignals;
         public SignalObject[] SignalObjects = new SignalObject[0];
         readonly Dictionary<int, uint> worldOfItem = new Dictionary<int, uint>();
@@ -88,7 +81,6 @@ namespace Orts.Simulation.Signalling
             foreach (var o in SignalObjects)
             {
                 if (!worldOfItem.TryGetValue(o.SignalHeads[0].TDBIndex, out uint uid)) continue;
-                o.WorldObject = uid;
                 if (first.TryGetValue((uid, o.TrackNode), out var owner)) { owner.SignalHeads.AddRange(o.SignalHeads); o.SignalHeads.Clear(); }
                 else first[(uid, o.TrackNode)] = o;
             }
@@ -106,7 +98,7 @@ namespace Orts.Simulation.Signalling
                 var back = o.SignalHeads.Where(h => ((SignalItem)trItems[h.TDBIndex]).Direction != dir).ToList();
                 if (back.Count == 0) continue;
                 o.SignalHeads.RemoveAll(back.Contains);
-                list.Add(new SignalObject { TrackNode = o.TrackNode, WorldObject = o.WorldObject, Type = o.Type, SignalHeads = back });
+                list.Add(new SignalObject { TrackNode = o.TrackNode, Type = o.Type, SignalHeads = back });
             }
             Renumber(list);
         }
