@@ -5,7 +5,7 @@ namespace SelectOR
 {
     /// <summary>The main window: the routes of the content folder, the welcome card while none is
     /// chosen, the chosen route's map, and one entry for each job.</summary>
-    public sealed class MainMenuForm : Form
+    public sealed partial class MainMenuForm : Form
     {
         readonly AppPrefs _prefs;
         readonly ListBox _routes;
