@@ -140,15 +140,6 @@ namespace SelectOR
             return RouteMapData.Build(lat, lon, st);
         }
 
-        async void DriveRoute()
-        {
-            if (RouteDir == null || Drive.Running) return;
-            _drive.Enabled = false;
-            try { await Drive.RunAsync(RouteDir, _prefs); _map.Status = ""; }
-            catch (Exception ex) { ThemedBox.Show(this, ex.Message, I18n.T("Conducir"), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            finally { _drive.Enabled = true; }
-        }
-
         /// <summary>The dispatch room of the chosen route, on the room server of the settings.</summary>
         void OpenRoom()
         {
