@@ -912,7 +912,7 @@ public static class HorarioCheck
 
     static string Veces(int n) => n == 1 ? Tr("una vez") : string.Format(CultureInfo.CurrentCulture, Tr("{0} veces"), n);
 
-    static int Hms(string s)
+    public static int Hms(string s)
     {
         var p = (s ?? "").Split(':');
         // Parses "h:m" and ignores any seconds. Anything else gives -1, which callers treat as no

@@ -406,7 +406,7 @@ namespace SelectOR
         static string KindName(string k) =>
             k == "larga" ? Tr("Larga distancia") : k == "media" ? Tr("Media distancia") : k == "mercancias" ? Tr("Mercancías") : Tr("Cercanías");
 
-        static IEnumerable<string> StopsOf(string stops) =>
+        public static IEnumerable<string> StopsOf(string stops) =>
             stops == null || stops == "todas" || stops == "ninguna" ? Enumerable.Empty<string>()
                 : stops.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0);
 

@@ -62,6 +62,7 @@ namespace SelectOR
                 string dir = RouteDir; var (g, data) = await Loaded();
                 if (g != null) new HorarioSalaForm(dir, RouteIds.IdOf(dir), g, data).Show(this);
             });
+            AddEntry("Salidas programadas", OpenSalidas);
             AddEntry("Objetos de la sala", () =>
             {
                 if (RouteDir == null) return;
