@@ -29,9 +29,9 @@ namespace SelectOR
         public string RadioKey, RadioMic, RadioOut;
 
         // graphics
-        public bool GfxEnabled, GfxEdgeAA, GenteAndenes;
+        public bool GfxEnabled, GfxEdgeAA = true, GenteAndenes;   // defaults: the "selector" preset (ReShadeFiles.Map), which the page shows for none
         public string GfxPreset;
-        public double GfxSharpness, GfxVignette, GfxVibrance, GfxSaturation, GfxContrast, GfxBrightness, GfxWarmth;
+        public double GfxSharpness = .35, GfxVignette = .2, GfxVibrance = .15, GfxSaturation = .05, GfxContrast = .08, GfxBrightness, GfxWarmth = .05;
 
         // weather
         public bool ClimaEnabled;

@@ -114,6 +114,7 @@ namespace SelectOR
             Controls.Add(foot);
 
             Fill();
+            Load += (s, e) => Selected();   // Apply and Recheck are set after the constructor
         }
 
         private static string Tr(string s) { return I18n.T(s); }

@@ -68,6 +68,7 @@ namespace SelectOR
                 new ObjetosSalaForm(RouteDir, RouteIds.IdOf(RouteDir), async () => (await Loaded()).Data).Show(this);
             });
             AddEntry("Ajustes", () => { using var d = new SelectorSettingsDialog(_prefs, "general"); d.ShowDialog(this); });
+            if (Supa.IsSuperadmin) AddEntry("Gestionar el clima", () => _ = SelectorSettingsDialog.OpenClimaAdmin(this, _prefs));
             // the controllers page reads the combined control of the train that Conducir drives
             SelectorSettingsDialog.CabNow = () =>
             {

@@ -81,7 +81,7 @@ namespace SelectOR
             split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 56f));
             var left = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Margin = new Padding(0, 0, Theme.Px(12), 0) };
             _climaGroups = new ClimaGroupList { Dock = DockStyle.Top, Height = Theme.Px(224), Enabled2 = _prefs.ClimaEnabled };
-            _climaGroups.Toggled += delegate(string id) { if (_prefs.ClimaGroups.Contains(id)) _prefs.ClimaGroups.Remove(id); else _prefs.ClimaGroups.Add(id); _prefs.Save(); _climaGroups.Invalidate(); };
+            _climaGroups.Toggled += delegate(string id) { if (_prefs.ClimaGroups.Contains(id)) _prefs.ClimaGroups.Remove(id); else _prefs.ClimaGroups.Add(id); _prefs.Save(); ClimaRefresh(); };
             _climaGroups.Picked += delegate(string id) { _climaPreview.ShowGroup(id, ClimaShown()); };
             _climaAdminStrip = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Visible = false, Padding = new Padding(0, Theme.Px(14), 0, 0) };
             var stripTitle = new Label { Text = I18n.T("ADMINISTRADOR"), Dock = DockStyle.Top, Height = Theme.Px(24), ForeColor = Color.FromArgb(255, 183, 77), BackColor = Theme.Bg, Font = Theme.Font(8.5f, FontStyle.Bold) };

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Concurrent;
 using System.Reflection;
 using SelectOR.Backend;
 
@@ -22,8 +24,9 @@ public sealed class SettingsTests
         WindowsFormsSynchronizationContext.AutoInstall = false;   // no message loop here: awaits go on without one
     }
 
-    static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-    static object Call(object o, string name) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, null);
+    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+    static T F<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
+    static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, Any).Invoke(o, a);
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
     [Fact]
@@ -71,6 +74,88 @@ public sealed class SettingsTests
         Assert.Equal(m.Take(7).Select(v => v / 100.0), new[] { p.GfxSharpness, p.GfxVibrance, p.GfxSaturation, p.GfxContrast, p.GfxBrightness, p.GfxWarmth, p.GfxVignette });
         Assert.Equal(m[7] >= ReShadeFiles.AaThreshold, p.GfxEdgeAA);
         Assert.NotNull(d.PreviewAfter);
+    }
+
+    [Fact]
+    public void FreshGraphicsSettingsAreThoseOfThePresetThePageLights()
+    {
+        var p = new AppPrefs();
+        using var d = new SelectorSettingsDialog(p, "graficos");
+        var m = ReShadeFiles.Map((string)F<List<RoundButton>>(d, "_presetBtns").Single(b => b.BaseColor == Theme.Accent).Tag);
+        Assert.Equal(m.Take(7).Select(v => v / 100.0), new[] { p.GfxSharpness, p.GfxVibrance, p.GfxSaturation, p.GfxContrast, p.GfxBrightness, p.GfxWarmth, p.GfxVignette });
+        Assert.Equal(m[7] >= ReShadeFiles.AaThreshold, p.GfxEdgeAA);
+    }
+
+    [Fact]
+    public void ATickedWeatherGroupIsDrawnAsSaved()
+    {
+        using var d = new SelectorSettingsDialog(new AppPrefs { ClimaEnabled = true }, "clima");
+        var list = F<Control>(d, "_climaGroups");
+        bool On() => F<bool>(F<IList>(list, "Rows").Cast<object>().Single(r => F<string>(r, "Id") == "rain"), "On");
+        Call(list, "ClickBox", "rain");
+        Assert.True(On() && AppPrefs.Load().ClimaGroups.Contains("rain"));
+        Call(list, "ClickBox", "rain");
+        Assert.False(On());
+    }
+
+    static BackendServer Backend(out AppPrefs jefe)
+    {
+        int port = TestData.FreePort();
+        jefe = new AppPrefs { BackendUrl = $"http://127.0.0.1:{port}", User = "jefe", Password = "a" };
+        File.Delete(Path.Combine(AppPrefs.Dir, "firma.key"));   // this machine has no signing key
+        return new BackendServer(port, Path.Combine(Path.GetTempPath(), "clima-" + Guid.NewGuid().ToString("N") + ".json"), new List<Account>
+            { new Account { id = "1", username = "jefe", password = "a", superadmin = true }, new Account { id = "2", username = "maquinista", password = "b" } }).Start();
+    }
+
+    [Fact]
+    public void TheMainWindowOpensTheWeatherManagementForTheSuperadminOnly()
+    {
+        using var server = Backend(out var prefs);
+        static RoundButton Entry(Form f) => All(f).OfType<RoundButton>().FirstOrDefault(b => b.Text == "Gestionar el clima");
+        Assert.Null(Supa.SignInAsync(new AppPrefs { BackendUrl = prefs.BackendUrl, User = "maquinista", Password = "b" }).Result);
+        using (var plain = new MainMenuForm(prefs)) Assert.Null(Entry(plain));
+        Assert.Null(Supa.SignInAsync(prefs).Result);
+        Assert.Null(Supa.RpcAsync("clima_manifest_publish", new { p_files = new[] { new { name = "Raindrop.png", sha = "ab", size = 3 } } }).Result.Error);
+        using var main = new MainMenuForm(prefs);
+        List<string> shown = null;
+        using var t = new Timer { Interval = 100 };
+        t.Tick += delegate
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Gestionar el clima") is not Form m) return;
+            var rows = F<IList>(All(m).Single(c => c.GetType().Name == "ClimaAdminList"), "Rows").Cast<object>();
+            shown = rows.Select(r => F<string>(r, "Name")).Concat(All(m).OfType<Label>().Select(l => l.Text)).ToList();
+            m.Close();
+        };
+        t.Start();
+        var (q, ctx) = (new BlockingCollection<Action>(), SynchronizationContext.Current);
+        SynchronizationContext.SetSynchronizationContext(new TimetableTests.Loop(q));   // the window's awaits come back to this thread
+        try
+        {
+            Entry(main).PerformClick();
+            for (var end = DateTime.UtcNow.AddSeconds(20); shown == null && DateTime.UtcNow < end;) if (q.TryTake(out var a, 20)) a();
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(ctx); }
+        Assert.Contains("Raindrop.png", shown);
+        Assert.Contains("Este equipo no tiene la clave de firma: aquí no se puede publicar el clima.", shown);
+    }
+
+    [Fact]
+    public async Task WithoutTheSigningKeyAnAddedImageIsNotPublishedAndCanBeReverted()
+    {
+        using var server = Backend(out var prefs);
+        Assert.Null(await Supa.SignInAsync(prefs));
+        string tmp = Path.Combine(Path.GetTempPath(), "clima-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Updater.BundledClimaDir = Path.Combine(tmp, "clima"));
+        File.WriteAllBytes(Path.Combine(Updater.BundledClimaDir, "Raindrop.png"), new byte[] { 1, 2, 3 });
+        File.WriteAllBytes(Path.Combine(tmp, "Raindrop.png"), new byte[] { 9, 8 });
+        using var d = new SelectorSettingsDialog(prefs, "clima");
+        var pub = F<ClimaFiles.Manifest>(d, "_climaPub")?.files ?? new List<ClimaFiles.Item>();
+        await d.ClimaAddPaths(new List<string> { Path.Combine(tmp, "Raindrop.png") });
+        Assert.Contains(F<List<ClimaFiles.Item>>(d, "_climaDraft"), f => f.size == 2);
+        await (Task)Call(d, "ClimaPublish");
+        Assert.Equal("null", (await Supa.RpcAsync("clima_manifest_get", new { })).Json);
+        All(F<Panel>(d, "_climaAdminBox")).OfType<RoundButton>().Single(b => b.Text == "Deshacer cambios").PerformClick();
+        Assert.Equal(pub, F<List<ClimaFiles.Item>>(d, "_climaDraft"));
     }
 
     [Fact]

@@ -84,7 +84,17 @@ public class TimetableTests
         finally { SynchronizationContext.SetSynchronizationContext(ctx); File.Delete(store); }
     }
 
-    sealed class Loop(System.Collections.Concurrent.BlockingCollection<Action> q) : SynchronizationContext
+    [Fact]
+    public void TheCheckWindowOpensWithItsButtonsEnabled()
+    {
+        var r = Run(8, Svc("C1", "Alameda", "Bosque", "08:00"), Svc("C2", "Bosque", "Alameda", "08:00"));
+        using var f = new HorarioCheckForm(r, G, null) { Apply = i => Task.FromResult(true), Recheck = () => Task.FromResult(r) };   // as HorarioSalaForm opens it
+        f.Show();
+        RoundButton B(string n) => (RoundButton)typeof(HorarioCheckForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        Assert.True(B("_apply").Enabled && B("_again").Enabled);
+    }
+
+    internal sealed class Loop(System.Collections.Concurrent.BlockingCollection<Action> q) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object s) => q.Add(() => d(s));
     }
