@@ -96,10 +96,10 @@ namespace SelectOR
 
             _climaAdminBox = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(Theme.Px(20), Theme.Px(12), Theme.Px(20), Theme.Px(8)) };
             _climaAdminList = new ClimaAdminList { Dock = DockStyle.Fill };
-            var abtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = Theme.Px(44), BackColor = Theme.Bg, WrapContents = false, Padding = new Padding(0, Theme.Px(8), 0, 0) };
+            var abtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = Theme.Px(130), BackColor = Theme.Bg, WrapContents = true, Padding = new Padding(0, Theme.Px(8), 0, 0) };
             RoundButton AdminButton(string text, bool primary = false)
             {
-                var b = primary ? DialogKit.Primary(I18n.T(text), 130) : DialogKit.Secondary(I18n.T(text), 130);
+                var b = DialogKit.Fit(primary ? DialogKit.Primary(I18n.T(text), 130) : DialogKit.Secondary(I18n.T(text), 130), 130);
                 abtns.Controls.Add(b);
                 return b;
             }
