@@ -81,7 +81,7 @@ namespace SelectOR
             split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 56f));
             var left = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Margin = new Padding(0, 0, Theme.Px(12), 0) };
             _climaGroups = new ClimaGroupList { Dock = DockStyle.Top, Height = Theme.Px(224), Enabled2 = _prefs.ClimaEnabled };
-            _climaGroups.Toggled += delegate(string id) { if (_prefs.ClimaGroups.Contains(id)) _prefs.ClimaGroups.Remove(id); else _prefs.ClimaGroups.Add(id); _prefs.Save(); _climaGroups.Invalidate(); };
+            _climaGroups.Toggled += delegate(string id) { if (_prefs.ClimaGroups.Contains(id)) _prefs.ClimaGroups.Remove(id); else _prefs.ClimaGroups.Add(id); _prefs.Save(); ClimaRefresh(); };
             _climaGroups.Picked += delegate(string id) { _climaPreview.ShowGroup(id, ClimaShown()); };
             _climaAdminStrip = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Visible = false, Padding = new Padding(0, Theme.Px(14), 0, 0) };
             var stripTitle = new Label { Text = I18n.T("ADMINISTRADOR"), Dock = DockStyle.Top, Height = Theme.Px(24), ForeColor = Color.FromArgb(255, 183, 77), BackColor = Theme.Bg, Font = Theme.Font(8.5f, FontStyle.Bold) };
@@ -96,10 +96,10 @@ namespace SelectOR
 
             _climaAdminBox = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Padding = new Padding(Theme.Px(20), Theme.Px(12), Theme.Px(20), Theme.Px(8)) };
             _climaAdminList = new ClimaAdminList { Dock = DockStyle.Fill };
-            var abtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = Theme.Px(44), BackColor = Theme.Bg, WrapContents = false, Padding = new Padding(0, Theme.Px(8), 0, 0) };
+            var abtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = Theme.Px(130), BackColor = Theme.Bg, WrapContents = true, Padding = new Padding(0, Theme.Px(8), 0, 0) };
             RoundButton AdminButton(string text, bool primary = false)
             {
-                var b = primary ? DialogKit.Primary(I18n.T(text), 130) : DialogKit.Secondary(I18n.T(text), 130);
+                var b = DialogKit.Fit(primary ? DialogKit.Primary(I18n.T(text), 130) : DialogKit.Secondary(I18n.T(text), 130), 130);
                 abtns.Controls.Add(b);
                 return b;
             }
