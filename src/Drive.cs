@@ -8,7 +8,9 @@ namespace SelectOR
     /// cierre sin parar la ventana. Mientras conduce: el enlace con el mapa (LocalMapLink; el
     /// puerto y la clave le llegan en las variables SELECTOR_MAP_PORT y SELECTOR_MAP_TOKEN), las
     /// farolas de CYZYRails, y el ReShade y el clima de los ajustes. Al volver se quita todo y se
-    /// devuelve lo que había (Cleanup; llamarlo también al salir del programa).
+    /// devuelve lo que había (Cleanup; llamarlo también al salir del programa). Si los ajustes nombran
+    /// un servidor de sala, conduce en la sala: el simulador entra en ella con el usuario de los ajustes
+    /// (SELECTOR_ROOM_HOST, SELECTOR_ROOM_PORT, SELECTOR_ROOM_USER).
     /// </summary>
     public static class Drive
     {
@@ -24,6 +26,11 @@ namespace SelectOR
         static string ReShadeDir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reshade");
 
         /// <summary>El simulador en la carpeta de Open Rails: Program\RunActivity.exe o RunActivity.exe.</summary>
+        /// <summary>Conducir es en la sala cuando los ajustes nombran un servidor de sala.</summary>
+        public static bool InRoom(AppPrefs p) => !string.IsNullOrEmpty(p.RoomHost) && p.RoomPort > 0;
+        /// <summary>El nombre con que se entra en la sala: el usuario de los ajustes (o el del sistema), sin espacios.</summary>
+        public static string RoomUser(AppPrefs p) => (p.User ?? Environment.UserName).Replace(' ', '_');
+
         public static string ExeOf(string orDir) => string.IsNullOrEmpty(orDir) ? null
             : new[] { Path.Combine(orDir, "Program", "RunActivity.exe"), Path.Combine(orDir, "RunActivity.exe") }.FirstOrDefault(File.Exists);
 
@@ -54,6 +61,12 @@ namespace SelectOR
                 var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
                 Link = LocalMapLink.Start();
                 if (Link != null) { psi.EnvironmentVariables["SELECTOR_MAP_PORT"] = Link.Port.ToString(); psi.EnvironmentVariables["SELECTOR_MAP_TOKEN"] = Link.Token; }
+                if (InRoom(prefs))
+                {
+                    psi.EnvironmentVariables["SELECTOR_ROOM_HOST"] = prefs.RoomHost;
+                    psi.EnvironmentVariables["SELECTOR_ROOM_PORT"] = prefs.RoomPort.ToString();
+                    psi.EnvironmentVariables["SELECTOR_ROOM_USER"] = RoomUser(prefs);
+                }
                 using var p = Process.Start(psi);
                 Say(I18n.T("Conduciendo en Open Rails…"));
                 await Task.Run(p.WaitForExit);

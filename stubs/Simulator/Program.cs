@@ -32,7 +32,7 @@ var ns = c.GetStream();
 var w = new StreamWriter(ns) { AutoFlush = true, NewLine = "\n" };
 var r = new StreamReader(ns);
 w.WriteLine("HELLO " + Environment.GetEnvironmentVariable("SELECTOR_MAP_TOKEN"));
-void Report() { w.WriteLine("SW " + Convert.ToBase64String(sw)); w.WriteLine($"TRAINS {name} 0 0 {F(x)} {F(z)} 0 0"); }
+void Report() { w.WriteLine("SW " + Convert.ToBase64String(sw)); w.WriteLine($"TRAINS {name} 0 0 {F(x)} {F(z)} 0 0"); Room.Report(name, x, z); }
 Report();
 for (var line = r.ReadLineAsync(); line.Wait(end - DateTime.UtcNow < TimeSpan.Zero ? TimeSpan.Zero : end - DateTime.UtcNow) && line.Result != null; line = r.ReadLineAsync())
 {
