@@ -325,7 +325,7 @@ public sealed partial class DispatchForm : Form
                 }
                 catch { }
             }
-            if (body.Count == 0) add(tLo, tLa);   // al menos la cabeza en el mapa
+            if (body.Count == 0) { var (hx, hy) = board.G.Proj(tLo, tLa); add(hx, hy); }   // al menos la cabeza en el mapa (tLo/tLa: latitud y longitud)
             if (body.Count != 0)
             {
                 string speed = kmh >= 1d ? $"{kmh:0} km/h" : Tr("parado");

@@ -56,6 +56,7 @@ namespace SelectOR
             _drive = AddEntry("Conducir", DriveRoute);
             AddEntry("Teleindicadores", OpenSigns);
             AddEntry("Sala de despacho", OpenRoom);
+            SalaStart();   // Mi tren en la sala (MainMenuForm.Sala.cs)
             AddEntry("Horario de la sala", async () =>
             {
                 if (RouteDir == null) return;
