@@ -345,6 +345,7 @@ public sealed partial class DispatchForm : Form {
         };
         _pilot.TabAsked += OnTab;                     // alguien pide el tablón de notas
         _pilot.SpadSeen += OnSpad;                    // un conductor toca el SPAD (O29)
+        _pilot.AiRetired += sv => { try { if (!IsDisposed) BeginInvoke(new Action(() => ItinSay(sv == "*" ? Tr("La sala ha retirado los trenes de la IA.") : string.Format(Tr("La sala ha retirado el servicio {0}."), Uri.UnescapeDataString(sv).Replace('_', ' ')), true))); } catch { } };
         PrepareChat();                                // el <Chat> que pide el esquema
         _pilot.EnsureStarted();
         PrepareJefe();                                // el derrotero de máscaras del Consejo

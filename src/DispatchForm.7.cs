@@ -174,13 +174,13 @@ namespace SelectOR
             if (_curBand > 0) return BandZones(_curBand);
             return _curZone != null ? DepZones(_curZone) : null;
         }
-        // El tren (no IA) más cercano al punto, dentro de unos píxeles; su rótulo también cuenta.
+        // El tren más cercano al punto, dentro de unos píxeles; su rótulo también cuenta.
         private (string User, bool Mine)? TrainAt(Point p) {
             (string User, bool Mine)? best = null;
             // Only trains closer than 9 px can be picked; among them the nearest wins.
             float bestD = Theme.Px(9d);
             foreach (var (user, mine, path) in _trainSeen) {
-                if (path == null || path.Length == 0 || RoomAi.Is(user)) continue;
+                if (path == null || path.Length == 0) continue;
                 var pts = path.Select(q => Board ? Bp(q) : new PointF(_origin.X + q.X * _zoom, _origin.Y + q.Y * _zoom)).ToArray();
                 // A single-point path is measured as a degenerate segment; otherwise the distance
                 // is the minimum over all consecutive segments.
@@ -219,6 +219,18 @@ namespace SelectOR
                     menu.Items.Add(new ToolStripMenuItem(string.Format(Tr("Desconectar a {0} de la sala…"), hit.User), null, (o, e) => KickDialog(hit.User)) {
                         ForeColor = Color.FromArgb(239, 83, 80)
                     });
+                // los ayudantes del jefe de circulación (SETHELPER; la sala los dice en ROLES)
+                if (hit.User != Me && _pilot.AgentOk) {
+                    bool helper = _pilot.Helpers.Contains(hit.User);
+                    menu.Items.Add(new ToolStripMenuItem(string.Format(Tr(helper ? "Quitar a {0} de ayudante" : "Nombrar ayudante a {0}"), hit.User), null, (o, e) => _pilot.SetHelper(hit.User, !helper)));
+                }
+            } else if (RoomAi.Is(hit.User)) {
+                // el servicio del horario de la sala que lleva este tren (la sala lo da como su número)
+                var svc = _pilot.TrainNos.TryGetValue(hit.User, out var nos) ? nos.No : null;
+                menu.Items.Add(new ToolStripMenuItem(Tr("Tren de la IA") + " · " + (svc?.Replace('_', ' ') ?? RoomAi.Label(hit.User))) { Enabled = false });
+                if (svc != null)
+                    menu.Items.Add(new ToolStripMenuItem(Tr("Retirar este servicio de la sala"), null, async (o, e) => await RetireAi(svc)) { ForeColor = RoomAi.Color });
+                menu.Items.Add(new ToolStripMenuItem(Tr("Retirar todos los trenes de la IA"), null, async (o, e) => await RetireAi("*")));
             } else return false;
             menu.Show(_canvas, p);
             return true;
@@ -274,6 +286,10 @@ namespace SelectOR
                 return null;
             };
             if (dlg.ShowDialog(this) == DialogResult.OK && done != null) ItinSay(done, true);
+        }
+        // Retira de la sala los trenes IA de un servicio del horario («*»: todos); la sala contesta AIRETIRED.
+        private async Task RetireAi(string service) {
+            if (await EnsureTicket()) _pilot.AiRetire(_ticket, service);
         }
         private async Task RetireLoose(int num) {
             // Loose wagons are matched in replies by "#" plus their number, the same key the reply

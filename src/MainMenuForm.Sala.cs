@@ -171,10 +171,11 @@ namespace SelectOR
             void Show()
             {
                 var p = _sala;
-                string state = p == null ? "" : !p.Ready ? I18n.T("La sala no contesta.") : p.Helper ? I18n.T("Eres ayudante del jefe de circulación.") : "";
+                string state = _salaSaid.Length > 0 ? _salaSaid : p?.Ready != true ? I18n.T("La sala no contesta.") : "";
+                if (p?.Helper == true) state += (state.Length > 0 ? " · " : "") + I18n.T("Eres ayudante del jefe de circulación.");
                 said.Text = (_salaNo.Length == 0 ? I18n.T("Escribe el número del tren; clic en una estación: destino, clic derecho: parada.") + "\n"
                     : _salaNo + (_salaDest.Length > 0 ? " → " + _salaDest : "") + (_salaStops.Count > 0 ? " · " + I18n.T("Paradas") + ": " + string.Join(" · ", _salaStops) : "") + "\n")
-                    + (_salaSaid.Length > 0 ? _salaSaid : state);
+                    + state;
                 var rows = _salaAhead.Select(w =>
                 {
                     var s = p?.StatusOf(w.Key.Tx, w.Key.Tz, w.Key.Id);

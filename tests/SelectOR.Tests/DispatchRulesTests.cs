@@ -23,11 +23,43 @@ public sealed class DispatchRulesTests : IDisposable
         Until(() => Pilot?.Ready == true && Get<RouteBoard>("_board") != null);
     }
 
-    public void Dispose() { _f.Dispose(); _room.Dispose(); }
+    MainMenuForm _drv;
+
+    public void Dispose()
+    {
+        if (_drv != null) { Drive.Link?.Dispose(); Until(() => !Drive.Running); _drv.Dispose(); }
+        _f.Dispose(); _room.Dispose();
+    }
 
     SwitchPilot Pilot => Get<SwitchPilot>("_pilot");
     T Get<T>(string field) => (T)typeof(DispatchForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_f);
     object Call(string method, params object[] a) => typeof(DispatchForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(_f, a);
+    static T Of<T>(object o, string field) => (T)o.GetType().GetField(field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+    string Said() => Get<string>("_itinMsg");
+    void TakeAlameda()
+    {
+        Call("Select", "Alameda");
+        ((Task)Call("HeaderToggle", Get<SchematicHeader>("_sel"), false)).Wait(0);
+        Until(() => Pilot.JefeOfZone("Alameda") == "ana");
+    }
+
+    /// <summary>bea drives the test route in this room from her main window (Conducir with the simulator stand-in),
+    /// her train announced as R-1 to Bosque.</summary>
+    SwitchPilot Driver()
+    {
+        var or = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selector-sala-or")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "RunActivity.exe"), Path.Combine(or, "RunActivity.exe"), true);
+        _drv = new MainMenuForm(new AppPrefs { ContentDir = TestData.Content, OrDir = or, RoomHost = "127.0.0.1", RoomPort = _room.Port, User = "bea" });
+        _drv.Show();
+        Of<ListBox>(_drv, "_routes").SelectedIndex = 0;
+        typeof(MainMenuForm).GetMethod("DriveRoute", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_drv, null);
+        Until(() => Of<SwitchPilot>(_drv, "_sala")?.Ready == true && Pilot.Trains.Any(t => t.No == "bea"));
+        typeof(MainMenuForm).GetField("_salaNo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_drv, "R-1");
+        typeof(MainMenuForm).GetField("_salaDest", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_drv, "Bosque");
+        typeof(MainMenuForm).GetMethod("SalaAnnounce", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_drv, null);
+        return Of<SwitchPilot>(_drv, "_sala");
+    }
+
     static void Until(Func<bool> ok)
     {
         var end = DateTime.UtcNow.AddSeconds(10);
@@ -67,7 +99,6 @@ public sealed class DispatchRulesTests : IDisposable
     [Fact]
     public void KickRepliesSayWhyInWords()
     {
-        string Said() => Get<string>("_itinMsg");
         Call("RetireLoose", 3);
         Until(() => Said() != null);
         Assert.Equal(I18n.T("Necesitas tener el mando de alguna dependencia."), Said());
@@ -91,5 +122,51 @@ public sealed class DispatchRulesTests : IDisposable
         Call("SetItin", sig, siding);
         Until(() => Pilot.ItinFrom(0)?.State == "set");
         Assert.Equal(1, Pilot.States[Pilot.SwitchOffset(0)]);
+    }
+
+    [Fact]
+    public void DriversTrainIsListedAndDrawnWithItsNumberAndDestination()
+    {
+        Driver();
+        IEnumerable<(string, string)> Rows() => Of<System.Collections.IList>(Get<object>("_trainList"), "_rows").Cast<object>().Select(r => (Of<string>(r, "Title"), Of<string>(r, "Sub")));
+        Until(() => Rows().Contains(("R-1 · bea", I18n.T("Cercanías") + " → Bosque")));
+        Call("LiveBoard");
+        Assert.Contains(Get<List<(string, bool, PointF[])>>("_trainSeen"), t => t.Item1 == "bea" && t.Item2 && t.Item3.Length > 0);
+    }
+
+    [Fact]
+    public void ClearanceAtTheSignalAheadIsAskedAndGiven()
+    {
+        TakeAlameda();
+        Driver().Pass();
+        var notices = Get<System.Collections.IList>("_notices");
+        Until(() => notices.Count > 0);
+        Assert.Equal(0, Of<int>(notices[0], "Sig"));   // Alameda's signal, ahead of the train on its track
+        using (var bmp = new Bitmap(800, 600)) using (var g = Graphics.FromImage(bmp)) Call("DrawNotices", g, new Rectangle(0, 0, 800, 600));
+        var ok = Of<RectangleF>(notices[0], "BtnOk");
+        Call("NoticeClick", Point.Round(new PointF(ok.X + ok.Width / 2, ok.Y + ok.Height / 2)));
+        Until(() => Of<string>(_drv, "_salaSaid") == string.Format(I18n.T("{0} te da paso en la señal {1}"), "ana", 0));
+    }
+
+    [Fact]
+    public void KickedDriverIsToldAndItsTrainLeavesTheRoom()
+    {
+        TakeAlameda();
+        Driver();
+        var err = (Task<string>)Call("KickWait", "bea", (Action)(() => Pilot.JefeKick("bea", "pruebas de la sala")));
+        Until(() => err.IsCompleted);
+        Assert.Null(err.Result);
+        Until(() => Pilot.Trains.Count == 0);
+        Until(() => Of<string>(_drv, "_salaSaid") == string.Format(I18n.T("Te han desconectado de la sala: {0}"), "pruebas de la sala"));
+    }
+
+    [Fact]
+    public void RetiringWagonsNotThereOrAnsweringNoRequestIsRefused()
+    {
+        TakeAlameda();
+        Call("RetireLoose", 7);
+        Until(() => Said() == I18n.T("Ya no está en la sala."));
+        Pilot.TabAnswer("bea", 0, true);
+        Until(() => Said() == I18n.T("Para eso tienes que estar conduciendo en la sala o tener el mando de esta dependencia."));
     }
 }

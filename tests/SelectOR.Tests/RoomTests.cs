@@ -118,16 +118,18 @@ public sealed class RoomTests : IDisposable
     }
 
     [Fact]
-    public void TabRequestIsAnswered()
+    public void ClearanceWithoutATrainIsRefusedToTheAskerOnly()
     {
         var ana = Chief("ana");
         var bea = Join("bea");
-        var seen = new List<(string, int, int)>();
-        bea.TabAsked += (u, sig, st, text) => { lock (seen) seen.Add((u, sig, st)); };
-        ana.TabAsked += (u, sig, st, text) => { if (st == 2) ana.TabAnswer(u, 5, true); };
+        var seen = new List<(string, int, int, string)>();
+        bea.TabAsked += (u, sig, st, text) => { lock (seen) seen.Add((u, sig, st, SwitchPilot.Lang(text))); };
+        bool chief = false;
+        ana.TabAsked += (u, sig, st, text) => chief = true;
         bea.Pass();
-        Until(() => seen.Count == 2);
-        Assert.Equal(new[] { ("bea", -1, 2), ("bea", 5, 1) }, seen);
+        Until(() => seen.Count == 1);
+        Assert.Equal(("bea", -1, 0, "No llevas tren en la sala"), seen[0]);
+        Assert.False(chief);
     }
 
     [Fact]
