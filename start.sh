@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts SelectOR under Xvfb and Mono on the test content folder (tests/data/Content), with the
 # stand-ins of stubs/ it talks to: the backend (port 54321), the room server (port 30000, on the
-# first route) and the simulator (stubs/Simulator, as the simulator folder). The settings that
+# first route, its AI trains from the backend's room timetable) and the simulator (stubs/Simulator, as the simulator folder). The settings that
 # point the program at them are written into ~/.config/Open Rails/SelectOR/prefs.json (AppPrefs);
 # the file's other settings are kept.
 set -e
@@ -21,7 +21,7 @@ d.update(ContentDir=content, OrDir=ordir, RoomHost="127.0.0.1", RoomPort=30000,
 json.dump(d, open(p, "w"), indent=2)
 PY
 mono stubs/Backend/bin/Debug/net48/SelectOR.Backend.exe 54321 /tmp/selector-backend.json & back=$!
-mono stubs/RoomServer/bin/Debug/net48/SelectOR.RoomServer.exe 30000 "$route" & room=$!
+mono stubs/RoomServer/bin/Debug/net48/SelectOR.RoomServer.exe 30000 "$route" http://127.0.0.1:54321 jefe jefe-selector & room=$!
 trap 'kill $back $room 2>/dev/null' EXIT
 sleep 2
 xvfb-run -a ${XVFB_ARGS:+-s "$XVFB_ARGS"} mono src/bin/Debug/net48/SelectOR.exe "$@"
