@@ -59,7 +59,7 @@ public sealed class DriveTests : IDisposable
     {
         var orDir = CyzyDir();   // the stand-in's build output, in a CYZYRails folder: the lamps are in place only while it runs
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RunActivity.exe"), Path.Combine(orDir, "RunActivity.exe"));
-        var run = Drive.RunAsync(_route, new AppPrefs { OrDir = orDir });
+        var run = Drive.RunAsync(_route, new AppPrefs { OrDir = orDir, RoomHost = "" });
         for (int i = 0; i < 150 && (Drive.Link?.Trains.Count ?? 0) == 0; i++) await Task.Delay(100);
         var link = Drive.Link;
         var con = Directory.GetFiles(Path.Combine(_tmp, "Content", "TRAINS", "CONSISTS"), "*.con").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).First();
