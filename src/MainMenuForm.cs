@@ -78,6 +78,7 @@ namespace SelectOR
             Drive.Status += said;
             Disposed += (s, e) => Drive.Status -= said;
             LoadRoutes();
+            StartLive();
         }
 
         /// <summary>The route folders (those holding a .trk) of the content folder.</summary>

@@ -23,6 +23,10 @@ namespace SelectOR.Backend
         readonly Dictionary<string, Account> _sessions = new();
         readonly Dictionary<string, Func<Account, JsonObject, JsonNode>> _fns;
         readonly JsonObject _db;
+        // live positions (kept in memory): the last one of each account with the time it came; and each account's last call
+        readonly Dictionary<string, (JsonObject Row, DateTime At)> _live = new();
+        readonly Dictionary<string, DateTime> _seen = new();
+        const double LiveSecs = 30;   // what the program's LiveSmoother expires
 
         public static List<Account> LoadAccounts(string path)
             => JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(path), new JsonSerializerOptions { IncludeFields = true });
@@ -85,6 +89,30 @@ namespace SelectOR.Backend
                     Save();
                     return m.DeepClone();
                 }),
+                ["live_position_set"] = (me, a) =>
+                {
+                    var row = new JsonObject { ["id"] = me.id, ["name"] = me.username };
+                    foreach (var kv in a) row[kv.Key.StartsWith("p_") ? kv.Key.Substring(2) : kv.Key] = kv.Value?.DeepClone();
+                    _live[me.id] = (row, DateTime.UtcNow);
+                    return null;
+                },
+                // online: accounts that called in the last LiveSecs; driving: accounts with a position that young;
+                // rows: those positions on p_route, with is_me and their age in seconds
+                ["live_positions_get"] = (me, a) =>
+                {
+                    var now = DateTime.UtcNow;
+                    var fresh = _live.Where(p => (now - p.Value.At).TotalSeconds < LiveSecs).ToList();
+                    return new JsonObject
+                    {
+                        ["online"] = _seen.Count(p => (now - p.Value).TotalSeconds < LiveSecs), ["driving"] = fresh.Count,
+                        ["rows"] = new JsonArray(fresh.Where(p => (string)p.Value.Row["route"] == (string)a["p_route"]).Select(p =>
+                        {
+                            var r = p.Value.Row.DeepClone();
+                            r["is_me"] = p.Key == me.id; r["age"] = (now - p.Value.At).TotalSeconds;
+                            return r;
+                        }).ToArray()),
+                    };
+                },
             };
         }
 
@@ -118,7 +146,7 @@ namespace SelectOR.Backend
                     lock (_sessions) _sessions.TryGetValue(auth.StartsWith("Bearer ") ? auth.Substring(7) : "", out me);
                     if (me == null) throw new Fail(401, "PGRST301", "no valid session: sign in first");
                     if (!_fns.TryGetValue(fn, out var f)) throw new Fail(404, "PGRST202", $"Could not find the function public.{fn} in the schema cache");
-                    lock (_db) body = f(me, args)?.ToJsonString() ?? "null";
+                    lock (_db) { _seen[me.id] = DateTime.UtcNow; body = f(me, args)?.ToJsonString() ?? "null"; }
                 }
                 else throw new Fail(404, "PGRST125", "Invalid path specified in request URL");
             }
