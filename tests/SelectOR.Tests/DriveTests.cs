@@ -58,7 +58,7 @@ public sealed class DriveTests : IDisposable
     public async Task DriveLaunchesTheStandInWithLampsAndMapLinkUntilItExits()
     {
         var orDir = CyzyDir();   // the stand-in's build output, in a CYZYRails folder: the lamps are in place only while it runs
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RunActivity.exe"), Path.Combine(orDir, "RunActivity.exe"));
+        foreach (var f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)) File.Copy(f, Path.Combine(orDir, Path.GetFileName(f)));   // with the program it reads the route with
         var run = Drive.RunAsync(_route, new AppPrefs { OrDir = orDir });
         for (int i = 0; i < 150 && (Drive.Link?.Trains.Count ?? 0) == 0; i++) await Task.Delay(100);
         var link = Drive.Link;
