@@ -50,7 +50,6 @@ namespace SelectOR
                 {
                     if (link != null) { link.Changed -= changed; link.Result -= result; }
                     _map.Overlay -= DrawDrive; _map.MapClick -= DriveClick;
-                    OverlayMenu.Current?.Close();
                     _own = null; _view = null; _map.Invalidate();
                 }
             }
@@ -87,7 +86,7 @@ namespace SelectOR
             var geo = v.Geo;
             byte[] st = link.States, sig = link.SigStates;
             // one byte per switch in the order of the route's junctions (geo.OrderOf), the exit it is set to
-            v.SwitchPos = sw => st != null && geo.OrderOf.TryGetValue(sw.Node, out int o) && o < st.Length ? st[o] : -1;
+            v.SwitchPos = st == null ? null : sw => geo.OrderOf.TryGetValue(sw.Node, out int o) && o < st.Length ? st[o] : -1;
             // a pair per signal head (aspect, draw state), as SwitchPilot's SIGS
             bool ok = sig != null && geo.Heads.Count > 0 && sig.Length == 2 * geo.Heads.Count;
             v.SignalsOk = ok;
@@ -142,12 +141,12 @@ namespace SelectOR
                     int pos = v.SwitchPos(sw), k = pos > 0 && pos < legs.Length ? pos : 0;
                     SchematicDraw.DrawSwitchState(g, legs[k], legs[k == 0 ? 1 : 0], pos, false, Theme.Px(3), MstsSwitch.Pos0, null);
                 }
-            if (geo != null)
+            if (geo != null && v.SignalsOk)
             {
                 // the heads' states as RoomMapDraw reads them: the pairs and the draw states
                 var heads = Enumerable.Range(0, geo.Heads.Count);
-                byte[] states = v.SignalsOk ? heads.SelectMany(h => new[] { (byte)v.HeadState(h), (byte)v.HeadDraw(h) }).ToArray() : null;
-                byte[] blocks = v.SignalsOk ? heads.Select(h => (byte)v.HeadDraw(h)).ToArray() : null;
+                byte[] states = heads.SelectMany(h => new[] { (byte)v.HeadState(h), (byte)v.HeadDraw(h) }).ToArray();
+                byte[] blocks = heads.Select(h => (byte)v.HeadDraw(h)).ToArray();
                 using var mast = new Pen(Color.FromArgb(150, 160, 170), 1.2f);
                 foreach (var sg in geo.Signals)
                 {
@@ -160,10 +159,12 @@ namespace SelectOR
                         if (fig.Pap != null) RoomMapDraw.DrawPap(g, fig, dx >= 0 ? box.Right + 2 : box.Left - Theme.Px(9), box.Top, Theme.Px(7));
                         continue;
                     }
-                    int aspect = v.SignalsOk ? v.HeadState(geo.SignalEntryOf(sg)) : -1;
                     float r = Theme.Px(3.5);
-                    using (var b = new SolidBrush(aspect < 0 ? Color.FromArgb(70, 76, 84) : RoomMapDraw.AspectColor(aspect))) g.FillEllipse(b, end.X - r, end.Y - r, 2 * r, 2 * r);
+                    using (var b = new SolidBrush(RoomMapDraw.AspectColor(v.HeadState(geo.SignalEntryOf(sg))))) g.FillEllipse(b, end.X - r, end.Y - r, 2 * r, 2 * r);
                 }
+            }
+            if (v != null)
+            {
                 using var ai = new SolidBrush(RouteLiveMap.FreightCol);
                 foreach (var (label, lat, lon, _) in v.AiTrains)
                 {

@@ -8,33 +8,35 @@ public sealed class DriveMapTests : IDisposable
 {
     readonly string _or = Path.Combine(Path.GetTempPath(), "selector-drivemap");
     readonly MainMenuForm _f;
-    readonly SynchronizationContext _ui;
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Posted = new();
 
     public DriveMapTests()
     {
         if (Directory.Exists(_or)) Directory.Delete(_or, true);
         Directory.CreateDirectory(_or);
         foreach (var f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)) File.Copy(f, Path.Combine(_or, Path.GetFileName(f)));
-        WindowsFormsSynchronizationContext.AutoInstall = true;   // the window's awaits come back to this thread, which Until pumps
         _f = new MainMenuForm(new AppPrefs { ContentDir = TestData.Content, OrDir = _or });
         _f.Show();
-        _ui = SynchronizationContext.Current;
-        Get<ListBox>("_routes").SelectedIndex = 0;
+        OnLoop(() => Get<ListBox>("_routes").SelectedIndex = 0);
     }
 
-    /// <summary>Presses Conducir, on the window's context: the drive goes on after the test method, until Dispose ends it.</summary>
-    void Conducir()
+    /// <summary>Runs a step of the window on a context of this thread that Until pumps, as the window's loop would (not the
+    /// test's: the drive goes on after the test method, until Dispose ends it).</summary>
+    static void OnLoop(Action step)
     {
         var test = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(_ui);
-        try { typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Get<RoundButton>("_drive"), new object[] { EventArgs.Empty }); }
+        SynchronizationContext.SetSynchronizationContext(new TimetableTests.Loop(Posted));
+        try { step(); }
         finally { SynchronizationContext.SetSynchronizationContext(test); }
     }
+
+    /// <summary>Presses Conducir.</summary>
+    void Conducir() => OnLoop(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Get<RoundButton>("_drive"), new object[] { EventArgs.Empty }));
 
     public void Dispose()
     {
         Drive.Link?.Dispose();   // the stand-in ends when the link closes
-        Until(() => !Drive.Running);
+        Until(() => Get<RoundButton>("_drive").Enabled);   // the drive and its window part ended
         _f.Dispose();
         Drive.Cleanup();
         Environment.SetEnvironmentVariable("SELECTOR_SIM_SECONDS", null);
@@ -49,7 +51,12 @@ public sealed class DriveMapTests : IDisposable
     static void Until(Func<bool> ok)
     {
         var end = DateTime.UtcNow.AddSeconds(20);
-        while (!ok()) { Assert.True(DateTime.UtcNow < end, "timed out"); Application.DoEvents(); Thread.Sleep(20); }
+        while (!ok())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            while (Posted.TryTake(out var a)) OnLoop(a);
+            Application.DoEvents(); Thread.Sleep(20);
+        }
     }
     void Mouse(string on, Point p) => typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Map, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
 
@@ -91,11 +98,13 @@ public sealed class DriveMapTests : IDisposable
     [Fact]
     public void ALinkThatNeverConnectsDrawsNothingAndTheLayerGoesWhenTheDriveEnds()
     {
-        Environment.SetEnvironmentVariable("SELECTOR_SIM_SECONDS", "3");
+        Environment.SetEnvironmentVariable("SELECTOR_SIM_SECONDS", "8");
         Conducir();
         Drive.Link.Dispose();   // before the stand-in connects: it runs on without the map
-        Until(() => View != null && Map.Overlay != null);
-        Until(() => { Assert.Null(Own); Assert.Empty(View?.AiTrains ?? new()); Assert.Empty(Trail.Points); return !Drive.Running; });
+        Until(() => View != null);
+        Assert.Null(View.SwitchPos);
+        Assert.False(View.SignalsOk);
+        Until(() => { Assert.Null(Own); Assert.Empty(View?.AiTrains ?? new()); Assert.Empty(Trail.Points); return Get<RoundButton>("_drive").Enabled; });
         Assert.Null(Map.Overlay);
         Assert.Null(View);
     }

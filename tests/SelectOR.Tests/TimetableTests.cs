@@ -84,7 +84,7 @@ public class TimetableTests
         finally { SynchronizationContext.SetSynchronizationContext(ctx); File.Delete(store); }
     }
 
-    sealed class Loop(System.Collections.Concurrent.BlockingCollection<Action> q) : SynchronizationContext
+    internal sealed class Loop(System.Collections.Concurrent.BlockingCollection<Action> q) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object s) => q.Add(() => d(s));
     }
