@@ -48,7 +48,7 @@ public sealed class DispatchRulesTests : IDisposable
     SwitchPilot Driver()
     {
         var or = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selector-sala-or")).FullName;
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "RunActivity.exe"), Path.Combine(or, "RunActivity.exe"), true);
+        foreach (var f in Directory.GetFiles(AppContext.BaseDirectory)) File.Copy(f, Path.Combine(or, Path.GetFileName(f)), true);   // the stand-in reads the route with the program
         _drv = new MainMenuForm(new AppPrefs { ContentDir = TestData.Content, OrDir = or, RoomHost = "127.0.0.1", RoomPort = _room.Port, User = "bea" });
         _drv.Show();
         Of<ListBox>(_drv, "_routes").SelectedIndex = 0;

@@ -105,7 +105,7 @@ public sealed class DriveMapTests : IDisposable
         Assert.Null(View.SwitchPos);
         Assert.False(View.SignalsOk);
         Until(() => { Assert.Null(Own); Assert.Empty(View?.AiTrains ?? new()); Assert.Empty(Trail.Points); return Get<RoundButton>("_drive").Enabled; });
-        Assert.Null(Map.Overlay);
+        Assert.DoesNotContain("DrawDrive", Map.Overlay?.GetInvocationList().Select(d => d.Method.Name) ?? new string[0]);   // the live players' layer stays
         Assert.Null(View);
     }
 }
