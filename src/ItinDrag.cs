@@ -109,7 +109,7 @@ public sealed class ItinDrag
     /// The snap tolerance is 18 px in metres, with a floor of 25 m. For example, 0.5 m/px gives 9,
     /// raised to 25 m; 3 m/px gives 54 m.
     /// </summary>
-    private static double MaxM(double mPerPx) => Math.Max(25, mPerPx * 18);
+    public static double MaxM(double mPerPx) => Math.Max(25, mPerPx * 18);
 
     // Pintado de la previsualización y del punto ajustado.
     public void Draw(Graphics g, Func<double, double, PointF> proj)

@@ -54,6 +54,7 @@ namespace SelectOR
 
             _routes.SelectedIndexChanged += (s, e) => RouteChosen();
             _drive = AddEntry("Conducir", DriveRoute);
+            InitPlan();
             AddEntry("Teleindicadores", OpenSigns);
             AddEntry("Sala de despacho", OpenRoom);
             AddEntry("Horario de la sala", async () =>
@@ -246,6 +247,25 @@ namespace SelectOR
             }
             catch (FormatException) { }
             return pts;
+        }
+
+        /// <summary>Encodes points as a polyline (precision 1e-5 degrees): the inverse of DecodePolyline.</summary>
+        public static string EncodePolyline(IEnumerable<(double Lat, double Lon)> pts)
+        {
+            var sb = new System.Text.StringBuilder();
+            int lat = 0, lon = 0;
+            void Put(int v)
+            {
+                v = v < 0 ? ~(v << 1) : v << 1;
+                for (; v >= 0x20; v >>= 5) sb.Append((char)((0x20 | (v & 0x1f)) + 63));
+                sb.Append((char)(v + 63));
+            }
+            foreach (var (la, lo) in pts)
+            {
+                int a = (int)Math.Round(la * 1e5), o = (int)Math.Round(lo * 1e5);
+                Put(a - lat); Put(o - lon); lat = a; lon = o;
+            }
+            return sb.ToString();
         }
 
         /// <summary>The freight site a named siding belongs to (its name without the track

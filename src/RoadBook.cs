@@ -86,6 +86,44 @@ public sealed class RoadBook
         return (double.NaN, double.NaN);
     }
 
+    /// <summary>Los tramos del plan en lat/lon, para dibujarlo.</summary>
+    public List<(double Lat, double Lon)[]> Lines() => _legs.Select(l => Trace(l).Select(q => Graph.Unproj(q.X, q.Y)).ToArray()).ToList();
+
+    /// <summary>Límite vigente a d metros del inicio; NaN antes del primer poste (o con d NaN).</summary>
+    public double LimitAt(double d)
+    {
+        double kmh = double.NaN;
+        foreach (var (ld, v) in LimitsAhead) { if (!(ld <= d)) break; kmh = v; }
+        return kmh;
+    }
+
+    /// <summary>Sigue la marcha: metros desde el inicio hasta el sitio del plan más cercano a (lat, lon),
+    /// a menos de m y sin volver a tramos ya pasados; los puntos a menos de m por delante de él quedan
+    /// alcanzados. NaN si no está en el plan.</summary>
+    public double Follow(double lat, double lon, double m)
+    {
+        var (px, py) = Graph.Proj(lat, lon);
+        double at = double.NaN, start = 0, near = m;
+        var starts = new List<double>();
+        for (int k = 0; k < _legs.Count; k++)
+        {
+            starts.Add(start);
+            var t = Trace(_legs[k]); double run = start;
+            for (int i = 1; i < t.Count; i++)
+            {
+                double ax = t[i - 1].X, ay = t[i - 1].Y, dx = t[i].X - ax, dy = t[i].Y - ay, l2 = dx * dx + dy * dy;
+                double f = l2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((px - ax) * dx + (py - ay) * dy) / l2));
+                double d = Math.Sqrt(Math.Pow(ax + dx * f - px, 2) + Math.Pow(ay + dy * f - py, 2));
+                if (k >= ReachedPoints - 1 && d <= near) { near = d; at = run + f * Math.Sqrt(l2); }
+                run += Math.Sqrt(l2);
+            }
+            start += _legs[k].Sum(p => Math.Abs(p.B - p.A));
+        }
+        starts.Add(start);
+        if (!double.IsNaN(at)) ReachedPoints = Math.Max(ReachedPoints, starts.Count(s => s <= at + m));
+        return at;
+    }
+
     /// <summary>Tramo (desde un punto no alcanzado) que pasa a menos de m metros de (lat, lon); -1 si ninguno.</summary>
     public int LegAt(double lat, double lon, double m)
     {

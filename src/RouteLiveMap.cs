@@ -17,6 +17,8 @@ public class RouteLiveMap : Control
     public RouteMapData Data { get; private set; }
     public Action<Graphics, Func<double, double, PointF>> Overlay, Underlay;
     public event Action<double, double, MouseButtons, Point> MapClick;
+    /// <summary>Se pregunta al pulsar: true = la pulsación es de quien lo usa (el mapa no se arrastra ni da clic).</summary>
+    public Func<MouseEventArgs, bool> TakePress;
     string _empty = "", _status = "";
     public string EmptyText { get => _empty; set { _empty = value ?? ""; Invalidate(); } }
     public string Status { get => _status; set { _status = value ?? ""; Invalidate(); } }
@@ -26,7 +28,7 @@ public class RouteLiveMap : Control
     double _cx, _cy;          // centro de la vista en el plano de Data (metros)
     bool _fitted;
     Bitmap _layer;
-    Point _down, _last; bool _drag;
+    Point _down, _last; bool _drag, _taken;
 
     public RouteLiveMap()
     {
@@ -52,7 +54,7 @@ public class RouteLiveMap : Control
         return new PointF((float)((x - _cx) * PxPerM + Width / 2.0), (float)((y - _cy) * PxPerM + Height / 2.0));
     }
 
-    (double Lat, double Lon) LatLonOf(Point p) => Data.Unproj((p.X - Width / 2.0) / PxPerM + _cx, (p.Y - Height / 2.0) / PxPerM + _cy);
+    public (double Lat, double Lon) LatLonOf(Point p) => Data.Unproj((p.X - Width / 2.0) / PxPerM + _cx, (p.Y - Height / 2.0) / PxPerM + _cy);
 
     /// <summary>Encuadra los puntos (lat, lon) con un margen; uno solo queda en el centro.</summary>
     public void FitLL(IEnumerable<(double, double)> pts)
@@ -87,7 +89,7 @@ public class RouteLiveMap : Control
         if (!_fitted && Data != null) FitAll(); else RedrawLayer();
     }
 
-    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); _down = _last = e.Location; _drag = e.Button == MouseButtons.Left; }
+    protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); _down = _last = e.Location; _taken = TakePress?.Invoke(e) == true; _drag = e.Button == MouseButtons.Left && !_taken; }
 
     protected override void OnMouseMove(MouseEventArgs e)
     {
@@ -103,7 +105,7 @@ public class RouteLiveMap : Control
         base.OnMouseUp(e);
         _drag = false;
         // Sin arrastre: es un clic en el mapa.
-        if (Data != null && Math.Abs(e.X - _down.X) + Math.Abs(e.Y - _down.Y) <= 4)
+        if (!_taken && Data != null && Math.Abs(e.X - _down.X) + Math.Abs(e.Y - _down.Y) <= 4)
         {
             var (lat, lon) = LatLonOf(e.Location);
             MapClick?.Invoke(lat, lon, e.Button, e.Location);

@@ -59,6 +59,9 @@ namespace SelectOR.Backend
                 ["room_ai_services_list"] = (me, a) => Rows("services", "route", (string)a["p_route"]),
                 ["room_ai_service_save_trip"] = (me, a) => Upsert("services", a),
                 ["room_ai_service_route"] = (me, a) => Upsert("services", a, create: false),
+                ["infraction_save"] = (me, a) => Upsert("infractions", a, r => { r["user_id"] = me.id; r["at"] ??= Now(); }),
+                ["infractions_list"] = (me, a) => new JsonArray(Table("infractions").OfType<JsonObject>()
+                    .Where(r => (string)r["user_id"] == me.id && (string)r["route"] == (string)a["p_route"]).Select(r => r.DeepClone()).ToArray()),
                 ["clima_manifest_get"] = (me, a) => _db["clima"]?.DeepClone(),
                 ["clima_file_upload"] = (me, a) => Admin(me, "clima_file_upload", () =>
                 {

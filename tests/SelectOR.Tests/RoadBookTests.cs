@@ -1,12 +1,13 @@
+using System.Reflection;
 using System.Text.Json;
 
 namespace SelectOR.Tests;
 
-/// <summary>RoadBook on the test route's Y (trunk 5 → junction 2 → main 6 | branch 7), InfrMap and LiveSmoother.</summary>
+/// <summary>RoadBook on the test route's Y (trunk 5 → junction 2 → main 6 | branch 7), the trip plan on the main window's map, InfrMap and LiveSmoother.</summary>
 public class RoadBookTests
 {
-    static readonly RouteGraph G = RouteGraph.Load(RouteDataTests.Route);
-    static (double Lat, double Lon) At(int vec, double off)
+    internal static readonly RouteGraph G = RouteGraph.Load(RouteDataTests.Route);
+    internal static (double Lat, double Lon) At(int vec, double off)
     {
         var (x, y) = G.PointAt(Array.FindIndex(G.Edges, e => e.Vec == vec), off);
         return G.Unproj(x, y);
@@ -30,6 +31,32 @@ public class RoadBookTests
         Assert.Equal(At(5, 400), (Math.Round(lat, 7), Math.Round(lon, 7)), new Near());
     }
 
+    internal static object Call(MainMenuForm f, string name, params object[] a) => typeof(MainMenuForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, a);
+    internal static T Get<T>(MainMenuForm f, string name) => (T)typeof(MainMenuForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+    /// <summary>The main window on the test route with "Plan de viaje" on (the route read first, so that nothing waits).</summary>
+    internal static MainMenuForm Planning()
+    {
+        var f = new MainMenuForm(new AppPrefs { ContentDir = TestData.Content });
+        Get<ListBox>(f, "_routes").SelectedIndex = 0;
+        ((Task)Call(f, "Loaded")).Wait();
+        Call(f, "TogglePlan");
+        return f;
+    }
+    internal static void Pick(MainMenuForm f, (double Lat, double Lon) p) => Call(f, "PlanClick", p.Lat, p.Lon, MouseButtons.Left, Point.Empty);
+
+    [Fact]
+    public void PlanFromPicksOnTheMainMapShowsItsLengthAndLimitsAhead()
+    {
+        using var f = Planning();
+        var map = Get<RouteLiveMap>(f, "_map");
+        Pick(f, At(5, 100));
+        Assert.Equal("Plan de viaje: pulsa en la vía para poner sus puntos (dos por lo menos).", map.Status);
+        Pick(f, At(6, 300));
+        Assert.Equal("Plan de viaje: 600 m · límites: 60 km/h a 400 m", map.Status);
+        Pick(f, At(7, 100));   // from the main line to the branch: no way without reversing
+        Assert.Equal("Plan de viaje: no hay camino por las vías entre sus puntos.", map.Status);
+    }
+
     [Fact]
     public void NoPlanFromOneBranchToTheOtherAndNoLimitAgainstItsDirection()
     {
@@ -45,19 +72,11 @@ public class RoadBookTests
         public int GetHashCode((double, double) a) => 0;
     }
 
-    static string Encode(IEnumerable<(double Lat, double Lon)> pts)
-    {
-        var sb = new System.Text.StringBuilder(); int pla = 0, plo = 0;
-        void V(int v) { v = v < 0 ? ~(v << 1) : v << 1; while (v >= 0x20) { sb.Append((char)((0x20 | (v & 0x1f)) + 63)); v >>= 5; } sb.Append((char)(v + 63)); }
-        foreach (var (la, lo) in pts) { int a = (int)Math.Round(la * 1e5), o = (int)Math.Round(lo * 1e5); V(a - pla); V(o - plo); pla = a; plo = o; }
-        return sb.ToString();
-    }
-
     [Fact]
     public void InfrMapOfATrailRoundTripsThroughCompactJson()
     {
         var trail = Enumerable.Range(0, 9).Select(i => At(5, i * 50)).Concat(Enumerable.Range(1, 12).Select(i => At(6, i * 50)));
-        var (m, err) = InfrMap.Build(G, RouteDataTests.Route, new InfrPlace { Trail = Encode(trail), D0 = 304, D1 = 600, LimitKmh = 30, MaxKmh = 72 });
+        var (m, err) = InfrMap.Build(G, RouteDataTests.Route, new InfrPlace { Trail = MainMenuForm.EncodePolyline(trail), D0 = 304, D1 = 600, LimitKmh = 30, MaxKmh = 72 });
         Assert.Null(err);
         Assert.Equal((1000.0, 304.0, 600.0, 30.0, true), (Math.Round(m.Len), Math.Round(m.DInf), Math.Round(m.DEnd), m.InitKmh, m.InitFromMonitor));
         Assert.Equal(500, m.Limits.Single().d, 0);
