@@ -202,7 +202,7 @@ namespace SelectOR
         {
             var v = _view;
             var link = Drive.Link;
-            if (v == null || link == null || button != MouseButtons.Left) return;
+            if (v == null || link == null || button != MouseButtons.Left || _planning) return;   // while planning, clicks make the plan
             float Away(PointF q) => (float)Math.Sqrt((q.X - p.X) * (q.X - p.X) + (q.Y - p.Y) * (q.Y - p.Y));
             float SwAway(RouteGraph.SwitchGeo w) => Away(_map.ScreenOf(w.Lat, w.Lon));
             float SigAway(RoomMapGeo.Sig s) { var a = SignalArm(s, _map.ScreenOf); return Math.Min(Away(a.Foot), Away(a.End)); }
