@@ -68,9 +68,10 @@ namespace SelectOR
             double kmh = 0;
             if (_own is { } o)
             {
-                if (o.Lat == lat && o.Lon == lon) kmh = (now - o.At).TotalSeconds < 10 ? o.Kmh : 0;
-                else kmh = LiveMates.Haversine(o.Lat, o.Lon, lat, lon) / Math.Max((now - o.At).TotalSeconds, 0.1) * 3.6;
-                if (o.Lat == lat && o.Lon == lon && kmh == o.Kmh) { _map.Invalidate(); return; }
+                // the same place: no new fix, unless it has stood for 10 s with a speed still shown (then 0)
+                bool still = o.Lat == lat && o.Lon == lon;
+                if (still && ((now - o.At).TotalSeconds < 10 || o.Kmh == 0)) { _map.Invalidate(); return; }
+                if (!still) kmh = LiveMates.Haversine(o.Lat, o.Lon, lat, lon) / Math.Max((now - o.At).TotalSeconds, 0.1) * 3.6;
             }
             _own = (lat, lon, heading, kmh, now);
             _trail.Add(lat, lon);
