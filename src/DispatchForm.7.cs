@@ -230,7 +230,7 @@ namespace SelectOR
                 menu.Items.Add(new ToolStripMenuItem(Tr("Tren de la IA") + " · " + (svc?.Replace('_', ' ') ?? RoomAi.Label(hit.User))) { Enabled = false });
                 if (svc != null)
                     menu.Items.Add(new ToolStripMenuItem(Tr("Retirar este servicio de la sala"), null, async (o, e) => await RetireAi(svc)) { ForeColor = RoomAi.Color });
-                menu.Items.Add(new ToolStripMenuItem(Tr("Retirar todos los trenes de la IA"), null, async (o, e) => await RetireAi("*")));
+                menu.Items.Add(new ToolStripMenuItem(Tr("Retirar todos los trenes de la IA"), null, async (o, e) => await RetireAi(null)));
             } else return false;
             menu.Show(_canvas, p);
             return true;
@@ -287,7 +287,7 @@ namespace SelectOR
             };
             if (dlg.ShowDialog(this) == DialogResult.OK && done != null) ItinSay(done, true);
         }
-        // Retira de la sala los trenes IA de un servicio del horario («*»: todos); la sala contesta AIRETIRED.
+        // Retira de la sala los trenes IA de un servicio del horario (null: todos); la sala contesta AIRETIRED.
         private async Task RetireAi(string service) {
             if (await EnsureTicket()) _pilot.AiRetire(_ticket, service);
         }

@@ -20,21 +20,9 @@ namespace SelectOR
             // and the call is swallowed.
             _pilot.ItinsChanged += () => { try { if (!IsDisposed) BeginInvoke(new Action(() => _canvas.Invalidate())); } catch { } };
             _pilot.WhyChanged += () => { try { if (!IsDisposed) BeginInvoke(new Action(() => _canvas.Invalidate())); } catch { } };
-            // Known error codes map to a translated sentence; prefixed codes ("jefe ", "busy ")
-            // carry a payload after the five-character prefix, and any unknown code yields null
-            // and shows nothing.
             _pilot.MapError += e =>
             {
-                var msg = e.StartsWith("jefe ") ? string.Format(Tr("Eso es de la dependencia de {0}."), e.Substring(5).Trim())
-                           : e.StartsWith("busy ") ? Tr("No se puede mover la aguja: ") + e.Substring(5)
-                           : e == "busy" ? Tr("Open Rails no deja cambiarla: hay un tren encima o en la ruta que tiene reservada.")
-                           : e == "nobot" || e == "nodisp" ? Tr("La sala no tiene ahora mismo el despachador fijo de SelectOR.")
-                           : e == "notmine" ? Tr("Fuera de tus dependencias, las agujas solo las mueve quien está conduciendo.")
-                           : e == "notin" ? Tr("Para eso tienes que estar conduciendo en la sala o tener el mando de esta dependencia.")
-                           : e == "noadmin" ? Tr("El rebase autorizado forzado es del jefe de circulación de esa estación o del administrador. Para tu tren: pedir paso (Tab) o liberar su señal (Ctrl+Tab).")
-                           : e == "noforce" ? Tr("En la sala no se fuerzan señales en anuncio ni en vía libre: se abren solas según el cantón y el bloqueo.")
-                           : e == "nohelper" ? Tr("Pídele al despachador que te nombre ayudante: lo hace con un clic en tu nombre en la leyenda de su mapa grande.")
-                           : null;
+                var msg = MapErrorText(e);
                 // The message is shown on the UI thread; a null msg (unknown code) is dropped
                 // silently.
                 if (msg != null) { try { if (!IsDisposed) BeginInvoke(new Action(() => ItinSay(msg, false))); } catch { } }
@@ -53,6 +41,19 @@ namespace SelectOR
                 })); } catch { }
             };
         }
+
+        // Known error codes map to a translated sentence; prefixed codes ("jefe ", "busy ")
+        // carry a payload after the five-character prefix, and any unknown code yields null.
+        internal static string MapErrorText(string e) => e.StartsWith("jefe ") ? string.Format(Tr("Eso es de la dependencia de {0}."), e.Substring(5).Trim())
+                           : e.StartsWith("busy ") ? Tr("No se puede mover la aguja: ") + e.Substring(5)
+                           : e == "busy" ? Tr("Open Rails no deja cambiarla: hay un tren encima o en la ruta que tiene reservada.")
+                           : e == "nobot" || e == "nodisp" ? Tr("La sala no tiene ahora mismo el despachador fijo de SelectOR.")
+                           : e == "notmine" ? Tr("Fuera de tus dependencias, las agujas solo las mueve quien está conduciendo.")
+                           : e == "notin" ? Tr("Para eso tienes que estar conduciendo en la sala o tener el mando de esta dependencia.")
+                           : e == "noadmin" ? Tr("El rebase autorizado forzado es del jefe de circulación de esa estación o del administrador. Para tu tren: pedir paso (Tab) o liberar su señal (Ctrl+Tab).")
+                           : e == "noforce" ? Tr("En la sala no se fuerzan señales en anuncio ni en vía libre: se abren solas según el cantón y el bloqueo.")
+                           : e == "nohelper" ? Tr("Pídele al despachador que te nombre ayudante: lo hace con un clic en tu nombre en la leyenda de su mapa grande.")
+                           : null;
 
         static string ItinText(string t)
         {

@@ -25,12 +25,12 @@ namespace SelectOR
         /// <summary>El ReShade que trae SelectOR (dxgi.dll y sus shaders), junto al programa.</summary>
         static string ReShadeDir => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "reshade");
 
-        /// <summary>El simulador en la carpeta de Open Rails: Program\RunActivity.exe o RunActivity.exe.</summary>
         /// <summary>Conducir es en la sala cuando los ajustes nombran un servidor de sala.</summary>
         public static bool InRoom(AppPrefs p) => !string.IsNullOrEmpty(p.RoomHost) && p.RoomPort > 0;
         /// <summary>El nombre con que se entra en la sala: el usuario de los ajustes (o el del sistema), sin espacios.</summary>
         public static string RoomUser(AppPrefs p) => (p.User ?? Environment.UserName).Replace(' ', '_');
 
+        /// <summary>El simulador en la carpeta de Open Rails: Program\RunActivity.exe o RunActivity.exe.</summary>
         public static string ExeOf(string orDir) => string.IsNullOrEmpty(orDir) ? null
             : new[] { Path.Combine(orDir, "Program", "RunActivity.exe"), Path.Combine(orDir, "RunActivity.exe") }.FirstOrDefault(File.Exists);
 

@@ -50,6 +50,7 @@ namespace SelectOR
                 {
                     if (link != null) { link.Changed -= changed; link.Result -= result; }
                     _map.Overlay -= DrawDrive; _map.MapClick -= DriveClick;
+                    OverlayMenu.Current?.Close();   // a switch's or signal's menu goes with the drive
                     _own = null; _view = null; _map.Invalidate();
                 }
             }

@@ -15,6 +15,7 @@ namespace SelectOR
         double _planAt = double.NaN;    // m del plan hasta el tren propio
         // el exceso en curso: dónde empezó (m sobre la traza y sitio), el límite y la punta de velocidad
         (double D0, double Lat, double Lon, double Limit, double Top)? _over;
+        string _infrSaid;               // la última infracción guardada, con la línea del plan hasta la siguiente o el fin de la marcha
 
         void InitPlan()
         {
@@ -33,7 +34,7 @@ namespace SelectOR
             _routes.SelectedIndexChanged += (s, e) => { _plan.Reset(RouteDir); _over = null; PlanShown(); };
             OwnFix += PlanFix;
             // al cerrarse el simulador acaba el exceso que hubiera en curso
-            Action<string> ended = t => { if (!Drive.Running && IsHandleCreated) BeginInvoke(new Action(EndOver)); };
+            Action<string> ended = t => { if (!Drive.Running && IsHandleCreated) BeginInvoke(new Action(() => { _infrSaid = null; EndOver(); })); };
             Drive.Status += ended;
             Disposed += (s, e) => Drive.Status -= ended;
         }
@@ -84,10 +85,10 @@ namespace SelectOR
             else if (!_plan.HasPlan) _map.Status = I18n.T("Plan de viaje: no hay camino por las vías entre sus puntos.");
             else
             {
-                double from = double.IsNaN(_planAt) ? 0 : _planAt;
+                double from = _plan.ReachedPoints >= _plan.Points.Count ? double.PositiveInfinity : double.IsNaN(_planAt) ? 0 : _planAt;   // hecho: nada por delante
                 var ahead = _plan.LimitsAhead.Where(l => l.d >= from).Take(4).Select(l => string.Format(I18n.T("{0} km/h a {1}"), l.kmh, Km(l.d - from))).ToList();
                 _map.Status = string.Format(I18n.T("Plan de viaje: {0}"), Km(_plan.TotalLen)) + " · "
-                    + (ahead.Count > 0 ? I18n.T("límites") + ": " + string.Join(", ", ahead) : I18n.T("sin límites por delante"));
+                    + (ahead.Count > 0 ? I18n.T("límites") + ": " + string.Join(", ", ahead) : I18n.T("sin límites por delante")) + (_infrSaid == null ? "" : " · " + _infrSaid);
             }
             _map.Invalidate();
         }
@@ -149,8 +150,9 @@ namespace SelectOR
             {
                 p_route = RouteIds.IdOf(RouteDir), p_trail = p.Trail, p_d0 = p.D0, p_d1 = p.D1, p_lat = Json(p.Lat), p_lon = Json(p.Lon), p_limit = p.LimitKmh, p_kmh = p.MaxKmh,
             });
-            _map.Status = err == null ? string.Format(I18n.T("Infracción: {0:0} km/h con límite de {1:0} km/h"), p.MaxKmh, p.LimitKmh)
+            _infrSaid = err == null ? string.Format(I18n.T("Infracción: {0:0} km/h con límite de {1:0} km/h"), p.MaxKmh, p.LimitKmh)
                 : I18n.T("No se ha guardado la infracción") + ": " + err;
+            PlanShown();
         }
 
         static double? Json(double v) => double.IsNaN(v) ? null : v;   // NaN = no se sabe

@@ -43,7 +43,7 @@ namespace SelectOR
                 _sala = new SwitchPilot(_prefs.RoomHost, _prefs.RoomPort, SalaMe, 1);
                 var pilot = _sala;
                 pilot.TabAsked += (user, sig, state, text) => { if (user == SalaMe && IsHandleCreated) BeginInvoke(new Action(() => SalaTab(sig, state, text))); };
-                pilot.MapError += e => { if (IsHandleCreated) BeginInvoke(new Action(() => { _salaSaid = string.Format(I18n.T("La sala no lo deja: {0}"), e); SalaShow?.Invoke(); })); };
+                pilot.MapError += e => { if (IsHandleCreated) BeginInvoke(new Action(() => { _salaSaid = DispatchForm.MapErrorText(e) ?? string.Format(I18n.T("La sala no lo deja: {0}"), e); SalaShow?.Invoke(); })); };
                 SalaAnnounce();
             }
             _sala.EnsureStarted();

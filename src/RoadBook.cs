@@ -114,7 +114,7 @@ public sealed class RoadBook
                 double ax = t[i - 1].X, ay = t[i - 1].Y, dx = t[i].X - ax, dy = t[i].Y - ay, l2 = dx * dx + dy * dy;
                 double f = l2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((px - ax) * dx + (py - ay) * dy) / l2));
                 double d = Math.Sqrt(Math.Pow(ax + dx * f - px, 2) + Math.Pow(ay + dy * f - py, 2));
-                if (k >= ReachedPoints - 1 && d <= near) { near = d; at = run + f * Math.Sqrt(l2); }
+                if (k >= Math.Min(ReachedPoints, _legs.Count) - 1 && d <= near) { near = d; at = run + f * Math.Sqrt(l2); }
                 run += Math.Sqrt(l2);
             }
             start += _legs[k].Sum(p => Math.Abs(p.B - p.A));

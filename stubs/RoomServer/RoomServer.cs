@@ -283,6 +283,7 @@ namespace SelectOR.Room
                 c.Hello = true;
                 Send(c, "READY 7");
                 foreach (var s in new[] { "JEFES " + Jefes(), "ITINS " + Itins(), "WHY []", Blocks(), "STATES " + Pack(_sw), "SIGS " + Pack(_sig), "TRAINS " + Trains(), "TRAINNOS " + Nos(), Roles() }) Send(c, s);
+                if (_helpers.Contains(c.Name)) Send(c, "HELPER 1");
                 foreach (var s in _chat) Send(c, s);
                 Chat('i', c.Name, "");
                 return;

@@ -149,10 +149,11 @@ public sealed class DispatchRulesTests : IDisposable
     }
 
     [Fact]
-    public void KickedDriverIsToldAndItsTrainLeavesTheRoom()
+    public void DriverIsToldARefusalInWordsAndAKickTakesItsTrainOut()
     {
         TakeAlameda();
-        Driver();
+        Driver().ThrowNode(2, 1);   // the switch of Alameda, which ana holds
+        Until(() => Of<string>(_drv, "_salaSaid") == string.Format(I18n.T("Eso es de la dependencia de {0}."), "ana"));
         var err = (Task<string>)Call("KickWait", "bea", (Action)(() => Pilot.JefeKick("bea", "pruebas de la sala")));
         Until(() => err.IsCompleted);
         Assert.Null(err.Result);
@@ -168,5 +169,20 @@ public sealed class DispatchRulesTests : IDisposable
         Until(() => Said() == I18n.T("Ya no está en la sala."));
         Pilot.TabAnswer("bea", 0, true);
         Until(() => Said() == I18n.T("Para eso tienes que estar conduciendo en la sala o tener el mando de esta dependencia."));
+    }
+
+    [Fact]
+    public void RetiringAllAiTrainsFromAnAiTrainsMenuIsToldAsSuch()
+    {
+        TakeAlameda();
+        _room.Timetable("[{\"id\":7,\"name\":\"R 1\",\"origin\":\"Alameda\",\"consist\":\"loco\"}]");
+        var seen = Get<List<(string, bool, PointF[])>>("_trainSeen");
+        Until(() => { Call("LiveBoard"); return seen.Any(t => RoomAi.Is(t.Item1)); });
+        var q = seen.First(t => RoomAi.Is(t.Item1)).Item3[0];
+        var o = Get<PointF>("_origin"); float z = Get<float>("_zoom");   // the station's schematic, as TrainAt measures it
+        Assert.True((bool)Call("TrainClick", Point.Round(new PointF(o.X + q.X * z, o.Y + q.Y * z))));
+        var menus = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);   // Mono's list of the open strips
+        menus.Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible).SelectMany(m => m.Items.OfType<ToolStripMenuItem>()).First(i => i.Text == I18n.T("Retirar todos los trenes de la IA")).PerformClick();
+        Until(() => Said() == I18n.T("La sala ha retirado los trenes de la IA.") && !Pilot.Trains.Any(t => RoomAi.Is(t.No)));
     }
 }

@@ -101,11 +101,17 @@ public sealed class DriveMapTests : IDisposable
         Environment.SetEnvironmentVariable("SELECTOR_SIM_SECONDS", "8");
         Conducir();
         Drive.Link.Dispose();   // before the stand-in connects: it runs on without the map
-        Until(() => View != null);
+        Until(() => View != null && Map.Data != null);
+        var sw = View.Geo.Switches.Single(w => !w.Hidden);
+        var at = Point.Round(Map.ScreenOf(sw.Lat, sw.Lon));
+        Mouse("OnMouseDown", at);
+        Mouse("OnMouseUp", at);
+        Assert.NotNull(OverlayMenu.Current);   // a switch's menu open when the drive ends goes with it
         Assert.Null(View.SwitchPos);
         Assert.False(View.SignalsOk);
         Until(() => { Assert.Null(Own); Assert.Empty(View?.AiTrains ?? new()); Assert.Empty(Trail.Points); return Get<RoundButton>("_drive").Enabled; });
         Assert.DoesNotContain("DrawDrive", Map.Overlay?.GetInvocationList().Select(d => d.Method.Name) ?? new string[0]);   // the live players' layer stays
         Assert.Null(View);
+        Assert.Null(OverlayMenu.Current);
     }
 }
