@@ -121,7 +121,7 @@ namespace SelectOR
         void PlanFix()
         {
             if (!_plan.HasPlan || _own is not { } o) return;
-            if (_trail.Points.Count <= 1) _plan.ReachedPoints = 0;   // otra marcha
+            if (_trail.Points.Count <= 1) { _plan.ReachedPoints = 0; _infrSaid = null; }   // otra marcha
             _planAt = _plan.Follow(o.Lat, o.Lon, 30);
             double lim = _plan.LimitAt(_planAt);
             if (o.Kmh > lim) _over = _over is { } v ? v with { Top = Math.Max(v.Top, o.Kmh) } : (TrailLen(), o.Lat, o.Lon, lim, o.Kmh);

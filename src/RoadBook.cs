@@ -99,7 +99,7 @@ public sealed class RoadBook
 
     /// <summary>Sigue la marcha: metros desde el inicio hasta el sitio del plan más cercano a (lat, lon),
     /// a menos de m y sin volver a tramos ya pasados; los puntos a menos de m por delante de él quedan
-    /// alcanzados. NaN si no está en el plan.</summary>
+    /// alcanzados, el último solo al llegar a él. NaN si no está en el plan (ni una vez hecho).</summary>
     public double Follow(double lat, double lon, double m)
     {
         var (px, py) = Graph.Proj(lat, lon);
@@ -114,14 +114,14 @@ public sealed class RoadBook
                 double ax = t[i - 1].X, ay = t[i - 1].Y, dx = t[i].X - ax, dy = t[i].Y - ay, l2 = dx * dx + dy * dy;
                 double f = l2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((px - ax) * dx + (py - ay) * dy) / l2));
                 double d = Math.Sqrt(Math.Pow(ax + dx * f - px, 2) + Math.Pow(ay + dy * f - py, 2));
-                if (k >= Math.Min(ReachedPoints, _legs.Count) - 1 && d <= near) { near = d; at = run + f * Math.Sqrt(l2); }
+                if (k >= ReachedPoints - 1 && d <= near) { near = d; at = run + f * Math.Sqrt(l2); }
                 run += Math.Sqrt(l2);
             }
             start += _legs[k].Sum(p => Math.Abs(p.B - p.A));
         }
         starts.Add(start);
-        if (!double.IsNaN(at)) ReachedPoints = Math.Max(ReachedPoints, starts.Count(s => s <= at + m));
-        return at;
+        if (!double.IsNaN(at)) ReachedPoints = Math.Max(ReachedPoints, starts.Count(s => s <= at + (s < start ? m : 1e-6)));
+        return ReachedPoints < starts.Count ? at : double.NaN;
     }
 
     /// <summary>Tramo (desde un punto no alcanzado) que pasa a menos de m metros de (lat, lon); -1 si ninguno.</summary>

@@ -56,24 +56,32 @@ public sealed class InfrTests : IDisposable
     public void GoingOverThePlansLimitKeepsOneInfractionPerExcursion()
     {
         // the own train from 100 m on the trunk to the plan's end, 300 m on the main line (60 km/h from its
-        // 100 m on), at 90 km/h over the last point's 30 m too, slowing down at the end, then past it; no limit
-        // is known before the post
+        // 100 m on), at 90 km/h over the last point's 30 m too and past it, then back over the last leg at
+        // 90 km/h to before the post; no limit is known before the post
         var fix = typeof(MainMenuForm).GetField("OwnFix", BindingFlags.NonPublic | BindingFlags.Instance);
         var map = Get<RouteLiveMap>(_f, "_map");
-        var run = Enumerable.Range(2, 7).Select(i => (At(5, i * 50), 90.0)).Concat(new[] { 50, 100, 150, 200, 250, 280, 290, 300, 350 }.Select(m => (At(6, m), m < 300 ? 90.0 : 40)));
-        foreach (var (p, kmh) in run)
+        void Fix((double Lat, double Lon) p, double kmh)
         {
-            if (p == At(6, 350)) Assert.True(SpinWait.SpinUntil(() => map.Status.Contains("Infracción"), 5000));   // saved before the train goes on
             typeof(MainMenuForm).GetField("_own", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_f, ((double, double, double, double, DateTime)?)(p.Lat, p.Lon, 0d, kmh, DateTime.UtcNow));
             Get<DriveTrail>(_f, "_trail").Add(p.Lat, p.Lon);
             ((Action)fix.GetValue(_f))();
         }
+        var run = Enumerable.Range(2, 7).Select(i => At(5, i * 50)).Concat(new[] { 50, 100, 150, 200, 250, 280, 290, 300, 350, 250, 150, 50 }.Select(m => At(6, m)));
+        foreach (var p in run)
+        {
+            if (p == At(6, 350)) Assert.True(SpinWait.SpinUntil(() => map.Status.Contains("Infracción"), 5000));   // saved at the end point
+            Fix(p, 90);
+        }
         Assert.Equal(2, Get<RoadBook>(_f, "_plan").ReachedPoints);
-        var r = Assert.Single(Rows(1));
+        var r = Assert.Single(Rows(2));   // the pass back after the plan's end is not fined
         Assert.Equal((60.0, 90.0, 400.0, 600.0), (r.GetProperty("limit").GetDouble(), r.GetProperty("kmh").GetDouble(), Math.Round(r.GetProperty("d0").GetDouble()), Math.Round(r.GetProperty("d1").GetDouble())));
         Assert.Equal(15, MainMenuForm.DecodePolyline(r.GetProperty("trail").GetString()).Count);
         // past the plan's end: no limits ahead, and the infraction still said with the plan's line
         Assert.Equal("Plan de viaje: 600 m · sin límites por delante · Infracción: 90 km/h con límite de 60 km/h", map.Status);
+        // the next drive starts on the plan again, with no infraction of this one
+        Get<DriveTrail>(_f, "_trail").Clear();
+        Fix(At(5, 100), 40);
+        Assert.Equal("Plan de viaje: 600 m · límites: 60 km/h a 400 m", map.Status);
     }
 
     [Fact]
