@@ -37,8 +37,8 @@ namespace SelectOR
                         if (b == _openBand)
                             foreach (var s in Ours(inb)) _list.Items.Add(s);
                     }
-                    // Zones with no owner are added after the bands, below every header.
-                    foreach (var s in Ours(zs.Where(z => OwnerOf(z.Name) == null)))
+                    // Zones on no band are added after the bands, below every header.
+                    foreach (var s in Ours(zs.Where(z => BandOfZone(z.Name) == 0)))
                         _list.Items.Add(s);   // stations on no line
                 }
                 else
