@@ -54,9 +54,9 @@ namespace SelectOR
                 // Sin dueño aún: la estación más cercana de las que la reclaman.
                 if (sd == null && BandsOn && BandOfZone(z.Name) > 0 && z.Anchors != null && z.Anchors.Count > 0) {
                     var (mx, my) = (z.Anchors.Average(p => p.X), z.Anchors.Average(p => p.Y));
-                    // Looks up centers[h] directly, so every claiming station must have a center
-                    // entry or this throws; with no claimant the zone stays ownerless.
-                    sd = stations.Where(h => Fms(h, z.Name)).OrderBy(h => (mx - centers[h].Mx) * (mx - centers[h].Mx) + (my - centers[h].My) * (my - centers[h].My)).FirstOrDefault();
+                    // Only claiming stations with a center entry count; with none the zone stays
+                    // ownerless.
+                    sd = stations.Where(h => Fms(h, z.Name) && centers.ContainsKey(h)).OrderBy(h => (mx - centers[h].Mx) * (mx - centers[h].Mx) + (my - centers[h].My) * (my - centers[h].My)).FirstOrDefault();
                 }
                 if (sd != null) _depOf[z.Name] = sd;
             }
