@@ -176,7 +176,7 @@ public sealed partial class Schematic
                                                : Math.Abs(slope) > 1e-9 ? (F(sorted[sorted.Count - 1]) - F(A)) : 1.0;
                 Func<(double x, double y), double> of = p => (F(p) - F(A)) * Math.Sign(med) / Math.Abs(med);
                 var bnd = sorted
-                    .Where(p => p.Equals(sorted[far]) || p.Equals(sorted[sorted.Count - 1]) || Math.Abs(of(p) - of(sorted[sorted.Count - 1])) < 10)
+                    .Where(p => p.Equals(pts[far]) || p.Equals(sorted[sorted.Count - 1]) || Math.Abs(of(p) - of(sorted[sorted.Count - 1])) < 10)
                     .Select(p => Math.Abs(of(p)))
                     .Distinct()
                     .OrderBy(t => t)
@@ -201,9 +201,9 @@ public sealed partial class Schematic
                     var endso = Math.Abs(F(sorted[sorted.Count - 1]) - F(A));
                     int b = bnd.Length - 2;
                     while (b > s && d > bnd[b] * endso * 0.4 + 30) b--;
-                    // A jump of more than 10 units between consecutive sorted points ends the
-                    // current run and starts a new one.
-                    if (cur.Count > 0) { var last = cur[^1]; if ((last.x - p.x) * (last.x - p.x) + (last.y - p.y) * (last.y - p.y) > 10 * 10) Close(); }
+                    // A jump of more than 90 units (the component linking distance) between
+                    // consecutive sorted points ends the current run and starts a new one.
+                    if (cur.Count > 0) { var last = cur[^1]; if ((last.x - p.x) * (last.x - p.x) + (last.y - p.y) * (last.y - p.y) > 90 * 90) Close(); }
                     cur.Add(p);
                     if (seg.Count > 1 && seg.Count <= 3 || Math.Abs(d - bnd[b]) < 1.5)
                     {
@@ -225,7 +225,7 @@ public sealed partial class Schematic
                         else
                             Close();
                         foreach (var q in sorted)
-                            if (bnd[s + 1] <= Math.Abs(F(q) - F(A)) && Math.Abs(F(q) - F(A)) < bnd[bnd.Length - 1])
+                            if (s + 1 < bnd.Length && bnd[s + 1] <= Math.Abs(F(q) - F(A)) && Math.Abs(F(q) - F(A)) < bnd[bnd.Length - 1])
                             { s++; Close(); break; }
                         FromHere(sorted.Skip(k).Where(q => Math.Abs(F(q) - F(A)) > bnd[s]).ToList(), 0);
                         // After splitting at a boundary the remaining points are handled by the
