@@ -234,8 +234,8 @@ public sealed partial class Schematic
 					if (!segGrid.TryGetValue((x, y), out var cell)) continue;
 					foreach (var sg in cell)
 					{
-						if (!seen.Add(sg)) continue;
-						if (SegCut(a, b, sg.Item1, sg.Item2) || eli(a, b, sg.Item1, sg.Item2)) cross++;
+						if (seen.Contains(sg)) continue;
+						if ((SegCut(a, b, sg.Item1, sg.Item2) || eli(a, b, sg.Item1, sg.Item2)) && seen.Add(sg)) cross++;
 					}
 				}
 				for (int s = 1; s < 10; s++)
