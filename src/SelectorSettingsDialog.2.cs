@@ -137,6 +137,7 @@ namespace SelectOR
             // state exists.
             try { await d.ClimaLoad(); } catch { }
             d.ClimaAdminDialog();
+            d._tick.Dispose(); // el formulario no se muestra, así que OnFormClosed no llega a ejecutarse
         }
 
         /// <summary>Qué hay publicado. En caché (no pregunta a internet).</summary>
