@@ -162,6 +162,7 @@ public sealed class SwitchPilot : IDisposable
         // CANCEL or PASSED for requests the server no longer holds.
         lock (_wl) { Ready = false; _asked.Clear(); }
         Presence = null;
+        if (!tok.IsCancellationRequested) Close();
     }
 
     /// <summary>

@@ -38,6 +38,18 @@ public sealed class RoomTests : IDisposable
     }
 
     [Fact]
+    public void PilotJoinsAgainOnceTheRoomServerIsBack()
+    {
+        var ana = Join("ana");
+        int port = _room.Port;
+        _room.Dispose();
+        Until(() => !ana.Ready);
+        using var back = new RoomServer(port, RouteDataTests.Route).Start();
+        var end = DateTime.UtcNow.AddSeconds(16);
+        while (!ana.Ready) { Assert.True(DateTime.UtcNow < end, "the pilot did not join again"); ana.EnsureStarted(); Thread.Sleep(100); }
+    }
+
+    [Fact]
     public void TakenZoneIsMineAndBusyForTheNext()
     {
         var ana = Chief("ana");
