@@ -667,7 +667,7 @@ namespace SelectOR
             internal PointF[] pme(PointF[] a) => a?.Select(this.pmd).ToArray();
         }
 
-        private sealed partial class bto
+        private sealed partial class BandRouteContext
         {
             public List<(double x, double z)> gsp;
 
@@ -706,12 +706,12 @@ namespace SelectOR
 
             public Func<Exit, bool> pmh;
 
-            internal double pmi((double x, double z) q) =>
+            internal double AlongSpine((double x, double z) q) =>
                                         Schematic.PolyNearest(this.gsp, this.gcum, this.ggrid, q.x, q.z, true, true).Item2;
 
-            internal string pmj(int i) => this.P[i].Item1.Label.Split(' ')[0];
+            internal string BandName(int i) => this.P[i].Item1.Label.Split(' ')[0];
 
-            internal void pmk()
+            internal void Connect()
             {
                 // conn is rebuilt from scratch each call. Each entry is (band u, its end node,
                 // band v, the node reached).

@@ -32,7 +32,7 @@ public sealed partial class Schematic
   // With no spine over all edges, no route diagram is built.
   if (gsp==null) return null;
   var (gcum,ggrid)=PolyIndex(gsp);
-  var cl=new bto{gsp=gsp,gcum=gcum,ggrid=ggrid,g=g,start=start};
+  var cl=new BandRouteContext{gsp=gsp,gcum=gcum,ggrid=ggrid,g=g,start=start};
   var P=new List<(BandDef B,List<(double,double)> pl,List<List<(double,double)>> sp,Schematic r,double len,double mid)>();
   foreach (var b in bands)
   {
@@ -87,7 +87,7 @@ public sealed partial class Schematic
   }
   else
   {
-   foreach (int ib in Enumerable.Range(0,N)) mid(new(){ib},P[ib].len);
+   foreach (int ib in Enumerable.Range(0,N)) longestChain(new(){ib},P[ib].len);
    if (P[chain[0]].mid>P[chain[^1]].mid) chain.Reverse();     // la cola a la izquierda
   }
   var order=new List<int>(chain);
@@ -254,14 +254,14 @@ public sealed partial class Schematic
   if (log!=null) log($"empalmes: {conn.Count} · dibujados {rl.Links.Count}");
   return rl;
 
-  // el estado de las funciones locales vive en cl (bto)
-  double alongSpine((double,double) q)=>cl.pmi(q);
-  string bandName(int i)=>cl.pmj(i);
-  void connect(){cl.P=P;cl.N=N;cl.conn=conn;cl.pmk();}
-  bool adjacent(int i,int j){cl.conn=conn;return cl.pml(i,j);}
-  List<(int,int)> endPairs(int i,int j)=>cl.pmm(i,j);
-  void mid(List<int> path,double acc){cl.P=P;cl.N=N;cl.chain=chain;cl.bestLen=bestLen;cl.pmn(path,acc);chain=cl.chain;bestLen=cl.bestLen;}
-  string branchName(int i){cl.parent=parent;return cl.pmq(i);}
-  bool blocks(int i,float dx,float dy,float margin=50f){cl.placed=placed;return cl.pmr(i,dx,dy,margin);}
+  // el estado de las funciones locales vive en cl (BandRouteContext)
+  double alongSpine((double,double) q)=>cl.AlongSpine(q);
+  string bandName(int i)=>cl.BandName(i);
+  void connect(){cl.P=P;cl.N=N;cl.conn=conn;cl.Connect();}
+  bool adjacent(int i,int j){cl.conn=conn;return cl.Adjacent(i,j);}
+  List<(int,int)> endPairs(int i,int j)=>cl.EndPairs(i,j);
+  void longestChain(List<int> path,double acc){cl.P=P;cl.N=N;cl.chain=chain;cl.bestLen=bestLen;cl.LongestChain(path,acc);chain=cl.chain;bestLen=cl.bestLen;}
+  string branchName(int i){cl.parent=parent;return cl.BranchName(i);}
+  bool blocks(int i,float dx,float dy,float margin=50f){cl.placed=placed;return cl.Blocks(i,dx,dy,margin);}
  }
 }

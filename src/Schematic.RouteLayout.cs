@@ -7,27 +7,27 @@ namespace SelectOR
 {
     public sealed partial class Schematic
     {
-        private sealed partial class bto
+        private sealed partial class BandRouteContext
         {
-            internal bool pml(int i, int j)
+            internal bool Adjacent(int i, int j)
             {
                 return conn.Any<(int, int, int, int)>((ValueTuple<int, int, int, int> c) => { return c.Item1 == i && c.Item3 == j || c.Item1 == j && c.Item3 == i; });
             }
-            internal List<(int, int)> pmm(int i, int j)
+            internal List<(int, int)> EndPairs(int i, int j)
             {
                 return conn.Where<(int, int, int, int)>((ValueTuple<int, int, int, int> c) => { return c.Item1 == i && c.Item3 == j; }).Select<(int, int, int, int), ValueTuple<int, int>>((ValueTuple<int, int, int, int> c) => { return new ValueTuple<int, int>(c.Item2, c.Item4); }).Concat<ValueTuple<int, int>>(conn.Where<(int, int, int, int)>((ValueTuple<int, int, int, int> c) => { return c.Item1 == j && c.Item3 == i; }).Select<(int, int, int, int), ValueTuple<int, int>>((ValueTuple<int, int, int, int> c) => { return new ValueTuple<int, int>(c.Item4, c.Item2); })).ToList<ValueTuple<int, int>>();
             }
-            internal void pmn(List<int> path, double acc)
+            internal void LongestChain(List<int> path, double acc)
             {
                 // Depth-first search over every simple path in the link graph, keeping the one
                 // with the greatest total cw as chain. The cost grows exponentially with N.
                 if (acc > bestLen) { bestLen = acc; chain = path.ToList(); }
                 for (int a = 0; a < N; a++)
                 {
-                    if (!path.Contains(a) && pml(path[path.Count - 1], a))
+                    if (!path.Contains(a) && Adjacent(path[path.Count - 1], a))
                     {
                         path.Add(a);
-                        pmn(path, acc + P[a].cw);
+                        LongestChain(path, acc + P[a].cw);
                         // Backtracking: the same path list is reused, so the added node must be
                         // removed before the next branch.
                         path.RemoveAt(path.Count - 1);
@@ -42,12 +42,12 @@ namespace SelectOR
             {
                 return !order.Contains(j);
             }
-            internal string pmq(int i)
+            internal string BranchName(int i)
             {
                 int pp;
-                return pmj(i) + (parent.TryGetValue(i, out pp) ? " (de " + pmj(pp) + ")" : "");
+                return BandName(i) + (parent.TryGetValue(i, out pp) ? " (de " + BandName(pp) + ")" : "");
             }
-            internal bool pmr(int i, float dx, float dy, float margin = 50f)
+            internal bool Blocks(int i, float dx, float dy, float margin = 50f)
             {
                 Schematic s = P[i].s;
                 // The box is grown only vertically, by margin, centred on the block. Overlaps of 4
@@ -82,19 +82,19 @@ namespace SelectOR
         private class btz
         {
             public int i;
-            public bto pni;
+            public BandRouteContext pni;
             internal bool pnj(int j)
             {
-                return j != i && pni.pml(i, j);
+                return j != i && pni.Adjacent(i, j);
             }
         }
         private class bua
         {
             public int i;
-            public bto pnk;
+            public BandRouteContext pnk;
             internal bool pnm(int j)
             {
-                return !pnk.chain.Contains(j) && pnk.pml(i, j);
+                return !pnk.chain.Contains(j) && pnk.Adjacent(i, j);
             }
         }
         private class bub
