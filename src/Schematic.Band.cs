@@ -120,10 +120,10 @@ public sealed partial class Schematic
     static double NormAngle(double a) { a %= 360; return a > 180 ? a - 360 : a <= -180 ? a + 360 : a; }
 
     /// <summary>Diferencia entre dos rumbos en radianes, de 0 a π.</summary>
-    static double ekv(double a, double b) => Math.Abs(Math.IEEERemainder(a - b, 2 * Math.PI));
+    static double HeadingDiff(double a, double b) => Math.Abs(Math.IEEERemainder(a - b, 2 * Math.PI));
 
     /// <summary>¿Cae el cruce p a menos de 2 m de un extremo de una de las dos aristas? (empalme, no cruce)</summary>
-    static bool elc(PointF p, ref bsm k)
+    static bool NearEdgeEnd(PointF p, ref EdgePair k)
     {
         foreach (var ed in new[] { k.EA, k.EB })
             if (Dist(p, new PointF(ed.X[0], ed.Y[0])) < 2f || Dist(p, new PointF(ed.X[^1], ed.Y[^1])) < 2f) return true;
@@ -131,11 +131,11 @@ public sealed partial class Schematic
     }
 
     /// <summary>Punto medio de unos puertos.</summary>
-    static PointF elh(List<Port> ps) =>
+    static PointF PortsMidpoint(List<Port> ps) =>
         ps.Count == 0 ? PointF.Empty : new PointF(ps.Average(p => p.At.X), ps.Average(p => p.At.Y));
 
     /// <summary>¿Corren a-b y c-d superpuestos más de un píxel?</summary>
-    static bool eli(PointF a, PointF b, PointF c, PointF d) => Collinear(a, b, c, d) > 1f;
+    static bool SegOverlap(PointF a, PointF b, PointF c, PointF d) => Collinear(a, b, c, d) > 1f;
 
     static bool SegCut(PointF a, PointF b, PointF c, PointF d) => Cut(a, b, c, d, out _);
 

@@ -127,7 +127,7 @@ namespace SelectOR
         {
             public double bestA;
 
-            internal bool pij((double d, double dz, double p) o) => ekv(o.p, bestA) < 0.3839724354387525;
+            internal bool pij((double d, double dz, double p) o) => HeadingDiff(o.p, bestA) < 0.3839724354387525;
         }
 
         private sealed class brm
@@ -228,7 +228,7 @@ namespace SelectOR
             public brw() { }
 
             internal bool pjb((double, double, double) o) =>
-                                  Schematic.ekv(o.Item3, c.Item3) < 0.3839724354387525;
+                                  Schematic.HeadingDiff(o.Item3, c.Item3) < 0.3839724354387525;
         }
 
         private sealed class brx

@@ -7,7 +7,7 @@ namespace SelectOR
 {
     public sealed partial class Schematic
     {
-        private sealed partial class Lambdas
+        private sealed partial class PartSelectors
         {
             internal IEnumerable<Platform> PlatformsOf(Schematic p) => p.Platforms;
 

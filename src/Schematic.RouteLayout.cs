@@ -170,7 +170,7 @@ namespace SelectOR
             {
                 return S[i].DrawnEdges.All<int>((int e) => { return skip[i].Contains(e); });
             }
-            internal string ppj(int i)
+            internal string ZoneName(int i)
             {
                 return Z[i].Name;
             }
@@ -285,11 +285,11 @@ namespace SelectOR
             internal System.Collections.Generic.IEnumerable<System.ValueTuple<double, double>> ppt(int k) => Z[k].Anchors ?? new System.Collections.Generic.List<(double, double)>();
             internal System.Collections.Generic.IEnumerable<string> ppu(int k) => Z[k].Members ?? new System.Collections.Generic.List<string> { Z[k].Name };
             internal System.Collections.Generic.IEnumerable<Schematic.Signal> ppv(int k) => S[k].Signals;
-            internal bool ppz(int i, int j)
+            internal bool Linked(int i, int j)
             {
                 return conn.Any<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == i && c.Item3 == j || c.Item1 == j && c.Item3 == i; });
             }
-            internal List<(string, string)> pqa(int i, int j)
+            internal List<(string, string)> LinkKeys(int i, int j)
             {
                 return conn.Where<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == i && c.Item3 == j; }).Select<(int, string, int, string), ValueTuple<string, string>>((ValueTuple<int, string, int, string> c) => { return new ValueTuple<string, string>(c.Item2, c.Item4); }).Concat<ValueTuple<string, string>>(conn.Where<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == j && c.Item3 == i; }).Select<(int, string, int, string), ValueTuple<string, string>>((ValueTuple<int, string, int, string> c) => { return new ValueTuple<string, string>(c.Item4, c.Item2); })).ToList<ValueTuple<string, string>>();
             }
@@ -329,12 +329,12 @@ namespace SelectOR
                 // dividing by zero.
                 return l < 1e-9 ? (1, 0) : (dx / l, dy / l);
             }
-            internal int pqi(int i)
+            internal int BandOf(int i)
             {
                 int k;
                 return Bandas.Of.TryGetValue(S[i].Station, out k) ? k : 0;
             }
-            internal bool pqj(int a, int b) { int ba = pqi(a), bb = pqi(b); return ba > 0 && bb > 0 && ba != bb; }
+            internal bool pqj(int a, int b) { int ba = BandOf(a), bb = BandOf(b); return ba > 0 && bb > 0 && ba != bb; }
             internal float pqk(int a, int b)
             {
                 // Stations in different known bands need 480 apart, and all other pairs need 60.
@@ -369,14 +369,14 @@ namespace SelectOR
                 double k = (u - q0) / Math.Max(1e-9, q1 - q0);
                 return ((float)(x0 + (x1 - x0) * k), (float)(y0 + (y1 - y0) * k));
             }
-            internal List<int> pqn(int i)
+            internal List<int> LinkedZones(int i)
             {
-                Schematic.bva a = new Schematic.bva();
-                a.pth = this;
+                Schematic.LinkedZoneContext a = new Schematic.LinkedZoneContext();
+                a.layout = this;
                 a.i = i;
-                return System.Linq.Enumerable.ToList<int>((System.Collections.Generic.IEnumerable<int>)System.Linq.Enumerable.Where<int>(System.Linq.Enumerable.Range(0, this.N), new Func<int, bool>(a.pti)));
+                return System.Linq.Enumerable.ToList<int>((System.Collections.Generic.IEnumerable<int>)System.Linq.Enumerable.Where<int>(System.Linq.Enumerable.Range(0, this.N), new Func<int, bool>(a.IsLinked)));
             }
-            internal (double, double) pqo(Schematic.Port p)
+            internal (double, double) PortPoint(Schematic.Port p)
             {
                 if (p.Edge >= 0) return g.PointAt(p.Edge, p.Off);
                 // A port without an edge takes the end point of the first edge that touches its
@@ -384,9 +384,9 @@ namespace SelectOR
                 foreach (int ei in g.EdgesAt(p.Node)) { var e = g.Edges[ei]; var (px, py) = e.A == p.Node ? (e.X[0], e.Y[0]) : (e.X[e.X.Length - 1], e.Y[e.Y.Length - 1]); return (px, py); }
                 return (double.NaN, double.NaN);
             }
-            internal List<Schematic.Port> pqp(int i, int j)
+            internal List<Schematic.Port> LinkPorts(int i, int j)
             {
-                var keys = new HashSet<string>(pqa(i, j).Select(t => t.Item1));
+                var keys = new HashSet<string>(LinkKeys(i, j).Select(t => t.Item1));
                 var res = new List<Schematic.Port>();
                 foreach (var p in S[i].Ports())
                     if (keys.Contains(p.Key) && !res.Any(q => Math.Abs(q.At.X - p.At.X) < 0.5f && Math.Abs(q.At.Y - p.At.Y) < 0.5f)) res.Add(p);
@@ -394,7 +394,7 @@ namespace SelectOR
             }
             internal (double, double) pqq(int i, int j)
             {
-                var pts = pqp(i, j).Select(pqo).Where(q => !double.IsNaN(q.Item1)).ToList();
+                var pts = LinkPorts(i, j).Select(PortPoint).Where(q => !double.IsNaN(q.Item1)).ToList();
                 // With no usable port positions, it falls back to the zone centre.
                 return pts.Count > 0 ? (pts.Average(q => q.Item1), pts.Average(q => q.Item2)) : (S[i]._cx, S[i]._cy);
             }

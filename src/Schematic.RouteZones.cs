@@ -54,11 +54,11 @@ public sealed partial class Schematic
         var keep = new List<int>();
         for (int i = 0; i < L.N; i++)
         {
-            if (L.ppi(i)) { log?.Invoke(L.ppj(i) + ": todo lo dibuja otra zona"); continue; }
+            if (L.ppi(i)) { log?.Invoke(L.ZoneName(i) + ": todo lo dibuja otra zona"); continue; }
             if (L.skip[i].Count > 0 || L.clip[i].Count > 0)
             {
                 Schematic s = null;
-                try { s = BuildWith(g, geo, L.Z[i], null, L.skip[i], L.clip[i]); } catch (Exception ex) { log?.Invoke(L.ppj(i) + ": " + ex.Message); }
+                try { s = BuildWith(g, geo, L.Z[i], null, L.skip[i], L.clip[i]); } catch (Exception ex) { log?.Invoke(L.ZoneName(i) + ": " + ex.Message); }
                 if (s == null || s.Tracks.Count == 0) continue;
                 L.S[i] = s;
             }
@@ -67,7 +67,7 @@ public sealed partial class Schematic
         (L.Z, L.S, L.N) = (keep.Select(i => L.Z[i]).ToList(), keep.Select(i => L.S[i]).ToList(), keep.Count);
         if (L.N == 0) return null;
         L.ppk();
-        L.adjL = Enumerable.Range(0, L.N).Select(L.pqn).ToList();
+        L.adjL = Enumerable.Range(0, L.N).Select(L.LinkedZones).ToList();
         // posición de cada zona a lo largo del eje de todo el tendido
         var allE = L.S.SelectMany(s => s.DrawnEdges).Distinct().ToList();
         var gsp = BandSpine(g, allE, out _, L.Z.Where(z => !z.Line).Select(z => z.Name).ToList());
@@ -97,7 +97,7 @@ public sealed partial class Schematic
         for (int k = 0; k < L.order.Count; k++)
             foreach (int j in L.adjL[L.order[k]].Where(L.pqe).OrderBy(L.ChainWeight).ToList()) { L.order.Add(j); L.parent[j] = L.order[k]; }
         L.order.AddRange(Enumerable.Range(0, L.N).Where(L.pqe).ToList());
-        if (log != null) log("línea principal: " + string.Join(" → ", chain.Select(L.ppj)) + " · ramales: " + string.Join(", ", L.order.Skip(chain.Count).Select(L.pqg)));
+        if (log != null) log("línea principal: " + string.Join(" → ", chain.Select(L.ZoneName)) + " · ramales: " + string.Join(", ", L.order.Skip(chain.Count).Select(L.pqg)));
         // colocación: la primera con su centro en y 0; las demás junto a la que cuelgan, del lado de su
         // empalme, apartándose hasta no pisar ninguna ya puesta
         L.axisX = new List<(double q, float X, float Y)>();
@@ -108,8 +108,8 @@ public sealed partial class Schematic
             if (L.placed.Count == 0) (dx, dy) = (-b.Left, -b.Top - b.Height / 2);
             else if (L.parent.TryGetValue(i, out int host))
             {
-                var hp = elh(L.pqp(host, i));
-                int dir = L.pqp(host, i).Count > 0 ? L.SideOf(hp, host) : L.GV[i] >= L.GV[host] ? 1 : -1;
+                var hp = PortsMidpoint(L.LinkPorts(host, i));
+                int dir = L.LinkPorts(host, i).Count > 0 ? L.SideOf(hp, host) : L.GV[i] >= L.GV[host] ? 1 : -1;
                 (dx, dy) = L.AlignOffset(host, i, dir);
                 for (int k = 1; k <= 80 && L.Collides(i, new RectangleF(b.X + dx, b.Y + dy, b.Width, b.Height), 40, 40); k++)
                     if (L.isChain.Contains(i)) dx += dir * 60;
@@ -125,7 +125,7 @@ public sealed partial class Schematic
             if (L.isChain.Contains(i)) { var c = s.Bounds; L.axisX.Add((L.GV[i], c.Left + c.Width / 2, c.Top + c.Height / 2)); L.axisX.Sort((m, n) => m.q.CompareTo(n.q)); }
             log?.Invoke($"{s.Station}: en x {s.Bounds.Left:0}..{s.Bounds.Right:0}, y {s.Bounds.Top:0}..{s.Bounds.Bottom:0}");
         }
-        var lm = new Lambdas();
+        var lm = new PartSelectors();
         var rl = new Schematic { _g = g, Station = label, _parts = L.placed.Select(L.SchematicAt).ToList(), _partOf = new(), _partsOf = new(), _bandSt = new(StringComparer.Ordinal) };
         L.r = rl;
         L.bars.AddRange(rl._parts.SelectMany(lm.PlatformsOf).Select(lm.PlatformBounds));

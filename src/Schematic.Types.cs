@@ -82,7 +82,7 @@ public sealed partial class Schematic
     struct AngleContext { public int n; }
     struct SplitState { public List<List<(double, double)>> chunks; }
     struct bsk { public Dictionary<int, List<int>> byRow; }
-    struct bsm { public RouteGraph.Edge EA, EB; }
+    struct EdgePair { public RouteGraph.Edge EA, EB; }
 
     sealed class NodeContext
     {
@@ -96,7 +96,7 @@ public sealed partial class Schematic
         internal bool Conflicts(int x) => cb.Any(y => owner.Overlaps(x, y));
     }
 
-    sealed class bva { public RouteLayout pth; public int i; internal bool pti(int j) => j != i && pth.ppz(i, j); }
+    sealed class LinkedZoneContext { public RouteLayout layout; public int i; internal bool IsLinked(int j) => j != i && layout.Linked(i, j); }
 
     public readonly List<Track> Tracks = new();
     public readonly List<Switch> Switches = new();

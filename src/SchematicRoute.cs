@@ -502,7 +502,7 @@ namespace SelectOR
             internal bool phx(int a, int b)
             {
                 if (realX.TryGetValue((a, b), out var v)) { return v; }
-                bsm k = default; k.EA = g.Edges[a]; k.EB = g.Edges[b];
+                EdgePair k = default; k.EA = g.Edges[a]; k.EB = g.Edges[b];
                 // Edges that share a node are never counted as crossing.
                 bool r = false, ex = k.EA.A >= 0 && (k.EA.A == k.EB.A || k.EA.A == k.EB.B) || k.EA.B >= 0 && (k.EA.B == k.EB.A || k.EA.B == k.EB.B);
                 for (int j = 1; j < k.EA.X.Length && !r && !ex; j++)
@@ -511,7 +511,7 @@ namespace SelectOR
                     {
                         r = Cut(new System.Drawing.PointF(k.EA.X[j - 1], k.EA.Y[j - 1]), new System.Drawing.PointF(k.EA.X[j], k.EA.Y[j]),
                                 new System.Drawing.PointF(k.EB.X[m - 1], k.EB.Y[m - 1]), new System.Drawing.PointF(k.EB.X[m], k.EB.Y[m]), out System.Drawing.PointF p)
-                            && !elc(p, ref k);
+                            && !NearEdgeEnd(p, ref k);
                     }
                 }
                 // The result is cached under both orders of the pair.

@@ -15,7 +15,7 @@ public sealed partial class Schematic
 		{
 			var ba = new List<(PointF, PointF)>();
 			var hp = S[host].Ports(); var sp = S[s0].Ports();
-			foreach (var (mine, other) in pqa(s0, host))
+			foreach (var (mine, other) in LinkKeys(s0, host))
 			{
 				var hs = sp.Where(p => p.Key == mine).ToList();
 				foreach (var hq in hs)
@@ -69,8 +69,8 @@ public sealed partial class Schematic
 		internal void BuildBlocks()
 		{
 			blocks = new List<(int, RectangleF)>();
-			// Only stations whose pqi key is positive form blocks, one set of rectangles per key.
-			foreach (var grp in placed.Where(o => pqi(o) > 0).GroupBy(pqi))
+			// Only stations whose BandOf key is positive form blocks, one set of rectangles per key.
+			foreach (var grp in placed.Where(o => BandOf(o) > 0).GroupBy(BandOf))
 			{
 				var rs = grp.Select(o => S[o].Bounds).ToList();
 				// Each union can grow a rectangle enough to reach ones already checked, so the
@@ -94,7 +94,7 @@ public sealed partial class Schematic
 			}
 		}
 
-		internal bool InBlock(int o) { return pqi(o) > 0; }
+		internal bool InBlock(int o) { return BandOf(o) > 0; }
 
 		internal RectangleF BoundsOf(int o) { return S[o].Bounds; }
 
@@ -104,7 +104,7 @@ public sealed partial class Schematic
 		internal bool Collides(int i, RectangleF r, float px, float py)
 		{
 			if (placed.Any(o => !pqj(i, o) && SelectOR.Schematic.Overlap(S[o].Bounds, RectangleF.Inflate(r, px, py)) > .5f)) return true;
-			int bi = pqi(i);
+			int bi = BandOf(i);
 			if (bi <= 0)
 				return OverlapsPlaced(RectangleF.Inflate(r, px, py));
 			// Blocks are built once, on the first check for a station in a block, and reused after
@@ -143,7 +143,7 @@ public sealed partial class Schematic
 		/// <summary>Does y's port point lie on the half of y's rectangle that faces x's port point?</summary>
 		internal bool FacesPort(int x, int y, int fx, int fy)
 		{
-			float nx = elh(pqp(x, fx)).X, mx = elh(pqp(y, fy)).X;
+			float nx = PortsMidpoint(LinkPorts(x, fx)).X, mx = PortsMidpoint(LinkPorts(y, fy)).X;
 			var b = S[y].Bounds;
 			return mx >= nx ? mx <= b.Left + b.Width / 2 : mx >= b.Left + b.Width / 2;
 		}
@@ -179,7 +179,7 @@ public sealed partial class Schematic
 		/// itself is left out.</summary>
 		internal string NearestStation(Port p, int not)
 		{
-			var (x, y) = pqo(p);
+			var (x, y) = PortPoint(p);
 			return stl.Where(t => Z[not].Line || t.Item1 != S[not].Station)
 				.OrderBy(t => (t.Item2 - x) * (t.Item2 - x) + (t.Item3 - y) * (t.Item3 - y)).Select(t => t.Item1).FirstOrDefault();
 		}
@@ -235,7 +235,7 @@ public sealed partial class Schematic
 					foreach (var sg in cell)
 					{
 						if (seen.Contains(sg)) continue;
-						if ((SegCut(a, b, sg.Item1, sg.Item2) || eli(a, b, sg.Item1, sg.Item2)) && seen.Add(sg)) cross++;
+						if ((SegCut(a, b, sg.Item1, sg.Item2) || SegOverlap(a, b, sg.Item1, sg.Item2)) && seen.Add(sg)) cross++;
 					}
 				}
 				for (int s = 1; s < 10; s++)
