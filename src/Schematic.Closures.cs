@@ -17,9 +17,9 @@ namespace SelectOR
                 List<(double mine, PointF joinPoint)> cands = new List<(double, PointF)>();
                 foreach (Track t in schematic.Tracks)
                 {
-                    // Only flat tracks whose edges phx relates to this one are tested for
+                    // Only flat tracks whose edges TracesCross relates to this one are tested for
                     // crossings.
-                    if (!t.Flat || !phx(e, t.Edge)) continue;
+                    if (!t.Flat || !TracesCross(e, t.Edge)) continue;
                     RouteGraph.Edge oe = g.Edges[t.Edge];
                     for (int i = 1; i < lead.X.Length; i++)
                         for (int j = 1; j < oe.X.Length; j++)
@@ -72,7 +72,7 @@ namespace SelectOR
 
             /// <summary>
             /// Scores how badly a candidate polyline clashes with the existing segments. A crossing
-            /// away from both ends (more than 1.5 units) costs 1, or 0.15 when phx relates the two
+            /// away from both ends (more than 1.5 units) costs 1, or 0.15 when TracesCross relates the two
             /// edges. Running collinear with a segment instead costs 3.
             /// </summary>
             internal double phz(List<PointF> pts, int e)
@@ -87,7 +87,7 @@ namespace SelectOR
                     {
                         if (Cut(pts[i - 1], pts[i], sg.A, sg.B, out PointF x) &&
                             Dist(x, a) > 1.5f && Dist(x, b) > 1.5f)
-                            pen += phx(e, sg.Edge) ? 0.15 : 1;
+                            pen += TracesCross(e, sg.Edge) ? 0.15 : 1;
                         else if (Collinear(pts[i - 1], pts[i], sg.A, sg.B) > 4f) pen += 3;
                     }
                 }
@@ -108,7 +108,7 @@ namespace SelectOR
 
             internal bool pif(Switch w) => sciss.Straight.ContainsKey(w.Node);
 
-            internal int pig(int a, int b)
+            internal int EdgeBetween(int a, int b)
             {
                 foreach (int e in g.EdgesAt(a))
                 {
@@ -295,7 +295,7 @@ namespace SelectOR
 
             public Schematic.LayoutContext pju;
 
-            internal int pjv(int e) => pju.phk(e, n0);
+            internal int pjv(int e) => pju.OtherEnd(e, n0);
         }
 
         private sealed class bsh
@@ -547,18 +547,18 @@ namespace SelectOR
             }
         }
 
-        private sealed class btf
+        private sealed class DrawnEndsContext
         {
             public RouteGraph g;
 
-            public Schematic pll;
+            public Schematic schematic;
 
-            internal PointF? plm(int n)
+            internal PointF? NodePos(int n)
             {
                 foreach (int e in g.EdgesAt(n))
                 {
-                    if (!pll._byEdge.TryGetValue(e, out var t) || t.Pts == null || t.Pts.Length < 2 ||
-                        !pll._offRange.TryGetValue(e, out var r)) continue;
+                    if (!schematic._byEdge.TryGetValue(e, out var t) || t.Pts == null || t.Pts.Length < 2 ||
+                        !schematic._offRange.TryGetValue(e, out var r)) continue;
                     RouteGraph.Edge ge = g.Edges[e];
                     // An end counts only when the drawn range reaches within 0.5 of that node.
                     if (ge.A == n && r.Item1 <= .5) return t.Pts[0];
@@ -568,17 +568,17 @@ namespace SelectOR
                 return null;
             }
 
-            internal PointF[] pln(int e, int n)
+            internal PointF[] PathFrom(int e, int n)
             {
-                Track t = pll._byEdge[e];
+                Track t = schematic._byEdge[e];
                 // The points are reversed when needed so they always start at node n.
                 return g.Edges[e].A != n ? Enumerable.Reverse(t.Pts).ToArray() : t.Pts;
             }
 
-            internal int plo(int e, int n)
+            internal int Sense(int e, int n)
             {
-                if (!pll._byEdge.ContainsKey(e)) return 0;
-                PointF[] pts = pln(e, n);
+                if (!schematic._byEdge.ContainsKey(e)) return 0;
+                PointF[] pts = PathFrom(e, n);
                 PointF q = Along(pts, Math.Min(10, Length(pts)));
                 float dx = q.X - pts[0].X;
                 // Gives the horizontal direction in which the track leaves node n, sampled at most
@@ -586,9 +586,9 @@ namespace SelectOR
                 return Math.Abs(dx) < .5f ? 0 : Math.Sign(dx);
             }
 
-            internal int plp(int e, int n) { return g.Edges[e].A != n ? g.Edges[e].A : g.Edges[e].B; }
+            internal int Opposite(int e, int n) { return g.Edges[e].A != n ? g.Edges[e].A : g.Edges[e].B; }
 
-            internal PointF[] plq(int e, int startNode, PointF[] pts) =>
+            internal PointF[] Fit(int e, int startNode, PointF[] pts) =>
                                         g.Edges[e].A != startNode ? Enumerable.Reverse(pts).ToArray() : pts;
         }
 
@@ -596,7 +596,7 @@ namespace SelectOR
         {
             public Switch sw;
 
-            public Schematic.btf plr;
+            public Schematic.DrawnEndsContext plr;
 
             internal bool pls(int e) => e != sw.LegEdge[0] && e != sw.LegEdge[1];
         }
@@ -648,12 +648,12 @@ namespace SelectOR
             public Schematic.bti ply;
 
             internal bool plz(int e) =>
-                                        ply.plw.plt.plr.pll._byEdge.ContainsKey(e) &&
-                                        ply.plw.plt.plr.plo(e, kk) == ply.plw.dt;
+                                        ply.plw.plt.plr.schematic._byEdge.ContainsKey(e) &&
+                                        ply.plw.plt.plr.Sense(e, kk) == ply.plw.dt;
 
             internal bool pma(int e) =>
-                                        ply.plw.plt.plr.pll._byEdge.ContainsKey(e) &&
-                                        ply.plw.plt.plr.plo(e, kk) == -ply.plw.dt;
+                                        ply.plw.plt.plr.schematic._byEdge.ContainsKey(e) &&
+                                        ply.plw.plt.plr.Sense(e, kk) == -ply.plw.dt;
         }
 
         private sealed class btm

@@ -10,13 +10,13 @@ public sealed partial class Schematic
     {
         var g = _g;
         if (Tracks.Count == 0) return;
-        var tip = new btf { g = g, pll = this };
+        var tip = new DrawnEndsContext { g = g, schematic = this };
         // agujas sueltas (las de un escape van en su grupo)
         foreach (int n in c.ns.Keys)
         {
             if (c.group.ContainsKey(n) || !g.JunctionOf(n, out _, out _, out _, out var ex) || ex == null || ex.Length < 2) continue;
             var reach = new bsp { n = n, pkh = c };
-            if (g.EdgesAt(n).Count(reach.pki) < 2 || tip.plm(n) is not PointF at) continue;
+            if (g.EdgesAt(n).Count(reach.pki) < 2 || tip.NodePos(n) is not PointF at) continue;
             var sw = new Switch { Node = n, Order = c.pie(n), At = at };
             var ro = c.RolesOf(n);
             for (int j = 0; j < 2; j++)
@@ -32,7 +32,7 @@ public sealed partial class Schematic
         foreach (var gr in c.group.GroupBy(kv => kv.Value, kv => kv.Key))
         {
             var nodes = gr.OrderBy(n => n).ToArray();
-            var at = new PointF(X(c.groupAt[gr.Key].Item1), (c.nrow.TryGetValue(gr.Key, out int r) ? r : c.phi(c.groupAt[gr.Key].Item2)) * Row);
+            var at = new PointF(X(c.groupAt[gr.Key].Item1), (c.nrow.TryGetValue(gr.Key, out int r) ? r : c.NearestRow(c.groupAt[gr.Key].Item2)) * Row);
             SlipGroups.Add(new SlipGroup { At = at, Nodes = nodes, Orders = nodes.Select(c.pie).ToArray() });
             SlipNodes.AddRange(nodes); Slips.Add(at);
         }
@@ -41,21 +41,21 @@ public sealed partial class Schematic
         foreach (int n in c.sciss.Straight.Keys.Where(c.ns.ContainsKey).OrderBy(n => n))
         {
             if (done.Contains(n)) continue;
-            int m = c.phk(c.sciss.Straight[n], n);
+            int m = c.OtherEnd(c.sciss.Straight[n], n);
             int dn = g.EdgesAt(n).FirstOrDefault(c.sciss.Diagonals.Contains, -1), dm = m < 0 ? -1 : g.EdgesAt(m).FirstOrDefault(c.sciss.Diagonals.Contains, -1);
             if (dn < 0 || dm < 0) continue;
-            int n2 = c.phk(dn, n), m2 = c.phk(dm, m), p1 = c.sciss.Straight[n], p2 = c.pig(n2, m2);
+            int n2 = c.OtherEnd(dn, n), m2 = c.OtherEnd(dm, m), p1 = c.sciss.Straight[n], p2 = c.EdgeBetween(n2, m2);
             var quad = new[] { n, m, m2, n2 };
-            if (p2 < 0 || !_byEdge.ContainsKey(p1) || !_byEdge.ContainsKey(p2) || quad.Any(q => tip.plm(q) == null)) continue;
+            if (p2 < 0 || !_byEdge.ContainsKey(p1) || !_byEdge.ContainsKey(p2) || quad.Any(q => tip.NodePos(q) == null)) continue;
             done.UnionWith(quad);
             var top = _byEdge[p1].RowIdx <= _byEdge[p2].RowIdx ? new[] { n, m } : new[] { m2, n2 };
             var bot = top[0] == n ? new[] { m2, n2 } : new[] { n, m };
-            float Xn(int q) => tip.plm(q).Value.X;
+            float Xn(int q) => tip.NodePos(q).Value.X;
             var ord = top.OrderBy(Xn).Concat(bot.OrderBy(Xn)).ToArray();
             var sg = new ScissorGroup
             {
-                Nodes = ord, Orders = ord.Select(c.pie).ToArray(), At = ord.Select(q => tip.plm(q).Value).ToArray(),
-                ParTop = c.pig(ord[0], ord[1]), ParBot = c.pig(ord[2], ord[3]), DiagDown = c.pig(ord[0], ord[3]), DiagUp = c.pig(ord[2], ord[1]),
+                Nodes = ord, Orders = ord.Select(c.pie).ToArray(), At = ord.Select(q => tip.NodePos(q).Value).ToArray(),
+                ParTop = c.EdgeBetween(ord[0], ord[1]), ParBot = c.EdgeBetween(ord[2], ord[3]), DiagDown = c.EdgeBetween(ord[0], ord[3]), DiagUp = c.EdgeBetween(ord[2], ord[1]),
             };
             for (int k = 0; k < 4; k++)
                 sg.Straight[k] = g.JunctionOf(ord[k], out _, out _, out _, out var ex) && ex != null ? Array.IndexOf(ex, c.sciss.Straight[ord[k]]) : -1;
@@ -68,7 +68,7 @@ public sealed partial class Schematic
             for (int j = i + 1; j < Tracks.Count; j++)
             {
                 var a = Tracks[i]; var b = Tracks[j];
-                if (!Box(a.Pts).IntersectsWith(RectangleF.Inflate(Box(b.Pts), 1, 1)) || !c.phx(a.Edge, b.Edge)) continue;
+                if (!Box(a.Pts).IntersectsWith(RectangleF.Inflate(Box(b.Pts), 1, 1)) || !c.TracesCross(a.Edge, b.Edge)) continue;
                 for (int p = 1; p < a.Pts.Length; p++)
                     for (int q = 1; q < b.Pts.Length; q++)
                         if (Cut(a.Pts[p - 1], a.Pts[p], b.Pts[q - 1], b.Pts[q], out var x) && !Crossings.Any(o => Dist(o, x) < 3)) Crossings.Add(x);
@@ -147,7 +147,7 @@ public sealed partial class Schematic
                 string beyond = t.EndKind[s] != 'x' ? null : ed.Platforms.Where(c.ForeignPlatform).Where(q => s == 0 ? q.Off < f : q.Off > to)
                     .OrderBy(q => Math.Abs(q.Off - (s == 0 ? f : to))).Select(q => q.Station).FirstOrDefault();
                 bool open = t.EndKind[s] == 'x' && (beyond != null || n >= 0 && !g.IsDeadEnd(n)) || n >= 0 && t.EndKind[s] != 'e' && t.EndKind[s] != 'x'
-                    && g.EdgesAt(n).Any(e => !_byEdge.ContainsKey(e) && !c.internalEdge.Contains(e) && !g.IsDeadEnd(c.phk(e, n)));
+                    && g.EdgesAt(n).Any(e => !_byEdge.ContainsKey(e) && !c.internalEdge.Contains(e) && !g.IsDeadEnd(c.OtherEnd(e, n)));
                 if (!open) continue;
                 var p = s == 0 ? t.Pts[0] : t.Pts[^1];
                 var x = new bsy { nm = beyond ?? NextStation(t.Edge, s), p = p, right = p.X >= mid };

@@ -282,7 +282,7 @@ public sealed partial class Schematic
             int e = kv.Key;
             if (c.internalEdge.Contains(e)) { Missing.Add(e); continue; }
             var pts = kv.Value.Item1;
-            var s0 = c.php(e, 0); var s1 = c.php(e, 1);
+            var s0 = c.EndRow(e, 0); var s1 = c.EndRow(e, 1);
             bool flat = c.rowOf.TryGetValue(e, out int row);
             float x0 = X(s0.u), x1 = X(s1.u), y0 = s0.row * Row, y1 = s1.row * Row;
             var P = new List<PointF> { new(x0, y0) };

@@ -111,12 +111,12 @@ namespace SelectOR
         internal string Apex()
         {
             var g = _g;
-            var f = new btf { g = g, pll = this };
-            int Sense(int e, int n) => f.plo(e, n);
-            int Opposite(int e, int n) => f.plp(e, n);
-            PointF? NodePos(int n) => f.plm(n);
-            PointF[] PathFrom(int e, int n) => f.pln(e, n);
-            PointF[] Fit(int e, int n, PointF[] pts) => f.plq(e, n, pts);
+            var f = new DrawnEndsContext { g = g, schematic = this };
+            int Sense(int e, int n) => f.Sense(e, n);
+            int Opposite(int e, int n) => f.Opposite(e, n);
+            PointF? NodePos(int n) => f.NodePos(n);
+            PointF[] PathFrom(int e, int n) => f.PathFrom(e, n);
+            PointF[] Fit(int e, int n, PointF[] pts) => f.Fit(e, n, pts);
             foreach (var sw in Switches)
             {
                 int n = sw.Node;

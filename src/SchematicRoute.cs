@@ -206,7 +206,7 @@ namespace SelectOR
             }
 
             // Orden relativo entre las cadenas a y b: -1, 1 o 0 si no se decide (memorizado en rel).
-            internal int pgu(int a, int b)
+            internal int ChainOrder(int a, int b)
             {
                 if (a == b)
                 {
@@ -314,7 +314,7 @@ namespace SelectOR
                     foreach (int n in lvl[a].Item2)
                         if (n != c)
                         {
-                            int oc = pgu(n, c);
+                            int oc = ChainOrder(n, c);
                             // Chain c may sit at row `at` only if every chain ordered before it
                             // lies below `at` and every chain ordered after it lies at or above
                             // `at`.
@@ -341,7 +341,7 @@ namespace SelectOR
                     foreach (int n in lvl[a].Item2)
                         if (n != c)
                         {
-                            int oc = pgu(n, c);
+                            int oc = ChainOrder(n, c);
                             // Unlike pgy, a chain ordered after c must also not share row `to`.
                             if ((oc < 0 && a >= to) || (oc > 0 && a <= to)) { return false; }
                         }
@@ -356,7 +356,7 @@ namespace SelectOR
             internal (double cota, List<int> ch) phg((double cota, List<int> ch) l) => (l.cota, l.ch.SelectMany(i => chains[i]).ToList());
             internal IEnumerable<int> phh(int i) => chains[i];
             // la fila más cercana a una cota, con su desplazamiento
-            internal int phi(double v)
+            internal int NearestRow(double v)
             {
                 int i = lv.BinarySearch(v);
                 if (i < 0) { i = ~i; }
@@ -370,13 +370,13 @@ namespace SelectOR
             }
             internal int phj(int e) => rowOf[e];
             // el nudo contrario del tramo `e` a `n`
-            internal int phk(int e, int n) => g.Edges[e].A == n ? g.Edges[e].B : g.Edges[e].A;
+            internal int OtherEnd(int e, int n) => g.Edges[e].A == n ? g.Edges[e].B : g.Edges[e].A;
             internal bool phl(int q) => !nrow.ContainsKey(q);
             internal void phm(int q, double u) { var o = ns[q]; ns[q] = (u, o.Item2, o.Item3, o.Item4, o.Item5); }
             internal double phn(int q) => NodeUV(q).Item1;
             internal double pho(int q) => NodeUV(q).Item1;
             // a qué fila se une el tramo `e` por cada uno de sus extremos
-            internal (double u, int row, char k, int n) php(int e, int side)
+            internal (double u, int row, char k, int n) EndRow(int e, int side)
             {
                 (List<(double u, double x, double o16)> pts, bool oA, bool oB) = T[e];
                 (double u, double x, double o16) q = side == 0 ? pts[0] : pts[^1];
@@ -395,7 +395,7 @@ namespace SelectOR
                     {
                         // At a dead end the edge keeps its own row if it has one. Otherwise the
                         // row nearest its end value is used.
-                        int i = rowOf.TryGetValue(e, out var vv) ? vv : phi(q.x);
+                        int i = rowOf.TryGetValue(e, out var vv) ? vv : NearestRow(q.x);
                         return (NodeUV(n).Item1, i, 'e', n);
                     }
                     if (nrow.TryGetValue(gr, out var ww))
@@ -412,7 +412,7 @@ namespace SelectOR
                     // group, unless its far end is marked too.
                     if (!divide && m >= 0 && nrow.TryGetValue(GroupOf(m), out int r1)) { v = r1; }
                 }
-                if (v < 0) { v = phi(q.x); }
+                if (v < 0) { v = NearestRow(q.x); }
                 return (q.u, v, o16 ? 'x' : 'o', n);
             }
             // cota del tramo `e` interpolada en la estación `u`
@@ -447,10 +447,10 @@ namespace SelectOR
             internal double pht(int e, int side)
             {
                 if (!rowOf.TryGetValue(e, out int r)) { return 0; }
-                var s = php(e, side);
+                var s = EndRow(e, side);
                 // Slack applies only at ends joining another row through a junction or group.
                 if ((s.k != 'j' && s.k != 'g') || s.row == r) { return 0; }
-                var o = php(e, 1 - side);
+                var o = EndRow(e, 1 - side);
                 int dir = Math.Sign(r - s.row);
                 int du = Math.Sign(o.u - s.u);
                 foreach (int h in T.Keys)
@@ -458,8 +458,8 @@ namespace SelectOR
                     if (h == e || rowOf.ContainsKey(h) || internalEdge.Contains(h)) { continue; }
                     for (int q = 0; q < 2; q++)
                     {
-                        if (php(h, q).n != s.n) { continue; }
-                        var f = php(h, 1 - q);
+                        if (EndRow(h, q).n != s.n) { continue; }
+                        var f = EndRow(h, 1 - q);
                         // Slack applies only when another unassigned edge from the same node goes
                         // further in the same row direction and heads the same way along the
                         // station axis.
@@ -499,7 +499,7 @@ namespace SelectOR
                 for (int i = 1; i < pts.Length; i++) { segs.Add((pts[i - 1], pts[i], e)); }
             }
             // ¿se cruzan de verdad los trazados de dos tramos sin nudo común?
-            internal bool phx(int a, int b)
+            internal bool TracesCross(int a, int b)
             {
                 if (realX.TryGetValue((a, b), out var v)) { return v; }
                 EdgePair k = default; k.EA = g.Edges[a]; k.EB = g.Edges[b];
