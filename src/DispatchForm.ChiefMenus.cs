@@ -17,7 +17,7 @@ public sealed partial class DispatchForm
     bool IsDepHead(string zone) => _depOf == null || !_depOf.ContainsKey(zone);
 
     /// <summary>La estación puede llevar la zona de línea: con bandas, solo si es de su banda.</summary>
-    bool Fms(string station, string lineZone) => new StationBandContext { form = this }.SameBand(station, lineZone);
+    bool CanCarry(string station, string lineZone) => new StationBandContext { form = this }.SameBand(station, lineZone);
 
     /// <summary>Orden de la lista: estaciones y cabezas de línea, cada grupo alfabético.</summary>
     IEnumerable<string> Ours(IEnumerable<Schematic.Zone> l) => new ZoneListContext { form = this }.OrderedNames(l.ToList());

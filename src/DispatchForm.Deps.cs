@@ -24,14 +24,14 @@ namespace SelectOR
                 // «Junto a X»: de la estación X, si la reclama.
                 string sd = null;
                 var sm = System.Text.RegularExpressions.Regex.Match(z.Name, @"^Junto a (.+?)(?: \(\d+\))?$");
-                if (sm.Success) { var n = sm.Groups[1].Value; if (stations.Contains(n) && Fms(n, z.Name)) sd = n; }
+                if (sm.Success) { var n = sm.Groups[1].Value; if (stations.Contains(n) && CanCarry(n, z.Name)) sd = n; }
                 else {
                     // «Línea A – B»: la estación que la reclama; si son las dos, la más cercana.
                     var lm = System.Text.RegularExpressions.Regex.Match(z.Name, @"^Línea (.+?) – (.+?)(?: \(\d+\))?$");
                     if (lm.Success) {
                         // Keeps only the named stations that exist and claim this zone through
-                        // Fms, in name order.
-                        var aps = new[] { lm.Groups[1].Value, lm.Groups[2].Value }.Where(n => stations.Contains(n) && Fms(n, z.Name)).ToList();
+                        // CanCarry, in name order.
+                        var aps = new[] { lm.Groups[1].Value, lm.Groups[2].Value }.Where(n => stations.Contains(n) && CanCarry(n, z.Name)).ToList();
                         if (aps.Count == 1) sd = aps[0];
                         else if (aps.Count == 2) {
                             // With both stations claiming the zone, the first one stays the owner
@@ -56,7 +56,7 @@ namespace SelectOR
                     var (mx, my) = (z.Anchors.Average(p => p.X), z.Anchors.Average(p => p.Y));
                     // Only claiming stations with a center entry count; with none the zone stays
                     // ownerless.
-                    sd = stations.Where(h => Fms(h, z.Name) && centers.ContainsKey(h)).OrderBy(h => (mx - centers[h].Mx) * (mx - centers[h].Mx) + (my - centers[h].My) * (my - centers[h].My)).FirstOrDefault();
+                    sd = stations.Where(h => CanCarry(h, z.Name) && centers.ContainsKey(h)).OrderBy(h => (mx - centers[h].Mx) * (mx - centers[h].Mx) + (my - centers[h].My) * (my - centers[h].My)).FirstOrDefault();
                 }
                 if (sd != null) _depOf[z.Name] = sd;
             }

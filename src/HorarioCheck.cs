@@ -142,7 +142,7 @@ public static class HorarioCheck
         var groupOf = Enumerable.Range(0, trs2.Count).ToArray();
         // Union-find root lookup with path halving: each step points a node at its grandparent, so
         // later lookups stay short.
-        int gep(int i) { while (groupOf[i] != i) groupOf[i] = i = groupOf[groupOf[i]]; return i; }
+        int RootOf(int i) { while (groupOf[i] != i) groupOf[i] = i = groupOf[groupOf[i]]; return i; }
 
         // Los trayectos de vía única que comparten un extremo sin sitio para cruzarse (menos de
         // dos vías con andén) forman una sola sección.
@@ -154,14 +154,14 @@ public static class HorarioCheck
                     // to pass, so both trayectos are merged into one section for the head-on
                     // check.
                     if (Capacity(g, cn) < 2)
-                        groupOf[gep(a)] = gep(b);
+                        groupOf[RootOf(a)] = RootOf(b);
                 }
 
         // Cada sección de vía única: si va de un extremo a otro, cada trayecto sale hacia el
         // extremo de la sección al que se dirige; si no, hacia su propio extremo.
         var edgeSec = new Dictionary<int, List<(int Sec, double From, double To, bool ToB, string Exit, string Enter)>>();
         var res2 = new Dictionary<int, string>();      // índice del trayecto → extremo de la sección hacia el que va
-        foreach (var grp in Enumerable.Range(0, trs2.Count).GroupBy(gep))
+        foreach (var grp in Enumerable.Range(0, trs2.Count).GroupBy(RootOf))
         {
             var sec = new Section();
             var ep = new List<string>();

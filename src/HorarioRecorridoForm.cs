@@ -66,9 +66,9 @@ namespace SelectOR
                 Padding = new Padding(0, Theme.Px(6), 0, 0) };
             var rm = DialogKit.Secondary(Tr("Quitar la elegida"), 150); rm.Dock = DockStyle.Left;
             // The index check protects against a selection that is out of step with Vias.
-            rm.Click += (s, e) => { if (_vias.SelectedIndex >= 0 && _vias.SelectedIndex < Vias.Count) { Vias.RemoveAt(_vias.SelectedIndex); Refresh0(); } };
+            rm.Click += (s, e) => { if (_vias.SelectedIndex >= 0 && _vias.SelectedIndex < Vias.Count) { Vias.RemoveAt(_vias.SelectedIndex); RefreshSelection(); } };
             var clr = DialogKit.Secondary(Tr("Borrar todo"), 120); clr.Dock = DockStyle.Right;
-            clr.Click += (s, e) => { Origin = Dest = -1; Vias.Clear(); Refresh0(); };
+            clr.Click += (s, e) => { Origin = Dest = -1; Vias.Clear(); RefreshSelection(); };
             bar.Controls.Add(rm); bar.Controls.Add(clr);
             var listLbl = new Label { Dock = DockStyle.Top, Height = Theme.Px(26), Text = Tr("PASA POR (EN ORDEN)"), Font = Theme.Font(8.5f, FontStyle.Bold),
                 ForeColor = Theme.Subtle, BackColor = side.BackColor, TextAlign = ContentAlignment.BottomLeft };
@@ -82,7 +82,7 @@ namespace SelectOR
                 var b = new Label { Location = new Point(0, i * Theme.Px(46)), Size = new Size(Theme.Px(300), Theme.Px(40)),
                     Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft,
                     Padding = new Padding(Theme.Px(10), 0, 0, 0), Font = Theme.Font(9.5f, FontStyle.Bold), Tag = mc[i] };
-                b.Click += (s, e) => { _mode = k; Refresh0(); };
+                b.Click += (s, e) => { _mode = k; RefreshSelection(); };
                 _modeBtn[i] = b; modes.Controls.Add(b); b.Text = mt[i];
             }
             // Docked controls added later are laid out first. So the mode buttons take the top,
@@ -139,7 +139,7 @@ namespace SelectOR
                 // map falls back to showing the whole network.
                 if (area != null && area.Count > 1) _map.FitLL(area); else _map.FitAll();
             };
-            Refresh0();
+            RefreshSelection();
         }
 
         /// <summary>Los hint se guardan como texto ("o=123;d=67;v=4,5").</summary>
@@ -225,12 +225,12 @@ namespace SelectOR
                 // the map.
                 if (Vias.Contains(E.Vec)) Vias.Remove(E.Vec); else Vias.Add(E.Vec);
             }
-            Refresh0();
+            RefreshSelection();
         }
 
         private void Warn(string msg) => ThemedBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-        private void Refresh0()
+        private void RefreshSelection()
         {
             string[] names = { Tr("① Vía de salida"), Tr("② Vía de llegada"), Tr("③ Añadir una vía de paso") };
             string[] val = { Origin >= 0 ? Describe(Origin) : Tr("la que esté libre"),

@@ -237,8 +237,8 @@ namespace SelectOR
 
             _name = new RoundedInput(null) { Height = Theme.Px(34) };
             _name.Box.Text = _s.Name;
-            _kind = Drk(HorarioSalaForm.Kinds.Select(k => (object)KindName(k)), Math.Max(0, Array.IndexOf(HorarioSalaForm.Kinds, _s.Kind)));
-            _con = Drk(_cons.Cast<object>(), Math.Max(0, _cons.IndexOf(_s.Consist)));
+            _kind = FilledCombo(HorarioSalaForm.Kinds.Select(k => (object)KindName(k)), Math.Max(0, Array.IndexOf(HorarioSalaForm.Kinds, _s.Kind)));
+            _con = FilledCombo(_cons.Cast<object>(), Math.Max(0, _cons.IndexOf(_s.Consist)));
             _first = new RoundedInput(null) { Height = Theme.Px(34) };
             _first.Box.Text = _s.First;
             _every = new RoundedInput(null) { Height = Theme.Px(34) };
@@ -250,12 +250,12 @@ namespace SelectOR
                 Text = Tr("Activo (sale según el horario)"), Checked = _s.Active, ForeColor = Theme.Text,
                 BackColor = left.BackColor, AutoSize = false, Height = Theme.Px(28)
             };
-            _trip = Drk(new[] { Tr("Solo ida"), Tr("Ida y vuelta"), Tr("Circular") },
+            _trip = FilledCombo(new[] { Tr("Solo ida"), Tr("Ida y vuelta"), Tr("Circular") },
                 Math.Max(0, Array.IndexOf(HorarioSalaForm.Trips, _s.Trip ?? "")));
 
-            _cbOrigin = Drk(_places.Cast<object>(), Math.Max(0, IndexOfPlace(_origin)));
-            _cbDest = Drk(_places.Cast<object>(), Math.Max(0, IndexOfPlace(_dest)));
-            _mode = Drk(new[] { Tr("En todas las estaciones"), Tr("Sin paradas intermedias"), Tr("Solo en las del itinerario") }, _s.Stops == "todas" ? 0 : _s.Stops == "ninguna" ? 1 : 2);
+            _cbOrigin = FilledCombo(_places.Cast<object>(), Math.Max(0, IndexOfPlace(_origin)));
+            _cbDest = FilledCombo(_places.Cast<object>(), Math.Max(0, IndexOfPlace(_dest)));
+            _mode = FilledCombo(new[] { Tr("En todas las estaciones"), Tr("Sin paradas intermedias"), Tr("Solo en las del itinerario") }, _s.Stops == "todas" ? 0 : _s.Stops == "ninguna" ? 1 : 2);
 
             // un servicio nuevo empieza con el primer sitio como origen y el segundo como destino
             if (_isNew)
@@ -292,7 +292,7 @@ namespace SelectOR
             addBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             addBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             addBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            _cbAdd = Drk(_places.Cast<object>(), 0);
+            _cbAdd = FilledCombo(_places.Cast<object>(), 0);
             _cbAdd.Dock = DockStyle.Fill;
             var add = DialogKit.Secondary(Tr("Añadir parada"), 130);
             add.Margin = new Padding(Theme.Px(6), 0, 0, 0);
@@ -1123,7 +1123,7 @@ namespace SelectOR
             Close();
         }
 
-        internal static ComboBox Drk(IEnumerable<object> items, int sel)
+        internal static ComboBox FilledCombo(IEnumerable<object> items, int sel)
         {
             var cb = DialogKit.Combo();
             foreach (var it in items) cb.Items.Add(it);

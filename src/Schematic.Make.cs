@@ -262,14 +262,14 @@ public sealed partial class Schematic
     }
 
     /// <summary>Abscisas: entre dos sucesos consecutivos (nudos, puntas de traza) a más de Gap el hueco crece con
-    /// Gx; los que distan menos van juntos.</summary>
+    /// KnotGap; los que distan menos van juntos.</summary>
     void SetKnots(LayoutContext c)
     {
         var us = c.T.Values.SelectMany(t => new[] { t.Item1[0].Item1, t.Item1[^1].Item1 })
             .Concat(c.ns.Where(kv => c.NodeInView(kv.Key) || c.myDist == null).Select(kv => kv.Value.Item1)).OrderBy(u => u).ToList();
         _knots = new List<(double u, double o)>();
         foreach (double u in us)
-            if (_knots.Count == 0 || u - _knots[^1].u > Gap) _knots.Add((u, _knots.Count == 0 ? 0 : _knots[^1].o + Gx(u - _knots[^1].u)));
+            if (_knots.Count == 0 || u - _knots[^1].u > Gap) _knots.Add((u, _knots.Count == 0 ? 0 : _knots[^1].o + KnotGap(u - _knots[^1].u)));
         if (_knots.Count < 2) _knots = null;
     }
 

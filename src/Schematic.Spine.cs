@@ -360,7 +360,7 @@ namespace SelectOR
         /// Gaps grow linearly up to 60 and logarithmically beyond it. A du of 60 gives 90, and a du
         /// of 120 gives 90 + 55*ln2, which is about 128.
         /// </summary>
-        private static double Gx(double du) => du <= 60 ? Math.Max(MinGap, du * 1.5) : 90 + 55 * Math.Log(du / 60);
+        private static double KnotGap(double du) => du <= 60 ? Math.Max(MinGap, du * 1.5) : 90 + 55 * Math.Log(du / 60);
 
         public float X(double u)
         {

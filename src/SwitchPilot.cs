@@ -667,12 +667,12 @@ public sealed class SwitchPilot : IDisposable
     public void RadioGMute(string ticket, string name, bool on) { if (Ready && ChatOk) Send($"RADIO GMUTE {ticket} {name} {(on ? 1 : 0)}"); }
     public void JefeTake(string ticket) { if (Ready) Send("JEFE TAKE " + ticket); }
     public void JefeAdd(string zone, IEnumerable<int> sigs, IEnumerable<int> nodes, IEnumerable<string> keys, bool force)
-    { if (Ready) Send($"JEFE ADD {Uri.EscapeDataString(zone)} {eoj(sigs)} {eoj(nodes)} {eoj(keys)}" + (force ? " force" : "")); }
+    { if (Ready) Send($"JEFE ADD {Uri.EscapeDataString(zone)} {JoinOrDash(sigs)} {JoinOrDash(nodes)} {JoinOrDash(keys)}" + (force ? " force" : "")); }
 
     /// <summary>
     /// An empty list goes out as "-", so the fields of the command stay in their positions.
     /// </summary>
-    internal static string eoj<T>(IEnumerable<T> l) { string s = string.Join(",", l); return s.Length == 0 ? "-" : s; }
+    internal static string JoinOrDash<T>(IEnumerable<T> l) { string s = string.Join(",", l); return s.Length == 0 ? "-" : s; }
     public void JefeDel(string zone) { if (Ready) Send("JEFE DEL " + Uri.EscapeDataString(zone)); }
     public void JefeKick(string user, string reason) { if (Ready) Send("JEFE KICK " + Uri.EscapeDataString(user) + " " + Uri.EscapeDataString(reason)); }
     public void JefeLoose(int number) { if (Ready) Send("JEFE LOOSE " + number); }
