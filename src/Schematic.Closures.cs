@@ -11,7 +11,7 @@ namespace SelectOR
     {
         private sealed partial class LayoutContext
         {
-            internal List<PointF> phy(int e)
+            internal List<PointF> CrossingJoinPoints(int e)
             {
                 RouteGraph.Edge lead = g.Edges[e];
                 List<(double mine, PointF joinPoint)> cands = new List<(double, PointF)>();
@@ -75,7 +75,7 @@ namespace SelectOR
             /// away from both ends (more than 1.5 units) costs 1, or 0.15 when TracesCross relates the two
             /// edges. Running collinear with a segment instead costs 3.
             /// </summary>
-            internal double phz(List<PointF> pts, int e)
+            internal double ClashPenalty(List<PointF> pts, int e)
             {
                 PointF a = pts[0], b = pts[pts.Count - 1];
 
@@ -94,19 +94,19 @@ namespace SelectOR
                 return pen;
             }
 
-            internal int pia(int k) => rowOf.ContainsKey(k) ? 0 : 1;
+            internal int NoRowKey(int k) => rowOf.ContainsKey(k) ? 0 : 1;
 
-            internal double pib(int n) => NodeUV(n).Item1;
+            internal double NodeU(int n) => NodeUV(n).Item1;
 
-            internal double pic(int n) => NodeUV(n).Item2;
+            internal double NodeV(int n) => NodeUV(n).Item2;
 
-            internal int pie(int n)
+            internal int NodeOrder(int n)
             {
                 // -1 when there is no geo or the node has no order.
                 return geo != null && geo.OrderOf.TryGetValue(n, out int o) ? o : -1;
             }
 
-            internal bool pif(Switch w) => sciss.Straight.ContainsKey(w.Node);
+            internal bool IsScissorsSwitch(Switch w) => sciss.Straight.ContainsKey(w.Node);
 
             internal int EdgeBetween(int a, int b)
             {
@@ -120,86 +120,86 @@ namespace SelectOR
                 return -1;
             }
 
-            internal bool pih(Track t) => sciss.Diagonals.Contains(t.Edge);
+            internal bool IsDiagonalTrack(Track t) => sciss.Diagonals.Contains(t.Edge);
         }
 
-        private sealed class brl
+        private sealed class HeadingMatchContext
         {
             public double bestA;
 
-            internal bool pij((double d, double dz, double p) o) => HeadingDiff(o.p, bestA) < 0.3839724354387525;
+            internal bool MatchesBestHeading((double d, double dz, double p) o) => HeadingDiff(o.p, bestA) < 0.3839724354387525;
         }
 
-        private sealed class brm
+        private sealed class BackwardGapContext
         {
             public (double d, double dz, double p) b;
 
             /// <summary>
             /// Returns -1 when po is not before b.p, otherwise the distance back to it.
             /// </summary>
-            internal double pik(double po) => po < b.p ? b.p - po : -1;
+            internal double GapBefore(double po) => po < b.p ? b.p - po : -1;
         }
 
-        private sealed class brn
+        private sealed class ForwardGapContext
         {
             public (double d, double dz, double p) b;
 
             /// <summary>
             /// Returns -1 when po is not after b.p, otherwise the distance past it.
             /// </summary>
-            internal double pil(double po) => po > b.p ? po - b.p : -1;
+            internal double GapAfter(double po) => po > b.p ? po - b.p : -1;
         }
 
-        private sealed class bro
+        private sealed class EndDistanceContext
         {
             public (double, double, double, int, double) a;
 
             public (double, double, double, int, double) bb;
 
-            public Schematic.btd pim;
+            public Schematic.CandidateLimitContext outer;
 
-            internal double pin(double po) => a.Item3 + po;
+            internal double FromStart(double po) => a.Item3 + po;
 
             /// <summary>
             /// The distance from po to the far end of the edge, plus bb's base distance.
             /// </summary>
-            internal double pio(double po) => bb.Item3 + pim.E.Len - po;
+            internal double FromEnd(double po) => bb.Item3 + outer.E.Len - po;
         }
 
-        private sealed class brp
+        private sealed class SidedDistanceContext
         {
             public (double, double, double, int, double) a;
 
-            public Schematic.btd pip;
+            public Schematic.CandidateLimitContext outer;
 
             /// <summary>
             /// The offset is measured from whichever end hasA selects, then added to a's base
             /// distance.
             /// </summary>
-            internal double piq(double po) => a.Item3 + (pip.hasA ? po : pip.E.Len - po);
+            internal double FromChosenEnd(double po) => a.Item3 + (outer.hasA ? po : outer.E.Len - po);
         }
 
-        private sealed class brq
+        private sealed class KeepSetContext
         {
             public HashSet<int> keep;
 
-            public Schematic.LayoutContext pir;
+            public Schematic.LayoutContext owner;
 
-            public Func<int, bool> pis;
+            public Func<int, bool> notKeptTest;
 
-            internal bool pit(int k) => !keep.Contains(k);
+            internal bool NotKept(int k) => !keep.Contains(k);
         }
 
-        private sealed class brr
+        private sealed class KeptEdgeContext
         {
             public int e;
 
-            public Schematic.brq piu;
+            public Schematic.KeepSetContext outer;
 
-            internal bool piv((double, double, double) p) => piu.pir.KeepsPoint(e, p);
+            internal bool Keeps((double, double, double) p) => outer.owner.KeepsPoint(e, p);
         }
 
-        private sealed class brs
+        private sealed class OutsideBoxContext
         {
             public double mu;
 
@@ -208,106 +208,106 @@ namespace SelectOR
             /// <summary>
             /// True when the point lies outside the box 40 across and 15 down around (mu, mv).
             /// </summary>
-            internal bool piw((double, double) p) =>
+            internal bool OutsideBox((double, double) p) =>
                                         Math.Abs(p.Item1 - mu) > 40 || Math.Abs(p.Item2 - mv) > 15;
         }
 
-        private sealed class bru
+        private sealed class ChainOverlapContext
         {
             public List<int> cb;
 
-            public Schematic.LayoutContext pix;
+            public Schematic.LayoutContext owner;
 
-            internal bool piy(int x) => cb.Any((int y) => pix.Overlaps(x, y));
+            internal bool Conflicts(int x) => cb.Any((int y) => owner.Overlaps(x, y));
         }
 
-        private sealed class brw
+        private sealed class SameHeadingContext
         {
             public (double, double, double) c;
 
-            public brw() { }
+            public SameHeadingContext() { }
 
-            internal bool pjb((double, double, double) o) =>
+            internal bool SameHeading((double, double, double) o) =>
                                   Schematic.HeadingDiff(o.Item3, c.Item3) < 0.3839724354387525;
         }
 
-        private sealed class brx
+        private sealed class KeptSampleContext
         {
             public int e;
 
-            public Schematic.LayoutContext pjc;
+            public Schematic.LayoutContext owner;
 
-            internal bool pjd((double, double, double) p) => pjc.pgg(e, p.Item3);
+            internal bool KeepsSample((double, double, double) p) => owner.KeepsOffset(e, p.Item3);
         }
 
-        private sealed class bsa
+        private sealed class LevelClashContext
         {
             public int b;
 
-            public Schematic.LayoutContext pjg;
+            public Schematic.LayoutContext owner;
 
-            internal bool pjh(int x) => pjg.chains[b].Any((int y) => pjg.Overlaps(x, y));
+            internal bool Clashes(int x) => owner.chains[b].Any((int y) => owner.Overlaps(x, y));
         }
 
-        private sealed class bsc
+        private sealed class ChainLevelContext
         {
             public int c;
 
-            public Schematic.LayoutContext pjk;
+            public Schematic.LayoutContext owner;
 
-            public Func<int, bool> pjl;
+            public Func<int, bool> sharesEdgeTest;
 
-            internal bool pjm(int m) => pjk.pgm(m, c);
+            internal bool SharesEdge(int m) => owner.ShareEdge(m, c);
 
-            internal bool pjn((double, List<int>) l) => l.Item1 < pjk.cv[c];
+            internal bool LevelBelow((double, List<int>) l) => l.Item1 < owner.cv[c];
         }
 
-        private sealed class bsd
+        private sealed class LevelMemberContext
         {
             public int c;
 
-            internal bool pjo((double, List<int>) l) => l.Item2.Contains(c);
+            internal bool HoldsChain((double, List<int>) l) => l.Item2.Contains(c);
         }
 
-        private sealed class bse
+        private sealed class OtherChainContext
         {
             public int c;
 
-            public Schematic.LayoutContext pjp;
+            public Schematic.LayoutContext owner;
 
-            internal bool pjq(int m) => m != c && pjp.pgm(m, c);
+            internal bool OtherSharesEdge(int m) => m != c && owner.ShareEdge(m, c);
         }
 
-        private sealed class bsf
+        private sealed class GroupEdgeContext
         {
             public int n;
 
-            public Schematic.LayoutContext pjr;
+            public Schematic.LayoutContext owner;
 
-            internal bool pjt(int e) =>
-                                        !pjr.internalEdge.Contains(e) && pjr.rowOf.ContainsKey(e) &&
-                                        (pjr.GroupOf(pjr.g.Edges[e].A) == n || pjr.GroupOf(pjr.g.Edges[e].B) == n);
+            internal bool RowEdgeAtGroup(int e) =>
+                                        !owner.internalEdge.Contains(e) && owner.rowOf.ContainsKey(e) &&
+                                        (owner.GroupOf(owner.g.Edges[e].A) == n || owner.GroupOf(owner.g.Edges[e].B) == n);
         }
 
-        private sealed class bsg
+        private sealed class FarEndContext
         {
             public int n0;
 
-            public Schematic.LayoutContext pju;
+            public Schematic.LayoutContext owner;
 
-            internal int pjv(int e) => pju.OtherEnd(e, n0);
+            internal int FarEnd(int e) => owner.OtherEnd(e, n0);
         }
 
-        private sealed class bsh
+        private sealed class ParallelEndContext
         {
             public int n;
 
-            public Schematic.LayoutContext pjw;
+            public Schematic.LayoutContext owner;
 
-            internal bool pjx(int e) => pjw.ParallelInBand(e, pjw.g.Edges[e].A == n ? 0.0 : pjw.g.Edges[e].Len);
+            internal bool ParallelAtNode(int e) => owner.ParallelInBand(e, owner.g.Edges[e].A == n ? 0.0 : owner.g.Edges[e].Len);
         }
 
-        private sealed class bsi
+        private sealed class FreeRowContext
         {
             public double ub;
 
@@ -315,107 +315,107 @@ namespace SelectOR
 
             public double ua;
 
-            public Schematic.bsg pjy;
+            public Schematic.FarEndContext outer;
 
             /// <summary>
             /// True when no plain row track (excluding scissors parallels and diagonals) on row r
             /// overlaps the interval from ua-pad to ub+pad in X.
             /// </summary>
-            internal bool pjz(int r) =>
-                                        !pjy.pju.rowOf.Any(kv => kv.Value == r && pjy.pju.T.ContainsKey(kv.Key) &&
-                                                                 !pjy.pju.sciss.Parallels.Contains(kv.Key) &&
-                                                                 !pjy.pju.sciss.Diagonals.Contains(kv.Key) &&
-                                                                 pjy.pju.T[kv.Key].Item1.Min(p => p.Item1) < ub + pad &&
-                                                                 pjy.pju.T[kv.Key].Item1.Max(p => p.Item1) > ua - pad);
+            internal bool RowFree(int r) =>
+                                        !outer.owner.rowOf.Any(kv => kv.Value == r && outer.owner.T.ContainsKey(kv.Key) &&
+                                                                 !outer.owner.sciss.Parallels.Contains(kv.Key) &&
+                                                                 !outer.owner.sciss.Diagonals.Contains(kv.Key) &&
+                                                                 outer.owner.T[kv.Key].Item1.Min(p => p.Item1) < ub + pad &&
+                                                                 outer.owner.T[kv.Key].Item1.Max(p => p.Item1) > ua - pad);
 
-            internal (int row, bool paths) pka(int r) => (r, pjz(r));
+            internal (int row, bool paths) RowAndFree(int r) => (r, RowFree(r));
         }
 
-        private sealed class bsn
+        private sealed class PenalizedPathContext
         {
             public int e;
 
-            public Schematic.LayoutContext pke;
+            public Schematic.LayoutContext owner;
 
-            internal (List<PointF> pts, double len) pkf((List<PointF> pts, double len) c) =>
-                                        (c.pts, c.len + 10 * pke.phz(c.pts, e));
+            internal (List<PointF> pts, double len) WithPenalty((List<PointF> pts, double len) c) =>
+                                        (c.pts, c.len + 10 * owner.ClashPenalty(c.pts, e));
         }
 
-        private sealed class bso
+        private sealed class GroupKeyContext
         {
             public KeyValuePair<int, (double, double)> kv;
 
-            internal bool pkg(KeyValuePair<int, int> q) => q.Value == kv.Key;
+            internal bool InGroup(KeyValuePair<int, int> q) => q.Value == kv.Key;
         }
 
-        private sealed class bsp
+        private sealed class SwitchReachContext
         {
             public int n;
 
-            public Schematic.LayoutContext pkh;
+            public Schematic.LayoutContext owner;
 
             /// <summary>
             /// True when edge f is drawn and its drawn range reaches node n within 0.5.
             /// </summary>
-            internal bool pki(int f) =>
-                                        pkh.schematic._byEdge.ContainsKey(f) && pkh.schematic._offRange.TryGetValue(f, out var r) &&
-                                        (pkh.g.Edges[f].A == n ? r.Item1 <= .5 : r.Item2 >= pkh.g.Edges[f].Len - .5);
+            internal bool DrawnToNode(int f) =>
+                                        owner.schematic._byEdge.ContainsKey(f) && owner.schematic._offRange.TryGetValue(f, out var r) &&
+                                        (owner.g.Edges[f].A == n ? r.Item1 <= .5 : r.Item2 >= owner.g.Edges[f].Len - .5);
         }
 
-        private sealed class bsq
+        private sealed class SwitchLookupContext
         {
             public Dictionary<int, Switch> scs;
 
-            public Func<int, Switch> pkj;
+            public Func<int, Switch> switchAtFunc;
 
-            internal Switch pkk(int n) => scs[n];
+            internal Switch SwitchAt(int n) => scs[n];
         }
 
-        private sealed class bsr
+        private sealed class RowSplitContext
         {
             public float my;
 
             /// <summary>
             /// Y values within 0.5 of my count as neither above nor below.
             /// </summary>
-            internal bool pkl(Switch w) => w.At.Y < this.my - 0.5f;
+            internal bool IsAbove(Switch w) => w.At.Y < this.my - 0.5f;
 
-            internal bool pkm(Switch w) => w.At.Y > this.my + 0.5f;
+            internal bool IsBelow(Switch w) => w.At.Y > this.my + 0.5f;
         }
 
-        private sealed class bst
+        private sealed class NearPointContext
         {
             public PointF cp;
 
-            internal bool pkn(PointF c) => Schematic.Dist(c, this.cp) < 6f;
+            internal bool IsNear(PointF c) => Schematic.Dist(c, this.cp) < 6f;
         }
 
-        private sealed class bsu
+        private sealed class OtherNearPointContext
         {
             public PointF cp;
 
-            internal bool pko(PointF c) => Schematic.Dist(c, this.cp) < 6f;
+            internal bool IsNear(PointF c) => Schematic.Dist(c, this.cp) < 6f;
         }
 
-        private sealed class bsv
+        private sealed class PlatformMarkContext
         {
             public (double, uint, uint, bool) m;
 
-            internal bool pkp((double d, uint di, uint other, bool bend) o) => o.di == m.Item3;
+            internal bool IsLinkedMark((double d, uint di, uint other, bool bend) o) => o.di == m.Item3;
 
-            internal bool pkq((double p, uint r, string c) pn) => pn.r == m.Item2;
+            internal bool NamesMark((double p, uint r, string c) pn) => pn.r == m.Item2;
         }
 
-        private sealed class bsw
+        private sealed class PlatformCentreContext
         {
             public (double, uint, uint, bool) other;
 
-            public Schematic.bsv pkr;
+            public Schematic.PlatformMarkContext outer;
 
-            internal double pks((double p, string c) pl) => Math.Abs(pl.p - (pkr.m.Item1 + other.Item1) / 2);
+            internal double DistanceToCentre((double p, string c) pl) => Math.Abs(pl.p - (outer.m.Item1 + other.Item1) / 2);
         }
 
-        private sealed class bsx
+        private sealed class SignalContext
         {
             public RoomMapGeo.Sig sg;
 
@@ -429,23 +429,23 @@ namespace SelectOR
 
             public int sface;
 
-            public Schematic.LayoutContext pkt;
+            public Schematic.LayoutContext owner;
 
             /// <summary>
             /// Matches a signal with the same face that sits within 8 in X and 2 in Y, so
             /// near-duplicates are found.
             /// </summary>
-            internal bool pku(Schematic.Signal o) =>
+            internal bool SameSignal(Schematic.Signal o) =>
                                         o.Face == face && Math.Abs(o.At.X - p.X) < 8f &&
                                         Math.Abs(o.At.Y - p.Y) < 2f;
 
-            internal int pkv()
+            internal int PostSide()
             {
                 // With no heading the side cannot be judged, so 0 is returned.
                 if (double.IsNaN(sg.Hdg)) return 0;
-                (double px, double py) = pkt.g.PointAt(se, soff);
+                (double px, double py) = owner.g.PointAt(se, soff);
                 double sx = px, sy = py;
-                (double px, double py) pt = pkt.g.Proj(sg.PostLat, sg.PostLon);
+                (double px, double py) pt = owner.g.Proj(sg.PostLat, sg.PostLon);
                 double gx = pt.px, gy = pt.py;
                 double dist = Math.Sqrt((gx - sx) * (gx - sx) + (gy - sy) * (gy - sy));
                 // A 2D cross product of the heading direction with the post offset. Its sign tells
@@ -458,7 +458,7 @@ namespace SelectOR
             }
         }
 
-        private sealed class bsy
+        private sealed class ExitContext
         {
             public string nm;
 
@@ -466,45 +466,45 @@ namespace SelectOR
 
             public bool right;
 
-            internal bool pkw(Exit x) =>
+            internal bool SameExit(Exit x) =>
                                         x.Station == this.nm && Math.Abs((double)this.p.Y - (double)x.At.Y) < 1 &&
                                         x.Right == this.right;
         }
 
-        private sealed class bta
+        private sealed class KeptPointContext
         {
             public int e;
 
-            public Schematic.LayoutContext pkx;
+            public Schematic.LayoutContext owner;
 
-            internal bool pky((double, double, double) p) => pkx.KeepsPoint(e, p);
+            internal bool Keeps((double, double, double) p) => owner.KeepsPoint(e, p);
 
-            internal bool pkz((double, double, double) q) => pkx.KeepsPoint(e, q);
+            internal bool KeepsOther((double, double, double) q) => owner.KeepsPoint(e, q);
         }
 
-        private sealed class btb
+        private sealed class KeptRangeContext
         {
             public int e;
 
-            public Schematic.LayoutContext pla;
+            public Schematic.LayoutContext owner;
 
-            internal bool plb((double, double, double) p) => pla.KeepsPoint(e, p);
+            internal bool Keeps((double, double, double) p) => owner.KeepsPoint(e, p);
 
-            internal bool plc((double, double, double) q) => pla.KeepsPoint(e, q);
+            internal bool KeepsOther((double, double, double) q) => owner.KeepsPoint(e, q);
         }
 
-        private sealed class btc
+        private sealed class KeptCandidateContext
         {
             public int e;
 
-            public Schematic.LayoutContext pld;
+            public Schematic.LayoutContext owner;
 
-            internal bool ple((double, double, double) p) => pld.KeepsPoint(e, p);
+            internal bool Keeps((double, double, double) p) => owner.KeepsPoint(e, p);
 
-            internal bool plf((double, double, double) q) => pld.KeepsPoint(e, q);
+            internal bool KeepsOther((double, double, double) q) => owner.KeepsPoint(e, q);
         }
 
-        private sealed class btd
+        private sealed class CandidateLimitContext
         {
             public List<double> others;
 
@@ -516,11 +516,11 @@ namespace SelectOR
 
             public (double, double) exR;
 
-            public Schematic.btc plg;
+            public Schematic.KeptCandidateContext outer;
 
-            public btd() { }
+            public CandidateLimitContext() { }
 
-            internal double plh(double lim, Func<double, double> dpOf)
+            internal double CapLimit(double lim, Func<double, double> dpOf)
             {
                 foreach (double o in others)
                 {
@@ -534,15 +534,15 @@ namespace SelectOR
                 return lim;
             }
 
-            internal bool pli((double d, double pre, double pos, double p, double off) q)
+            internal bool Accepts((double d, double pre, double pos, double p, double off) q)
             {
                 // A candidate past the position p is allowed only when the edge has an ex range
                 // and the offset falls within it, with 10 units of slack on each side.
                 if (q.pos > q.p && !(exE && q.off >= exR.Item1 - 10 && q.off <= exR.Item2 + 10)) return false;
-                if (Math.Abs(q.pre) > plg.pld.vMaxB) return false;
+                if (Math.Abs(q.pre) > outer.owner.vMaxB) return false;
                 // When there is no clip table or no entry for this edge, every offset passes.
                 // Otherwise the offset must lie inside the clip range, give or take 0.01.
-                return plg.pld.schematic._clip == null || !plg.pld.schematic._clip.TryGetValue(plg.e, out var c) ||
+                return outer.owner.schematic._clip == null || !outer.owner.schematic._clip.TryGetValue(outer.e, out var c) ||
                        q.off >= c.Item1 - .01 && q.off <= c.Item2 + .01;
             }
         }
@@ -592,31 +592,31 @@ namespace SelectOR
                                         g.Edges[e].A != startNode ? Enumerable.Reverse(pts).ToArray() : pts;
         }
 
-        private sealed class btg
+        private sealed class ApexContext
         {
             public Switch sw;
 
-            public Schematic.DrawnEndsContext plr;
+            public Schematic.DrawnEndsContext owner;
 
-            internal bool pls(int e) => e != sw.LegEdge[0] && e != sw.LegEdge[1];
+            internal bool NotLeg(int e) => e != sw.LegEdge[0] && e != sw.LegEdge[1];
         }
 
-        private sealed class bth
+        private sealed class BendContext
         {
             public int t;
 
             public int dt;
 
-            public Schematic.btg plt;
+            public Schematic.ApexContext outer;
 
-            internal bool plu(int e) => e != t;
+            internal bool NotTrunk(int e) => e != t;
 
             /// <summary>
             /// Builds a quarter arc of 11 points from 'from' to height 'row', curving towards dt,
             /// then a straight run to farX. At i=0 the point equals 'from'. At i=10 it is the
             /// centre's X at height 'row'.
             /// </summary>
-            internal PointF[] plv(PointF from, float row, float farX)
+            internal PointF[] Bend(PointF from, float row, float farX)
             {
                 float h = from.Y - row;
                 var pts = new List<PointF>();
@@ -632,39 +632,39 @@ namespace SelectOR
             }
         }
 
-        private sealed class bti
+        private sealed class CrossEdgeContext
         {
             public int cx;
 
-            public Schematic.bth plw;
+            public Schematic.BendContext outer;
 
-            internal bool plx(int e) => e != cx;
+            internal bool NotCross(int e) => e != cx;
         }
 
-        private sealed class btj
+        private sealed class SenseContext
         {
             public int kk;
 
-            public Schematic.bti ply;
+            public Schematic.CrossEdgeContext outer;
 
-            internal bool plz(int e) =>
-                                        ply.plw.plt.plr.schematic._byEdge.ContainsKey(e) &&
-                                        ply.plw.plt.plr.Sense(e, kk) == ply.plw.dt;
+            internal bool LeavesForward(int e) =>
+                                        outer.outer.outer.owner.schematic._byEdge.ContainsKey(e) &&
+                                        outer.outer.outer.owner.Sense(e, kk) == outer.outer.dt;
 
-            internal bool pma(int e) =>
-                                        ply.plw.plt.plr.schematic._byEdge.ContainsKey(e) &&
-                                        ply.plw.plt.plr.Sense(e, kk) == -ply.plw.dt;
+            internal bool LeavesBackward(int e) =>
+                                        outer.outer.outer.owner.schematic._byEdge.ContainsKey(e) &&
+                                        outer.outer.outer.owner.Sense(e, kk) == -outer.outer.dt;
         }
 
-        private sealed class btm
+        private sealed class ShiftContext
         {
             public float dx;
 
             public float dy;
 
-            internal PointF pmd(PointF q) => new PointF(q.X + this.dx, q.Y + this.dy);
+            internal PointF Shift(PointF q) => new PointF(q.X + this.dx, q.Y + this.dy);
 
-            internal PointF[] pme(PointF[] a) => a?.Select(this.pmd).ToArray();
+            internal PointF[] ShiftAll(PointF[] a) => a?.Select(this.Shift).ToArray();
         }
 
         private sealed partial class BandRouteContext
@@ -700,11 +700,11 @@ namespace SelectOR
 
             public Schematic r;
 
-            public Func<int, bool> pmf;
+            public Func<int, bool> unorderedTest;
 
-            public Func<int, float> pmg;
+            public Func<int, float> bottomFunc;
 
-            public Func<Exit, bool> pmh;
+            public Func<Exit, bool> exitTest;
 
             internal double AlongSpine((double x, double z) q) =>
                                         Schematic.PolyNearest(this.gsp, this.gcum, this.ggrid, q.x, q.z, true, true).Item2;

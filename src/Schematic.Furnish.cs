@@ -15,16 +15,16 @@ public sealed partial class Schematic
         foreach (int n in c.ns.Keys)
         {
             if (c.group.ContainsKey(n) || !g.JunctionOf(n, out _, out _, out _, out var ex) || ex == null || ex.Length < 2) continue;
-            var reach = new bsp { n = n, pkh = c };
-            if (g.EdgesAt(n).Count(reach.pki) < 2 || tip.NodePos(n) is not PointF at) continue;
-            var sw = new Switch { Node = n, Order = c.pie(n), At = at };
+            var reach = new SwitchReachContext { n = n, owner = c };
+            if (g.EdgesAt(n).Count(reach.DrawnToNode) < 2 || tip.NodePos(n) is not PointF at) continue;
+            var sw = new Switch { Node = n, Order = c.NodeOrder(n), At = at };
             var ro = c.RolesOf(n);
             for (int j = 0; j < 2; j++)
             {
                 int le = sw.LegEdge[j] = ex[j];
                 if (le < 0) continue;
                 sw.LegFromA[j] = g.Edges[le].A == n; sw.LegLen[j] = g.Edges[le].Len;
-                if (reach.pki(le)) sw.Legs[j] = Stub(_byEdge[le], sw.LegFromA[j], 12);
+                if (reach.DrawnToNode(le)) sw.Legs[j] = Stub(_byEdge[le], sw.LegFromA[j], 12);
                 if (ro?.Item2 == le) sw.Straight = j;
             }
             Switches.Add(sw);
@@ -33,7 +33,7 @@ public sealed partial class Schematic
         {
             var nodes = gr.OrderBy(n => n).ToArray();
             var at = new PointF(X(c.groupAt[gr.Key].Item1), (c.nrow.TryGetValue(gr.Key, out int r) ? r : c.NearestRow(c.groupAt[gr.Key].Item2)) * Row);
-            SlipGroups.Add(new SlipGroup { At = at, Nodes = nodes, Orders = nodes.Select(c.pie).ToArray() });
+            SlipGroups.Add(new SlipGroup { At = at, Nodes = nodes, Orders = nodes.Select(c.NodeOrder).ToArray() });
             SlipNodes.AddRange(nodes); Slips.Add(at);
         }
         // tijeras: sus cuatro agujas, arriba la paralela de la fila menor; las diagonales se dibujan en la caja
@@ -54,7 +54,7 @@ public sealed partial class Schematic
             var ord = top.OrderBy(Xn).Concat(bot.OrderBy(Xn)).ToArray();
             var sg = new ScissorGroup
             {
-                Nodes = ord, Orders = ord.Select(c.pie).ToArray(), At = ord.Select(q => tip.NodePos(q).Value).ToArray(),
+                Nodes = ord, Orders = ord.Select(c.NodeOrder).ToArray(), At = ord.Select(q => tip.NodePos(q).Value).ToArray(),
                 ParTop = c.EdgeBetween(ord[0], ord[1]), ParBot = c.EdgeBetween(ord[2], ord[3]), DiagDown = c.EdgeBetween(ord[0], ord[3]), DiagUp = c.EdgeBetween(ord[2], ord[1]),
             };
             for (int k = 0; k < 4; k++)
@@ -89,8 +89,8 @@ public sealed partial class Schematic
             int along = double.IsNaN(sg.Hdg) || Math.Cos(sg.Hdg) * (bx - ax) + Math.Sin(sg.Hdg) * (by - ay) >= 0 ? 1 : -1;
             MapOff(sg.Edge, Math.Max(0, sg.Off - 3), out var pa); MapOff(sg.Edge, Math.Min(len, sg.Off + 3), out var pb);
             int face = along * (pb.X < pa.X - 0.01f ? -1 : 1);
-            var same = new bsx { sg = sg, face = face, p = at, se = sg.Edge, soff = sg.Off, sface = face, pkt = c };
-            if (!Signals.Any(same.pku)) Signals.Add(new Signal { Sig = sg, At = at, Pos = at, Face = face });
+            var same = new SignalContext { sg = sg, face = face, p = at, se = sg.Edge, soff = sg.Off, sface = face, owner = c };
+            if (!Signals.Any(same.SameSignal)) Signals.Add(new Signal { Sig = sg, At = at, Pos = at, Face = face });
         }
         foreach (var cr in c.geo?.LevelCrossings ?? new List<PasosNivel.Cr>())
             if (cr != null && _byEdge.ContainsKey(cr.Edge) && MapOff(cr.Edge, cr.Off, out var at)) LevelXs.Add(new LevelX { Cr = cr, At = at });
@@ -103,13 +103,13 @@ public sealed partial class Schematic
             var spans = new List<(double a, double b, string st, string label)>();
             foreach (var mk in ed.PlatformMarks)
             {
-                var v = new bsv { m = mk };
-                bool pair = ed.PlatformMarks.Any(v.pkp);
-                var o = pair ? ed.PlatformMarks.First(v.pkp) : mk.ToEnd ? (Off: ed.Len, mk.Id, mk.Link, false) : (Off: 0d, mk.Id, mk.Link, true);
+                var v = new PlatformMarkContext { m = mk };
+                bool pair = ed.PlatformMarks.Any(v.IsLinkedMark);
+                var o = pair ? ed.PlatformMarks.First(v.IsLinkedMark) : mk.ToEnd ? (Off: ed.Len, mk.Id, mk.Link, false) : (Off: 0d, mk.Id, mk.Link, true);
                 if (pair && (o.Off < mk.Off || o.Off == mk.Off && o.Id < mk.Id)) continue;
-                var near = new bsw { pkr = v, other = o };
-                string st = ed.Platforms.OrderBy(near.pks).Select(q => q.Station).FirstOrDefault();
-                string label = ed.PlatformNames.Where(v.pkq).Select(q => q.Label).FirstOrDefault()
+                var near = new PlatformCentreContext { outer = v, other = o };
+                string st = ed.Platforms.OrderBy(near.DistanceToCentre).Select(q => q.Station).FirstOrDefault();
+                string label = ed.PlatformNames.Where(v.NamesMark).Select(q => q.Label).FirstOrDefault()
                     ?? ed.PlatformNames.Where(q => q.Id == o.Id).Select(q => q.Label).FirstOrDefault();
                 spans.Add((Math.Min(mk.Off, o.Off), Math.Max(mk.Off, o.Off), st, label));
             }
@@ -122,7 +122,7 @@ public sealed partial class Schematic
                 if (!Mine(st) || hi - lo < 1 || !MapOff(t.Edge, lo, out var pa) || !MapOff(t.Edge, hi, out var pb)) continue;
                 float xa = Math.Min(pa.X, pb.X), xb = Math.Max(pa.X, pb.X), y = t.Flat ? t.RowIdx * Row : (pa.Y + pb.Y) / 2;
                 int rr = (int)Math.Round(y / Row);
-                bool above = c.phv(rr - 1, xa, xb) || !c.phv(rr + 1, xa, xb);
+                bool above = c.RunFree(rr - 1, xa, xb) || !c.RunFree(rr + 1, xa, xb);
                 if (!Platforms.Any(q => Math.Abs(q.Bar.Left - xa) < 1 && Math.Abs(q.Bar.Top - y) < 1))
                     Platforms.Add(new Platform { Bar = new RectangleF(xa, y, xb - xa, 0), Label = label, Above = above, Station = st });
             }
@@ -150,8 +150,8 @@ public sealed partial class Schematic
                     && g.EdgesAt(n).Any(e => !_byEdge.ContainsKey(e) && !c.internalEdge.Contains(e) && !g.IsDeadEnd(c.OtherEnd(e, n)));
                 if (!open) continue;
                 var p = s == 0 ? t.Pts[0] : t.Pts[^1];
-                var x = new bsy { nm = beyond ?? NextStation(t.Edge, s), p = p, right = p.X >= mid };
-                if (!Exits.Any(x.pkw)) Exits.Add(new Exit { At = p, Edge = t.Edge, Node = n, Station = x.nm, Right = x.right });
+                var x = new ExitContext { nm = beyond ?? NextStation(t.Edge, s), p = p, right = p.X >= mid };
+                if (!Exits.Any(x.SameExit)) Exits.Add(new Exit { At = p, Edge = t.Edge, Node = n, Station = x.nm, Right = x.right });
             }
     }
 

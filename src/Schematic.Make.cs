@@ -199,7 +199,7 @@ public sealed partial class Schematic
                 if (a.e < b.e && Math.Abs(NormAngle(Ang(a) - Ang(b))) > 150) c.MergeChains(a.e, b.e);
         }
         c.chains.AddRange(c.chainOf.Values.Distinct());
-        foreach (var ch in c.chains) { c.cpts.Add(c.pge(ch)); c.cptsR.Add(c.pgh(ch)); c.cv.Add(c.pgd(ch)); }
+        foreach (var ch in c.chains) { c.cpts.Add(c.ChainPoints(ch)); c.cptsR.Add(c.KeptChainPoints(ch)); c.cv.Add(c.WeightedMedianX(ch)); }
     }
 
     /// <summary>Filas: cada cadena que no es un simple enlace entre filas va a una fila, en el orden en que
@@ -215,7 +215,7 @@ public sealed partial class Schematic
             if (c.sciss.Diagonals.Contains(e)) return true;
             if (t.Item2 || t.Item3 || ed.A < 0 || ed.B < 0 || g.EdgesAt(ed.A).Count < 3 || g.EdgesAt(ed.B).Count < 3) return false;
             var (u0, u1) = c.USpan(e);
-            return u1 - u0 < 150 && (!c.phb(ed.A, e) || !c.phb(ed.B, e) || c.group.ContainsKey(ed.A) || c.group.ContainsKey(ed.B));
+            return u1 - u0 < 150 && (!c.NotDiverging(ed.A, e) || !c.NotDiverging(ed.B, e) || c.group.ContainsKey(ed.A) || c.group.ContainsKey(ed.B));
         }
         var rowCh = Enumerable.Range(0, c.chains.Count).Where(i => !Link(i)).ToList();
         // orden lateral de las cadenas que corren juntas: la mayoría de sus muestras cada 8 m
@@ -225,28 +225,28 @@ public sealed partial class Schematic
             double lo = Math.Max(c.cpts[a][0].u, c.cpts[b][0].u), hi = Math.Min(c.cpts[a][^1].u, c.cpts[b][^1].u);
             int l = 0, r = 0;
             for (double u = lo; u <= hi; u += 8)
-                if (c.pgl(a, u) is double xa && c.pgl(b, u) is double xb && Math.Abs(xa - xb) >= 0.8) { if (xa < xb) l++; else r++; }
+                if (c.LateralAt(a, u) is double xa && c.LateralAt(b, u) is double xb && Math.Abs(xa - xb) >= 0.8) { if (xa < xb) l++; else r++; }
             if (l + r == 0) continue;
             c.forced[(a, b)] = l >= r ? -1 : 1; c.forced[(b, a)] = l >= r ? 1 : -1;
         }
-        foreach (int ci in rowCh.OrderByDescending(c.phd).ThenByDescending(c.pgv))
+        foreach (int ci in rowCh.OrderByDescending(c.ChainHasPlatform).ThenByDescending(c.ChainSpan))
         {
-            var clash = new bsa { b = ci, pjg = c };
+            var clash = new LevelClashContext { b = ci, owner = c };
             int best = -1; double bd = 6;
             for (int k = 0; k < c.lvl.Count; k++)
             {
                 double dv = Math.Abs(c.lvl[k].Item1 - c.cv[ci]);
-                if (dv < bd && !c.lvl[k].Item2.Any(o => c.chains[o].Any(clash.pjh)) && c.pgy(ci, k)) { bd = dv; best = k; }
+                if (dv < bd && !c.lvl[k].Item2.Any(o => c.chains[o].Any(clash.Clashes)) && c.FitsAt(ci, k)) { bd = dv; best = k; }
             }
             if (best >= 0) { c.lvl[best].Item2.Add(ci); continue; }
             int at = c.lvl.FindIndex(q => q.Item1 > c.cv[ci]);
             if (at < 0) at = c.lvl.Count;
-            var ok = Enumerable.Range(0, c.lvl.Count + 1).Where(k => c.pgy(ci, k)).ToList();
+            var ok = Enumerable.Range(0, c.lvl.Count + 1).Where(k => c.FitsAt(ci, k)).ToList();
             if (ok.Count > 0) at = ok.OrderBy(k => Math.Abs(k - at)).First();
             c.lvl.Insert(at, (c.cv[ci], new List<int> { ci }));
         }
         foreach (var l in c.lvl) c.lv.Add(c.lv.Count == 0 ? l.Item1 : Math.Max(l.Item1, c.lv[^1] + 0.01));
-        for (int k = 0; k < c.lvl.Count; k++) foreach (int e in c.phg(c.lvl[k]).ch) c.rowOf[e] = k;
+        for (int k = 0; k < c.lvl.Count; k++) foreach (int e in c.LevelEdges(c.lvl[k]).ch) c.rowOf[e] = k;
         Rows = Math.Max(1, c.lvl.Count);
         // fila de cada nudo: la de la vía que sigue recto por él (en un escape, la más repetida)
         int? R(int e) => c.rowOf.TryGetValue(e, out int v) ? v : null;
@@ -304,7 +304,7 @@ public sealed partial class Schematic
             Tracks.Add(tr); _byEdge[e] = tr;
             _offRange[e] = (pts[0].Item3, pts[^1].Item3);
             _full[e] = pts.Select(p => (p.Item3, p.Item1, p.Item2)).ToList();
-            c.phw(tr.Pts, e); c.phu(tr.Pts);
+            c.RecordSegments(tr.Pts, e); c.RecordRuns(tr.Pts);
         }
     }
 }

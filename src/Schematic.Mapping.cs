@@ -128,8 +128,8 @@ namespace SelectOR
                 if (!_byEdge.ContainsKey(t) || !_byEdge.ContainsKey(sw.LegEdge[0]) || !_byEdge.ContainsKey(sw.LegEdge[1])) continue;
                 var dt = Sense(t, n);
                 if (dt == 0) continue;
-                var bend = new bth { t = t, dt = dt, plt = new btg { sw = sw, plr = f } };
-                PointF[] Bend(PointF from, float row, float farX) => bend.plv(from, row, farX);
+                var bend = new BendContext { t = t, dt = dt, outer = new ApexContext { sw = sw, owner = f } };
+                PointF[] Bend(PointF from, float row, float farX) => bend.Bend(from, row, farX);
                 int postOut = Sense(sw.LegEdge[0], n) == dt ? sw.LegEdge[0]
                     : Sense(sw.LegEdge[1], n) == dt ? sw.LegEdge[1] : -1;
                 if (postOut < 0) continue;

@@ -34,11 +34,11 @@ namespace SelectOR
                     }
                 }
             }
-            internal bool pmo((BandDef def, List<(double Min, double Max)> ticks, List<List<(double, double)>> segs, Schematic s, double cw, double xMax) q)
+            internal bool HasStart((BandDef def, List<(double Min, double Max)> ticks, List<List<(double, double)>> segs, Schematic s, double cw, double xMax) q)
             {
                 return q.def.Stations.Contains(start);
             }
-            internal bool pmp(int j)
+            internal bool Unordered(int j)
             {
                 return !order.Contains(j);
             }
@@ -55,15 +55,15 @@ namespace SelectOR
                 System.Drawing.RectangleF rt = new System.Drawing.RectangleF(s.Bounds.X + dx, s.Bounds.Y + dy - margin / 2f, s.Bounds.Width, s.Bounds.Height + margin);
                 return placed.Any<int>((int o) => { return Overlap(P[o].s.Bounds, rt) > 4f; });
             }
-            internal float pms(int o)
+            internal float BottomOf(int o)
             {
                 return P[o].s.Bounds.Bottom;
             }
-            internal Schematic pmt(int i)
+            internal Schematic BandSchematic(int i)
             {
                 return P[i].s;
             }
-            internal bool pmu(Exit x)
+            internal bool KeepsExit(Exit x)
             {
                 // An exit within 70 in X and 15.6 in Y of a drawn link end is treated as covered
                 // by that link.
@@ -79,35 +79,35 @@ namespace SelectOR
                 return false;
             }
         }
-        private class btz
+        private class NeighbourContext
         {
             public int i;
-            public BandRouteContext pni;
-            internal bool pnj(int j)
+            public BandRouteContext owner;
+            internal bool IsNeighbour(int j)
             {
-                return j != i && pni.Adjacent(i, j);
+                return j != i && owner.Adjacent(i, j);
             }
         }
-        private class bua
+        private class BranchContext
         {
             public int i;
-            public BandRouteContext pnk;
-            internal bool pnm(int j)
+            public BandRouteContext owner;
+            internal bool IsBranch(int j)
             {
-                return !pnk.chain.Contains(j) && pnk.Adjacent(i, j);
+                return !owner.chain.Contains(j) && owner.Adjacent(i, j);
             }
         }
-        private class bub
+        private class StationNameContext
         {
             public List<(string n, double x, double y, int b)> stl;
-            internal string pnn(System.ValueTuple<double, double> q)
+            internal string NearestName(System.ValueTuple<double, double> q)
             {
                 // Name of the nearest station by squared distance. First() throws if stl is empty.
                 return stl.OrderBy<(string n, double x, double y, int b), double>(((string n, double x, double y, int b) t) => { return (t.x - q.Item1) * (t.x - q.Item1) + (t.y - q.Item2) * (t.y - q.Item2); }).First<(string n, double x, double y, int b)>().n;
             }
-            internal string pno(List<System.ValueTuple<double, double>> q)
+            internal string EndsLabel(List<System.ValueTuple<double, double>> q)
             {
-                return pnn(q[0]) + "→" + pnn(q[q.Count - 1]);
+                return NearestName(q[0]) + "→" + NearestName(q[q.Count - 1]);
             }
         }
         private sealed partial class RouteLayout
@@ -139,34 +139,34 @@ namespace SelectOR
             public List<System.Drawing.PointF> linkEnds;
             public List<Exit> exitsAdd;
             public Schematic r;
-            internal bool ppc(KeyValuePair<int, List<(int, double, double)>> kv)
+            internal bool SharedLongEdge(KeyValuePair<int, List<(int, double, double)>> kv)
             {
                 // Only edges longer than 1500 that are shared by at least three zones are
                 // selected.
                 return kv.Value.Count >= 3 && g.Edges[kv.Key].Len > 1500d;
             }
-            internal string ppd(ValueTuple<int, double, double> t)
+            internal string ClaimText(ValueTuple<int, double, double> t)
             {
                 return (string)(Z[t.Item1].Name + " " + t.Item2.ToString("0") + ".." + t.Item3.ToString("0") + " puertos " + string.Join(",", S[t.Item1].Ports().Select<Schematic.Port, string>((Schematic.Port p) => { return p.Key; })));
             }
-            internal bool ppe(ValueTuple<int, double, double> t)
+            internal bool ClaimIsStation(ValueTuple<int, double, double> t)
             {
                 return !Z[t.Item1].Line;
             }
-            internal string ppf(ValueTuple<int, double, double> t)
+            internal string ClaimZoneName(ValueTuple<int, double, double> t)
             {
                 return Z[t.Item1].Name;
             }
-            internal HashSet<int> ppg(int i)
+            internal HashSet<int> PreSkipOf(int i)
             {
                 HashSet<int> ss;
                 return preSkip.TryGetValue(i, out ss) ? new HashSet<int>(ss) : new HashSet<int>();
             }
-            internal int pph(ValueTuple<int, double, double> t)
+            internal int ClaimLineRank(ValueTuple<int, double, double> t)
             {
                 return Z[t.Item1].Line ? 1 : 0;
             }
-            internal bool ppi(int i)
+            internal bool AllSkipped(int i)
             {
                 return S[i].DrawnEdges.All<int>((int e) => { return skip[i].Contains(e); });
             }
@@ -175,7 +175,7 @@ namespace SelectOR
                 return Z[i].Name;
             }
             // === CONECTIVIDAD POR PUERTOS ===
-            internal void ppk()
+            internal void ConnectPorts()
             {
                 conn.Clear();
                 var portsBy = S.Select(s => s.Ports()).ToList();
@@ -262,7 +262,7 @@ namespace SelectOR
                     }
             }
 
-            internal bool ppl(int i, int j)
+            internal bool SameBand(int i, int j)
             {
                 int bi, bj;
                 // Zones count as the same band unless both names are in Bandas.Of with different
@@ -271,7 +271,7 @@ namespace SelectOR
             }
 
             // True si las direcciones de dos zonas difieren más de 25º.
-            internal bool ppn(int x, int y)
+            internal bool DirectionsDiffer(int x, int y)
             {
                 // The angle difference is folded modulo π so opposite directions count as
                 // parallel. For example, axes at 10° and 190° give d = 0 and are not different.
@@ -279,12 +279,12 @@ namespace SelectOR
                 return Math.Min(d, Math.PI - d) * 180.0 / Math.PI > 25.0;
             }
 
-            internal bool ppo(int k) => !Z[k].Line;
-            internal int ppp(int k) => S[k].Tracks.Count;
-            internal System.Collections.Generic.IEnumerable<int> ppq(int k) => S[k].DrawnEdges;
-            internal System.Collections.Generic.IEnumerable<System.ValueTuple<double, double>> ppt(int k) => Z[k].Anchors ?? new System.Collections.Generic.List<(double, double)>();
-            internal System.Collections.Generic.IEnumerable<string> ppu(int k) => Z[k].Members ?? new System.Collections.Generic.List<string> { Z[k].Name };
-            internal System.Collections.Generic.IEnumerable<Schematic.Signal> ppv(int k) => S[k].Signals;
+            internal bool IsStationZone(int k) => !Z[k].Line;
+            internal int TrackCount(int k) => S[k].Tracks.Count;
+            internal System.Collections.Generic.IEnumerable<int> DrawnEdgesOf(int k) => S[k].DrawnEdges;
+            internal System.Collections.Generic.IEnumerable<System.ValueTuple<double, double>> AnchorsOf(int k) => Z[k].Anchors ?? new System.Collections.Generic.List<(double, double)>();
+            internal System.Collections.Generic.IEnumerable<string> MembersOf(int k) => Z[k].Members ?? new System.Collections.Generic.List<string> { Z[k].Name };
+            internal System.Collections.Generic.IEnumerable<Schematic.Signal> ZoneSignals(int k) => S[k].Signals;
             internal bool Linked(int i, int j)
             {
                 return conn.Any<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == i && c.Item3 == j || c.Item1 == j && c.Item3 == i; });
@@ -293,29 +293,29 @@ namespace SelectOR
             {
                 return conn.Where<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == i && c.Item3 == j; }).Select<(int, string, int, string), ValueTuple<string, string>>((ValueTuple<int, string, int, string> c) => { return new ValueTuple<string, string>(c.Item2, c.Item4); }).Concat<ValueTuple<string, string>>(conn.Where<(int, string, int, string)>((ValueTuple<int, string, int, string> c) => { return c.Item1 == j && c.Item3 == i; }).Select<(int, string, int, string), ValueTuple<string, string>>((ValueTuple<int, string, int, string> c) => { return new ValueTuple<string, string>(c.Item4, c.Item2); })).ToList<ValueTuple<string, string>>();
             }
-            internal double pqb(int i)
+            internal double BlockWidth(int i)
             {
                 // Width floor of 50, so narrow blocks still get room.
                 return Math.Max(50f, S[i].Bounds.Width);
             }
-            internal bool pqc(Schematic s)
+            internal bool IsStart(Schematic s)
             {
                 return s.Station == start;
             }
-            internal bool pqd(ValueTuple<double, string> q)
+            internal bool IsStartEntry(ValueTuple<double, string> q)
             {
                 return q.Item2 == start;
             }
-            internal bool pqe(int j)
+            internal bool Unordered(int j)
             {
                 return !order.Contains(j);
             }
-            internal string pqg(int i)
+            internal string BranchLabel(int i)
             {
                 int rp;
                 return S[i].Station + (parent.TryGetValue(i, out rp) ? " (de " + S[rp].Station + ")" : "");
             }
-            internal (double, double) pqh(double u)
+            internal (double, double) SpineDirection(double u)
             {
                 int a = 0; int b = gcum.Length - 1;
                 // Binary search keeps gcum[a] <= u < gcum[b], which assumes gcum is ascending. a
@@ -334,14 +334,14 @@ namespace SelectOR
                 int k;
                 return Bandas.Of.TryGetValue(S[i].Station, out k) ? k : 0;
             }
-            internal bool pqj(int a, int b) { int ba = BandOf(a), bb = BandOf(b); return ba > 0 && bb > 0 && ba != bb; }
-            internal float pqk(int a, int b)
+            internal bool DifferentBands(int a, int b) { int ba = BandOf(a), bb = BandOf(b); return ba > 0 && bb > 0 && ba != bb; }
+            internal float GapBetween(int a, int b)
             {
                 // Stations in different known bands need 480 apart, and all other pairs need 60.
                 // Band 0 means the station has no band.
-                return pqj(a, b) ? 480f : 60f;
+                return DifferentBands(a, b) ? 480f : 60f;
             }
-            internal bool pql(int i, float dx, float dy)
+            internal bool BlockedAt(int i, float dx, float dy)
             {
                 System.Drawing.RectangleF b = S[i].Bounds;
                 // Candidate box shifted by (dx, dy) and grown by 40 on each side, so even a slight
@@ -349,7 +349,7 @@ namespace SelectOR
                 System.Drawing.RectangleF rt = System.Drawing.RectangleF.Inflate(new System.Drawing.RectangleF(b.X + dx, b.Y + dy, b.Width, b.Height), 40f, 40f);
                 return OverlapsPlaced(rt);
             }
-            internal (float x, float y) pqm(double u)
+            internal (float x, float y) AxisPoint(double u)
             {
                 // With a single axis point, the mapping is a plain shift along X at that point's
                 // Y.
@@ -392,7 +392,7 @@ namespace SelectOR
                     if (keys.Contains(p.Key) && !res.Any(q => Math.Abs(q.At.X - p.At.X) < 0.5f && Math.Abs(q.At.Y - p.At.Y) < 0.5f)) res.Add(p);
                 return res;
             }
-            internal (double, double) pqq(int i, int j)
+            internal (double, double) LinkPoint(int i, int j)
             {
                 var pts = LinkPorts(i, j).Select(PortPoint).Where(q => !double.IsNaN(q.Item1)).ToList();
                 // With no usable port positions, it falls back to the zone centre.

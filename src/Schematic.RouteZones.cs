@@ -33,12 +33,12 @@ public sealed partial class Schematic
         for (int i = 0; i < L.N; i++)
             foreach (int e in L.S[i].DrawnEdges)
                 if (L.S[i].DrawnRange(e, out double a, out double b)) (claims.TryGetValue(e, out var l) ? l : claims[e] = new()).Add((i, a, b));
-        foreach (var kv in claims.Where(L.ppc)) log?.Invoke($"tramo {kv.Key}: " + string.Join(" · ", kv.Value.Select(L.ppd)));
+        foreach (var kv in claims.Where(L.SharedLongEdge)) log?.Invoke($"tramo {kv.Key}: " + string.Join(" · ", kv.Value.Select(L.ClaimText)));
         L.clip = Enumerable.Range(0, L.N).Select(_ => new Dictionary<int, (double, double)>()).ToList();
         foreach (var kv in claims.Where(kv => kv.Value.Count > 1))
         {
             var kept = new List<(double, double)>();
-            foreach (var (i, a, b) in kv.Value.OrderBy(L.pph).ThenByDescending(t => t.Item3 - t.Item2))
+            foreach (var (i, a, b) in kv.Value.OrderBy(L.ClaimLineRank).ThenByDescending(t => t.Item3 - t.Item2))
             {
                 var left = new List<(double, double)> { (a, b) };
                 foreach (var (ka, kb) in kept)
@@ -50,11 +50,11 @@ public sealed partial class Schematic
                 kept.Add(best);
             }
         }
-        L.skip = Enumerable.Range(0, L.N).Select(L.ppg).ToList();
+        L.skip = Enumerable.Range(0, L.N).Select(L.PreSkipOf).ToList();
         var keep = new List<int>();
         for (int i = 0; i < L.N; i++)
         {
-            if (L.ppi(i)) { log?.Invoke(L.ZoneName(i) + ": todo lo dibuja otra zona"); continue; }
+            if (L.AllSkipped(i)) { log?.Invoke(L.ZoneName(i) + ": todo lo dibuja otra zona"); continue; }
             if (L.skip[i].Count > 0 || L.clip[i].Count > 0)
             {
                 Schematic s = null;
@@ -66,7 +66,7 @@ public sealed partial class Schematic
         }
         (L.Z, L.S, L.N) = (keep.Select(i => L.Z[i]).ToList(), keep.Select(i => L.S[i]).ToList(), keep.Count);
         if (L.N == 0) return null;
-        L.ppk();
+        L.ConnectPorts();
         L.adjL = Enumerable.Range(0, L.N).Select(L.LinkedZones).ToList();
         // posición de cada zona a lo largo del eje de todo el tendido
         var allE = L.S.SelectMany(s => s.DrawnEdges).Distinct().ToList();
@@ -82,7 +82,7 @@ public sealed partial class Schematic
         else for (int i = 0; i < L.N; i++) L.GV[i] = L.S[i]._cx;
         // la línea principal: desde la zona de partida, hacia la más alejada por el eje a la que se llega, de
         // cada zona a la siguiente empalmada más cercana en ese sentido
-        int i0 = L.S.FindIndex(L.pqc);
+        int i0 = L.S.FindIndex(L.IsStart);
         if (i0 < 0) i0 = Enumerable.Range(0, L.N).OrderBy(i => L.GV[i]).First();
         var seen = new HashSet<int> { i0 };
         var q = new Queue<int>(seen);
@@ -95,9 +95,9 @@ public sealed partial class Schematic
         L.order.AddRange(chain);
         for (int k = 1; k < chain.Count; k++) L.parent[chain[k]] = chain[k - 1];
         for (int k = 0; k < L.order.Count; k++)
-            foreach (int j in L.adjL[L.order[k]].Where(L.pqe).OrderBy(L.ChainWeight).ToList()) { L.order.Add(j); L.parent[j] = L.order[k]; }
-        L.order.AddRange(Enumerable.Range(0, L.N).Where(L.pqe).ToList());
-        if (log != null) log("línea principal: " + string.Join(" → ", chain.Select(L.ZoneName)) + " · ramales: " + string.Join(", ", L.order.Skip(chain.Count).Select(L.pqg)));
+            foreach (int j in L.adjL[L.order[k]].Where(L.Unordered).OrderBy(L.ChainWeight).ToList()) { L.order.Add(j); L.parent[j] = L.order[k]; }
+        L.order.AddRange(Enumerable.Range(0, L.N).Where(L.Unordered).ToList());
+        if (log != null) log("línea principal: " + string.Join(" → ", chain.Select(L.ZoneName)) + " · ramales: " + string.Join(", ", L.order.Skip(chain.Count).Select(L.BranchLabel)));
         // colocación: la primera con su centro en y 0; las demás junto a la que cuelgan, del lado de su
         // empalme, apartándose hasta no pisar ninguna ya puesta
         L.axisX = new List<(double q, float X, float Y)>();
@@ -117,7 +117,7 @@ public sealed partial class Schematic
             }
             else
             {
-                var (x, y) = L.axisX.Count > 0 ? L.pqm(L.GV[i]) : (0f, 0f);
+                var (x, y) = L.axisX.Count > 0 ? L.AxisPoint(L.GV[i]) : (0f, 0f);
                 (dx, dy) = (x - b.Left, L.placed.Max(o => L.S[o].Bounds.Bottom) + 100 - b.Top);
             }
             s.Translate(dx, dy);
@@ -159,7 +159,7 @@ public sealed partial class Schematic
         foreach (int i in L.placed)
         {
             var s = L.S[i];
-            s.ZoneNames = new HashSet<string>(L.ppu(i), StringComparer.Ordinal);
+            s.ZoneNames = new HashSet<string>(L.MembersOf(i), StringComparer.Ordinal);
             rl._bandSt.UnionWith(s.ZoneNames);
             foreach (int e in s.DrawnEdges) { rl._partOf.TryAdd(e, s); (rl._partsOf.TryGetValue(e, out var l) ? l : rl._partsOf[e] = new()).Add(s); }
             rl.Tracks.AddRange(s.Tracks); rl.Switches.AddRange(s.Switches); rl.Slips.AddRange(s.Slips); rl.Crossings.AddRange(s.Crossings);

@@ -81,7 +81,7 @@ public sealed partial class Schematic
     struct RoleContext { public int n; }
     struct AngleContext { public int n; }
     struct SplitState { public List<List<(double, double)>> chunks; }
-    struct bsk { public Dictionary<int, List<int>> byRow; }
+    struct RowGapContext { public Dictionary<int, List<int>> byRow; }
     struct EdgePair { public RouteGraph.Edge EA, EB; }
 
     sealed class NodeContext

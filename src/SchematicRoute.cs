@@ -13,7 +13,7 @@ namespace SelectOR
             /// span along the first coordinate plus 0.010, so zero-length segments still count.
             /// Example: spans 10 and 30 at 2 and 5 give half weight 20.02, reached at 5.
             /// </summary>
-            internal double pgd(List<int> ids)
+            internal double WeightedMedianX(List<int> ids)
             {
                 var n = new List<(double, double)>();
                 foreach (int e in ids) { var p = T[e].Item1; for (int k = 1; k < p.Count; k++) n.Add(((p[k].Item2 + p[k - 1].Item2) / 2, Math.Abs(p[k].Item1 - p[k - 1].Item1) + 0.010)); }
@@ -26,43 +26,43 @@ namespace SelectOR
             }
 
             // Puntos de la cadena ordenados por estación.
-            internal List<(double u, double x)> pge(List<int> ch) => ch.SelectMany(pgf).OrderBy(pt => pt.u).ToList();
+            internal List<(double u, double x)> ChainPoints(List<int> ch) => ch.SelectMany(EdgePoints).OrderBy(pt => pt.u).ToList();
 
-            internal IEnumerable<(double u, double x)> pgf(int e) => T[e].Item1.Select(p => (p.Item1, p.Item2));
-            internal bool pgg(int e, double off)
+            internal IEnumerable<(double u, double x)> EdgePoints(int e) => T[e].Item1.Select(p => (p.Item1, p.Item2));
+            internal bool KeepsOffset(int e, double off)
             {
                 (double X, double Y) pt = g.PointAt(e, off);
                 double x = pt.X;
                 double y = pt.Y;
                 return KeepsPoint(e, (x, y, off));
             }
-            internal List<(double u, double x)> pgh(List<int> ch) => ch.SelectMany(e => pgi(e)).OrderBy(pt => pt.u).ToList();
+            internal List<(double u, double x)> KeptChainPoints(List<int> ch) => ch.SelectMany(e => KeptEdgePoints(e)).OrderBy(pt => pt.u).ToList();
 
-            internal IEnumerable<(double u, double x)> pgi(int e) => T[e].Item1.Where(p => pgg(e, p.Item3)).Select(p => (p.Item1, p.Item2));
+            internal IEnumerable<(double u, double x)> KeptEdgePoints(int e) => T[e].Item1.Where(p => KeepsOffset(e, p.Item3)).Select(p => (p.Item1, p.Item2));
 
             /// <summary>
             /// A chain is weak when fewer than 20% of its points survive in cptsR and its summed
             /// cross-extent exceeds 70% of its summed along-extent. The result is memoized in
             /// weakC.
             /// </summary>
-            internal bool pgj(int c) { if (weakC.TryGetValue(c, out bool v)) { return v; } v = false; if (cpts[c].Count > 0 && cptsR[c].Count < 0.20 * cpts[c].Count) { double sL = 0, sB = 0; foreach (int e in chains[c]) { var ed = g.Edges[e]; sL += Math.Abs(schematic.U(ed.X[^1], ed.Y[^1]) - schematic.U(ed.X[0], ed.Y[0])); sB += Math.Abs(schematic.V(ed.X[^1], ed.Y[^1]) - schematic.V(ed.X[0], ed.Y[0])); } v = sB > 0.7 * sL; } weakC[c] = v; return v; }
+            internal bool IsWeak(int c) { if (weakC.TryGetValue(c, out bool v)) { return v; } v = false; if (cpts[c].Count > 0 && cptsR[c].Count < 0.20 * cpts[c].Count) { double sL = 0, sB = 0; foreach (int e in chains[c]) { var ed = g.Edges[e]; sL += Math.Abs(schematic.U(ed.X[^1], ed.Y[^1]) - schematic.U(ed.X[0], ed.Y[0])); sB += Math.Abs(schematic.V(ed.X[^1], ed.Y[^1]) - schematic.V(ed.X[0], ed.Y[0])); } v = sB > 0.7 * sL; } weakC[c] = v; return v; }
 
             /// <summary>
             /// Interpolates chain c's lateral value at station u from cptsR. Returns null outside
             /// its station range or across gaps wider than 30.
             /// </summary>
-            internal double? pgk(int c, double u) { var l = cptsR[c]; if (l.Count == 0 || u < l[0].u || u > l[^1].u) { return null; } int h = l.FindIndex(p => p.u >= u); if (h <= 0) { return l[Math.Max(0, h)].x; } var a = l[h - 1]; var b = l[h]; if (b.u - a.u > 30) { return null; } return b.u - a.u < 1e-6 ? a.x : a.x + (b.x - a.x) * (u - a.u) / (b.u - a.u); }
+            internal double? KeptLateralAt(int c, double u) { var l = cptsR[c]; if (l.Count == 0 || u < l[0].u || u > l[^1].u) { return null; } int h = l.FindIndex(p => p.u >= u); if (h <= 0) { return l[Math.Max(0, h)].x; } var a = l[h - 1]; var b = l[h]; if (b.u - a.u > 30) { return null; } return b.u - a.u < 1e-6 ? a.x : a.x + (b.x - a.x) * (u - a.u) / (b.u - a.u); }
             /// <summary>
             /// Same interpolation as the function above, but over cpts with a 60-unit gap limit.
             /// </summary>
-            internal double? pgl(int c, double u) { var l = cpts[c]; if (l.Count == 0 || u < l[0].u || u > l[^1].u) { return null; } int h = l.FindIndex(p => p.u >= u); if (h <= 0) { return l[Math.Max(0, h)].x; } var a = l[h - 1]; var b = l[h]; if (b.u - a.u > 60) { return null; } return b.u - a.u < 1e-6 ? a.x : a.x + (b.x - a.x) * (u - a.u) / (b.u - a.u); }
+            internal double? LateralAt(int c, double u) { var l = cpts[c]; if (l.Count == 0 || u < l[0].u || u > l[^1].u) { return null; } int h = l.FindIndex(p => p.u >= u); if (h <= 0) { return l[Math.Max(0, h)].x; } var a = l[h - 1]; var b = l[h]; if (b.u - a.u > 60) { return null; } return b.u - a.u < 1e-6 ? a.x : a.x + (b.x - a.x) * (u - a.u) / (b.u - a.u); }
 
-            internal bool pgm(int a, int b)
+            internal bool ShareEdge(int a, int b)
             {
                 return chains[a].Any(e => chains[b].Contains(e));
             }
 
-            internal (double X, double Y) pgn(int e, int n, double d)
+            internal (double X, double Y) PointAtFrom(int e, int n, double d)
             {
                 RouteGraph.Edge a = g.Edges[e];
                 // Offset d is measured from node n: from A directly, otherwise from the end of the
@@ -71,7 +71,7 @@ namespace SelectOR
                 return g.PointAt(e, b);
             }
 
-            internal double pgo(int e, int n, double d)
+            internal double StationFrom(int e, int n, double d)
             {
                 var t = T[e].Item1;
                 RouteGraph.Edge a = g.Edges[e];
@@ -84,7 +84,7 @@ namespace SelectOR
                 return t[k].Item1 + (t[k + 1].Item1 - t[k].Item1) * f;
             }
 
-            internal int pgp(int e)
+            internal int ChainIndexOf(int e)
             {
                 if (!chainOf.TryGetValue(e, out List<int> value))
                 {
@@ -94,7 +94,7 @@ namespace SelectOR
             }
 
             // ¿se llega por el grafo de un nodo de una cadena a uno de la otra (excluyendo ambas cadenas)?
-            internal bool pgq(int a, int b)
+            internal bool ChainsConnected(int a, int b)
             {
                 // Endpoints below zero have no node and are left out of the search.
                 var s = new HashSet<int>(chains[a].SelectMany(e => new[] { g.Edges[e].A, g.Edges[e].B }).Where(n => n >= 0));
@@ -133,11 +133,11 @@ namespace SelectOR
 
             // Lado local de la cadena `a` respecto a la `b` entre las estaciones lo y hi:
             // -1 si queda a la izquierda, 1 a la derecha, 0 si no se decide.
-            internal int pgt(int a, int b, double lo, double hi)
+            internal int LocalSide(int a, int b, double lo, double hi)
             {
                 // Only chains linked through the graph within SpCell, without using either chain's
                 // own edges, are compared locally.
-                if (!pgq(a, b))
+                if (!ChainsConnected(a, b))
                 {
                     return 0;
                 }
@@ -238,15 +238,15 @@ namespace SelectOR
                 }
                 value = 0;
                 // The geometric comparison runs only when the chains share an edge.
-                if (pgm(a, b))
+                if (ShareEdge(a, b))
                 {
                     double lo = Math.Max(cpts[a][0].u, cpts[b][0].u);
                     double hi = Math.Min(cpts[a][^1].u, cpts[b][^1].u);
-                    bool weak = pgj(a) || pgj(b);
+                    bool weak = IsWeak(a) || IsWeak(b);
                     int left = 0, right = 0;
                     for (double u = lo; u <= hi; u += 8)
                     {
-                        double? xa = pgk(a, u), xb = pgk(b, u);
+                        double? xa = KeptLateralAt(a, u), xb = KeptLateralAt(b, u);
                         // Samples closer than 0.8 are too close to call and are not counted.
                         if (xa.HasValue && xb.HasValue && !(Math.Abs(xa.Value - xb.Value) < 0.8))
                         {
@@ -257,14 +257,14 @@ namespace SelectOR
                     // fails and neither chain is weak, the comparison is redone on the full cpts.
                     if (left + right < 3)
                     {
-                        int loc = pgt(a, b, lo, hi);
+                        int loc = LocalSide(a, b, lo, hi);
                         string dbg = Environment.GetEnvironmentVariable("SELECTOR_ESQ_DEBUG");
                         if (!string.IsNullOrEmpty(dbg) && schematic.Station.Contains(dbg))
                         {
                             int w = 0, x = 0;
                             for (double u = lo; u <= hi; u += 8)
                             {
-                                double? xa = pgl(a, u), xb = pgl(b, u);
+                                double? xa = LateralAt(a, u), xb = LateralAt(b, u);
                                 if (xa.HasValue && xb.HasValue && !(Math.Abs(xa.Value - xb.Value) < 0.8))
                                 {
                                     if (xa.Value < xb.Value) { w++; } else { x++; }
@@ -284,7 +284,7 @@ namespace SelectOR
                             left = right = 0;
                             for (double u = lo; u <= hi; u += 8)
                             {
-                                double? xa = pgl(a, u), xb = pgl(b, u);
+                                double? xa = LateralAt(a, u), xb = LateralAt(b, u);
                                 if (xa.HasValue && xb.HasValue && !(Math.Abs(xa.Value - xb.Value) < 0.8))
                                 {
                                     if (xa.Value < xb.Value) { left++; } else { right++; }
@@ -303,11 +303,11 @@ namespace SelectOR
                 return value;
             }
 
-            internal double pgv(int i) => cpts[i].Count == 0 ? 0 : cpts[i][^1].u - cpts[i][0].u;
-            internal double pgw(int i) => cv[i];
+            internal double ChainSpan(int i) => cpts[i].Count == 0 ? 0 : cpts[i][^1].u - cpts[i][0].u;
+            internal double ChainValue(int i) => cv[i];
 
-            internal int pgx(int c) => lvl.FindIndex(l => l.Item2.Contains(c));
-            internal bool pgy(int c, int at)
+            internal int LevelOf(int c) => lvl.FindIndex(l => l.Item2.Contains(c));
+            internal bool FitsAt(int c, int at)
             {
                 for (int a = 0; a < lvl.Count; a++)
                 {
@@ -323,15 +323,15 @@ namespace SelectOR
                 }
                 return true;
             }
-            internal int pgz(int c) => lvl.FindIndex(l => l.Item2.Contains(c));
-            internal int pha(int n, int except)
+            internal int LevelIndexOf(int c) => lvl.FindIndex(l => l.Item2.Contains(c));
+            internal int ChainAtNode(int n, int except)
             {
                 foreach (int q in g.EdgesAt(n))
                     if (q != except && chainOf.TryGetValue(q, out List<int> m)) { return chains.IndexOf(m); }
                 return -1;
             }
-            internal bool phb(int n, int e) => !divergeOf.TryGetValue(n, out int v) || v != e;
-            internal bool phc(int c, int to)
+            internal bool NotDiverging(int n, int e) => !divergeOf.TryGetValue(n, out int v) || v != e;
+            internal bool CanMoveTo(int c, int to)
             {
                 // The move is refused if any chain at the target row diverges from c at a node
                 // whose diverging edge is not that chain.
@@ -342,19 +342,19 @@ namespace SelectOR
                         if (n != c)
                         {
                             int oc = ChainOrder(n, c);
-                            // Unlike pgy, a chain ordered after c must also not share row `to`.
+                            // Unlike FitsAt, a chain ordered after c must also not share row `to`.
                             if ((oc < 0 && a >= to) || (oc > 0 && a <= to)) { return false; }
                         }
                 }
                 return true;
             }
             // ¿tiene la cadena algún andén de la estación?
-            internal bool phd(int c) => chains[c].Any(x => phe(x));
-            internal bool phe(int x) => g.Edges[x].Platforms.Any(MinePlatformA);
+            internal bool ChainHasPlatform(int c) => chains[c].Any(x => EdgeHasPlatform(x));
+            internal bool EdgeHasPlatform(int x) => g.Edges[x].Platforms.Any(MinePlatformA);
 
             // expande los índices de cadena de un nivel a sus tramos
-            internal (double cota, List<int> ch) phg((double cota, List<int> ch) l) => (l.cota, l.ch.SelectMany(i => chains[i]).ToList());
-            internal IEnumerable<int> phh(int i) => chains[i];
+            internal (double cota, List<int> ch) LevelEdges((double cota, List<int> ch) l) => (l.cota, l.ch.SelectMany(i => chains[i]).ToList());
+            internal IEnumerable<int> ChainEdges(int i) => chains[i];
             // la fila más cercana a una cota, con su desplazamiento
             internal int NearestRow(double v)
             {
@@ -368,13 +368,13 @@ namespace SelectOR
                 // are used unshifted.
                 return rowShift is null || k >= rowShift.Length ? k : k + rowShift[k];
             }
-            internal int phj(int e) => rowOf[e];
+            internal int RowOfEdge(int e) => rowOf[e];
             // el nudo contrario del tramo `e` a `n`
             internal int OtherEnd(int e, int n) => g.Edges[e].A == n ? g.Edges[e].B : g.Edges[e].A;
-            internal bool phl(int q) => !nrow.ContainsKey(q);
-            internal void phm(int q, double u) { var o = ns[q]; ns[q] = (u, o.Item2, o.Item3, o.Item4, o.Item5); }
-            internal double phn(int q) => NodeUV(q).Item1;
-            internal double pho(int q) => NodeUV(q).Item1;
+            internal bool NoNodeRow(int q) => !nrow.ContainsKey(q);
+            internal void SetNodeU(int q, double u) { var o = ns[q]; ns[q] = (u, o.Item2, o.Item3, o.Item4, o.Item5); }
+            internal double NodeUKey(int q) => NodeUV(q).Item1;
+            internal double NodeUValue(int q) => NodeUV(q).Item1;
             // a qué fila se une el tramo `e` por cada uno de sus extremos
             internal (double u, int row, char k, int n) EndRow(int e, int side)
             {
@@ -416,7 +416,7 @@ namespace SelectOR
                 return (q.u, v, o16 ? 'x' : 'o', n);
             }
             // cota del tramo `e` interpolada en la estación `u`
-            internal double phq(int e, double u)
+            internal double EdgeLateralAt(int e, double u)
             {
                 var t = T[e].Item1.OrderBy(p => p.Item1).ToList();
                 // Stations outside the edge's span return NaN, which callers skip.
@@ -427,7 +427,7 @@ namespace SelectOR
                 return t[k].Item2 + (t[k + 1].Item2 - t[k].Item2) * f;
             }
             // separación entre dos filas: distancia mínima entre los tramos de una y otra
-            internal double phr(int r0, int r1, ref bsk a)
+            internal double RowGap(int r0, int r1, ref RowGapContext a)
             {
                 if (!a.byRow.TryGetValue(r0, out var A) || !a.byRow.TryGetValue(r1, out var B)) { return double.NaN; }
                 double d = double.MaxValue;
@@ -435,16 +435,16 @@ namespace SelectOR
                     foreach ((double u, double x, double o16) in T[ea].Item1)
                         foreach (int eb in B)
                         {
-                            double yj = phq(eb, u);
+                            double yj = EdgeLateralAt(eb, u);
                             if (!double.IsNaN(yj)) { d = Math.Min(d, Math.Abs(x - yj)); }
                         }
                 // NaN means the rows never overlap in station.
                 return d == double.MaxValue ? double.NaN : d;
             }
             // ¿cae la estación dentro del tramo mostrado?
-            internal bool phs(double u) => u >= schematic._u0 - 1.0 && u <= schematic._u1 + 1.0;
+            internal bool InShownSpan(double u) => u >= schematic._u0 - 1.0 && u <= schematic._u1 + 1.0;
             // holgura para la punta de `e` cuando otro tramo del mismo nudo sigue más allá hacia el mismo lado
-            internal double pht(int e, int side)
+            internal double TipSlack(int e, int side)
             {
                 if (!rowOf.TryGetValue(e, out int r)) { return 0; }
                 var s = EndRow(e, side);
@@ -472,7 +472,7 @@ namespace SelectOR
                 return 0;
             }
             // registra por fila los tramos horizontales ya dibujados
-            internal void phu(System.Drawing.PointF[] pts)
+            internal void RecordRuns(System.Drawing.PointF[] pts)
             {
                 for (int i = 1; i < pts.Length; i++)
                 {
@@ -486,7 +486,7 @@ namespace SelectOR
                 }
             }
             // ¿está libre el tramo horizontal entre x0 y x1 en esa fila?
-            internal bool phv(int rr, float x0, float x1)
+            internal bool RunFree(int rr, float x0, float x1)
             {
                 // Each end is trimmed by 1, so runs that merely touch do not count as occupied.
                 // Spans of 2 or less are always free.
@@ -494,7 +494,7 @@ namespace SelectOR
                 return a1 <= a0 || !occ.TryGetValue(rr, out var l) || !l.Any(q => q.Item1 < a1 && a0 < q.Item2);
             }
             // registra los segmentos dibujados del tramo `e`
-            internal void phw(System.Drawing.PointF[] pts, int e)
+            internal void RecordSegments(System.Drawing.PointF[] pts, int e)
             {
                 for (int i = 1; i < pts.Length; i++) { segs.Add((pts[i - 1], pts[i], e)); }
             }

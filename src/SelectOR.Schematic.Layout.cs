@@ -38,7 +38,7 @@ public sealed partial class Schematic
 		{
 			var hr = S[host].Bounds; var sr = S[s0].Bounds;
 			var ba = RunningPortPairs(host, s0);
-			float gq = pqk(host, s0);
+			float gq = GapBetween(host, s0);
 			// Default dx places s0 one gap outside host. For example, with dir > 0, hr.Right =
 			// 100, gq = 20 and sr.Left = 50, dx = 70, so s0's left edge lands at 120.
 			float dx = dir > 0 ? hr.Right + gq - sr.Left : hr.Left - gq - sr.Right;
@@ -103,7 +103,7 @@ public sealed partial class Schematic
 		/// stations in a block are checked for coming near another block.</summary>
 		internal bool Collides(int i, RectangleF r, float px, float py)
 		{
-			if (placed.Any(o => !pqj(i, o) && SelectOR.Schematic.Overlap(S[o].Bounds, RectangleF.Inflate(r, px, py)) > .5f)) return true;
+			if (placed.Any(o => !DifferentBands(i, o) && SelectOR.Schematic.Overlap(S[o].Bounds, RectangleF.Inflate(r, px, py)) > .5f)) return true;
 			int bi = BandOf(i);
 			if (bi <= 0)
 				return OverlapsPlaced(RectangleF.Inflate(r, px, py));
@@ -162,7 +162,7 @@ public sealed partial class Schematic
 			// -1 marks "no station on this side", and the return checks for it.
 			int p = placed.Where(o => S[o].Bounds.Right <= x).OrderByDescending(o => S[o].Bounds.Right).DefaultIfEmpty(-1).First();
 			int n = placed.Where(o => S[o].Bounds.Left >= x).OrderBy(o => S[o].Bounds.Left).DefaultIfEmpty(-1).First();
-			return p >= 0 && n >= 0 && pqj(p, n);
+			return p >= 0 && n >= 0 && DifferentBands(p, n);
 		}
 
 		internal float RightOf(int o) { return S[o].Bounds.Right; }
