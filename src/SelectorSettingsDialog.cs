@@ -88,7 +88,7 @@ namespace SelectOR
             var openAdmin = DialogKit.Fit(DialogKit.Secondary(I18n.T("Gestionar el clima…"), 130), 200);
             openAdmin.Height = Theme.Px(34);
             openAdmin.Dock = DockStyle.Top;
-            openAdmin.Click += delegate { _climaAdminBox.Visible = true; ClimaRefresh(); };
+            openAdmin.Click += delegate { _climaAdminBox.Visible = true; ClimaAdminDialog(); };
             _lblClimaAdminSum = new Label { Dock = DockStyle.Top, Height = Theme.Px(40), ForeColor = Theme.Subtle, BackColor = Theme.Bg, Font = Theme.Font(8.5f), Padding = new Padding(0, Theme.Px(6), 0, 0) };
             _climaAdminStrip.Controls.Add(_lblClimaAdminSum);
             _climaAdminStrip.Controls.Add(openAdmin);
@@ -178,7 +178,7 @@ namespace SelectOR
             _climaGroups.Invalidate();
             _climaPreview.ShowGroup(_climaPreview.Group ?? _climaGroups.Rows.FirstOrDefault(r => r.Count > 0)?.Id ?? "clouds", ClimaShownEffective());
             ClimaCloudRefresh();
-            _climaAdminStrip.Visible = false;
+            _climaAdminStrip.Visible = Supa.IsSuperadmin;
             if (Supa.IsSuperadmin)
             {
                 var pub = new HashSet<string>((_climaPub?.files ?? new List<ClimaFiles.Item>()).Select(f => f.name + ":" + f.sha));

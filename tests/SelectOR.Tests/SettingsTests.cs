@@ -140,6 +140,23 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public void TheSuperadminsWeatherPageOpensTheWeatherManagement()
+    {
+        using var server = Backend(out var prefs);
+        Assert.Null(Supa.SignInAsync(prefs).Result);
+        using var d = new SelectorSettingsDialog(prefs, "clima");
+        d.Show();
+        var strip = F<Panel>(d, "_climaAdminStrip");
+        Assert.True(strip.Visible);
+        bool opened = false;
+        using var t = new Timer { Interval = 100 };
+        t.Tick += delegate { if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Gestionar el clima") is Form m) { opened = true; m.Close(); } };
+        t.Start();
+        strip.Controls.OfType<RoundButton>().Single().PerformClick();
+        Assert.True(opened);
+    }
+
+    [Fact]
     public async Task WithoutTheSigningKeyAnAddedImageIsNotPublishedAndCanBeReverted()
     {
         using var server = Backend(out var prefs);
